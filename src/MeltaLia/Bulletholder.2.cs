@@ -1,0 +1,231 @@
+using System.Collections.Generic;
+using UnityEngine;
+using FistVR;
+
+namespace MeltaLia
+{
+    public class Bulletholder : FVRPhysicalObject
+    {
+        [Header("Visuals (optional)")]
+        public MeshRenderer SlotHighlight;
+        private FVRFireArmRound[] _storedRounds;
+
+        [Header("Bullet Slots")]
+        [Tooltip("Positions where rounds will be placed. Order defines fill order.")]
+        public List<Transform> BulletSlots = new List<Transform>();
+
+        [Header("Behaviors")]
+        public bool ClearVelocityOnPlace = true;
+
+        [Header("Capacity")]
+        public int capacity = 8;
+
+        public int NumRounds { get; private set; }
+
+
+        protected void Awake()
+        {
+            base.Awake();
+            if (BulletSlots == null) BulletSlots = new List<Transform>();
+            if (capacity <= 0 || capacity > BulletSlots.Count) capacity = BulletSlots.Count;
+            _storedRounds = new FVRFireArmRound[capacity];
+            NumRounds = 0;
+            UpdateBulletDisplay();
+        }
+
+        public bool TryPlace(FVRFireArmRound round)
+        {
+            if (round == null || NumRounds >= capacity || capacity <= 0)
+            {
+                Debug.Log("TryPlace failed: round is null or holder is full.");
+                return false;
+            }
+
+            int targetIndex = FindFirstFreeSlot();
+            if (targetIndex < 0)
+            {
+                Debug.Log("TryPlace failed: no free slot found.");
+                return false;
+            }
+
+            Debug.Log("TryPlace: placing round at slot " + targetIndex);
+            return PlaceAtIndex(round, targetIndex);
+        }
+
+        public bool PlaceAtIndex(FVRFireArmRound round, int index)
+        {
+            if (round == null || index < 0 || index >= capacity || index >= BulletSlots.Count)
+            {
+                Debug.Log("PlaceAtIndex failed: invalid round or index " + index);
+                return false;
+            }
+
+            if (BulletSlots[index] == null)
+            {
+                Debug.Log("PlaceAtIndex failed: slot " + index + " is null");
+                return false;
+            }
+
+            if (_storedRounds[index] != null)
+            {
+                Debug.Log("PlaceAtIndex failed: slot " + index + " already occupied");
+                return false;
+            }
+
+            PlaceAtSlot(round, BulletSlots[index]);
+            _storedRounds[index] = round;
+            NumRounds++;
+            UpdateBulletDisplay();
+            
+            // Release the round from any hand currently holding it
+            FVRInteractiveObject iobj = round;
+            if (iobj != null)
+            {
+                iobj.ForceBreakInteraction();
+            }
+            
+            Debug.Log("PlaceAtIndex: round placed at slot " + index);
+            return true;
+        }
+
+            public FVRFireArmRound RemoveAt(int index)
+        {
+            if (index < 0 || index >= capacity) return null;
+            var removed = _storedRounds[index];
+            if (removed != null)
+            {
+                _storedRounds[index] = null;
+                NumRounds--;
+                UpdateBulletDisplay();
+            }
+            return removed;
+        }
+
+        public FVRFireArmRound GetAt(int index)
+        {
+            if (index < 0 || index >= capacity) return null;
+            return _storedRounds[index];
+        }
+
+        public void ClearAll()
+        {
+            for (int i = 0; i < capacity; i++) _storedRounds[i] = null;
+            NumRounds = 0;
+            UpdateBulletDisplay();
+        }
+
+        private void PlaceAtSlot(FVRFireArmRound round, Transform slot)
+        {
+            if (slot == null) return;
+
+            Vector3 up = this.transform.up; // axis of rounds
+
+            Rigidbody rb = round.RootRigidbody != null
+                ? round.RootRigidbody
+                : round.GetComponent<Rigidbody>();
+
+            // Optional: stop physics from yeeting the round away
+            if (rb != null && ClearVelocityOnPlace)
+            {
+                rb.velocity = Vector3.zero;
+                rb.angularVelocity = Vector3.zero;
+            }
+
+            // Align round forward with holder forward and round up with holder up
+            round.transform.rotation = Quaternion.LookRotation(transform.forward, up);
+
+
+            // First step: lengthwise alignment via up direction
+            float baseAlongUp;
+            float tipAlongUp;
+            if (TryGetBaseAndTipAlongUp(round, up, out baseAlongUp, out tipAlongUp))
+            {
+                // Where we want the base to go, along holder up
+                float targetAlongUp = Vector3.Dot(slot.position, up);
+
+                // Move round along up so base sits at targetAlongUp
+                float deltaUp = targetAlongUp - baseAlongUp;
+                round.transform.position += up * deltaUp;
+
+                // Second step: the bbox is axis-aligned, so after rotation the center is not
+                // exactly on the bullet axis. Correct only the in-plane offset perpendicular to up,
+                // keeping the current height along up so the base stays lined up.
+
+                Collider col = round.GetComponentInChildren<Collider>();
+                Bounds b = col.bounds;
+
+                // Project "center" and "slot" onto the plane perpendicular to holder up
+                Vector3 slotPlane = Vector3.ProjectOnPlane(slot.position, up);
+                Vector3 centerPlane = Vector3.ProjectOnPlane(b.center, up);
+
+                // This is how far off we are in the XZ plane (perpendicular to up)
+                Vector3 deltaPlane = slotPlane - centerPlane;
+
+                // Apply only that in-plane correction, leaving vertical component alone
+                round.transform.position += deltaPlane;
+            }
+            else
+            {
+                // Fallback: just snap the transform to the slot, no XZ magic
+                round.transform.position = slot.position;
+            }
+
+            if (SlotHighlight != null)
+            {
+                SlotHighlight.transform.position = slot.position;
+            }
+        }
+
+        private bool TryGetBaseAndTipAlongUp(FVRFireArmRound round, Vector3 up, out float baseAlongUp, out float tipAlongUp)
+        {
+            baseAlongUp = tipAlongUp = 0f;
+
+            Collider col = round.GetComponentInChildren<Collider>();
+            if (col == null) return false;
+
+            Bounds b = col.bounds;
+            Vector3 min = b.min;
+            Vector3 max = b.max;
+
+            float d0 = Vector3.Dot(min, up);
+            float d1 = Vector3.Dot(max, up);
+
+            baseAlongUp = d0;
+            tipAlongUp = d1;
+
+            return true;
+        }
+
+        // Find first free slot index (used by TryPlace)
+        private int FindFirstFreeSlot()
+        {
+            for (int i = 0; i < capacity; i++)
+            {
+                if (i >= BulletSlots.Count || BulletSlots[i] == null)
+                {
+                    // skip invalid slot entries
+                    continue;
+                }
+                if (_storedRounds[i] == null) return i;
+            }
+            return -1;
+        }
+
+        public void UpdateBulletDisplay()
+        {
+            for (int i = 0; i < BulletSlots.Count; i++)
+            {
+                if (BulletSlots[i] != null)
+                {
+                }
+            }
+        }
+
+        private void OnTriggerEnter(Collider other)
+        {
+            var round = other.GetComponentInParent<FVRFireArmRound>();
+            if (round == null) return;
+            TryPlace(round);
+        }
+    }
+}
