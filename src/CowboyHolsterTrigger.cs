@@ -12,7 +12,7 @@ public class CowboyHolsterTrigger : MonoBehaviour
     private void OnTriggerEnter(Collider other)
     {
         if (Holster == null) return;
-        if (Holster.CurrentState != CowboyHolster.HolsterState.Empty) return;
+        if (Holster.CurrentState != CowboyHolster.HolsterState.Free) return;
         if (Holster.IsOnCooldown()) return;
 
         FVRPhysicalObject obj = other.GetComponentInParent<FVRPhysicalObject>();
@@ -21,7 +21,7 @@ public class CowboyHolsterTrigger : MonoBehaviour
         // 1. Check Object Size constraints
         if (obj.Size > Holster.MaxAllowedSize)
         {
-            if (Holster.DebugMode) Debug.LogWarning("[CowboyHolsterTrigger] Object size exceeds container limit.");
+            if (Holster.EnableDebugLogging) Debug.LogWarning("[CowboyHolsterTrigger] Object size exceeds container limit.");
             return;
         }
 

@@ -76,3 +76,13 @@ public class GlowstickTipGrip : FVRInteractiveObject
         }
     }
 }
+
+/// <summary>
+/// One selectable glowstick colour: the light colour and the glow material (RealisticGlowstick.Colors).
+/// </summary>
+[System.Serializable]
+public class GlowStickColor
+{
+    public Color LightColor;
+    public Material Mat;
+}

@@ -136,7 +136,7 @@ public class PinningArrow : Arrow
     private void ApplyPinDamage(FistVR.SosigLink link, Vector3 point, Vector3 forwardDir)
     {
         Damage dam = new Damage();
-        dam.Class = Damage.DamageClass.Projectile;
+        dam.Class = FistVR.Damage.DamageClass.Projectile;
         dam.damageSize = 0.015f;
         dam.hitNormal = -forwardDir;
         dam.strikeDir = forwardDir;

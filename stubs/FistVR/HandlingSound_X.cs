@@ -1,0 +1,13 @@
+// Stand-in for FistVR.HandlingSound_X (skeleton: the real one cannot be had here).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace FistVR
+{
+	public class HandlingSound_X
+	{
+	}
+}

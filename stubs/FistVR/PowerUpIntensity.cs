@@ -1,0 +1,11 @@
+// Stand-in for FistVR.PowerUpIntensity (skeleton: the real one cannot be had here).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace FistVR
+{
+	public enum PowerUpIntensity { High, Light, Medium }
+}

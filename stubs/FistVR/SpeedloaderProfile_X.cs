@@ -1,0 +1,14 @@
+// Stand-in for FistVR.SpeedloaderProfile_X (skeleton: the real one cannot be had here).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace FistVR
+{
+	public class SpeedloaderProfile_X
+	{
+		public AudioEvent MagazineEjectRound;
+	}
+}

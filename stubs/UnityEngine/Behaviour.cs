@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine.Behaviour (skeleton: the real one cannot be had here).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+	public class Behaviour : Component
+	{
+		public bool enabled { get; set; }
+	}
+}

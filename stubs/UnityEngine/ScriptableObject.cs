@@ -1,0 +1,12 @@
+// Stand-in for UnityEngine.ScriptableObject (skeleton: the real one cannot be had here).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+	public class ScriptableObject : Object
+	{
+	}
+}

@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.Space (skeleton: the real one cannot be had here).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+	public enum Space { Self }
+}
