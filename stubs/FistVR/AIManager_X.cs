@@ -1,15 +1,13 @@
-// Stand-in for FistVR.AIManager_X (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
+// Stand-in for FistVR.AIManager_X (the host game cannot be had here): the AI manager, keeping the point lights that AI perception would see.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class AIManager_X : MonoBehaviour
 	{
-		public void DeregisterPointLight(Light a0) { }
-		public void RegisterPointLight(Light a0) { }
+		public List<Light> PointLights = new List<Light>();
+		public void DeregisterPointLight(Light l) { PointLights.Remove(l); }
+		public void RegisterPointLight(Light l) { if (!PointLights.Contains(l)) PointLights.Add(l); }
 	}
 }

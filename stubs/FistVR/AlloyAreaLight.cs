@@ -1,9 +1,5 @@
-// Stand-in for FistVR.AlloyAreaLight (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.AlloyAreaLight (the host game cannot be had here): an area light of a rendering package, only its intensity.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

@@ -1,9 +1,5 @@
-// Stand-in for FistVR.AnvilCallback (skeleton: the real one cannot be had here).
+// Stand-in for FistVR.AnvilCallback (the host game cannot be had here): an asset load that is not done until CompleteNow runs its loader.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
@@ -11,6 +7,13 @@ namespace FistVR
 	{
 		public T Result;
 		public bool IsCompleted;
-		public void CompleteNow() { }
+		private readonly Func<T> m_load;
+		public AnvilCallback(Func<T> load) { m_load = load; }
+		public void CompleteNow()
+		{
+			if (IsCompleted) return;
+			Result = m_load();
+			IsCompleted = true;
+		}
 	}
 }

@@ -1,15 +1,11 @@
-// Stand-in for FistVR.AudioEvent (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.AudioEvent (the host game cannot be had here): a sound description; only its volume and pitch ranges are read.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class AudioEvent
 	{
-		public Vector2 PitchRange;
-		public Vector2 VolumeRange;
+		public Vector2 PitchRange = new Vector2(1f, 1f);
+		public Vector2 VolumeRange = new Vector2(1f, 1f);
 	}
 }

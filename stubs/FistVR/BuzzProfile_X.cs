@@ -1,10 +1,4 @@
-// Stand-in for FistVR.BuzzProfile_X (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for the host game's haptic buzz profile (the host game cannot be had here; callers never name the type): an opaque profile.
 namespace FistVR
 {
 	public class BuzzProfile_X

@@ -1,9 +1,5 @@
-// Stand-in for FistVR.Damage (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.Damage (the host game cannot be had here): a damage record that callers fill and hand to IFVRDamageable.Damage.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

@@ -1,10 +1,4 @@
-// Stand-in for FistVR.FVRCappedGrenade (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.FVRCappedGrenade (the host game cannot be had here): a grenade with a primary (and maybe a secondary) cap; arming it to go off on impact is printed.
 namespace FistVR
 {
 	public class FVRCappedGrenade : FVRPhysicalObject
@@ -12,6 +6,6 @@ namespace FistVR
 		public bool IsPrimaryCapRemoved;
 		public bool IsSecondaryCapRemoved;
 		public bool UsesSecondaryCap;
-		public void AutoSplode() { }
+		public void AutoSplode() { StandIn.Host.Print("Grenade: " + name + " set to go off on impact"); }
 	}
 }

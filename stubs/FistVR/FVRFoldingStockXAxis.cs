@@ -1,15 +1,40 @@
-// Stand-in for FistVR.FVRFoldingStockXAxis (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.FVRFoldingStockXAxis (the host game cannot be had here): a part hinged on its local X axis; held, it
+// turns to point at the hand between MinRot and MaxRot degrees; m_curPos says Closed (at MinRot), Open (at MaxRot) or Mid.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class FVRFoldingStockXAxis : FVRInteractiveObject
 	{
+		public float MinRot;
+		public float MaxRot = 90f;
 		public FVRFoldingStockXAxis.StockPos m_curPos;
-		public enum StockPos { Closed, Open }
+		public enum StockPos { Closed, Mid, Open }
+
+		public override void FVRUpdate()
+		{
+			base.FVRUpdate();
+			UpdatePos();
+		}
+
+		public override void UpdateInteraction(FVRViveHand hand)
+		{
+			base.UpdateInteraction(hand);
+			Vector3 toHand = transform.parent != null ? transform.parent.InverseTransformPoint(hand.Input.Pos) - transform.localPosition : hand.Input.Pos - transform.position;
+			float angle = Mathf.Atan2(-toHand.y, toHand.z) * Mathf.Rad2Deg;
+			transform.localEulerAngles = new Vector3(Mathf.Clamp(angle, Mathf.Min(MinRot, MaxRot), Mathf.Max(MinRot, MaxRot)), 0f, 0f);
+			UpdatePos();
+		}
+
+		private void UpdatePos()
+		{
+			float angle = Mathf.DeltaAngle(0f, transform.localEulerAngles.x);
+			if (Mathf.Abs(angle - MinRot) < 1f)
+				m_curPos = StockPos.Closed;
+			else if (Mathf.Abs(angle - MaxRot) < 1f)
+				m_curPos = StockPos.Open;
+			else
+				m_curPos = StockPos.Mid;
+		}
 	}
 }

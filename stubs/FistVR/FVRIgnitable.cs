@@ -1,13 +1,10 @@
-// Stand-in for FistVR.FVRIgnitable (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.FVRIgnitable (the host game cannot be had here): marks what FXM.Ignite can set on fire; IsOnFire once it has.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class FVRIgnitable : MonoBehaviour
 	{
+		public bool IsOnFire;
 	}
 }

@@ -1,16 +1,13 @@
-// Stand-in for FistVR.FVRObject (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.FVRObject (the host game cannot be had here): an item database entry holding its id and prefab.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class FVRObject : ScriptableObject
 	{
 		public string ItemID;
-		public AnvilCallback<GameObject> GetGameObjectAsync() { return default(AnvilCallback<GameObject>); }
-		public GameObject GetGameObject() { return default(GameObject); }
+		public GameObject Prefab;
+		public AnvilCallback<GameObject> GetGameObjectAsync() { return new AnvilCallback<GameObject>(GetGameObject); }
+		public GameObject GetGameObject() { return Prefab; }
 	}
 }

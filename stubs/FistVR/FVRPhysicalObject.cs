@@ -1,9 +1,5 @@
-// Stand-in for FistVR.FVRPhysicalObject (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.FVRPhysicalObject (the host game cannot be had here): a grabbable rigidbody object; held, it follows its hand (driven by velocity); in a quickbelt slot it sits kinematic at the slot; released, it flies with the hand's velocity.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
@@ -12,17 +8,17 @@ namespace FistVR
 		public CollisionSound_X CollisionSound;
 		public FVRAlternateGrip AltGrip;
 		public FVRObject ObjectWrapper;
-		public FVRPhysicalObject.FVRPhysicalObjectSize Size;
-		public FVRPhysicalObject.QBSlotType_X QBSlotType;
+		public FVRPhysicalObjectSize Size;
+		public QBSlotType_X QBSlotType;
 		public FVRQuickBeltSlot QuickbeltSlot;
 		public FVRQuickBeltSlot[] Slots;
 		public HandlingSound_X HandlingReleaseIntoSlotSound;
-		public MeleeParams_X MP;
-		public Quaternion PivotLockRot;
+		public MeleeParams_X MP = new MeleeParams_X();
+		public Quaternion PivotLockRot = Quaternion.identity;
 		public Rigidbody RootRigidbody;
 		public Rigidbody[] DependantRBs;
 		public Vector3 PivotLockPos;
-		public bool DistantGrabbable;
+		public bool DistantGrabbable = true;
 		public bool DoesQuickbeltSlotFollowHead;
 		public bool DoesReleaseAddVelocity;
 		public bool DoesReleaseOverrideVelocity;
@@ -34,29 +30,208 @@ namespace FistVR
 		public bool IsPivotLocked;
 		public bool OverridesObjectToHand;
 		public bool SpawnLockable;
-		public bool UsesGravity;
+		public bool UsesGravity = true;
 		public bool m_isHardnessed;
 		public bool m_isSpawnLock;
-		public float MoveIntensity;
-		public float RotIntensity;
-		public float ThrowAngMultiplier;
-		public float ThrowVelMultiplier;
-		public bool IsAltHeld { get; set; }
-		public Vector3 GetHandPosWorld() { return default(Vector3); }
-		public virtual bool IsDistantGrabbable() { return default(bool); }
-		public virtual void EndInteractionIntoInventorySlot(FVRViveHand a0, FVRQuickBeltSlot a1) { }
-		public virtual void OnCollisionEnter(Collision a0) { }
-		public virtual void OnDestroy() { }
-		public virtual void SetQuickBeltSlot(FVRQuickBeltSlot a0) { }
-		public void ClearQuickbeltState() { }
-		public void RecoverDrag() { }
-		public void RecoverRigidbody() { }
-		public void SetAllCollidersToLayer(bool a0, string a1) { }
-		public void SetAnimatedComponent(Transform a0, float a1, FVRPhysicalObject.InterpStyle a2, FVRPhysicalObject.Axis a3) { }
-		public void SetIsKinematicLocked(bool a0) { }
-		public void StoreAndDestroyRigidbody() { }
+		public float MoveIntensity = 1f;
+		public float RotIntensity = 1f;
+		public float ThrowAngMultiplier = 1f;
+		public float ThrowVelMultiplier = 1f;
+
+		// The object's pose in the holding hand's space, taken at grab time.
+		private Vector3 m_grabPos;
+		private Quaternion m_grabRot = Quaternion.identity;
+		private bool m_gravityBeforeHeld = true;
+		// Rigidbody settings kept by StoreAndDestroyRigidbody, and drag kept for RecoverDrag.
+		private float m_storedDrag;
+		private float m_storedAngularDrag = 0.05f;
+		private bool m_storedGravity = true;
+
+		public bool IsAltHeld { get { return AltGrip != null && AltGrip.m_hand != null; } }
+
+		// A physical object always has its rigidbody; one is added when the object has none yet.
+		public override void Awake()
+		{
+			base.Awake();
+			if (RootRigidbody == null) RootRigidbody = GetComponent<Rigidbody>();
+			if (RootRigidbody == null) RootRigidbody = gameObject.AddComponent<Rigidbody>();
+			m_storedDrag = RootRigidbody.drag;
+			m_storedAngularDrag = RootRigidbody.angularDrag;
+			m_storedGravity = RootRigidbody.useGravity;
+		}
+
+		public override bool IsInteractable() { return !IsPickUpLocked && base.IsInteractable(); }
+		public virtual bool IsDistantGrabbable() { return DistantGrabbable; }
+		public virtual void OnCollisionEnter(Collision col) { if (MP != null) MP.OnCollision(this, col); }
+
+		// A destroyed object leaves its slot and its hand.
+		public virtual void OnDestroy()
+		{
+			if (QuickbeltSlot != null && QuickbeltSlot.CurObject == this) QuickbeltSlot.CurObject = null;
+			if (m_hand != null && m_hand.CurrentInteractable == this) m_hand.CurrentInteractable = null;
+		}
+
+		public Vector3 GetHandPosWorld() { return m_hand != null ? m_hand.transform.position : m_handPos; }
+
+		public override void BeginInteraction(FVRViveHand hand)
+		{
+			if (QuickbeltSlot != null) SetQuickBeltSlot(null);
+			base.BeginInteraction(hand);
+			Transform h = hand.transform;
+			if (PoseOverride != null)
+			{
+				// Held by its grab point: PoseOverride lands on the hand.
+				m_grabRot = Quaternion.Inverse(Quaternion.Inverse(transform.rotation) * PoseOverride.rotation);
+				m_grabPos = -(m_grabRot * transform.InverseTransformPoint(PoseOverride.position));
+			}
+			else
+			{
+				m_grabRot = Quaternion.Inverse(h.rotation) * transform.rotation;
+				m_grabPos = Quaternion.Inverse(h.rotation) * (transform.position - h.position);
+			}
+			if (RootRigidbody == null) return;
+			m_gravityBeforeHeld = RootRigidbody.useGravity;
+			RootRigidbody.useGravity = false;
+		}
+
+		// Dropped: it flies on with the hand's velocity.
+		public override void EndInteraction(FVRViveHand hand)
+		{
+			LetGo(hand);
+			if (RootRigidbody == null || QuickbeltSlot != null) return;
+			if (RootRigidbody.isKinematic) return;
+			RootRigidbody.velocity = hand.Input.VelLinearWorld * ThrowVelMultiplier;
+			RootRigidbody.angularVelocity = hand.transform.TransformDirection(hand.Input.VelAngularLocal) * ThrowAngMultiplier;
+		}
+
+		public virtual void EndInteractionIntoInventorySlot(FVRViveHand hand, FVRQuickBeltSlot slot)
+		{
+			LetGo(hand);
+			SetQuickBeltSlot(slot);
+		}
+
+		private void LetGo(FVRViveHand hand)
+		{
+			bool wasHeld = m_hand != null;
+			base.EndInteraction(hand);
+			if (wasHeld && RootRigidbody != null) RootRigidbody.useGravity = m_gravityBeforeHeld;
+		}
+
+		// Where the holding hand wants the object this fixed step; called by the hand.
+		internal void FollowHand(FVRViveHand hand)
+		{
+			Transform h = hand.transform;
+			Quaternion rot = h.rotation * m_grabRot;
+			Vector3 pos = h.position + h.rotation * m_grabPos;
+			Rigidbody rb = RootRigidbody;
+			if (rb == null || rb.isKinematic)
+			{
+				transform.position = pos;
+				transform.rotation = rot;
+				return;
+			}
+			float dt = Time.fixedDeltaTime;
+			rb.velocity = (pos - transform.position) / dt;
+			// The turn still to go, as angle * axis (short way round), over one step.
+			Quaternion d = rot * Quaternion.Inverse(transform.rotation);
+			if (d.w < 0f) d = new Quaternion(-d.x, -d.y, -d.z, -d.w);
+			Vector3 v = new Vector3(d.x, d.y, d.z);
+			float s = v.magnitude;
+			rb.angularVelocity = s < 1e-6f ? Vector3.zero : v * (2f * Mathf.Atan2(s, d.w) / (s * dt));
+		}
+
+		// Into a slot: kinematic, parented to the slot at its pose (QBPoseOverride landing on it). Null takes it out.
+		public virtual void SetQuickBeltSlot(FVRQuickBeltSlot slot)
+		{
+			FVRQuickBeltSlot old = QuickbeltSlot;
+			if (old == slot) return;
+			if (old != null)
+			{
+				if (old.CurObject == this) old.CurObject = null;
+				transform.SetParent(null);
+			}
+			QuickbeltSlot = slot;
+			if (slot == null)
+			{
+				if (RootRigidbody != null) RootRigidbody.isKinematic = IsKinematicLocked;
+				return;
+			}
+			slot.CurObject = this;
+			Transform pose = slot.PoseOverride != null ? slot.PoseOverride : slot.transform;
+			if (QBPoseOverride != null)
+			{
+				Quaternion r = pose.rotation * Quaternion.Inverse(Quaternion.Inverse(transform.rotation) * QBPoseOverride.rotation);
+				Vector3 local = transform.InverseTransformPoint(QBPoseOverride.position);
+				transform.rotation = r;
+				transform.position = pose.position - r * local;
+			}
+			else
+			{
+				transform.rotation = pose.rotation;
+				transform.position = pose.position;
+			}
+			transform.SetParent(pose, true);
+			if (RootRigidbody != null)
+			{
+				RootRigidbody.velocity = Vector3.zero;
+				RootRigidbody.angularVelocity = Vector3.zero;
+				RootRigidbody.isKinematic = true;
+			}
+		}
+
+		public void ClearQuickbeltState() { if (QuickbeltSlot != null) SetQuickBeltSlot(null); }
+
+		public void SetIsKinematicLocked(bool locked)
+		{
+			IsKinematicLocked = locked;
+			if (RootRigidbody != null && QuickbeltSlot == null) RootRigidbody.isKinematic = locked;
+		}
+
+		public void SetAllCollidersToLayer(bool triggersToo, string layerName)
+		{
+			int layer = LayerMask.NameToLayer(layerName);
+			foreach (Collider c in GetComponentsInChildren<Collider>(true))
+				if (triggersToo || !c.isTrigger) c.gameObject.layer = layer;
+		}
+
+		// Writes one local position or Euler component of t.
+		public void SetAnimatedComponent(Transform t, float val, InterpStyle interp, Axis axis)
+		{
+			Vector3 v = interp == InterpStyle.Translate ? t.localPosition : t.localEulerAngles;
+			if (axis == Axis.X) v.x = val;
+			else if (axis == Axis.Y) v.y = val;
+			else v.z = val;
+			if (interp == InterpStyle.Translate) t.localPosition = v;
+			else t.localEulerAngles = v;
+		}
+
+		public void StoreAndDestroyRigidbody()
+		{
+			if (RootRigidbody == null) return;
+			m_storedDrag = RootRigidbody.drag;
+			m_storedAngularDrag = RootRigidbody.angularDrag;
+			m_storedGravity = RootRigidbody.useGravity;
+			Destroy(RootRigidbody);
+			RootRigidbody = null;
+		}
+
+		public void RecoverRigidbody()
+		{
+			if (RootRigidbody != null) return;
+			RootRigidbody = gameObject.AddComponent<Rigidbody>();
+			RootRigidbody.useGravity = m_storedGravity;
+			RecoverDrag();
+		}
+
+		public void RecoverDrag()
+		{
+			if (RootRigidbody == null) return;
+			RootRigidbody.drag = m_storedDrag;
+			RootRigidbody.angularDrag = m_storedAngularDrag;
+		}
+
 		public enum Axis { X, Y, Z }
-		public enum FVRPhysicalObjectSize { CantCarryBig, Medium }
+		public enum FVRPhysicalObjectSize { Medium, CantCarryBig }
 		public enum InterpStyle { Rotation, Translate }
 		public enum QBSlotType_X { None }
 	}

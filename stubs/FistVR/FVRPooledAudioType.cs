@@ -1,11 +1,5 @@
-// Stand-in for FistVR.FVRPooledAudioType (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.FVRPooledAudioType (the host game cannot be had here): the sound pools; src also casts 11.
 namespace FistVR
 {
-	public enum FVRPooledAudioType { Generic, GenericClose, GenericFarAway, GunShot, Impact, ImpactMedium, ImpactSoft, UIChirp }
+	public enum FVRPooledAudioType { Generic, GenericClose, GenericFarAway, GunShot, Impact, ImpactMedium, ImpactSoft, UIChirp, Pooled11 = 11 }
 }

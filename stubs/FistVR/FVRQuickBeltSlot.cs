@@ -1,9 +1,5 @@
-// Stand-in for FistVR.FVRQuickBeltSlot (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.FVRQuickBeltSlot (the host game cannot be had here): an inventory slot; CurObject is what sits in it (FVRPhysicalObject.SetQuickBeltSlot puts it there), at PoseOverride or the slot's own pose.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
@@ -11,15 +7,17 @@ namespace FistVR
 	{
 		public FVRPhysicalObject CurObject;
 		public FVRPhysicalObject HeldObject;
-		public FVRQuickBeltSlot.QuickbeltSlotShape Shape;
-		public FVRQuickBeltSlot.QuickbeltSlotType Type;
+		public QuickbeltSlotShape Shape;
+		public QuickbeltSlotType Type;
 		public GameObject HoverGeo;
 		public Transform PoseOverride;
 		public Transform RectBounds;
 		public bool IsPlayer;
-		public bool IsSelectable;
-		public void SetAffixedTo(FVRPhysicalObject a0) { }
+		public bool IsSelectable = true;
+		// The object this slot is fixed to (a slot on a carried item).
+		public FVRPhysicalObject AffixedTo;
+		public void SetAffixedTo(FVRPhysicalObject obj) { AffixedTo = obj; }
 		public enum QuickbeltSlotShape { Rectalinear }
-		public enum QuickbeltSlotType { BackPack }
+		public enum QuickbeltSlotType { Standard, BackPack }
 	}
 }

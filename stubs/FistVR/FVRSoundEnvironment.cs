@@ -1,11 +1,5 @@
-// Stand-in for FistVR.FVRSoundEnvironment (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.FVRSoundEnvironment (the host game cannot be had here): sound environments; src names none and casts 11.
 namespace FistVR
 {
-	public enum FVRSoundEnvironment { None }
+	public enum FVRSoundEnvironment { None, Environment11 = 11 }
 }

@@ -1,14 +1,14 @@
-// Stand-in for FistVR.FXM (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.FXM (the host game cannot be had here): the effects manager; Ignite sets an ignitable on fire and prints it.
 namespace FistVR
 {
 	public class FXM : ManagerSingleton<FXM>
 	{
-		public static void Ignite(FVRIgnitable a0, float a1) { }
+		public static void Ignite(FVRIgnitable ignitable, float amount)
+		{
+			if (ignitable == null) return;
+			bool was = ignitable.IsOnFire;
+			ignitable.IsOnFire = true;
+			if (!was) StandIn.Host.Print("FX: " + ignitable.name + " catches fire");
+		}
 	}
 }

@@ -1,17 +1,11 @@
-// Stand-in for FistVR.HandBuzzer_X (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for the host game's hand buzzer (the host game cannot be had here; callers never name the type): the haptic profiles a hand plays with Buzz.
 namespace FistVR
 {
 	public class HandBuzzer_X
 	{
-		public BuzzProfile_X Buzz_BeginInteraction;
-		public BuzzProfile_X Buzz_GunShot;
-		public BuzzProfile_X Buzz_OnHoverInteractive;
-		public BuzzProfile_X Buzz_OnHoverInventorySlot;
+		public BuzzProfile_X Buzz_BeginInteraction = new BuzzProfile_X();
+		public BuzzProfile_X Buzz_GunShot = new BuzzProfile_X();
+		public BuzzProfile_X Buzz_OnHoverInteractive = new BuzzProfile_X();
+		public BuzzProfile_X Buzz_OnHoverInventorySlot = new BuzzProfile_X();
 	}
 }

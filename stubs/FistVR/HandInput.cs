@@ -1,18 +1,14 @@
-// Stand-in for FistVR.HandInput (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.HandInput (the host game cannot be had here): one hand's controller state. A run sets the buttons; the hand fills the pose and velocities each frame and clears the one-frame edges (…Down, TouchpadTouchUp) after each frame.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class HandInput
 	{
-		public Quaternion Rot;
+		public Quaternion Rot = Quaternion.identity;
 		public Vector2 TouchpadAxes;
 		public Vector3 FilteredPos;
-		public Vector3 Forward;
+		public Vector3 Forward = Vector3.forward;
 		public Vector3 Pos;
 		public Vector3 VelAngularLocal;
 		public Vector3 VelLinearWorld;

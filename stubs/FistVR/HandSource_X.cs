@@ -1,9 +1,4 @@
-// Stand-in for FistVR.HandSource_X (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
+// Stand-in for the host game's hand source (the host game cannot be had here; callers never name the type): which controller a vibration goes to.
 
 namespace FistVR
 {

@@ -1,9 +1,4 @@
-// Stand-in for FistVR.IFVRDamageable (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
+// Stand-in for FistVR.IFVRDamageable (the host game cannot be had here): what can take a Damage.
 
 namespace FistVR
 {

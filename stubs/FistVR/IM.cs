@@ -1,14 +1,12 @@
-// Stand-in for FistVR.IM (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
+// Stand-in for FistVR.IM (the host game cannot be had here): the item manager; OD maps item ids to their FVRObject (StandIn.Items.Register fills it, Host.Reset empties it).
 using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class IM : ManagerSingleton<IM>
 	{
-		public static Dictionary<string, FVRObject> OD;
+		public static Dictionary<string, FVRObject> OD = new Dictionary<string, FVRObject>();
+
+		static IM() { StandIn.Host.ResetHooks.Add(() => OD.Clear()); }
 	}
 }

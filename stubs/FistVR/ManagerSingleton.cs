@@ -1,14 +1,19 @@
-// Stand-in for FistVR.ManagerSingleton (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.ManagerSingleton<T> (the host game cannot be had here): a manager's single instance, made on first use (again after a reset has destroyed it).
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
-	public class ManagerSingleton<T> : MonoBehaviour
+	public class ManagerSingleton<T> : MonoBehaviour where T : MonoBehaviour
 	{
-		public static T Instance { get; set; }
+		private static T s_instance;
+
+		public static T Instance
+		{
+			get
+			{
+				if (s_instance == null) s_instance = new GameObject(typeof(T).Name).AddComponent<T>();
+				return s_instance;
+			}
+		}
 	}
 }

@@ -1,4 +1,4 @@
-// Stand-in for FistVR.OpenBoltChargingHandle (skeleton: the real one cannot be had here).
+// Stand-in for FistVR.OpenBoltChargingHandle (the host game cannot be had here): its forward speed, which BoltSpeedSwitch sets.
 using System;
 using System.Collections;
 using System.Collections.Generic;

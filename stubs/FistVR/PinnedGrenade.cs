@@ -1,15 +1,9 @@
-// Stand-in for FistVR.PinnedGrenade (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.PinnedGrenade (the host game cannot be had here): a pinned grenade; arming it to go off on impact and letting its lever fly are printed.
 namespace FistVR
 {
 	public class PinnedGrenade : FVRPhysicalObject
 	{
-		public void AutoSplode() { }
-		public void ReleaseLever() { }
+		public void AutoSplode() { StandIn.Host.Print("Grenade: " + name + " set to go off on impact"); }
+		public void ReleaseLever() { StandIn.Host.Print("Grenade: " + name + " lever released, fuse burning"); }
 	}
 }

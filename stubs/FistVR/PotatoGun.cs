@@ -1,14 +1,9 @@
-// Stand-in for FistVR.PotatoGun (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.PotatoGun (the host game cannot be had here): a firearm whose chamber takes in gas.
 namespace FistVR
 {
 	public class PotatoGun : FVRFireArm
 	{
-		public void InsertGas(float a0) { }
+		public float Gas;
+		public void InsertGas(float amount) { Gas += amount; }
 	}
 }

@@ -1,11 +1,5 @@
-// Stand-in for FistVR.PowerUpDuration (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.PowerUpDuration (the host game cannot be had here): how long a power-up lasts (FVRPlayerBody: Blip 1 s, Short 5 s, Duration10 10 s).
 namespace FistVR
 {
-	public enum PowerUpDuration { Blip, Duration10, Short }
+	public enum PowerUpDuration { Blip, Short, Duration10 }
 }

@@ -1,11 +1,5 @@
-// Stand-in for FistVR.PowerUpIntensity (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.PowerUpIntensity (the host game cannot be had here): how strong a power-up is.
 namespace FistVR
 {
-	public enum PowerUpIntensity { High, Light, Medium }
+	public enum PowerUpIntensity { Light, Medium, High }
 }

@@ -1,15 +1,23 @@
-// Stand-in for FistVR.PowerUp_Cloud (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.PowerUp_Cloud (the host game cannot be had here): a power-up cloud keeping its radius and the power-up it gives.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class PowerUp_Cloud : MonoBehaviour
 	{
 		public float CloudRadius;
-		public void SetParams(PowerupType a0, PowerUpIntensity a1, PowerUpDuration a2, bool a3, bool a4) { }
+		public PowerupType PowerUpType;
+		public PowerUpIntensity PowerUpIntensity;
+		public PowerUpDuration PowerUpDuration;
+		public bool IsPuke;
+		public bool IsInverted;
+		public void SetParams(PowerupType type, PowerUpIntensity intensity, PowerUpDuration duration, bool isPuke, bool isInverted)
+		{
+			PowerUpType = type;
+			PowerUpIntensity = intensity;
+			PowerUpDuration = duration;
+			IsPuke = isPuke;
+			IsInverted = isInverted;
+		}
 	}
 }

@@ -1,11 +1,5 @@
-// Stand-in for FistVR.PowerupType (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.PowerupType (the host game cannot be had here): the power-ups src names; InfiniteAmmo is 2 (src passes 2 by reflection).
 namespace FistVR
 {
-	public enum PowerupType { InfiniteAmmo, Invisibility, Regen }
+	public enum PowerupType { Regen = 0, Invisibility = 1, InfiniteAmmo = 2 }
 }

@@ -1,10 +1,5 @@
-// Stand-in for FistVR.RevolvingShotgunTrigger (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.RevolvingShotgunTrigger (the host game cannot be had here): a part of a revolving shotgun (such as
+// its reload well) that names the gun it belongs to.
 namespace FistVR
 {
 	public class RevolvingShotgunTrigger : FVRInteractiveObject

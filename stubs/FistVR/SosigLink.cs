@@ -1,9 +1,5 @@
-// Stand-in for FistVR.SosigLink (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.SosigLink (the host game cannot be had here): one body part of an agent (S) with its rigidbody (R); damage to it is printed.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
@@ -11,6 +7,11 @@ namespace FistVR
 	{
 		public Rigidbody R;
 		public Sosig S;
-		public void Damage(Damage a0) { }
+
+		public void Damage(Damage d)
+		{
+			StandIn.Host.Print("Sosig " + (S != null ? S.name : "?") + " link " + name + " takes " + d.Class + " damage (kinetic " + Sosig.Num(d.Dam_TotalKinetic)
+				+ ", piercing " + Sosig.Num(d.Dam_Piercing) + (d.Dam_Stunning > 0f ? ", stunning " + Sosig.Num(d.Dam_Stunning) : "") + ")");
+		}
 	}
 }

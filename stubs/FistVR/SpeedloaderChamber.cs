@@ -1,9 +1,6 @@
-// Stand-in for FistVR.SpeedloaderChamber (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.SpeedloaderChamber (the host game cannot be had here): one round slot of a speedloader; it holds a
+// round class and a spent flag and shows ShowOnUnspent/ShowOnSpent for a loaded fresh or spent round.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
@@ -15,8 +12,28 @@ namespace FistVR
 		public GameObject ShowOnUnspent;
 		public bool IsLoaded;
 		public bool IsSpent;
-		public void Load(FireArmRoundClass a0, bool a1) { }
-		public void Unload() { }
-		public void UpdateViz() { }
+
+		public void Load(FireArmRoundClass rclass, bool playSound)
+		{
+			IsLoaded = true;
+			IsSpent = false;
+			LoadedClass = rclass;
+			UpdateViz();
+		}
+
+		public void Unload()
+		{
+			IsLoaded = false;
+			IsSpent = false;
+			UpdateViz();
+		}
+
+		public void UpdateViz()
+		{
+			if (ShowOnSpent != null)
+				ShowOnSpent.SetActive(IsLoaded && IsSpent);
+			if (ShowOnUnspent != null)
+				ShowOnUnspent.SetActive(IsLoaded && !IsSpent);
+		}
 	}
 }

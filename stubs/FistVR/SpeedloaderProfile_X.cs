@@ -1,10 +1,4 @@
-// Stand-in for FistVR.SpeedloaderProfile_X (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for the host game's speedloader sound profile (the host game cannot be had here; its real name is unknown).
 namespace FistVR
 {
 	public class SpeedloaderProfile_X

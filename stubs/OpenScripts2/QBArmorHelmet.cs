@@ -1,8 +1,4 @@
-// Stand-in for FistVR.QBArmorHelmet (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
+// Stand-in for OpenScripts2.QBArmorHelmet (the library cannot be had here): a wearable physical object; it adds nothing that callers use.
 using FistVR;
 
 namespace OpenScripts2

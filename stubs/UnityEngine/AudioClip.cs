@@ -1,12 +1,7 @@
-// Stand-in for UnityEngine.AudioClip (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.AudioClip (the engine cannot be had here): a named sound asset; tests set name and length (seconds).
 namespace UnityEngine
 {
-	public class AudioClip : Object
+	public sealed class AudioClip : Object
 	{
 		public float length { get; set; }
 	}

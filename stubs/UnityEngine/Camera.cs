@@ -1,13 +1,18 @@
-// Stand-in for UnityEngine.Camera (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.Camera (the engine cannot be had here): Camera.main is the first live enabled camera of an
+// active object tagged "MainCamera" (Unity's rule).
 namespace UnityEngine
 {
-	public class Camera : Behaviour
+	public sealed class Camera : Behaviour
 	{
-		public static Camera main { get; set; }
+		public static Camera main
+		{
+			get
+			{
+				foreach (Camera c in FindObjectsOfType<Camera>())
+					if (c.enabled && c.CompareTag("MainCamera"))
+						return c;
+				return null;
+			}
+		}
 	}
 }

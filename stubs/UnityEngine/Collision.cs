@@ -1,9 +1,5 @@
-// Stand-in for UnityEngine.Collision (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.Collision (the engine cannot be had here): what one side of a contact is told about the other,
+// filled by the physics stand-in (gameObject/transform are the other's body's when it has one, else its collider's).
 namespace UnityEngine
 {
 	public class Collision

@@ -1,16 +1,11 @@
-// Stand-in for UnityEngine.ContactPoint (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.ContactPoint (the engine cannot be had here): one point of a contact, filled by the physics stand-in.
 namespace UnityEngine
 {
 	public struct ContactPoint
 	{
-		public Collider otherCollider { get { return default(Collider); } set { } }
-		public Collider thisCollider { get { return default(Collider); } set { } }
-		public Vector3 normal { get { return default(Vector3); } set { } }
-		public Vector3 point { get { return default(Vector3); } set { } }
+		public Collider otherCollider { get; set; }
+		public Collider thisCollider { get; set; }
+		public Vector3 normal { get; set; }
+		public Vector3 point { get; set; }
 	}
 }

@@ -1,14 +1,11 @@
-// Stand-in for UnityEngine.ContextMenu (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.ContextMenu (the engine cannot be had here): an editor menu entry on a method; no effect here.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class ContextMenu : System.Attribute
+	[AttributeUsage(AttributeTargets.Method, AllowMultiple = false)]
+	public class ContextMenu : Attribute
 	{
-		public ContextMenu(string a0) { }
-		public ContextMenu() { }
+		public ContextMenu(string itemName) { }
 	}
 }

@@ -1,10 +1,5 @@
-// Stand-in for UnityEngine.ForceMode (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.ForceMode (the engine cannot be had here): the ways a force is applied to a body, with the engine's numbers.
 namespace UnityEngine
 {
-	public enum ForceMode { Acceleration, Impulse, VelocityChange }
+	public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
 }

@@ -1,17 +1,12 @@
-// Stand-in for UnityEngine.Gizmos (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.Gizmos (the engine cannot be had here): editor drawing, nothing to show here.
 namespace UnityEngine
 {
-	public class Gizmos
+	public static class Gizmos
 	{
 		public static Color color { get; set; }
-		public static void DrawLine(Vector3 a0, Vector3 a1) { }
-		public static void DrawRay(Vector3 a0, Vector3 a1) { }
-		public static void DrawSphere(Vector3 a0, float a1) { }
-		public static void DrawWireSphere(Vector3 a0, float a1) { }
+		public static void DrawLine(Vector3 from, Vector3 to) { }
+		public static void DrawRay(Vector3 from, Vector3 direction) { }
+		public static void DrawSphere(Vector3 center, float radius) { }
+		public static void DrawWireSphere(Vector3 center, float radius) { }
 	}
 }

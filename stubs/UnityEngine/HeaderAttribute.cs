@@ -1,14 +1,11 @@
-// Stand-in for UnityEngine.HeaderAttribute (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.HeaderAttribute (the engine cannot be had here): an inspector heading; no effect here.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class HeaderAttribute : System.Attribute
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+	public class HeaderAttribute : Attribute
 	{
-		public HeaderAttribute(string a0) { }
-		public HeaderAttribute() { }
+		public HeaderAttribute(string header) { }
 	}
 }

@@ -1,14 +1,11 @@
-// Stand-in for UnityEngine.HelpURLAttribute (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.HelpURLAttribute (the engine cannot be had here): an inspector help link; no effect here.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class HelpURLAttribute : System.Attribute
+	[AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+	public class HelpURLAttribute : Attribute
 	{
-		public HelpURLAttribute(string a0) { }
-		public HelpURLAttribute() { }
+		public HelpURLAttribute(string url) { }
 	}
 }

@@ -1,13 +1,10 @@
-// Stand-in for UnityEngine.HideInInspector (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.HideInInspector (the engine cannot be had here): hides a field in the inspector; it stays serialized.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class HideInInspector : System.Attribute
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
+	public class HideInInspector : Attribute
 	{
-		public HideInInspector() { }
 	}
 }

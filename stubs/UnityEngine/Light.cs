@@ -1,14 +1,9 @@
-// Stand-in for UnityEngine.Light (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.Light (the engine cannot be had here): a plain holder of the light's values.
 namespace UnityEngine
 {
-	public class Light : Behaviour
+	public sealed class Light : Behaviour
 	{
-		public Color color { get; set; }
-		public float intensity { get; set; }
+		public Color color { get; set; } = Color.white;
+		public float intensity { get; set; } = 1f;
 	}
 }

@@ -1,12 +1,7 @@
-// Stand-in for UnityEngine.Mesh (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.Mesh (the engine cannot be had here): a named mesh asset, no geometry.
 namespace UnityEngine
 {
-	public class Mesh : Object
+	public sealed class Mesh : Object
 	{
 	}
 }

@@ -1,14 +1,9 @@
-// Stand-in for UnityEngine.MeshFilter (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.MeshFilter (the engine cannot be had here): holds the mesh (mesh and sharedMesh are the same reference here).
 namespace UnityEngine
 {
-	public class MeshFilter : Component
+	public sealed class MeshFilter : Component
 	{
-		public Mesh mesh { get; set; }
 		public Mesh sharedMesh { get; set; }
+		public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
 	}
 }

@@ -1,9 +1,4 @@
-// Stand-in for UnityEngine.MeshRenderer (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.MeshRenderer (the engine cannot be had here): a Renderer.
 namespace UnityEngine
 {
 	public class MeshRenderer : Renderer

@@ -1,32 +1,61 @@
-// Stand-in for UnityEngine.ParticleSystem (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.ParticleSystem (the engine cannot be had here): playing state, the emission module (a view on
+// the system, as in Unity) and host lines "Effect: <object> plays" / "Effect: <object> emits N".
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class ParticleSystem : Component
+	public sealed class ParticleSystem : Component
 	{
-		public ParticleSystem.EmissionModule emission { get; set; }
-		public bool isPlaying { get; set; }
+		[NonSerialized] bool m_Playing;
+		bool m_EmissionEnabled = true;
+		MinMaxCurve m_RateOverTime = new MinMaxCurve { constantMin = 10f, constantMax = 10f };
+
+		public EmissionModule emission { get { return new EmissionModule(this); } }
+		public bool isPlaying { get { return m_Playing; } }
+
+		public void Play() { Play(true); }
+
+		public void Play(bool withChildren)
+		{
+			foreach (ParticleSystem ps in withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this })
+			{
+				if (!ps.m_Playing)
+					StandIn.Host.Print("Effect: " + ps.name + " plays");
+				ps.m_Playing = true;
+			}
+		}
+
+		public void Stop() { Stop(true, ParticleSystemStopBehavior.StopEmitting); }
+
+		public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+		{
+			foreach (ParticleSystem ps in withChildren ? GetComponentsInChildren<ParticleSystem>() : new[] { this })
+				ps.m_Playing = false;
+		}
+
 		public void Clear() { }
-		public void Clear(bool a0) { }
-		public void Emit(int a0) { }
-		public void Play() { }
-		public void Play(bool a0) { }
-		public void Stop() { }
-		public void Stop(bool a0, ParticleSystemStopBehavior a1) { }
+		public void Clear(bool withChildren) { }
+
+		public void Emit(int count)
+		{
+			StandIn.Host.Print("Effect: " + name + " emits " + count);
+		}
+
 		public struct EmissionModule
 		{
-			public ParticleSystem.MinMaxCurve rateOverTime { get { return default(ParticleSystem.MinMaxCurve); } set { } }
-			public bool enabled { get { return default(bool); } set { } }
+			readonly ParticleSystem m_System;
+
+			internal EmissionModule(ParticleSystem system) { m_System = system; }
+
+			public bool enabled { get { return m_System.m_EmissionEnabled; } set { m_System.m_EmissionEnabled = value; } }
+			public MinMaxCurve rateOverTime { get { return m_System.m_RateOverTime; } set { m_System.m_RateOverTime = value; } }
 		}
+
 		public struct MinMaxCurve
 		{
-			public ParticleSystemCurveMode mode { get { return default(ParticleSystemCurveMode); } set { } }
-			public float constantMax { get { return default(float); } set { } }
-			public float constantMin { get { return default(float); } set { } }
+			public ParticleSystemCurveMode mode { get; set; }
+			public float constantMax { get; set; }
+			public float constantMin { get; set; }
 		}
 	}
 }

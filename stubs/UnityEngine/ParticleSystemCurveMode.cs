@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.ParticleSystemCurveMode (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.ParticleSystemCurveMode (the engine cannot be had here): how a MinMaxCurve gives its value.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,10 +1,5 @@
-// Stand-in for UnityEngine.ParticleSystemStopBehavior (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.ParticleSystemStopBehavior (the engine cannot be had here): how ParticleSystem.Stop ends the effect.
 namespace UnityEngine
 {
-	public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+	public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 }

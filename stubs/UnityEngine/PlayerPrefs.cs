@@ -1,17 +1,22 @@
-// Stand-in for UnityEngine.PlayerPrefs (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
+// Stand-in for UnityEngine.PlayerPrefs (the engine cannot be had here): in-memory float preferences, cleared by StandIn.Host.Reset.
 using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class PlayerPrefs
+	public static class PlayerPrefs
 	{
-		public static bool HasKey(string a0) { return default(bool); }
-		public static float GetFloat(string a0) { return default(float); }
-		public static float GetFloat(string a0, float a1) { return default(float); }
+		internal static readonly Dictionary<string, float> s_Floats = new Dictionary<string, float>();
+
+		public static bool HasKey(string key) { return s_Floats.ContainsKey(key); }
+		public static float GetFloat(string key) { return GetFloat(key, 0f); }
+
+		public static float GetFloat(string key, float defaultValue)
+		{
+			float v;
+			return s_Floats.TryGetValue(key, out v) ? v : defaultValue;
+		}
+
+		public static void SetFloat(string key, float value) { s_Floats[key] = value; }
 		public static void Save() { }
-		public static void SetFloat(string a0, float a1) { }
 	}
 }

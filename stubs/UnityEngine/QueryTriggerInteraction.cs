@@ -1,10 +1,5 @@
-// Stand-in for UnityEngine.QueryTriggerInteraction (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.QueryTriggerInteraction (the engine cannot be had here): whether physics queries report trigger colliders (UseGlobal reports them, as the engine's default does).
 namespace UnityEngine
 {
-	public enum QueryTriggerInteraction { Collide, Ignore }
+	public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 }

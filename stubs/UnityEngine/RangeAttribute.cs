@@ -1,14 +1,11 @@
-// Stand-in for UnityEngine.RangeAttribute (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.RangeAttribute (the engine cannot be had here): an inspector slider range; no effect here.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class RangeAttribute : System.Attribute
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
+	public class RangeAttribute : Attribute
 	{
-		public RangeAttribute(float a0, float a1) { }
-		public RangeAttribute() { }
+		public RangeAttribute(float min, float max) { }
 	}
 }

@@ -1,14 +1,11 @@
-// Stand-in for UnityEngine.RequireComponent (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.RequireComponent (the engine cannot be had here): names components the editor adds with this one; the stand-in adds none (tests add them).
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class RequireComponent : System.Attribute
+	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+	public class RequireComponent : Attribute
 	{
-		public RequireComponent(Type a0) { }
-		public RequireComponent() { }
+		public RequireComponent(Type requiredComponent) { }
 	}
 }

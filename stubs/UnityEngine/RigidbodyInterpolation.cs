@@ -1,10 +1,5 @@
-// Stand-in for UnityEngine.RigidbodyInterpolation (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.RigidbodyInterpolation (the engine cannot be had here): how a body's drawn pose is smoothed (no effect here).
 namespace UnityEngine
 {
-	public enum RigidbodyInterpolation { Interpolate }
+	public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
 }

@@ -1,9 +1,4 @@
-// Stand-in for UnityEngine.ScriptableObject (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.ScriptableObject (the engine cannot be had here): base of data assets (made with new here).
 namespace UnityEngine
 {
 	public class ScriptableObject : Object

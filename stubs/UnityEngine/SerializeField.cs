@@ -1,13 +1,10 @@
-// Stand-in for UnityEngine.SerializeField (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.SerializeField (the engine cannot be had here): a private field Object.Instantiate copies like a public one.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class SerializeField : System.Attribute
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
+	public class SerializeField : Attribute
 	{
-		public SerializeField() { }
 	}
 }

@@ -1,10 +1,5 @@
-// Stand-in for UnityEngine.Space (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.Space (the engine cannot be had here): the frame Transform.Rotate works in.
 namespace UnityEngine
 {
-	public enum Space { Self }
+	public enum Space { World, Self }
 }

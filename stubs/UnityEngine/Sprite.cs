@@ -1,12 +1,7 @@
-// Stand-in for UnityEngine.Sprite (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.Sprite (the engine cannot be had here): a named image asset.
 namespace UnityEngine
 {
-	public class Sprite : Object
+	public sealed class Sprite : Object
 	{
 	}
 }

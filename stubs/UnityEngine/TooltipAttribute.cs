@@ -1,14 +1,11 @@
-// Stand-in for UnityEngine.TooltipAttribute (skeleton: the real one cannot be had here).
+// Stand-in for UnityEngine.TooltipAttribute (the engine cannot be had here): an inspector tooltip; no effect here.
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-	public class TooltipAttribute : System.Attribute
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
+	public class TooltipAttribute : Attribute
 	{
-		public TooltipAttribute(string a0) { }
-		public TooltipAttribute() { }
+		public TooltipAttribute(string tooltip) { }
 	}
 }

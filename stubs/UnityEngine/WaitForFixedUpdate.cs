@@ -1,13 +1,7 @@
-// Stand-in for UnityEngine.WaitForFixedUpdate (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.WaitForFixedUpdate (the engine cannot be had here): a coroutine yield that resumes after the physics of the next fixed step.
 namespace UnityEngine
 {
-	public class WaitForFixedUpdate : YieldInstruction
+	public sealed class WaitForFixedUpdate : YieldInstruction
 	{
-		public WaitForFixedUpdate() { }
 	}
 }

@@ -1,14 +1,10 @@
-// Stand-in for UnityEngine.WaitForSeconds (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.WaitForSeconds (the engine cannot be had here): a coroutine yield that waits seconds of scaled time.
 namespace UnityEngine
 {
-	public class WaitForSeconds : YieldInstruction
+	public sealed class WaitForSeconds : YieldInstruction
 	{
-		public WaitForSeconds(float a0) { }
-		public WaitForSeconds() { }
+		internal readonly float m_Seconds;
+
+		public WaitForSeconds(float seconds) { m_Seconds = seconds; }
 	}
 }

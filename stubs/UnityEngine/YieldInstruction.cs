@@ -1,9 +1,4 @@
-// Stand-in for UnityEngine.YieldInstruction (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine.SceneManagement;
-
+// Stand-in for UnityEngine.YieldInstruction (the engine cannot be had here): base of the coroutine yields.
 namespace UnityEngine
 {
 	public class YieldInstruction

@@ -1,13 +1,10 @@
-// Stand-in for UnityEngine.UI.Graphic (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for UnityEngine.UI.Graphic (the engine cannot be had here): a UI element's colour (a plain holder).
 using UnityEngine;
 
 namespace UnityEngine.UI
 {
 	public class Graphic : MonoBehaviour
 	{
-		public Color color { get; set; }
+		public Color color { get; set; } = Color.white;
 	}
 }

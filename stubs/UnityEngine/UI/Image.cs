@@ -1,14 +1,11 @@
-// Stand-in for UnityEngine.UI.Image (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for UnityEngine.UI.Image (the engine cannot be had here): sprite and fill amount (a plain holder).
 using UnityEngine;
 
 namespace UnityEngine.UI
 {
-	public class Image : UI.Graphic
+	public class Image : Graphic
 	{
 		public Sprite sprite { get; set; }
-		public float fillAmount { get; set; }
+		public float fillAmount { get; set; } = 1f;
 	}
 }

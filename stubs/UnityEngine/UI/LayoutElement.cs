@@ -1,9 +1,4 @@
-// Stand-in for UnityEngine.UI.LayoutElement (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-
+// Stand-in for UnityEngine.UI.LayoutElement (the engine cannot be had here): layout options (a plain holder).
 namespace UnityEngine.UI
 {
 	public class LayoutElement : MonoBehaviour

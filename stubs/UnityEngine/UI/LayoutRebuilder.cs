@@ -1,13 +1,10 @@
-// Stand-in for UnityEngine.UI.LayoutRebuilder (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for UnityEngine.UI.LayoutRebuilder (the engine cannot be had here): there is no layout pass, so rebuilding does nothing.
 using UnityEngine;
 
 namespace UnityEngine.UI
 {
 	public static class LayoutRebuilder
 	{
-		public static void ForceRebuildLayoutImmediate(RectTransform a0) { }
+		public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
 	}
 }

@@ -1,13 +1,8 @@
-// Stand-in for UnityEngine.UI.Text (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-
+// Stand-in for UnityEngine.UI.Text (the engine cannot be had here): the shown string (a plain holder).
 namespace UnityEngine.UI
 {
-	public class Text : UI.Graphic
+	public class Text : Graphic
 	{
-		public string text { get; set; }
+		public string text { get; set; } = "";
 	}
 }
