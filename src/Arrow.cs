@@ -948,7 +948,8 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
     /// </summary>
     public virtual void Unlodge()
     {
-        // Undoes every lodge kind: the joint, the parent and the NoCol layer. Also used on fresh
+        // Undoes every lodge kind: the joint, the parent, the NoCol layer and the kinematic hold of
+        // a static hit, and gives back the gravity that Launch turned off. Also used on fresh
         // clones so they start free.
         m_isLodged = false;
         if (m_lodgedJoint != null)
@@ -961,6 +962,8 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         SetAllCollidersToLayer(false, "Default");
         RecoverRigidbody();
         RecoverDrag();
+        RootRigidbody.isKinematic = false;
+        RootRigidbody.useGravity = UsesGravity;
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ using Xunit;
 
 public class BowsTests
 {
-	static readonly Vector3 BowPos = new Vector3(-0.1f, 1.3f, 0.5f);
+	static readonly Vector3 BowPos = new Vector3(-0.5f, 1.3f, 0.5f);
 
 	static T Make<T>(string name, Vector3 pos, Transform parent = null) where T : Component
 	{
@@ -54,7 +54,6 @@ public class BowsTests
 	static Shortbow MakeBow()
 	{
 		Shortbow bow = Make<Shortbow>("Shortbow", BowPos);
-		bow.gameObject.AddComponent<Rigidbody>();
 		bow.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.03f, 0.1f, 0.03f);
 		bow.Centroid = Part("Centroid", bow.transform, new Vector3(0f, 0f, -0.05f));
 		bow.ArrowRest = Part("Rest", bow.transform, Vector3.zero);
@@ -84,6 +83,41 @@ public class BowsTests
 		Host.Step(3);
 	}
 
+	static void Shoot(Shortbow bow, Arrow arrow, float draw = 0.65f)
+	{
+		Nock(bow, arrow);
+		Draw(bow, draw);
+		Player.Release(Player.Right);
+		Host.Step();
+	}
+
+	static BoxCollider Wall(float z, bool withBody = false)
+	{
+		BoxCollider wall = Make<BoxCollider>("Wall", new Vector3(BowPos.x, 1.3f, z));
+		wall.size = new Vector3(2f, 2f, 0.2f);
+		if (withBody) wall.gameObject.AddComponent<Rigidbody>().useGravity = false;
+		return wall;
+	}
+
+	// An agent of one link (its torso, a kinematic body) standing at pos.
+	static Sosig MakeSosig(string name, Vector3 pos)
+	{
+		var root = new GameObject(name);
+		root.transform.position = pos;
+		SosigLink link = Make<SosigLink>("Torso", pos, root.transform);
+		link.gameObject.AddComponent<Rigidbody>().isKinematic = true;
+		var body = link.gameObject.AddComponent<CapsuleCollider>();
+		body.radius = 0.15f;
+		body.height = 1f;
+		return root.AddComponent<Sosig>();
+	}
+
+	class Crate : MonoBehaviour, IFVRDamageable
+	{
+		public readonly List<Damage> Hits = new List<Damage>();
+		public void Damage(Damage d) { Hits.Add(d); }
+	}
+
 	[Fact]
 	public void Shortbow_NockDrawAndLoose_LaunchesArrowByDraw()
 	{
@@ -111,5 +145,174 @@ public class BowsTests
 		Assert.True(bow.ColGO_Basket.activeSelf);
 		Assert.True(Vector3.Distance(bow.Centroid.position, bow.Basket.position) < 1e-3f);
 		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(0.3f, 0.3f)]
+	[InlineData(0.65f, 0.65f)]
+	[InlineData(0.9f, 0.65f)]
+	public void Shortbow_SpeedGrowsWithTheSquareOfTheDraw_UpToFullDraw(float pull, float draw)
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		Arrow arrow = NewArrow(new Vector3(0.3f, 1.2f, 0.3f));
+		Nock(bow, arrow);
+		Draw(bow, pull);
+		Assert.True(Mathf.Abs(Vector3.Distance(bow.Centroid.position, bow.Basket.position) - draw) < 1e-3f);
+		Player.Release(Player.Right);
+		Host.Step();
+		float expected = 55f * Mathf.Pow(draw / 0.65f, 2f);
+		Assert.InRange(arrow.RootRigidbody.velocity.magnitude, expected * 0.98f, expected);
+	}
+
+	[Fact]
+	public void Shortbow_ReleaseUnder3cm_DropsArrowWithoutLaunch()
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		Arrow arrow = NewArrow(new Vector3(0.3f, 1.2f, 0.3f));
+		Nock(bow, arrow);
+		Draw(bow, 0.02f);
+		Player.Release(Player.Right);
+		Host.Step();
+		Assert.False(arrow.IsFlying);
+		Assert.False(arrow.RootRigidbody.isKinematic);
+		Assert.True(bow.ColGO_Basket.activeSelf);
+		Assert.DoesNotContain(Host.Lines, l => l.StartsWith("Sound: Generic") && l.Contains("volume"));
+	}
+
+	[Fact]
+	public void Shortbow_SlingsAHeldGrenade_ArmingItFirst()
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		PinnedGrenade grenade = Make<PinnedGrenade>("Grenade", new Vector3(0.3f, 1.2f, 0.3f));
+		grenade.gameObject.AddComponent<SphereCollider>().radius = 0.03f;
+		Nock(bow, grenade, 0f);
+		Draw(bow, 0.4f);
+		Player.Release(Player.Right);
+		Host.Step();
+		float expected = 55f * Mathf.Pow(0.4f / 0.65f, 2f);
+		Assert.InRange(grenade.RootRigidbody.velocity.z, expected - 0.1f, expected + 0.1f);
+		Assert.Contains("Grenade: Grenade set to go off on impact", Host.Lines);
+		Assert.Contains("Grenade: Grenade lever released, fuse burning", Host.Lines);
+	}
+
+	[Fact]
+	public void Arrow_FliesAndLodgesInAWall_ThenDespawnsWhenLeftFree()
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		Arrow arrow = NewArrow(new Vector3(0.3f, 1.2f, 0.3f), 2f);
+		Wall(8f);
+		Shoot(bow, arrow);
+		Host.RunSeconds(0.4f);
+		Assert.False(arrow.IsFlying);
+		Assert.True(arrow.IsLodged);
+		Assert.True(arrow.RootRigidbody.isKinematic);
+		Assert.InRange(arrow.transform.position.z, 8.14f, 8.16f);
+		Assert.InRange(arrow.transform.position.y, 1.1f, 1.29f);
+		Assert.Equal(LayerMask.NameToLayer("NoCol"), arrow.gameObject.layer);
+		Assert.Single(Host.Lines.FindAll(l => l.StartsWith("Sound: Pooled11 at") && l.EndsWith("after 0.01 s")));
+		Vector3 stuck = arrow.transform.position;
+		Host.RunSeconds(1f);
+		Assert.Equal(stuck, arrow.transform.position);
+		Host.RunSeconds(1f);
+		Assert.True(arrow == null);
+	}
+
+	[Theory]
+	[InlineData(0f, 50f)]
+	[InlineData(0.5f, 36.4f)]
+	public void Arrow_FliesUnderGravityAndDrag(float drag, float speedAfterOneSecond)
+	{
+		Host.Reset();
+		Arrow arrow = NewArrow(new Vector3(0f, 10f, 0f));
+		arrow.DragMultiplier = drag;
+		Host.Step();
+		arrow.Launch(new Vector3(0f, 0f, 50f), 0, null);
+		Host.RunSeconds(1f);
+		Assert.True(arrow.IsFlying);
+		Assert.InRange(arrow.RootRigidbody.velocity.z, speedAfterOneSecond - 0.3f, speedAfterOneSecond + 0.3f);
+		Assert.InRange(arrow.RootRigidbody.velocity.y, -9.82f, drag > 0f ? -8f : -9.8f);
+		Assert.InRange(arrow.transform.position.y, 4.9f, 5.6f);
+		Assert.True(Vector3.Angle(arrow.RootRigidbody.velocity, arrow.transform.forward) < 0.5f);
+		Assert.False(arrow.RootRigidbody.useGravity);
+	}
+
+	[Fact]
+	public void Arrow_LodgedIsFreedByGrabbing_AndItsDespawnClockPausesWhileHeld()
+	{
+		Host.Reset();
+		Player.Create();
+		Arrow arrow = NewArrow(new Vector3(BowPos.x, 1.3f, 0f), 1f);
+		Wall(5f);
+		Host.Step();
+		arrow.Launch(new Vector3(0f, 0f, 40f), 0, null);
+		Host.RunSeconds(0.5f);
+		Assert.True(arrow.IsLodged);
+		Assert.True(Player.Grab(Player.Right, arrow));
+		Assert.False(arrow.IsLodged);
+		Assert.False(arrow.RootRigidbody.isKinematic);
+		Assert.Equal(0, arrow.gameObject.layer);
+		Assert.Contains(Host.Lines, l => l.StartsWith("Sound: Generic"));
+		Host.RunSeconds(2f);
+		Assert.True(arrow != null);
+		Player.Right.transform.position = new Vector3(1f, 3f, 1f);
+		Host.Step(5);
+		Player.Release(Player.Right);
+		Host.RunSeconds(0.5f);
+		Assert.True(arrow != null);
+		Assert.True(arrow.transform.position.y < 2f);
+		Host.RunSeconds(0.3f);
+		Assert.True(arrow == null);
+	}
+
+	[Fact]
+	public void Arrow_HitOnALooseBody_JoinsItAndDamagesIt()
+	{
+		Host.Reset();
+		Arrow arrow = NewArrow(new Vector3(BowPos.x, 1.3f, 0f));
+		BoxCollider box = Wall(5f, true);
+		Crate crate = box.gameObject.AddComponent<Crate>();
+		Host.Step();
+		arrow.Launch(new Vector3(0f, 0f, 40f), 7, null);
+		Host.RunSeconds(0.3f);
+		Assert.True(arrow.IsLodged);
+		Damage hit = Assert.Single(crate.Hits);
+		Assert.Equal(Damage.DamageClass.Projectile, hit.Class);
+		Assert.Equal(7, hit.Source_IFF);
+		Assert.Equal(2500f, hit.Dam_Piercing);
+		Vector3 offset = arrow.transform.position - box.transform.position;
+		box.attachedRigidbody.velocity = new Vector3(1f, 0f, 0f);
+		Host.RunSeconds(1f);
+		Assert.True(box.transform.position.x > BowPos.x + 0.9f);
+		Assert.True(Vector3.Distance(offset, arrow.transform.position - box.transform.position) < 1e-3f);
+	}
+
+	[Fact]
+	public void Arrow_HitOnAnAgent_DamagesAndKillsIt_AndRidesOnTheLink()
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		Arrow arrow = NewArrow(new Vector3(0.3f, 1.2f, 0.3f));
+		Sosig sosig = MakeSosig("Zosig", new Vector3(BowPos.x, 1.2f, 6f));
+		Shoot(bow, arrow);
+		Host.RunSeconds(0.3f);
+		Assert.Contains("Sosig Zosig link Torso takes Projectile damage (kinetic 1500, piercing 2500)", Host.Lines);
+		Assert.Contains("Sosig Zosig dies", Host.Lines);
+		Assert.Equal(Sosig.SosigBodyState.Dead, sosig.BodyState);
+		Assert.True(arrow.IsLodged);
+		Assert.Same(sosig.Links[0].transform, arrow.transform.parent);
+		Vector3 local = arrow.transform.localPosition;
+		sosig.Links[0].transform.position += new Vector3(2f, 0f, 0f);
+		Host.Step();
+		Assert.Equal(local, arrow.transform.localPosition);
+		Assert.InRange(arrow.transform.position.x, BowPos.x + 1.9f, BowPos.x + 2.1f);
 	}
 }

@@ -35,6 +35,7 @@ public class FlameThrowerTests
 		AudioSource source = Part<AudioSource>(root, name, Vector3.zero);
 		source.clip = new AudioClip { name = clip };
 		source.loop = true;
+		source.playOnAwake = false;
 		return source;
 	}
 
@@ -192,5 +193,142 @@ public class FlameThrowerTests
 		Pull(Player.Left, 1f);
 		Assert.True(kit.Grip.IsPilotLit);
 		Assert.Equal(sounds, Count("Sound: Generic at " + PilotPos));
+	}
+
+	[Fact]
+	public void Enhancer_UnlitSprayHidden_LitFlameRoars_HeatsDripsAndCools_GaugeFollowsTank()
+	{
+		Host.Reset();
+		Kit kit = Held();
+		FVRViveHand right = Player.Right;
+		Pull(right, 1f, 5);
+		Assert.True(kit.Tank.FuelAmountLeft < 100f);
+		Assert.False(kit.Flame.enabled);
+		Assert.True(kit.Gun.AudSource_FireLoop.mute);
+		Assert.Contains("Sound: UnlitSpray plays hiss", Host.Lines);
+		Assert.Equal(0f, kit.Fx.Heat);
+		int sounds = Count("Sound: Generic at " + kit.Gun.transform.position);
+
+		Pull(Player.Left, 1f, 2);
+		Assert.True(kit.Flame.enabled);
+		Assert.False(kit.Gun.AudSource_FireLoop.mute);
+		Assert.False(kit.Fx.AudSource_UnlitSprayLoop.isPlaying);
+		Assert.Equal(sounds + 1, Count("Sound: Generic at " + kit.Gun.transform.position));
+
+		Host.RunSeconds(1f);
+		Assert.Contains("Haptics: right hand buzz", Host.Lines);
+		Assert.InRange(kit.Fx.Heat, 0.2f, 0.3f);
+		var block = new MaterialPropertyBlock();
+		kit.Fx.BarrelRenderer.GetPropertyBlock(block);
+		Assert.Equal(kit.Fx.Heat * kit.Fx.Heat, block.GetFloat("_EmissionWeight"), 4);
+		Assert.False(kit.Fx.CooldownSmokeParticles.gameObject.activeSelf);
+
+		Pull(right, 0f, 2);
+		Assert.Contains("Effect: Drip emits 6", Host.Lines);
+		Assert.Contains("Sound: FireLoop stops roar", Host.Lines);
+		Assert.True(kit.Fx.CooldownSmokeParticles.gameObject.activeSelf);
+		float hot = kit.Fx.Heat;
+		Host.RunSeconds(4f);
+		Assert.True(kit.Fx.Heat < hot);
+		Assert.False(kit.Fx.CooldownSmokeParticles.gameObject.activeSelf);
+		Assert.Equal(kit.Tank.FuelAmountLeft / 100f * 180f, kit.Fx.GaugeNeedle.localEulerAngles.z, 0);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	static float Rate(Kit kit) { return kit.Gun.FireParticles.emission.rateOverTime.constantMax; }
+
+	static void Valve(Kit kit, float pos)
+	{
+		kit.Gun.UsesValve = true;
+		kit.Gun.Valve = Part<FlameThrowerValve_X>(kit.Gun.gameObject, "Valve", Vector3.zero);
+		kit.Gun.Valve.ValvePos = pos;
+	}
+
+	// Below SputterFuelThreshold (8) a burning flame chokes to a fifth with a pop; unlit spray never sputters.
+	[Theory]
+	[InlineData(5f, true, true)]
+	[InlineData(50f, true, false)]
+	[InlineData(5f, false, false)]
+	public void LowFuel_SputtersOnlyWhileBurning(float fuel, bool lit, bool sputters)
+	{
+		Host.Reset();
+		Kit kit = Held(fuel);
+		if (lit) Pull(Player.Left, 1f);
+		Pull(Player.Right, 1f, 2);
+		Assert.Equal(sputters ? 10f : 50f, Rate(kit));
+		Assert.Equal(sputters ? 0.2f : 1f, kit.Gun.AudSource_FireLoop.volume, 4);
+		Assert.Equal(sputters ? 2 : lit ? 1 : 0, Count("Sound: Generic at " + kit.Gun.transform.position));
+	}
+
+	// Without a foregrip the gun's PilotLight object is the pilot; RequirePilotToIgnite off burns any spray.
+	[Theory]
+	[InlineData(false, true, true, true)]
+	[InlineData(false, true, false, false)]
+	[InlineData(true, false, false, true)]
+	[InlineData(true, true, false, false)]
+	public void FlameShows_OnlyWithPilotOrWithoutTheRule(bool grip, bool require, bool pilotShown, bool flameShown)
+	{
+		Host.Reset();
+		Kit kit = Held(grip: grip);
+		kit.Fx.RequirePilotToIgnite = require;
+		if (!grip) kit.Gun.PilotLight.gameObject.SetActive(pilotShown);
+		Pull(Player.Right, 1f, 3);
+		Assert.Equal(flameShown, kit.Flame.enabled);
+		Assert.Equal(!flameShown, kit.Gun.AudSource_FireLoop.mute);
+		Assert.Equal(flameShown, kit.Fx.Heat > 0f);
+	}
+
+	// Pulses every 0.028 s fully open, 0.05 s half open, 0.072 s closed: 2, 3 or 4 frames.
+	[Theory]
+	[InlineData(1f, 24)]
+	[InlineData(0.5f, 16)]
+	[InlineData(0f, 12)]
+	public void Haptics_QuickenAsTheValveOpens(float valve, int buzzes)
+	{
+		Host.Reset();
+		Kit kit = Held();
+		Valve(kit, valve);
+		Pull(Player.Right, 1f, 50);
+		Assert.Equal(buzzes, Count("Haptics: right hand buzz"));
+	}
+
+	// 0.25 heat a second, times the valve (at least 0.5) when scaled with it.
+	[Theory]
+	[InlineData(1f, true, 0.25f)]
+	[InlineData(0.3f, true, 0.125f)]
+	[InlineData(0.3f, false, 0.25f)]
+	public void BarrelHeat_FollowsTheValve(float valve, bool scaled, float heat)
+	{
+		Host.Reset();
+		Kit kit = Held();
+		Valve(kit, valve);
+		kit.Fx.ScaleHapticsWithValve = scaled;
+		Pull(Player.Left, 1f);
+		Pull(Player.Right, 1f, 51);
+		Assert.Equal(heat, kit.Fx.Heat, 3);
+	}
+
+	// The gauge reads against the fullest tank seen, at least 100.
+	[Theory]
+	[InlineData(60f, 108f)]
+	[InlineData(200f, 180f)]
+	[InlineData(0f, 0f)]
+	public void Gauge_ReadsFuelAgainstTheFullestTankSeen(float fuel, float angle)
+	{
+		Host.Reset();
+		Kit kit = Held(fuel);
+		Host.RunSeconds(3f);
+		Assert.Equal(angle, kit.Fx.GaugeNeedle.localEulerAngles.z, 0);
+	}
+
+	[Fact]
+	public void Enhancer_WithoutAFlamethrower_ReportsAndIdles()
+	{
+		Host.Reset();
+		var go = new GameObject("Loose");
+		go.AddComponent<FlameThrowerEnhancer>();
+		Host.Step(3);
+		Assert.Contains("Error: [FlameThrowerEnhancer] Missing TargetFlameThrower component reference!", Host.Lines);
+		Assert.Empty(Host.Exceptions);
 	}
 }

@@ -23,7 +23,15 @@ namespace FistVR
 		public virtual void ProcessInput(FVRViveHand a0, bool a1, FVRInteractiveObject a2) { }
 		public virtual void Update() { }
 		public void DeRegisterMuzzleDevice(MuzzleDevice a0) { }
-		public void EjectMag(bool a0 = default(bool)) { }
+		// As FVRFireArm's: the magazine leaves the weapon, unparented with its rigidbody back.
+		public void EjectMag(bool physicalRelease = false)
+		{
+			if (Magazine == null) return;
+			FVRFireArmMagazine mag = Magazine;
+			Magazine = null;
+			mag.Release();
+			PlayAudioEvent(FirearmAudioEventType.MagazineOut);
+		}
 		public void Fire(FVRFireArmChamber a0, Transform a1, bool a2, FVRFireArm a3, float a4 = default(float)) { }
 		public void FireMuzzleSmoke() { }
 		public void PlayAudioAsHandling(AudioEvent a0, Vector3 a1) { }

@@ -1,15 +1,10 @@
-// Stand-in for FistVR.ClosedBoltWeapon (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.ClosedBoltWeapon (the host game cannot be had here): a gun with a closed bolt (its speeds); magazines as any FVRFireArm.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class ClosedBoltWeapon : FVRFireArm
 	{
 		public ClosedBolt_X Bolt;
-		public void EjectMag(bool a0 = default(bool)) { }
 	}
 }

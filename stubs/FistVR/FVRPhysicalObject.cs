@@ -117,7 +117,7 @@ namespace FistVR
 			if (wasHeld && RootRigidbody != null) RootRigidbody.useGravity = m_gravityBeforeHeld;
 		}
 
-		// Where the holding hand wants the object this fixed step; called by the hand.
+		// Brings the object to where the holding hand wants it this fixed step; called by the hand.
 		internal void FollowHand(FVRViveHand hand)
 		{
 			Transform h = hand.transform;
@@ -130,14 +130,11 @@ namespace FistVR
 				transform.rotation = rot;
 				return;
 			}
+			// Turned at once; moved by a velocity that lands it on the hand in this step (drag made up for).
 			float dt = Time.fixedDeltaTime;
-			rb.velocity = (pos - transform.position) / dt;
-			// The turn still to go, as angle * axis (short way round), over one step.
-			Quaternion d = rot * Quaternion.Inverse(transform.rotation);
-			if (d.w < 0f) d = new Quaternion(-d.x, -d.y, -d.z, -d.w);
-			Vector3 v = new Vector3(d.x, d.y, d.z);
-			float s = v.magnitude;
-			rb.angularVelocity = s < 1e-6f ? Vector3.zero : v * (2f * Mathf.Atan2(s, d.w) / (s * dt));
+			transform.rotation = rot;
+			rb.angularVelocity = Vector3.zero;
+			rb.velocity = (pos - transform.position) / dt * (1f + rb.drag * dt);
 		}
 
 		// Into a slot: kinematic, parented to the slot at its pose (QBPoseOverride landing on it). Null takes it out.
@@ -211,6 +208,7 @@ namespace FistVR
 			m_storedDrag = RootRigidbody.drag;
 			m_storedAngularDrag = RootRigidbody.angularDrag;
 			m_storedGravity = RootRigidbody.useGravity;
+			RootRigidbody.isKinematic = true; // it goes at the end of the frame and must not move the object before then
 			Destroy(RootRigidbody);
 			RootRigidbody = null;
 		}

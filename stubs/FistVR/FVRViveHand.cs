@@ -1,5 +1,5 @@
 // Stand-in for FistVR.FVRViveHand (the host game cannot be had here): a player hand. Each frame it fills Input's pose and velocities from its transform,
-// hovers what its small sphere touches and the nearest quickbelt slot, calls UpdateInteraction on what it holds and moves a held physical object with it.
+// hovers (and pokes, on touching) what its small sphere touches and hovers the nearest quickbelt slot, calls UpdateInteraction on what it holds and moves a held physical object with it.
 using UnityEngine;
 
 namespace FistVR
@@ -35,6 +35,7 @@ namespace FistVR
 		public FVRInteractiveObject HoveredInteractable;
 		private Vector3 m_lastPos;
 		private Quaternion m_lastRot = Quaternion.identity;
+		private bool m_wasTrigger, m_wasAX, m_wasBY, m_wasTouchpad, m_wasTouched;
 
 		private void Awake()
 		{
@@ -102,6 +103,12 @@ namespace FistVR
 		private void Update()
 		{
 			SyncPose(Time.deltaTime);
+			// A press or release set since the last frame is also that frame's edge.
+			Input.TriggerDown |= Input.TriggerPressed && !m_wasTrigger;
+			Input.AXButtonDown |= Input.AXButtonPressed && !m_wasAX;
+			Input.BYButtonDown |= Input.BYButtonPressed && !m_wasBY;
+			Input.TouchpadDown |= Input.TouchpadPressed && !m_wasTouchpad;
+			Input.TouchpadTouchUp |= !Input.TouchpadTouched && m_wasTouched;
 			UpdateHover();
 			FVRInteractiveObject obj = CurrentInteractable;
 			if (obj == null) return;
@@ -111,9 +118,14 @@ namespace FistVR
 			if (CurrentInteractable == obj) obj.TestHandDistance();
 		}
 
-		// The one-frame edges last for the frame they were set in.
+		// The one-frame edges last for the frame they were set (or made) in.
 		private void LateUpdate()
 		{
+			m_wasTrigger = Input.TriggerPressed;
+			m_wasAX = Input.AXButtonPressed;
+			m_wasBY = Input.BYButtonPressed;
+			m_wasTouchpad = Input.TouchpadPressed;
+			m_wasTouched = Input.TouchpadTouched;
 			Input.TriggerDown = false;
 			Input.AXButtonDown = false;
 			Input.BYButtonDown = false;
@@ -137,7 +149,7 @@ namespace FistVR
 				FVRInteractiveObject old = HoveredInteractable;
 				HoveredInteractable = hovered;
 				if (old != null) { old.m_hoverCount--; old.OnHoverEnd(); }
-				if (hovered != null) { hovered.m_hoverCount++; hovered.OnHoverStart(); }
+				if (hovered != null) { hovered.m_hoverCount++; hovered.OnHoverStart(); hovered.Poke(this); }
 			}
 			FVRQuickBeltSlot best = null;
 			float bestDist = SlotHoverRadius;

@@ -1,4 +1,4 @@
-// Stand-in for FistVR.HandInput (the host game cannot be had here): one hand's controller state. A run sets the buttons; the hand fills the pose and velocities each frame and clears the one-frame edges (…Down, TouchpadTouchUp) after each frame.
+// Stand-in for FistVR.HandInput (the host game cannot be had here): one hand's controller state. A run sets the buttons; each frame the hand fills the pose and velocities, makes the one-frame edges (…Down, TouchpadTouchUp) from changes of …Pressed/TouchpadTouched, and clears the edges after the frame.
 using UnityEngine;
 
 namespace FistVR

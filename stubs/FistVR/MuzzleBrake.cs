@@ -1,9 +1,5 @@
-// Stand-in for FistVR.MuzzleBrake (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.MuzzleBrake (the host game cannot be had here): a muzzle device the gun counts as its muzzle brake.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

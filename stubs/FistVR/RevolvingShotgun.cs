@@ -1,6 +1,6 @@
 // Stand-in for FistVR.RevolvingShotgun (the host game cannot be had here): a gun with a removable cylinder. CurChamber
 // wraps round NumChambers; EjectCylinder (when no EjectDelay runs) takes the cylinder out as a new Speedloader carrying
-// the rounds and starts a short EjectDelay; LoadCylinder fits a speedloader's rounds as the cylinder; EjectDelay counts down.
+// the rounds; LoadCylinder fits a speedloader's rounds as the cylinder; EjectDelay counts down.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -73,7 +73,6 @@ namespace FistVR
 				loader.Chambers.Add(slot);
 			}
 			CylinderLoaded = false;
-			EjectDelay = 0.4f;
 			if (ProxyCylinder != null)
 				ProxyCylinder.gameObject.SetActive(false);
 			PlayAudioEvent(FirearmAudioEventType.MagazineOut, 1f);

@@ -1,4 +1,4 @@
-// Stand-in for FistVR.Speedloader (the host game cannot be had here): a held carrier of SpeedloaderChambers; touching an
+// Stand-in for FistVR.Speedloader (the host game cannot be had here): a carrier of SpeedloaderChambers; held and touching an
 // open revolver cylinder of its round type loads that cylinder's empty chambers from it, and touching a revolving
 // shotgun's reload well (tagged FVRFireArmReloadTriggerWell) fits it there as the gun's cylinder.
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ namespace FistVR
 
 		private void OnTriggerEnter(Collider c)
 		{
-			if (Chambers.Count == 0)
+			if (!IsHeld || Chambers.Count == 0)
 				return;
 			RevolverCylinder cyl = c.GetComponentInParent<RevolverCylinder>();
 			if (cyl != null)

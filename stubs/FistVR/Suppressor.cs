@@ -1,14 +1,9 @@
-// Stand-in for FistVR.Suppressor (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.Suppressor (the host game cannot be had here): a muzzle device the gun counts as its suppressor (its report is then the suppressed one, and AI hears it less far).
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class Suppressor : MuzzleBrake
 	{
-		public virtual void OnShot(FVRFireArm a0, FVRTailSoundClass a1) { }
 	}
 }

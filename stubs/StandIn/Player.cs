@@ -8,12 +8,15 @@
 //                                                     // or goes into the quickbelt slot the hand hovers (within 0.15 m)
 //   StandIn.Player.Press(hand, obj);                  // a press on a simple-interact object: SimpleInteraction
 //   hand.Input.TriggerFloat = 1f; hand.Input.TriggerPressed = true;   // held inputs stay as set
-//   hand.Input.BYButtonDown = true;                   // edges (…Down, TouchpadTouchUp) last one Step, then clear
+//   hand.Input.BYButtonDown = true;                   // edges (…Down, TouchpadTouchUp) last one Step, then clear; setting
+//                                                     // …Pressed (or clearing TouchpadTouched) makes that Step's edge too
 //   StandIn.Player.Swipe(hand, from, to);             // touch the touchpad at from, slide to to, lift: three Steps
-// Each Step the hand fills Input.Pos/Rot/Forward/VelLinearWorld/VelAngularLocal from its transform, hovers (OnHoverStart/End)
-// the interactive object whose collider is within 0.05 m when empty, and calls UpdateInteraction on what it holds; a held
-// physical object follows the hand (velocity set each fixed step) at the pose it was grabbed in, or with its PoseOverride on
-// the hand. obj.SetQuickBeltSlot(slot) puts a physical object in a slot (kinematic, parented), null takes it out.
+// Each Step the hand fills Input.Pos/Rot/Forward/VelLinearWorld/VelAngularLocal from its transform; an empty hand hovers
+// (OnHoverStart, then Poke; OnHoverEnd when it leaves) the interactive object whose collider is within 0.05 m; the hand
+// calls UpdateInteraction (then TestHandDistance) on what it holds. A held physical object follows the hand (turned, and
+// moved by its velocity, each fixed step) at the pose it was grabbed in, or with its PoseOverride on the hand; gravity is
+// off while held. obj.SetQuickBeltSlot(slot) puts a physical object in a slot (kinematic, parented), null takes it out.
+// An FVRPhysicalObject adds its Rigidbody in Awake when it has none: add a Rigidbody before it, or use obj.RootRigidbody.
 using FistVR;
 using UnityEngine;
 

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.AudioSource (the engine cannot be had here): playback state (playing after Play until Stop,
-// or until the clip's length has passed when not looping; a disabled or inactive source does not play) and host lines "Sound: <object> plays|stops <clip>".
+// or until the clip's length has passed when not looping; a disabled or inactive source does not play) and host lines
+// "Sound: <object> plays|stops <clip>".
 namespace UnityEngine
 {
 	public sealed class AudioSource : Behaviour
@@ -65,7 +66,7 @@ namespace UnityEngine
 		public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
 		{
 			if (clip != null)
-				StandIn.Host.Print("Sound: plays " + clip.name + " at " + position);
+				StandIn.Host.Print("Sound: plays " + clip.name + " at " + position + (volume != 1f ? " (volume " + volume.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + ")" : ""));
 		}
 
 		void Say(string verb, AudioClip c)

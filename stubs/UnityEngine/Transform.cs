@@ -50,6 +50,19 @@ namespace UnityEngine
 
 		public Transform GetChild(int index) { return m_Children[index]; }
 
+		// A child by name, or a path of names ("Mount/Point") down the children.
+		public Transform Find(string n)
+		{
+			Transform t = this;
+			foreach (string part in n.Split('/'))
+			{
+				t = t.m_Children.Find(c => c.name == part);
+				if (t == null)
+					return null;
+			}
+			return t;
+		}
+
 		public bool IsChildOf(Transform parent)
 		{
 			for (Transform t = this; t != null; t = t.m_Parent)

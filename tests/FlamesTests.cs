@@ -1,0 +1,438 @@
+// Issue 3's jobs: lighters, match, flare, flaming sword, glowstick, grenade glow, pepper spray, kebab grill.
+using System.Collections.Generic;
+using FistVR;
+using MeltaLia;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+public class FlamesTests
+{
+	// Something that can burn: records the damage it takes; its FVRIgnitable tells whether it caught fire.
+	class Burnable : MonoBehaviour, IFVRDamageable
+	{
+		public readonly List<Damage> Hits = new List<Damage>();
+		public void Damage(Damage d) { Hits.Add(d); }
+	}
+
+	static GameObject Child(GameObject parent, string name, Vector3 localPos)
+	{
+		var go = new GameObject(name);
+		go.transform.SetParent(parent.transform, false);
+		go.transform.localPosition = localPos;
+		return go;
+	}
+
+	static AudioClip Clip(string name, float length = 0.5f) { return new AudioClip { name = name, length = length }; }
+
+	// A lighter-like item (Lighter, BicLighter, MatchStick share these fields): a flame whose ray runs 0.05 to 0.25 m above it.
+	static T MakeFlameItem<T>(string name) where T : FVRPhysicalObject
+	{
+		GameObject go = Host.AsPrefab(new GameObject(name));
+		go.AddComponent<BoxCollider>().size = new Vector3(0.02f, 0.06f, 0.01f);
+		dynamic item = go.AddComponent<T>();
+		item.Flame = Child(go, "Flame", new Vector3(0f, 0.05f, 0f)).transform;
+		item.Flame.gameObject.SetActive(false);
+		item.FlameJoints = new[] { Child(go, "Joint0", new Vector3(0f, 0.05f, 0f)).transform, Child(go, "Joint1", new Vector3(0f, 0.25f, 0f)).transform };
+		item.FlameWeights = new[] { 0.2f, 0.6f };
+		item.Sparks = Child(go, "Sparks", Vector3.zero).AddComponent<ParticleSystem>();
+		item.AlloyLight = Child(go, "Light", new Vector3(0f, 0.1f, 0f)).AddComponent<AlloyAreaLight>();
+		item.Audio_Lighter = go.AddComponent<AudioSource>();
+		item.AudioClip_Strike = Clip("strike");
+		item.LM_FireDamage = (LayerMask)(~0);
+		return (T)item;
+	}
+
+	// Held in the right hand, with a burnable box 0.15 m above it (in the flame's ray) or off to the side.
+	static T HoldFlameItem<T>(T prefab, out Burnable target, bool inRay = true) where T : FVRPhysicalObject
+	{
+		Player.Create();
+		T item = Object.Instantiate(prefab, Player.Right.transform.position, Quaternion.identity);
+		Player.Grab(Player.Right, item);
+		var box = new GameObject("Crate");
+		box.transform.position = item.transform.position + (inRay ? new Vector3(0f, 0.15f, 0f) : new Vector3(0.3f, 0.15f, 0f));
+		box.AddComponent<BoxCollider>().size = new Vector3(0.05f, 0.05f, 0.05f);
+		box.AddComponent<FVRIgnitable>();
+		target = box.AddComponent<Burnable>();
+		return item;
+	}
+
+	static void PressAX(FVRViveHand hand)
+	{
+		hand.IsInStreamlinedMode = true;
+		hand.Input.AXButtonDown = true;
+		Host.Step();
+	}
+
+	static int Count(string line) { return Host.Lines.FindAll(l => l == line).Count; }
+
+	[Fact]
+	public void Lighter_ButtonLightsIt_FlameBurnsAndIgnitesWhatItTouches_SwipeClosesIt()
+	{
+		Host.Reset();
+		Lighter prefab = MakeFlameItem<Lighter>("Zippo");
+		prefab.AudioClip_Extinguish = Clip("snap shut");
+		Lighter lighter = HoldFlameItem(prefab, out Burnable crate);
+		Host.Step();
+		Assert.Empty(crate.Hits);
+
+		PressAX(Player.Right);
+		Assert.True(lighter.Flame.gameObject.activeSelf);
+		Assert.Contains("Sound: Zippo(Clone) plays strike", Host.Lines);
+		Assert.Contains("Effect: Sparks emits 2", Host.Lines);
+		Assert.True(crate.GetComponent<FVRIgnitable>().IsOnFire);
+		Assert.Contains("FX: Crate catches fire", Host.Lines);
+		Assert.Equal(50f, crate.Hits[0].Dam_Thermal);
+		Assert.Equal(Damage.DamageClass.Melee, crate.Hits[0].Class);
+		Host.RunSeconds(1f);
+		Assert.True(lighter.Flame.localScale.x > 0.5f);
+		Assert.True(lighter.AlloyLight.Intensity > 0.2f);
+
+		Player.Right.IsInStreamlinedMode = false;
+		Player.Swipe(Player.Right, new Vector2(0f, 0.7f), new Vector2(0f, -0.7f));
+		Assert.False(lighter.Flame.gameObject.activeSelf);
+		Assert.Contains("Sound: Zippo(Clone) plays snap shut", Host.Lines);
+		int hits = crate.Hits.Count;
+		Host.RunSeconds(1f);
+		Assert.Equal(hits, crate.Hits.Count);
+		Assert.True(lighter.Flame.localScale.x < 0.15f);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(-0.6f, 0.2f, 0f, 0f, true)]
+	[InlineData(0.4f, -0.4f, 0f, 0f, true)]
+	[InlineData(-0.2f, 0.2f, 0f, 0f, false)]
+	[InlineData(0f, 0f, -0.8f, 0.8f, false)]
+	public void Lighter_SwipeLightsOnlyWhenVerticalAndLongEnough(float fromY, float toY, float fromX, float toX, bool lights)
+	{
+		Host.Reset();
+		Lighter lighter = HoldFlameItem(MakeFlameItem<Lighter>("Zippo"), out Burnable crate);
+		Player.Swipe(Player.Right, new Vector2(fromX, fromY), new Vector2(toX, toY));
+		Assert.Equal(lights, lighter.Flame.gameObject.activeSelf);
+		Assert.Equal(lights, crate.Hits.Count > 0);
+	}
+
+	[Theory]
+	[InlineData(true, false)]
+	[InlineData(false, true)]
+	public void LitFlame_BurnsOnlyWhatIsInItsRay_FoundOnColliderOrBody(bool inRay, bool onBody)
+	{
+		Host.Reset();
+		Lighter lighter = HoldFlameItem(MakeFlameItem<Lighter>("Zippo"), out Burnable crate, inRay);
+		if (onBody)
+		{
+			// The hit collider is a child part; the components sit on the rigidbody's object.
+			crate.GetComponent<BoxCollider>().enabled = false;
+			crate.gameObject.AddComponent<Rigidbody>().isKinematic = true;
+			Child(crate.gameObject, "Lid", Vector3.zero).AddComponent<BoxCollider>().size = new Vector3(0.05f, 0.05f, 0.05f);
+		}
+		PressAX(Player.Right);
+		Assert.Equal(inRay, crate.Hits.Count > 0);
+		Assert.Equal(inRay, crate.GetComponent<FVRIgnitable>().IsOnFire);
+	}
+
+	[Fact]
+	public void Lighter_NotHeld_IgnoresButtons()
+	{
+		Host.Reset();
+		Player.Create();
+		Lighter lighter = Object.Instantiate(MakeFlameItem<Lighter>("Zippo"), Vector3.zero, Quaternion.identity);
+		PressAX(Player.Right);
+		Assert.False(lighter.Flame.gameObject.activeSelf);
+	}
+
+	[Fact]
+	public void BicLighter_StrikesUntilItCatches_ThenBurnsAndIgnites()
+	{
+		Host.Reset();
+		BicLighter lighter = HoldFlameItem(MakeFlameItem<BicLighter>("Bic"), out Burnable crate);
+		int strikes = 0;
+		while (!lighter.Flame.gameObject.activeSelf && strikes < 20)
+		{
+			PressAX(Player.Right);
+			strikes++;
+		}
+		Assert.True(lighter.Flame.gameObject.activeSelf);
+		Assert.Equal(strikes, Count("Sound: Bic(Clone) plays strike"));
+		Assert.Equal(strikes, Count("Effect: Sparks emits 2"));
+		Assert.True(crate.GetComponent<FVRIgnitable>().IsOnFire);
+		Assert.NotEmpty(crate.Hits);
+
+		Player.Right.IsInStreamlinedMode = false;
+		Player.Swipe(Player.Right, new Vector2(0f, 0.7f), new Vector2(0f, -0.7f));
+		Assert.False(lighter.Flame.gameObject.activeSelf);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	// Strike k (counted from 1) lights with chance LightChance + 0.1 (k - 1); a lighter put out starts again at LightChance.
+	[Theory]
+	[InlineData(0f, 2, 11)]
+	[InlineData(0.5f, 1, 6)]
+	[InlineData(1f, 1, 1)]
+	public void BicLighter_ChanceRisesByATenthPerFailedStrike_AndResetsWhenPutOut(float chance, int fewest, int most)
+	{
+		Host.Reset();
+		BicLighter prefab = MakeFlameItem<BicLighter>("Bic");
+		prefab.LightChance = chance;
+		BicLighter lighter = HoldFlameItem(prefab, out Burnable crate);
+		for (int round = 0; round < 3; round++)
+		{
+			int strikes = 0;
+			while (!lighter.Flame.gameObject.activeSelf && strikes < 20)
+			{
+				PressAX(Player.Right);
+				strikes++;
+			}
+			Assert.InRange(strikes, fewest, most);
+			PressAX(Player.Right);
+			Assert.False(lighter.Flame.gameObject.activeSelf);
+		}
+	}
+
+	[Theory]
+	[InlineData(0.7f, -0.7f, true)]
+	[InlineData(-0.7f, 0.7f, false)]
+	[InlineData(0.3f, -0.1f, false)]
+	public void BicLighter_OnlyADownwardSwipeStrikes(float fromY, float toY, bool strikes)
+	{
+		Host.Reset();
+		BicLighter prefab = MakeFlameItem<BicLighter>("Bic");
+		prefab.LightChance = 1f;
+		BicLighter lighter = HoldFlameItem(prefab, out Burnable crate);
+		Player.Swipe(Player.Right, new Vector2(0f, fromY), new Vector2(0f, toY));
+		Assert.Equal(strikes, lighter.Flame.gameObject.activeSelf);
+	}
+
+	static MatchStick MakeMatch(float burn = 2f, float delay = 3f)
+	{
+		MatchStick prefab = MakeFlameItem<MatchStick>("Match");
+		prefab.AudioClip_Extinguish = Clip("fizzle");
+		prefab.BurnDuration = burn;
+		prefab.DestructionDelay = delay;
+		prefab.matchstickMeshFilter = prefab.gameObject.AddComponent<MeshFilter>();
+		prefab.matchstickRenderer = prefab.gameObject.AddComponent<MeshRenderer>();
+		prefab.burntMesh = new Mesh { name = "burnt" };
+		prefab.burntMaterial = new Material(Shader.Find("Standard")) { name = "charred" };
+		return prefab;
+	}
+
+	[Fact]
+	public void Match_StrikeLightsIt_BurnsOut_AndGoesAfterBeingPutDown()
+	{
+		Host.Reset();
+		MatchStick match = HoldFlameItem(MakeMatch(), out Burnable crate);
+		PressAX(Player.Right);
+		Assert.True(match.Flame.gameObject.activeSelf);
+		Assert.Contains("Sound: Match(Clone) plays strike", Host.Lines);
+		Assert.True(crate.GetComponent<FVRIgnitable>().IsOnFire);
+
+		Host.RunSeconds(2f);
+		Assert.False(match.Flame.gameObject.activeSelf);
+		Assert.Contains("Sound: Match(Clone) plays fizzle", Host.Lines);
+		Assert.Equal("burnt", match.matchstickMeshFilter.mesh.name);
+		Assert.Equal("charred", match.matchstickRenderer.sharedMaterial.name);
+		int hits = crate.Hits.Count;
+
+		Host.RunSeconds(4f);
+		Assert.True(match != null);
+		Player.Release(Player.Right);
+		Host.RunSeconds(2.9f);
+		Assert.True(match != null);
+		Host.RunSeconds(0.2f);
+		Assert.True(match == null);
+		Assert.Equal(hits, crate.Hits.Count);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Fact]
+	public void Match_LightsOnlyOnce()
+	{
+		Host.Reset();
+		MatchStick match = HoldFlameItem(MakeMatch(burn: 0.5f), out Burnable crate);
+		PressAX(Player.Right);
+		Host.RunSeconds(1f);
+		PressAX(Player.Right);
+		Player.Right.IsInStreamlinedMode = false;
+		Player.Swipe(Player.Right, new Vector2(0f, 0.7f), new Vector2(0f, -0.7f));
+		Assert.False(match.Flame.gameObject.activeSelf);
+		Assert.Equal(1, Count("Sound: Match(Clone) plays strike"));
+	}
+
+	[Fact]
+	public void BurntMatch_PickedUpAgain_RestartsItsCountdown()
+	{
+		Host.Reset();
+		MatchStick match = HoldFlameItem(MakeMatch(burn: 0.5f, delay: 1f), out Burnable crate);
+		PressAX(Player.Right);
+		Host.RunSeconds(0.6f);
+		Player.Release(Player.Right);
+		Host.RunSeconds(0.8f);
+		Player.Grab(Player.Right, match);
+		Host.RunSeconds(2f);
+		Player.Release(Player.Right);
+		Host.RunSeconds(0.9f);
+		Assert.True(match != null);
+		Host.RunSeconds(0.2f);
+		Assert.True(match == null);
+	}
+
+	static AudioSource Sound(GameObject parent, string name, string clip, float length = 0.5f)
+	{
+		AudioSource source = Child(parent, name, Vector3.zero).AddComponent<AudioSource>();
+		source.clip = Clip(clip, length);
+		return source;
+	}
+
+	// A road flare held upright in the left hand: cap on top, strike area at the bottom end.
+	static FlareBody HoldFlare(int minStrikes = 2, int maxStrikes = 5, bool triggerArea = false)
+	{
+		Player.Create();
+		GameObject go = Host.AsPrefab(new GameObject("Flare"));
+		go.AddComponent<BoxCollider>().size = new Vector3(0.03f, 0.16f, 0.03f);
+		FlareBody flare = go.AddComponent<FlareBody>();
+		flare.MinStrikesToIgnite = minStrikes;
+		flare.MaxStrikesToIgnite = maxStrikes;
+		flare.FlareLifetime = 3f;
+		flare.HeadAttachPoint = Child(go, "CapPoint", new Vector3(0f, 0.12f, 0f)).transform;
+		BoxCollider area = Child(go, "StrikeArea", new Vector3(0f, -0.12f, 0f)).AddComponent<BoxCollider>();
+		area.size = new Vector3(0.04f, 0.04f, 0.04f);
+		area.isTrigger = triggerArea;
+		flare.StrikeArea = area;
+		GameObject cap = Child(go, "Cap", new Vector3(0f, 0.12f, 0f));
+		cap.AddComponent<SphereCollider>().radius = 0.015f;
+		cap.AddComponent<Rigidbody>();
+		FlareHead head = cap.AddComponent<FlareHead>();
+		head.StrikeCollider = cap.GetComponent<SphereCollider>();
+		flare.FlareHead = cap;
+		flare.StrikeSound = Sound(go, "StrikeSound", "scrape");
+		flare.IgniteSound = Sound(go, "IgniteSound", "whoosh");
+		flare.BurnLoopSound = Sound(go, "BurnLoop", "hiss");
+		flare.DieSound = Sound(go, "DieSound", "sputter");
+		flare.FlareEffectsRoot = Child(go, "Flame", Vector3.zero);
+		flare.FlareEffectsRoot.AddComponent<Light>();
+		FlareBody body = Object.Instantiate(flare, Player.Left.transform.position, Quaternion.identity);
+		Player.Grab(Player.Left, body);
+		return body;
+	}
+
+	// The right hand brings the cap's end sideways onto the strike area and back, step metres per frame.
+	static void StrikeCap(FlareBody flare, float step = 0.04f)
+	{
+		Vector3 area = flare.StrikeArea.transform.position;
+		foreach (int k in new[] { 3, 2, 1, 0, 1, 2, 3 })
+		{
+			Player.Right.transform.position = area + new Vector3(0.03f + k * step, 0f, 0f);
+			Host.Step();
+		}
+		Host.Step(6);
+	}
+
+	static FlareHead TakeCap(FlareBody flare)
+	{
+		FlareHead cap = flare.FlareHead.GetComponent<FlareHead>();
+		Player.Grab(Player.Right, cap);
+		Host.RunSeconds(0.3f);
+		return cap;
+	}
+
+	[Fact]
+	public void Flare_CapOff_StruckUntilItCatches_BurnsItsTime_ThenGoesWhenPutDown()
+	{
+		Host.Reset();
+		FlareBody flare = HoldFlare();
+		FlareHead cap = TakeCap(flare);
+		Assert.Null(cap.transform.parent);
+		Assert.False(cap.RootRigidbody.isKinematic);
+
+		int strikes = 0;
+		while (!flare.FlareEffectsRoot.activeSelf && strikes < 10)
+		{
+			StrikeCap(flare);
+			strikes++;
+		}
+		Assert.InRange(strikes, 2, 5);
+		Assert.Equal(strikes, Count("Sound: StrikeSound plays scrape"));
+		Assert.Contains("Sound: IgniteSound plays whoosh", Host.Lines);
+		Assert.Contains("Sound: BurnLoop plays hiss", Host.Lines);
+		Assert.True(flare.BurnLoopSound.isPlaying);
+		Assert.True(cap == null);
+		Assert.Null(Player.Right.CurrentInteractable);
+
+		Host.RunSeconds(2.5f);
+		Assert.True(flare.FlareEffectsRoot.activeSelf);
+		Host.RunSeconds(1f);
+		Assert.False(flare.FlareEffectsRoot.activeSelf);
+		Assert.Contains("Sound: BurnLoop stops hiss", Host.Lines);
+		Assert.Contains("Sound: DieSound plays sputter", Host.Lines);
+		Host.RunSeconds(1f);
+		Assert.True(flare != null);
+		Player.Release(Player.Left);
+		Host.Step(2);
+		Assert.True(flare == null);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(3, false)]
+	[InlineData(4, true)]
+	public void Flare_IgnitesOnExactlyTheRequiredStrike(int required, bool triggerArea)
+	{
+		Host.Reset();
+		FlareBody flare = HoldFlare(required, required, triggerArea);
+		TakeCap(flare);
+		for (int i = 1; i <= required; i++)
+		{
+			StrikeCap(flare);
+			Assert.Equal(i, Count("Sound: StrikeSound plays scrape"));
+			Assert.Equal(i == required, flare.FlareEffectsRoot.activeSelf);
+		}
+	}
+
+	[Theory]
+	[InlineData(false, 0.01f)]
+	[InlineData(true, 0.01f)]
+	public void Flare_SlowStrikesDoNothing(bool triggerArea, float step)
+	{
+		Host.Reset();
+		FlareBody flare = HoldFlare(2, 2, triggerArea);
+		TakeCap(flare);
+		for (int i = 0; i < 3; i++)
+			StrikeCap(flare, step);
+		Assert.Equal(0, Count("Sound: StrikeSound plays scrape"));
+		Assert.False(flare.FlareEffectsRoot.activeSelf);
+	}
+
+	[Fact]
+	public void Flare_StrikesWithTheCapOnDoNothing()
+	{
+		Host.Reset();
+		FlareBody flare = HoldFlare(1, 1);
+		Player.Right.transform.position = flare.StrikeArea.transform.position + new Vector3(0.2f, 0f, 0f);
+		Host.Step();
+		// Swing the whole flare (cap on) past the right hand's empty grab: nothing strikes.
+		Player.Left.transform.position += new Vector3(0f, 0.24f, 0f);
+		Host.Step(3);
+		Assert.Equal(0, Count("Sound: StrikeSound plays scrape"));
+		Assert.Equal(flare.HeadAttachPoint, flare.FlareHead.transform.parent);
+	}
+
+	[Theory]
+	[InlineData(1f, 1f)]
+	[InlineData(3f, 0.1f)]
+	public void Flare_CapLetGo_ReturnsToTheBodyAfterTheDelay_OrOnceReleased(float holdFor, float thenWait)
+	{
+		Host.Reset();
+		FlareBody flare = HoldFlare();
+		FlareHead cap = TakeCap(flare);
+		Host.RunSeconds(holdFor - 0.3f);
+		Player.Release(Player.Right);
+		Host.RunSeconds(thenWait - 0.1f);
+		Assert.Null(cap.transform.parent);
+		Host.RunSeconds(0.1f);
+		Assert.Equal(flare.HeadAttachPoint, cap.transform.parent);
+		Assert.Equal(Vector3.zero, cap.transform.localPosition);
+		Assert.True(cap.RootRigidbody.isKinematic);
+		Assert.True(cap.GetComponent<SphereCollider>().isTrigger);
+	}
+}

@@ -1,0 +1,379 @@
+// Issue 6's jobs: the single-action revolver with a cylinder change, the Remington cylinder controller on a host revolver,
+// the Remington 1858, the revolver ammo display and the realistic speedloader.
+using System.Collections.Generic;
+using FistVR;
+using MeltaLia;
+using OpenScripts2;
+using StandIn;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class RevolversTests
+{
+	const FireArmRoundType Ball = (FireArmRoundType)36;
+	const FireArmRoundType Other = (FireArmRoundType)7;
+	const FireArmRoundClass Lead = (FireArmRoundClass)2;
+
+	static Transform Child(string name, Transform parent, Vector3 local)
+	{
+		var go = new GameObject(name);
+		go.transform.SetParent(parent, false);
+		go.transform.localPosition = local;
+		return go.transform;
+	}
+
+	static T Part<T>(string name, Transform parent, Vector3 local, float size = 0.02f, bool trigger = false) where T : Component
+	{
+		Transform t = Child(name, parent, local);
+		BoxCollider box = t.gameObject.AddComponent<BoxCollider>();
+		box.size = Vector3.one * size;
+		box.isTrigger = trigger;
+		return t.gameObject.AddComponent<T>();
+	}
+
+	static FVRFireArmChamber[] Chambers(Transform gun, int n, bool loaded = true)
+	{
+		var list = new FVRFireArmChamber[n];
+		for (int i = 0; i < n; i++)
+		{
+			list[i] = Child("Chamber " + i, gun, new Vector3(0f, 0f, 0.02f)).gameObject.AddComponent<FVRFireArmChamber>();
+			list[i].RoundType = Ball;
+			if (loaded)
+				list[i].Autochamber(Lead);
+		}
+		return list;
+	}
+
+	// A held-to-load cylinder or speedloader carrying `loaded` rounds of type `type` in n chambers.
+	static T Loader<T>(string name, Vector3 at, int n = 6, int loaded = 6, FireArmRoundType type = Ball) where T : Speedloader
+	{
+		var go = new GameObject(name);
+		go.SetActive(false);
+		go.transform.position = at;
+		go.AddComponent<BoxCollider>().size = new Vector3(0.03f, 0.03f, 0.04f);
+		T loader = go.AddComponent<T>();
+		for (int i = 0; i < n; i++)
+		{
+			SpeedloaderChamber c = Child("Slot " + i, go.transform, Vector3.zero).gameObject.AddComponent<SpeedloaderChamber>();
+			c.Type = type;
+			if (i < loaded)
+				c.Load(Lead, false);
+			loader.Chambers.Add(c);
+		}
+		go.SetActive(true);
+		return loader;
+	}
+
+	static FVRFoldingStockXAxis Latch(Transform gun, float openRot)
+	{
+		FVRFoldingStockXAxis latch = Part<FVRFoldingStockXAxis>("Latch", gun, new Vector3(0f, 0.02f, 0.03f));
+		latch.MaxRot = openRot;
+		return latch;
+	}
+
+	static MovableObjectPart Rod(Transform gun, Vector3 home, Vector3 pulled)
+	{
+		MovableObjectPart rod = Part<MovableObjectPart>("Rod", gun, home);
+		rod.OpenPosition = pulled;
+		rod.ClosedPosition = home;
+		return rod;
+	}
+
+	// Walks the hand to `to` at 0.5 m/s (slower than a fanning palm), a step at a time.
+	static void Move(FVRViveHand hand, Vector3 to)
+	{
+		Vector3 from = hand.transform.position;
+		int steps = Mathf.Max(1, Mathf.CeilToInt(Vector3.Distance(from, to) / 0.01f));
+		for (int i = 1; i <= steps; i++)
+		{
+			hand.transform.position = Vector3.Lerp(from, to, (float)i / steps);
+			Host.Step();
+		}
+	}
+
+	// The left hand takes the latch, turns it to `angle` degrees about the gun's X axis and lets go.
+	static void Turn(FVRFoldingStockXAxis latch, float angle)
+	{
+		Player.Grab(Player.Left, latch);
+		float a = angle * Mathf.Deg2Rad;
+		Move(Player.Left, latch.transform.parent.TransformPoint(latch.transform.localPosition + new Vector3(0f, -Mathf.Sin(a), Mathf.Cos(a)) * 0.05f));
+		Player.Release(Player.Left);
+	}
+
+	// The left hand takes the part, slides it to the gun-local point `to` and lets go.
+	static void Slide(MovableObjectPart part, Vector3 to)
+	{
+		Player.Grab(Player.Left, part);
+		Move(Player.Left, part.transform.parent.TransformPoint(to));
+		Player.Release(Player.Left);
+	}
+
+	static void Press(System.Action<HandInput> edge)
+	{
+		edge(Player.Right.Input);
+		Host.Step();
+	}
+
+	static void Pull(float trigger = 1f)
+	{
+		Player.Right.Input.TriggerFloat = trigger;
+		Host.Step();
+		Player.Right.Input.TriggerFloat = 0f;
+		Host.Step();
+	}
+
+	static int Count(string part) { return Host.Lines.FindAll(l => l.Contains(part)).Count; }
+
+	static int Full(FVRFireArmChamber[] chambers)
+	{
+		int n = 0;
+		foreach (FVRFireArmChamber c in chambers)
+			if (c.IsFull && !c.IsSpent)
+				n++;
+		return n;
+	}
+
+	// ---- SARevolverWithCylinderChange ----
+
+	class SA
+	{
+		public SARevolverWithCylinderChange Gun;
+		public FVRFoldingStockXAxis Latch;
+		public MovableObjectPart Rod;
+		public Collider Well;
+	}
+
+	// Rod home is its rearward end (the part's Open state); pulled forward it is Closed. The latch opens at 75 degrees.
+	static SA MakeSA(bool streamlined = true)
+	{
+		FVRPlayerBody player = Player.Create();
+		Player.Right.IsInStreamlinedMode = streamlined;
+		Player.Left.IsInStreamlinedMode = streamlined;
+		var go = new GameObject("SA Revolver");
+		go.SetActive(false);
+		go.transform.position = Player.Right.transform.position;
+		SARevolverWithCylinderChange gun = go.AddComponent<SARevolverWithCylinderChange>();
+		gun.RoundType = Ball;
+		gun.NumChambers = 6;
+		gun.Chambers = Chambers(go.transform, 6);
+		gun.Hammer = Child("Hammer", go.transform, new Vector3(0f, 0.03f, -0.02f));
+		gun.HammerFanDir = gun.Hammer;
+		gun.ProxyCylinder = Child("Cylinder", go.transform, new Vector3(0f, 0f, 0.02f));
+		var s = new SA { Gun = gun, Latch = Latch(go.transform, 75f) };
+		gun.CylinderLatch = s.Latch.transform;
+		s.Rod = Rod(go.transform, new Vector3(0f, -0.02f, 0.05f), new Vector3(0f, -0.02f, 0.05f));
+		s.Rod.OpenPosition = new Vector3(0f, -0.02f, 0.05f);
+		s.Rod.ClosedPosition = new Vector3(0f, -0.02f, 0.09f);
+		gun.EjectorRod = s.Rod.transform;
+		RevolvingShotgunTrigger well = Part<RevolvingShotgunTrigger>("Reload Well", go.transform, new Vector3(0.1f, 0f, 0.02f), 0.04f, true);
+		well.tag = "FVRFireArmReloadTriggerWell";
+		well.Shotgun = gun;
+		s.Well = well.GetComponent<Collider>();
+		go.SetActive(true);
+		Player.Grab(Player.Right, gun);
+		Host.Step();
+		return s;
+	}
+
+	[Fact]
+	public void SARevolver_CocksFires_ThenAtHalfCockAFlickSwapsTheCylinder_AndTheNewOneFires()
+	{
+		Host.Reset();
+		SA s = MakeSA();
+		SARevolverWithCylinderChange gun = s.Gun;
+
+		Press(i => i.AXButtonDown = true);
+		Host.RunSeconds(0.3f);
+		Pull();
+		Assert.Equal(1, Count("SA Revolver gunshot"));
+		Assert.False(gun.Chambers[1].IsFull);
+		Assert.Equal(5, Full(gun.Chambers));
+
+		Turn(s.Latch, 80f);
+		Slide(s.Rod, s.Rod.ClosedPosition);
+		Press(i => i.BYButtonDown = true);
+		Assert.True(gun.Status_CanReload);
+		Assert.True(s.Well.gameObject.activeSelf);
+		Host.RunSeconds(0.5f);
+
+		Player.Right.transform.rotation = Quaternion.Euler(0f, 0f, 40f);
+		Host.Step();
+		Assert.False(gun.CylinderLoaded);
+		Assert.Equal(0, Full(gun.Chambers));
+		Speedloader old = Object.FindObjectOfType<Speedloader>();
+		Assert.Equal(5, old.Chambers.FindAll(c => c.IsLoaded).Count);
+		Assert.False(old.Chambers[1].IsLoaded);
+
+		Speedloader spare = Loader<Speedloader>("Spare Cylinder", new Vector3(-0.5f, 1f, 0.5f));
+		Player.Grab(Player.Left, spare);
+		Move(Player.Left, s.Well.transform.position);
+		Assert.True(gun.CylinderLoaded);
+		Assert.Equal(6, Full(gun.Chambers));
+		Assert.True(spare == null);
+
+		Slide(s.Rod, s.Rod.OpenPosition);
+		Turn(s.Latch, 0f);
+		Press(i => i.AXButtonDown = true);
+		Host.RunSeconds(0.3f);
+		Pull();
+		Assert.Equal(2, Count("SA Revolver gunshot"));
+		Assert.Equal(5, Full(gun.Chambers));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	// ---- host Revolver with RemingtonCylinderController ----
+
+	class Host1858
+	{
+		public Revolver Gun;
+		public RemingtonCylinderController Controller;
+		public FVRFoldingStockXAxis Latch;
+		public MovableObjectPart Rod;
+	}
+
+	// A revolver whose cylinder comes out as the item "Spare Cylinder"; the latch opens past 15 degrees (up to 30), the rod
+	// pulls forward 0.1 m and counts as open past 0.08 m.
+	static Host1858 MakeHostRevolver(bool loaded = true)
+	{
+		Player.Create();
+		Player.Right.IsInStreamlinedMode = true;
+		var go = new GameObject("Revolver");
+		go.transform.position = Player.Right.transform.position;
+		Revolver gun = go.AddComponent<Revolver>();
+		gun.RoundType = Ball;
+		gun.Chambers = Chambers(go.transform, 6, loaded);
+		gun.CylinderArm = Child("Arm", go.transform, Vector3.zero);
+		gun.Cylinder = Part<RevolverCylinder>("Cylinder", gun.CylinderArm, new Vector3(0f, 0f, 0.03f), 0.04f, true);
+		gun.Cylinder.Revolver = gun;
+		Speedloader spare = Loader<Speedloader>("Spare Cylinder", Vector3.zero, 6, 0);
+		Items.Register("Spare Cylinder", spare.gameObject);
+		var h = new Host1858 { Gun = gun, Latch = Latch(go.transform, 30f), Rod = Rod(go.transform, new Vector3(0f, -0.02f, 0f), new Vector3(0f, -0.02f, 0.1f)) };
+		h.Controller = go.AddComponent<RemingtonCylinderController>();
+		h.Controller.LatchTransform = h.Latch.transform;
+		h.Controller.RodTransform = h.Rod.transform;
+		h.Controller.RodCollider = h.Rod.GetComponent<Collider>();
+		h.Controller.DefaultCylinderPrefabID = "Spare Cylinder";
+		Player.Grab(Player.Right, gun);
+		Host.Step();
+		return h;
+	}
+
+	[Fact]
+	public void RemingtonController_LatchUnlocksRod_PullingItEjectsTheCylinder_FittingOneLocksItAgain()
+	{
+		Host.Reset();
+		Host1858 h = MakeHostRevolver();
+		Revolver gun = h.Gun;
+		Assert.False(h.Controller.RodCollider.enabled);
+
+		Turn(h.Latch, 30f);
+		Assert.True(h.Controller.RodCollider.enabled);
+		Slide(h.Rod, h.Rod.OpenPosition);
+		Assert.False(h.Controller.IsCylinderLoaded);
+		Assert.Equal(0, Full(gun.Chambers));
+		Assert.True(gun.Chambers[0].IsAccessible);
+		Assert.Equal(45f, gun.CylinderArm.localEulerAngles.z, 3);
+		Speedloader cylinder = Object.FindObjectOfType<Speedloader>();
+		Assert.Equal(6, cylinder.Chambers.FindAll(c => c.IsLoaded).Count);
+		Pull();
+		Assert.Equal(0, Count("gunshot"));
+
+		Player.Grab(Player.Left, cylinder);
+		Move(Player.Left, gun.Cylinder.transform.position + new Vector3(-0.1f, 0f, 0f));
+		Move(Player.Left, gun.Cylinder.transform.position);
+		Assert.True(h.Controller.IsCylinderLoaded);
+		Assert.Equal(6, Full(gun.Chambers));
+		Assert.False(gun.Chambers[0].IsAccessible);
+		Assert.Equal(0f, gun.CylinderArm.localEulerAngles.z, 3);
+
+		Slide(h.Rod, h.Rod.ClosedPosition);
+		Turn(h.Latch, 0f);
+		Assert.False(h.Controller.RodCollider.enabled);
+		Pull();
+		Assert.Equal(1, Count("Revolver gunshot"));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	// ---- MeltaLia.Remington1858 ----
+
+	class R1858
+	{
+		public Remington1858 Gun;
+		public FVRFoldingStockXAxis Latch;
+		public MovableObjectPart Rod;
+	}
+
+	// Its cylinder comes out below the frame (CylinderMountPoint) and goes back in through the reload trigger round it.
+	static R1858 MakeRemington(bool streamlined = true)
+	{
+		Player.Create();
+		Player.Right.IsInStreamlinedMode = streamlined;
+		var go = new GameObject("Remington");
+		go.SetActive(false);
+		go.transform.position = Player.Right.transform.position;
+		Remington1858 gun = go.AddComponent<Remington1858>();
+		gun.RoundType = Ball;
+		gun.Chambers = Chambers(go.transform, 6);
+		gun.ProxyCylinder = Child("Cylinder", go.transform, new Vector3(0f, 0f, 0.03f));
+		gun.CylinderMountPoint = Child("Mount", go.transform, new Vector3(0f, -0.12f, 0.03f));
+		gun.CylinderPrefab = Host.AsPrefab(Loader<Speedloader>("1858 Cylinder", Vector3.zero, 6, 0).gameObject);
+		gun.CylinderReloadTrigger = Part<BoxCollider>("Reload Trigger", go.transform, new Vector3(0f, 0f, 0.03f), 0.05f, true);
+		gun.Hammer = Child("Hammer", go.transform, new Vector3(0f, 0.03f, -0.02f));
+		gun.HammerFanDir = Child("Fan", gun.Hammer, Vector3.zero);
+		gun.HammerFanDir.localEulerAngles = new Vector3(0f, 180f, 0f);
+		var r = new R1858 { Gun = gun, Latch = Latch(go.transform, 30f), Rod = Rod(go.transform, new Vector3(0f, -0.02f, 0f), new Vector3(0f, -0.02f, 0.1f)) };
+		gun.LatchTransform = r.Latch.transform;
+		gun.RodTransform = r.Rod.transform;
+		gun.RodCollider = r.Rod.GetComponent<Collider>();
+		go.SetActive(true);
+		Player.Grab(Player.Right, gun);
+		Host.Step();
+		return r;
+	}
+
+	[Fact]
+	public void Remington1858_CocksAndFires_RodTakesTheCylinderOutAsASpeedloader_AndItGoesBackIn()
+	{
+		Host.Reset();
+		R1858 r = MakeRemington();
+		Remington1858 gun = r.Gun;
+
+		Press(i => i.AXButtonDown = true);
+		Host.RunSeconds(0.2f);
+		Assert.Equal(-49f, Mathf.DeltaAngle(0f, gun.Hammer.localEulerAngles.x), 3);
+		Pull();
+		Assert.Equal(1, Count("Remington gunshot"));
+		Assert.False(gun.Chambers[1].IsFull);
+
+		Turn(r.Latch, 30f);
+		Slide(r.Rod, r.Rod.OpenPosition);
+		Assert.False(gun.CylinderLoaded);
+		Assert.False(gun.ProxyCylinder.gameObject.activeSelf);
+		Assert.Equal(0, Full(gun.Chambers));
+		Speedloader cylinder = Object.FindObjectOfType<Speedloader>();
+		Assert.Equal(5, cylinder.Chambers.FindAll(c => c.IsLoaded).Count);
+		Assert.False(cylinder.Chambers[1].IsLoaded);
+
+		Player.Grab(Player.Left, cylinder);
+		Move(Player.Left, gun.ProxyCylinder.position);
+		Assert.True(gun.CylinderLoaded);
+		Assert.True(gun.ProxyCylinder.gameObject.activeSelf);
+		Assert.Equal(5, Full(gun.Chambers));
+		Assert.True(cylinder == null);
+		Assert.Null(Player.Left.CurrentInteractable);
+
+		Slide(r.Rod, r.Rod.ClosedPosition);
+		Turn(r.Latch, 0f);
+		Assert.False(gun.RodCollider.enabled);
+		Press(i => i.AXButtonDown = true);
+		Host.RunSeconds(0.2f);
+		Pull();
+		Assert.Equal(1, Count("Remington gunshot"));
+		Press(i => i.AXButtonDown = true);
+		Host.RunSeconds(0.2f);
+		Pull();
+		Assert.Equal(2, Count("Remington gunshot"));
+		Assert.Empty(Host.Exceptions);
+	}
+}
