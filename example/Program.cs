@@ -32,10 +32,7 @@ public static class Program
 		// The player picks it up and wears it in the slot at the mouth.
 		FVRViveHand hand = Player.Right;
 		Player.Grab(hand, cigar);
-		FVRQuickBeltSlot mouth = player.QBSlots_Internal[0];
-		hand.transform.position = mouth.transform.position;
-		Host.Step();
-		Player.Release(hand);
+		Player.PutInSlot(hand, player.QBSlots_Internal[0]);
 		hand.transform.position = new Vector3(0.25f, 1.2f, 0.45f);
 		System.Console.WriteLine("Example: cigar worn in " + cigar.QuickbeltSlot.name);
 

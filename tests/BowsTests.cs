@@ -315,4 +315,79 @@ public class BowsTests
 		Assert.Equal(local, arrow.transform.localPosition);
 		Assert.InRange(arrow.transform.position.x, BowPos.x + 1.9f, BowPos.x + 2.1f);
 	}
+
+	// A loose arrow lying still (on a table) at pos.
+	static Arrow LooseArrow(Vector3 pos)
+	{
+		Arrow arrow = NewArrow(pos);
+		arrow.RootRigidbody.isKinematic = true;
+		return arrow;
+	}
+
+	static void Swipe(FVRViveHand hand, float y)
+	{
+		hand.Input.TouchpadAxes = new Vector2(0f, y);
+		hand.Input.TouchpadDown = true;
+		Host.Step();
+		hand.Input.TouchpadAxes = Vector2.zero;
+		Host.Step(10);
+	}
+
+	[Fact]
+	public void Arrow_PalmsFromNearbyOtherHandAndSlot_DropsOneUp_AndLetsAllGo()
+	{
+		Host.Reset();
+		FVRPlayerBody player = Player.Create();
+		FVRViveHand right = Player.Right, left = Player.Left;
+		Arrow arrow = NewArrow(right.transform.position);
+		arrow.MaxPalmedAmount = 3;
+		Player.Grab(right, arrow);
+		Host.Step(11);
+
+		Arrow near = LooseArrow(right.transform.position + new Vector3(0.2f, 0f, 0f));
+		Swipe(right, -1f);
+		Assert.Equal(1, arrow.PalmedCount);
+		Assert.True(near == null);
+
+		Arrow other = NewArrow(right.transform.position + new Vector3(-0.2f, 0f, 0f));
+		Player.Grab(left, other);
+		Swipe(right, -1f);
+		Assert.Equal(2, arrow.PalmedCount);
+		Assert.True(other == null);
+		Assert.Null(left.CurrentInteractable);
+
+		FVRQuickBeltSlot hip = player.QBSlots_Internal[3];
+		Arrow slotted = NewArrow(Vector3.zero);
+		slotted.SetQuickBeltSlot(hip);
+		right.transform.position = hip.transform.position + new Vector3(0.05f, 0f, 0f);
+		Host.Step();
+		Swipe(right, -1f);
+		Assert.Equal(3, arrow.PalmedCount);
+		Assert.True(slotted == null);
+		Assert.Null(hip.CurObject);
+
+		Arrow extra = LooseArrow(right.transform.position + new Vector3(0.1f, 0f, 0f));
+		Swipe(right, -1f);
+		Assert.Equal(3, arrow.PalmedCount);
+		Assert.True(extra != null);
+		for (int i = 0; i < 3; i++)
+			Assert.True(Vector3.Distance(arrow.transform.position + arrow.transform.right * 0.015f * (i + 1), arrow.PalmedProxyGOs[i].transform.position) < 1e-4f);
+
+		int before = Object.FindObjectsOfType<Arrow>().Length;
+		Swipe(right, 1f);
+		Assert.Equal(2, arrow.PalmedCount);
+		Arrow[] all = Object.FindObjectsOfType<Arrow>();
+		Assert.Equal(before + 1, all.Length);
+		Player.Release(right);
+		Host.Step();
+		Assert.Equal(0, arrow.PalmedCount);
+		Assert.Equal(before + 3, Object.FindObjectsOfType<Arrow>().Length);
+		foreach (Arrow a in Object.FindObjectsOfType<Arrow>()) System.Console.WriteLine("DBG " + a.name + " " + a.PalmedCount + " " + a.IsHeld + " " + (a == arrow));
+		foreach (Arrow a in Object.FindObjectsOfType<Arrow>())
+		{
+			Assert.False(a.IsHeld);
+			Assert.Equal(0, a.PalmedCount);
+		}
+		Assert.Empty(Host.Exceptions);
+	}
 }

@@ -39,8 +39,8 @@ public class FlameThrowerTests
 		return source;
 	}
 
-	// A flamethrower at hand height with its tank, foregrip striker (timed burn) and enhancer; grip/enhancer optional.
-	static Kit MakeFlamethrower(float fuel = 100f, bool grip = true, bool enhancer = true)
+	// A flamethrower at hand height with its tank, enhancer and (optionally) foregrip striker with a timed burn.
+	static Kit MakeFlamethrower(float fuel, bool grip)
 	{
 		var kit = new Kit();
 		var root = new GameObject("Flamethrower");
@@ -54,37 +54,33 @@ public class FlameThrowerTests
 		kit.Gun.PilotLight = Child(root, "Pilot", PilotPos - root.transform.position);
 		kit.Gun.AudEvent_Ignite = new AudioEvent();
 		kit.Gun.UsesPilotLightSystem = true;
-		kit.Tank = Part<FVRFireArmMagazine>(root, "Tank", new Vector3(0f, -0.1f, 0f));
-		kit.Tank.FuelAmountLeft = fuel;
-		kit.Gun.Magazine = kit.Tank;
 		if (grip)
 		{
 			kit.Grip = Part<FlameThrowerForegripTrigger>(root, "Foregrip", new Vector3(0f, -0.05f, 0.3f));
 			kit.Grip.PrimaryObject = kit.Gun;
 			kit.Grip.AudEvent_Ignite = new AudioEvent();
 		}
-		if (enhancer)
-		{
-			kit.Fx = root.AddComponent<FlameThrowerEnhancer>();
-			kit.Fx.BarrelRenderer = Part<MeshRenderer>(root, "Barrel", new Vector3(0f, 0f, 0.4f));
-			kit.Fx.CooldownSmokeParticles = Part<ParticleSystem>(root, "Smoke", new Vector3(0f, 0f, 0.5f));
-			kit.Fx.DripParticles = Part<ParticleSystem>(root, "Drip", Vector3.zero);
-			kit.Fx.GaugeNeedle = Child(root, "Needle", new Vector3(0f, 0.05f, 0f));
-			kit.Fx.AudSource_UnlitSprayLoop = Loop(root, "UnlitSpray", "hiss");
-			kit.Fx.AudEvent_Sputter = new AudioEvent();
-			kit.Fx.AudEvent_Drip = new AudioEvent();
-			kit.Fx.SmokeHeatThreshold = 0.1f;
-		}
+		kit.Fx = root.AddComponent<FlameThrowerEnhancer>();
+		kit.Fx.BarrelRenderer = Part<MeshRenderer>(root, "Barrel", new Vector3(0f, 0f, 0.4f));
+		kit.Fx.CooldownSmokeParticles = Part<ParticleSystem>(root, "Smoke", new Vector3(0f, 0f, 0.5f));
+		kit.Fx.DripParticles = Part<ParticleSystem>(root, "Drip", Vector3.zero);
+		kit.Fx.GaugeNeedle = Child(root, "Needle", new Vector3(0f, 0.05f, 0f));
+		kit.Fx.AudSource_UnlitSprayLoop = Loop(root, "UnlitSpray", "hiss");
+		kit.Fx.AudEvent_Sputter = new AudioEvent();
+		kit.Fx.AudEvent_Drip = new AudioEvent();
+		kit.Fx.SmokeHeatThreshold = 0.1f;
 		root.SetActive(true);
-		kit.Tank.RootRigidbody.isKinematic = true;
+		kit.Tank = new GameObject("Tank").AddComponent<FVRFireArmMagazine>();
+		kit.Tank.FuelAmountLeft = fuel;
+		kit.Gun.LoadMag(kit.Tank);
 		return kit;
 	}
 
 	// The player holds the gun in the right hand and the foregrip in the left.
-	static Kit Held(float fuel = 100f, bool grip = true, bool enhancer = true)
+	static Kit Held(float fuel = 100f, bool grip = true)
 	{
 		Player.Create();
-		Kit kit = MakeFlamethrower(fuel, grip, enhancer);
+		Kit kit = MakeFlamethrower(fuel, grip);
 		Player.Grab(Player.Right, kit.Gun);
 		if (grip) Player.Grab(Player.Left, kit.Grip);
 		Host.Step();
@@ -103,7 +99,7 @@ public class FlameThrowerTests
 	public void ForegripPull_StrikesPilot_WhichBurnsItsTimeAndGoesOut()
 	{
 		Host.Reset();
-		Kit kit = Held(enhancer: false);
+		Kit kit = Held();
 		kit.Grip.TimedBurnDuration = 1f;
 		Assert.False(kit.Gun.PilotLight.gameObject.activeSelf);
 		Assert.False(kit.Gun.UsesPilotLightSystem);
@@ -129,7 +125,7 @@ public class FlameThrowerTests
 	public void Foregrip_StrikesOnlyAtHalfPull(float trigger, bool lit)
 	{
 		Host.Reset();
-		Kit kit = Held(enhancer: false);
+		Kit kit = Held();
 		Pull(Player.Left, trigger);
 		Assert.Equal(lit, kit.Grip.IsPilotLit);
 	}
@@ -138,7 +134,7 @@ public class FlameThrowerTests
 	public void Foregrip_StrikesOncePerPull_AndEachStrikeRestartsTheBurn()
 	{
 		Host.Reset();
-		Kit kit = Held(enhancer: false);
+		Kit kit = Held();
 		kit.Grip.TimedBurnDuration = 1f;
 		Pull(Player.Left, 1f, 40);
 		Assert.Equal(1, Count("Sound: Generic at " + PilotPos));
@@ -153,7 +149,7 @@ public class FlameThrowerTests
 	public void TimedPilot_BurnsOnAfterTheGripIsLetGo()
 	{
 		Host.Reset();
-		Kit kit = Held(enhancer: false);
+		Kit kit = Held();
 		kit.Grip.TimedBurnDuration = 1f;
 		Pull(Player.Left, 1f);
 		Player.Release(Player.Left);
@@ -169,7 +165,7 @@ public class FlameThrowerTests
 	public void HoldToKeepLit_GoesOutWhenTriggerDropsOrGripIsLetGo(bool letGo)
 	{
 		Host.Reset();
-		Kit kit = Held(enhancer: false);
+		Kit kit = Held();
 		kit.Grip.HoldToKeepPilotLit = true;
 		Pull(Player.Left, 1f, 600);
 		Assert.True(kit.Grip.IsPilotLit);
@@ -187,7 +183,7 @@ public class FlameThrowerTests
 	public void StrikeSound_FallsBackToTheGunsPilotOnSound(bool own, bool gun, int sounds)
 	{
 		Host.Reset();
-		Kit kit = Held(enhancer: false);
+		Kit kit = Held();
 		kit.Grip.AudEvent_Ignite = own ? new AudioEvent() : null;
 		kit.Gun.AudEvent_PilotOn = gun ? new AudioEvent() : null;
 		Pull(Player.Left, 1f);
@@ -330,5 +326,55 @@ public class FlameThrowerTests
 		Host.Step(3);
 		Assert.Contains("Error: [FlameThrowerEnhancer] Missing TargetFlameThrower component reference!", Host.Lines);
 		Assert.Empty(Host.Exceptions);
+	}
+
+	// An underbarrel flamethrower with its tank loaded (parented, rigidbody stored as a loaded magazine's is).
+	static UBFlameTankRelease MakeUnderbarrel(bool firearm = true, bool tank = true)
+	{
+		var root = new GameObject("Underbarrel");
+		root.transform.position = new Vector3(0f, 1f, 0.6f);
+		AttachableFirearm ub = root.AddComponent<AttachableFirearm>();
+		UBFlameTankRelease release = Part<UBFlameTankRelease>(root, "TankRelease", new Vector3(0f, -0.05f, 0.1f));
+		if (firearm) release.AFireArm = ub;
+		if (!tank) return release;
+		ub.Magazine = Part<FVRFireArmMagazine>(root, "UBTank", new Vector3(0f, -0.08f, 0f));
+		ub.Magazine.StoreAndDestroyRigidbody();
+		return release;
+	}
+
+	[Fact]
+	public void GrabbingTheRelease_EjectsTheTankIntoThatHand()
+	{
+		Host.Reset();
+		Player.Create();
+		UBFlameTankRelease release = MakeUnderbarrel();
+		FVRFireArmMagazine tank = release.AFireArm.Magazine;
+		FVRViveHand left = Player.Left;
+		Assert.True(Player.Grab(left, release));
+		Assert.Null(release.AFireArm.Magazine);
+		Assert.Same(tank, left.CurrentInteractable);
+		Assert.Same(left, tank.m_hand);
+		Assert.Null(tank.transform.parent);
+
+		Vector3 offset = tank.transform.position - left.transform.position;
+		left.transform.position += new Vector3(0.3f, 0.2f, 0f);
+		Host.Step(2);
+		Assert.True(Vector3.Distance(left.transform.position + offset, tank.transform.position) < 0.01f);
+		Player.Release(left);
+		Assert.Null(tank.m_hand);
+		Assert.False(release.IsInteractable());
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(true, false)]
+	[InlineData(false, true)]
+	public void TankRelease_CannotBeGrabbedWithoutATankOrItsWeapon(bool firearm, bool tank)
+	{
+		Host.Reset();
+		Player.Create();
+		UBFlameTankRelease release = MakeUnderbarrel(firearm, tank);
+		Assert.False(Player.Grab(Player.Left, release));
+		Assert.Null(Player.Left.CurrentInteractable);
 	}
 }

@@ -281,6 +281,7 @@ public class FlamesTests
 	{
 		AudioSource source = Child(parent, name, Vector3.zero).AddComponent<AudioSource>();
 		source.clip = Clip(clip, length);
+		source.playOnAwake = false;
 		return source;
 	}
 

@@ -232,9 +232,8 @@ public class RevolversTests
 		public MovableObjectPart Rod;
 	}
 
-	// A revolver whose cylinder comes out as the item "Spare Cylinder"; the latch opens past 15 degrees (up to 30), the rod
-	// pulls forward 0.1 m and counts as open past 0.08 m.
-	static Host1858 MakeHostRevolver(bool loaded = true)
+	// A host revolver held in the right hand (streamlined controls), its cylinder on a swing-out arm.
+	static Revolver MakeRevolver(bool loaded = true)
 	{
 		Player.Create();
 		Player.Right.IsInStreamlinedMode = true;
@@ -246,15 +245,24 @@ public class RevolversTests
 		gun.CylinderArm = Child("Arm", go.transform, Vector3.zero);
 		gun.Cylinder = Part<RevolverCylinder>("Cylinder", gun.CylinderArm, new Vector3(0f, 0f, 0.03f), 0.04f, true);
 		gun.Cylinder.Revolver = gun;
-		Speedloader spare = Loader<Speedloader>("Spare Cylinder", Vector3.zero, 6, 0);
-		Items.Register("Spare Cylinder", spare.gameObject);
-		var h = new Host1858 { Gun = gun, Latch = Latch(go.transform, 30f), Rod = Rod(go.transform, new Vector3(0f, -0.02f, 0f), new Vector3(0f, -0.02f, 0.1f)) };
-		h.Controller = go.AddComponent<RemingtonCylinderController>();
+		gun.Cylinder.CartridgeLength = 0.04f;
+		Player.Grab(Player.Right, gun);
+		Host.Step();
+		return gun;
+	}
+
+	// The revolver's cylinder comes out as the item "Spare Cylinder"; the latch opens past 15 degrees (up to 30), the rod
+	// pulls forward 0.1 m and counts as open past 0.08 m.
+	static Host1858 MakeHostRevolver()
+	{
+		Revolver gun = MakeRevolver();
+		Items.Register("Spare Cylinder", Loader<Speedloader>("Spare Cylinder", Vector3.zero, 6, 0).gameObject);
+		var h = new Host1858 { Gun = gun, Latch = Latch(gun.transform, 30f), Rod = Rod(gun.transform, new Vector3(0f, -0.02f, 0f), new Vector3(0f, -0.02f, 0.1f)) };
+		h.Controller = gun.gameObject.AddComponent<RemingtonCylinderController>();
 		h.Controller.LatchTransform = h.Latch.transform;
 		h.Controller.RodTransform = h.Rod.transform;
 		h.Controller.RodCollider = h.Rod.GetComponent<Collider>();
 		h.Controller.DefaultCylinderPrefabID = "Spare Cylinder";
-		Player.Grab(Player.Right, gun);
 		Host.Step();
 		return h;
 	}
@@ -374,6 +382,84 @@ public class RevolversTests
 		Host.RunSeconds(0.2f);
 		Pull();
 		Assert.Equal(2, Count("Remington gunshot"));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	// ---- LaredoRevolverUI ----
+
+	static Material Mat(string name) { return new Material(Shader.Find("Standard")) { name = name }; }
+
+	static T Shown<T>(string name, Transform parent) where T : Component { return Child(name, parent, Vector3.zero).gameObject.AddComponent<T>(); }
+
+	static LaredoRevolverUI MakeUI(Revolver gun)
+	{
+		LaredoRevolverUI ui = gun.gameObject.AddComponent<LaredoRevolverUI>();
+		Transform t = gun.transform;
+		ui.lowAmmoMeshRenderer = Shown<MeshRenderer>("Low Ammo Mesh", t);
+		ui.normalAmmoMaterial = Mat("yellow");
+		ui.lowAmmoMaterial = Mat("red");
+		ui.roundsDisplayRenderer = Shown<MeshRenderer>("Counter", t);
+		ui.roundsDisplayRenderer.sharedMaterial = Mat("digits");
+		ui.reloadMesh = Child("Reload", t, Vector3.zero).gameObject;
+		for (int i = 0; i < 6; i++)
+			ui.chamberPips.Add(new LaredoRevolverUI.ChamberPip { pipRenderer = Shown<MeshRenderer>("Pip " + i, t), chamberIndex = i, loadedMaterial = Mat("pip on"), emptySpentMaterial = Mat("pip off") });
+		ui.UItext = Shown<Text>("Ammo", t);
+		ui.MaxAmmoText = Shown<Text>("Max", t);
+		ui.ammoTypeText = Shown<Text>("Round", t);
+		ui.fireModeText = Shown<Text>("Mode", t);
+		ui.enableLowAmmoWarning = true;
+		ui.warningAudioSource = Shown<AudioSource>("Speaker", t);
+		ui.lowAmmoClip = new AudioClip { name = "low ammo" };
+		ui.depletedAmmoClip = new AudioClip { name = "empty" };
+		return ui;
+	}
+
+	static string Pips(LaredoRevolverUI ui)
+	{
+		string s = "";
+		foreach (LaredoRevolverUI.ChamberPip p in ui.chamberPips)
+			s += p.pipRenderer.sharedMaterial.name == "pip on" ? "o" : ".";
+		return s;
+	}
+
+	[Fact]
+	public void LaredoUI_ShowsRoundsPipsCounterAndNames_WarnsWhenLow_AndBlinksReloadWhenEmpty()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver();
+		gun.IsDoubleActionTrigger = true;
+		Items.RegisterRound(Ball, Lead, new GameObject("Ball"), ".44 Round Ball");
+		LaredoRevolverUI ui = MakeUI(gun);
+		Host.Step();
+		Assert.Equal("6", ui.UItext.text);
+		Assert.Equal("6", ui.MaxAmmoText.text);
+		Assert.Equal(".44 Round Ball", ui.ammoTypeText.text);
+		Assert.Equal("DoubleAction", ui.fireModeText.text);
+		Assert.Equal("oooooo", Pips(ui));
+		Assert.Equal("yellow", ui.lowAmmoMeshRenderer.sharedMaterial.name);
+		Assert.Equal(new Vector2(0.6f, 0f), ui.roundsDisplayRenderer.material.GetTextureOffset("_MainTex"));
+		Assert.False(ui.reloadMesh.activeSelf);
+
+		for (int i = 0; i < 3; i++)
+			Pull();
+		Assert.Equal("3", ui.UItext.text);
+		Assert.Equal("...ooo", Pips(ui));
+		Assert.Equal("red", ui.lowAmmoMeshRenderer.sharedMaterial.name);
+		Assert.Equal(0, Count("plays low ammo"));
+		Pull();
+		Pull();
+		Assert.Equal(1, Count("plays low ammo"));
+		Pull();
+		Assert.Equal("0", ui.UItext.text);
+		Assert.Equal("", ui.ammoTypeText.text);
+		Assert.Equal(1, Count("plays empty"));
+		Assert.Equal(new Vector2(0f, 0f), ui.roundsDisplayRenderer.material.GetTextureOffset("_MainTex"));
+		Assert.True(ui.reloadMesh.activeSelf);
+		Host.RunSeconds(1f);
+		Assert.False(ui.reloadMesh.activeSelf);
+		Host.RunSeconds(1f);
+		Assert.True(ui.reloadMesh.activeSelf);
+		Assert.Equal(6, Count("Revolver gunshot"));
 		Assert.Empty(Host.Exceptions);
 	}
 }

@@ -1,4 +1,4 @@
-// Stand-in for FistVR.FVRInteractiveObject (the host game cannot be had here): what a hand can hover, grab, press or poke; m_hand is the holding hand, and the hooks are empty virtuals for subclasses.
+// Stand-in for FistVR.FVRInteractiveObject (the host game cannot be had here): what a hand can hover, grab, press or poke; m_hand is the holding hand (not copied by Instantiate), and the hooks are empty virtuals for subclasses.
 using UnityEngine;
 
 namespace FistVR
@@ -7,7 +7,7 @@ namespace FistVR
 	{
 		public Collider[] m_colliders;
 		public InterfaceControlType_X ControlType;
-		public FVRViveHand m_hand;
+		[System.NonSerialized] public FVRViveHand m_hand;
 		public GameObject UXGeo_Held;
 		public GameObject UXGeo_Hover;
 		public HandlingSound_X HandlingGrabSound;

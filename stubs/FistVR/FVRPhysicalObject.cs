@@ -10,7 +10,7 @@ namespace FistVR
 		public FVRObject ObjectWrapper;
 		public FVRPhysicalObjectSize Size;
 		public QBSlotType_X QBSlotType;
-		public FVRQuickBeltSlot QuickbeltSlot;
+		[System.NonSerialized] public FVRQuickBeltSlot QuickbeltSlot;
 		public FVRQuickBeltSlot[] Slots;
 		public HandlingSound_X HandlingReleaseIntoSlotSound;
 		public MeleeParams_X MP = new MeleeParams_X();
@@ -76,6 +76,7 @@ namespace FistVR
 		public override void BeginInteraction(FVRViveHand hand)
 		{
 			if (QuickbeltSlot != null) SetQuickBeltSlot(null);
+			bool wasHeld = m_hand != null;
 			base.BeginInteraction(hand);
 			Transform h = hand.transform;
 			if (PoseOverride != null)
@@ -89,7 +90,7 @@ namespace FistVR
 				m_grabRot = Quaternion.Inverse(h.rotation) * transform.rotation;
 				m_grabPos = Quaternion.Inverse(h.rotation) * (transform.position - h.position);
 			}
-			if (RootRigidbody == null) return;
+			if (RootRigidbody == null || wasHeld) return;
 			m_gravityBeforeHeld = RootRigidbody.useGravity;
 			RootRigidbody.useGravity = false;
 		}
@@ -98,8 +99,7 @@ namespace FistVR
 		public override void EndInteraction(FVRViveHand hand)
 		{
 			LetGo(hand);
-			if (RootRigidbody == null || QuickbeltSlot != null) return;
-			if (RootRigidbody.isKinematic) return;
+			if (hand == null || RootRigidbody == null || QuickbeltSlot != null || RootRigidbody.isKinematic) return;
 			RootRigidbody.velocity = hand.Input.VelLinearWorld * ThrowVelMultiplier;
 			RootRigidbody.angularVelocity = hand.transform.TransformDirection(hand.Input.VelAngularLocal) * ThrowAngMultiplier;
 		}
@@ -208,7 +208,6 @@ namespace FistVR
 			m_storedDrag = RootRigidbody.drag;
 			m_storedAngularDrag = RootRigidbody.angularDrag;
 			m_storedGravity = RootRigidbody.useGravity;
-			RootRigidbody.isKinematic = true; // it goes at the end of the frame and must not move the object before then
 			Destroy(RootRigidbody);
 			RootRigidbody = null;
 		}

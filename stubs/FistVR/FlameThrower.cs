@@ -1,6 +1,6 @@
 // Stand-in for FistVR.FlameThrower (the host game cannot be had here): held with the trigger pulled past 0.1 and fuel in its
 // tank (Magazine.FuelAmountLeft), it sprays each frame: fire particles at ParticleVolume times the valve, the fire loop
-// playing at the valve's volume, fuel drawn at FuelPerSecond times the valve; otherwise both are off.
+// playing at the valve's volume, fuel drawn at 10 a second times the valve; otherwise both are off.
 using UnityEngine;
 
 namespace FistVR
@@ -20,7 +20,7 @@ namespace FistVR
 		public bool UsesValve;
 		public float ParticleVolume;
 
-		public const float FuelPerSecond = 10f;
+		private const float FuelPerSecond = 10f;
 		private float m_triggerFloat;
 
 		public override void UpdateInteraction(FVRViveHand hand)

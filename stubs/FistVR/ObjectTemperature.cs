@@ -1,14 +1,11 @@
-// Stand-in for FistVR.ObjectTemperature (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
+// Stand-in for FistVR.ObjectTemperature (the host game cannot be had here): the renderers that would show an object's heat; only the list is kept.
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class ObjectTemperature : MonoBehaviour
 	{
-		public List<Renderer> renderers;
+		public List<Renderer> renderers = new List<Renderer>();
 	}
 }

@@ -4,8 +4,8 @@
 //                                                     // 0 head/mouth, 1 chest, 2 left hip, 3 right hip); fills GM.Current*
 //   FVRViveHand hand = StandIn.Player.Right;          // or Player.Left; move it with hand.transform.position = ...
 //   StandIn.Player.Grab(hand, obj);                   // hand moves to obj; BeginInteraction (false if !IsInteractable())
-//   StandIn.Player.Release(hand);                     // EndInteraction: a physical object flies on with the hand's velocity,
-//                                                     // or goes into the quickbelt slot the hand hovers (within 0.15 m)
+//   StandIn.Player.Release(hand);                     // EndInteraction: a physical object flies on with the hand's velocity
+//   StandIn.Player.PutInSlot(hand, slot);             // hand moves to the slot and lets go into it (EndInteractionIntoInventorySlot)
 //   StandIn.Player.Press(hand, obj);                  // a press on a simple-interact object: SimpleInteraction
 //   hand.Input.TriggerFloat = 1f; hand.Input.TriggerPressed = true;   // held inputs stay as set
 //   hand.Input.BYButtonDown = true;                   // edges (…Down, TouchpadTouchUp) last one Step, then clear; setting
@@ -75,10 +75,19 @@ namespace StandIn
 			FVRInteractiveObject obj = hand.CurrentInteractable;
 			if (obj == null) return;
 			hand.CurrentInteractable = null;
-			FVRPhysicalObject phys = obj as FVRPhysicalObject;
-			FVRQuickBeltSlot slot = hand.CurrentHoveredQuickbeltSlotDirty;
-			if (phys != null && slot != null && slot.CurObject == null) phys.EndInteractionIntoInventorySlot(hand, slot);
-			else obj.EndInteraction(hand);
+			obj.EndInteraction(hand);
+		}
+
+		// False when the hand holds no physical object or the slot is taken.
+		public static bool PutInSlot(FVRViveHand hand, FVRQuickBeltSlot slot)
+		{
+			FVRPhysicalObject obj = hand.CurrentInteractable as FVRPhysicalObject;
+			if (obj == null || slot.CurObject != null) return false;
+			hand.transform.position = slot.transform.position;
+			hand.SyncPose(0f);
+			hand.CurrentInteractable = null;
+			obj.EndInteractionIntoInventorySlot(hand, slot);
+			return true;
 		}
 
 		public static bool Press(FVRViveHand hand, FVRInteractiveObject obj)
