@@ -389,8 +389,8 @@ public class CowboyHolster : FVRInteractiveObject
                     float distToMouth = Vector3.Distance(hand.Input.Pos, HolsterMouth.position);
                     if (distToMouth < 0.08f)
                     {
-                        // A. Toggling Spawnlock: Press Touchpad/BY button with the hand near the holster mouth
-                        bool buttonDown = hand.IsInStreamlinedMode ? hand.Input.BYButtonDown : hand.Input.TouchpadDown;
+                        // A. Toggling Spawnlock: Press Touchpad (away from down, which palms a round)/BY button with the hand near the holster mouth
+                        bool buttonDown = hand.IsInStreamlinedMode ? hand.Input.BYButtonDown : (hand.Input.TouchpadDown && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.down) >= 45f);
                         if (buttonDown)
                         {
                             // When several holsters share a host, only the one whose mouth is

@@ -373,16 +373,16 @@ public class BowsTests
 		for (int i = 0; i < 3; i++)
 			Assert.True(Vector3.Distance(arrow.transform.position + arrow.transform.right * 0.015f * (i + 1), arrow.PalmedProxyGOs[i].transform.position) < 1e-4f);
 
-		int before = Object.FindObjectsOfType<Arrow>().Length;
+		var before = new List<Arrow>(Object.FindObjectsOfType<Arrow>());
 		Swipe(right, 1f);
 		Assert.Equal(2, arrow.PalmedCount);
-		Arrow[] all = Object.FindObjectsOfType<Arrow>();
-		Assert.Equal(before + 1, all.Length);
+		Arrow dropped = Assert.Single(new List<Arrow>(Object.FindObjectsOfType<Arrow>()).FindAll(a => !before.Contains(a)));
+		Assert.False(dropped.IsHeld);
+		Assert.True(dropped.transform.position.y < right.transform.position.y - 0.1f);
 		Player.Release(right);
 		Host.Step();
 		Assert.Equal(0, arrow.PalmedCount);
-		Assert.Equal(before + 3, Object.FindObjectsOfType<Arrow>().Length);
-		foreach (Arrow a in Object.FindObjectsOfType<Arrow>()) System.Console.WriteLine("DBG " + a.name + " " + a.PalmedCount + " " + a.IsHeld + " " + (a == arrow));
+		Assert.Equal(before.Count + 3, Object.FindObjectsOfType<Arrow>().Length);
 		foreach (Arrow a in Object.FindObjectsOfType<Arrow>())
 		{
 			Assert.False(a.IsHeld);

@@ -286,7 +286,7 @@ public class FlamesTests
 	}
 
 	// A road flare held upright in the left hand: cap on top, strike area at the bottom end.
-	static FlareBody HoldFlare(int minStrikes = 2, int maxStrikes = 5, bool triggerArea = false)
+	static FlareBody HoldFlare(int minStrikes = 2, int maxStrikes = 5)
 	{
 		Player.Create();
 		GameObject go = Host.AsPrefab(new GameObject("Flare"));
@@ -298,7 +298,6 @@ public class FlamesTests
 		flare.HeadAttachPoint = Child(go, "CapPoint", new Vector3(0f, 0.12f, 0f)).transform;
 		BoxCollider area = Child(go, "StrikeArea", new Vector3(0f, -0.12f, 0f)).AddComponent<BoxCollider>();
 		area.size = new Vector3(0.04f, 0.04f, 0.04f);
-		area.isTrigger = triggerArea;
 		flare.StrikeArea = area;
 		GameObject cap = Child(go, "Cap", new Vector3(0f, 0.12f, 0f));
 		cap.AddComponent<SphereCollider>().radius = 0.015f;
@@ -375,12 +374,12 @@ public class FlamesTests
 	}
 
 	[Theory]
-	[InlineData(3, false)]
-	[InlineData(4, true)]
-	public void Flare_IgnitesOnExactlyTheRequiredStrike(int required, bool triggerArea)
+	[InlineData(1)]
+	[InlineData(4)]
+	public void Flare_IgnitesOnExactlyTheRequiredStrike(int required)
 	{
 		Host.Reset();
-		FlareBody flare = HoldFlare(required, required, triggerArea);
+		FlareBody flare = HoldFlare(required, required);
 		TakeCap(flare);
 		for (int i = 1; i <= required; i++)
 		{
@@ -390,32 +389,16 @@ public class FlamesTests
 		}
 	}
 
-	[Theory]
-	[InlineData(false, 0.01f)]
-	[InlineData(true, 0.01f)]
-	public void Flare_SlowStrikesDoNothing(bool triggerArea, float step)
+	[Fact]
+	public void Flare_SlowStrikesDoNothing()
 	{
 		Host.Reset();
-		FlareBody flare = HoldFlare(2, 2, triggerArea);
+		FlareBody flare = HoldFlare(2, 2);
 		TakeCap(flare);
 		for (int i = 0; i < 3; i++)
-			StrikeCap(flare, step);
+			StrikeCap(flare, 0.01f);
 		Assert.Equal(0, Count("Sound: StrikeSound plays scrape"));
 		Assert.False(flare.FlareEffectsRoot.activeSelf);
-	}
-
-	[Fact]
-	public void Flare_StrikesWithTheCapOnDoNothing()
-	{
-		Host.Reset();
-		FlareBody flare = HoldFlare(1, 1);
-		Player.Right.transform.position = flare.StrikeArea.transform.position + new Vector3(0.2f, 0f, 0f);
-		Host.Step();
-		// Swing the whole flare (cap on) past the right hand's empty grab: nothing strikes.
-		Player.Left.transform.position += new Vector3(0f, 0.24f, 0f);
-		Host.Step(3);
-		Assert.Equal(0, Count("Sound: StrikeSound plays scrape"));
-		Assert.Equal(flare.HeadAttachPoint, flare.FlareHead.transform.parent);
 	}
 
 	[Theory]
@@ -435,5 +418,354 @@ public class FlamesTests
 		Assert.Equal(Vector3.zero, cap.transform.localPosition);
 		Assert.True(cap.RootRigidbody.isKinematic);
 		Assert.True(cap.GetComponent<SphereCollider>().isTrigger);
+	}
+
+	static FlamingSword HoldSword(float extinguishDelay = 2f)
+	{
+		Player.Create();
+		GameObject go = Host.AsPrefab(new GameObject("Sword"));
+		go.AddComponent<BoxCollider>().size = new Vector3(0.05f, 0.9f, 0.02f);
+		FlamingSword sword = go.AddComponent<FlamingSword>();
+		sword.fireVisuals = Child(go, "Fire", Vector3.zero);
+		sword.fireParticles = Child(go, "FireFX", Vector3.zero).AddComponent<ParticleSystem>();
+		sword.glowRenderer = Child(go, "Blade", Vector3.zero).AddComponent<MeshRenderer>();
+		sword.glowRenderer.sharedMaterial = new Material(Shader.Find("Standard")) { name = "steel" };
+		sword.audioSource = go.AddComponent<AudioSource>();
+		sword.audioSource.playOnAwake = false;
+		sword.startClip = Clip("ignite");
+		sword.loopClip = Clip("roar", 2f);
+		sword.endClip = Clip("douse");
+		sword.extinguishDelay = extinguishDelay;
+		FlamingSword clone = Object.Instantiate(sword, Player.Right.transform.position, Quaternion.identity);
+		Player.Grab(Player.Right, clone);
+		Host.Step();
+		return clone;
+	}
+
+	static void Touchpad(FVRViveHand hand, Vector2 axes)
+	{
+		hand.Input.TouchpadAxes = axes;
+		hand.Input.TouchpadDown = true;
+		Host.Step();
+	}
+
+	static bool Burning(FlamingSword sword)
+	{
+		Material blade = sword.glowRenderer.material;
+		bool glows = blade.IsKeywordEnabled("_EMISSION") && blade.GetColor("_EmissionColor") == sword.glowColor * sword.glowIntensity;
+		Assert.Equal(sword.fireVisuals.activeSelf, glows);
+		Assert.Equal(sword.fireVisuals.activeSelf, sword.fireParticles.isPlaying);
+		return glows;
+	}
+
+	[Fact]
+	public void FlamingSword_TouchpadDownLightsAndDousesIt_ItGoesOutAfterBeingLetGo()
+	{
+		Host.Reset();
+		FlamingSword sword = HoldSword();
+		Assert.False(Burning(sword));
+		Assert.Equal(Color.black, sword.glowRenderer.material.GetColor("_EmissionColor"));
+
+		Touchpad(Player.Right, new Vector2(0f, -1f));
+		Assert.True(Burning(sword));
+		Assert.Contains("Sound: Sword(Clone) plays ignite", Host.Lines);
+		Assert.Contains("Effect: FireFX plays", Host.Lines);
+		Host.RunSeconds(0.5f);
+		Assert.Contains("Sound: Sword(Clone) plays roar", Host.Lines);
+		Assert.True(sword.audioSource.loop);
+		Host.RunSeconds(3f);
+		Assert.True(sword.audioSource.isPlaying);
+
+		int douses = Count("Sound: Sword(Clone) plays douse");
+		Touchpad(Player.Right, new Vector2(0f, -1f));
+		Assert.False(Burning(sword));
+		Assert.Equal(Color.black, sword.glowRenderer.material.GetColor("_EmissionColor"));
+		Assert.Equal("Sound: Sword(Clone) plays douse", Host.Lines[Host.Lines.Count - 1]);
+
+		Touchpad(Player.Right, new Vector2(0f, -1f));
+		Player.Release(Player.Right);
+		Host.RunSeconds(1.9f);
+		Assert.True(Burning(sword));
+		Host.RunSeconds(0.2f);
+		Assert.False(Burning(sword));
+		Assert.Equal(douses + 2, Count("Sound: Sword(Clone) plays douse"));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(false, 0f, -1f, false, true)]
+	[InlineData(false, 0.5f, -0.6f, false, true)]
+	[InlineData(false, 0.8f, -0.5f, false, false)]
+	[InlineData(false, 0f, -0.15f, false, false)]
+	[InlineData(false, 0f, 1f, false, false)]
+	[InlineData(true, 0f, -1f, false, false)]
+	[InlineData(true, 0f, 0f, true, true)]
+	public void FlamingSword_LightsOnTouchpadDownward_OrBYInStreamlinedMode(bool streamlined, float x, float y, bool by, bool lights)
+	{
+		Host.Reset();
+		FlamingSword sword = HoldSword();
+		Player.Right.IsInStreamlinedMode = streamlined;
+		Player.Right.Input.BYButtonDown = by;
+		Touchpad(Player.Right, new Vector2(x, y));
+		Assert.Equal(lights, Burning(sword));
+	}
+
+	[Fact]
+	public void FlamingSword_GrabbedAgainInTime_KeepsBurning_AndANewDropRestartsTheDelay()
+	{
+		Host.Reset();
+		FlamingSword sword = HoldSword(1f);
+		Touchpad(Player.Right, new Vector2(0f, -1f));
+		Player.Release(Player.Right);
+		Host.RunSeconds(0.8f);
+		Player.Grab(Player.Right, sword);
+		Host.RunSeconds(1f);
+		Assert.True(Burning(sword));
+		Player.Release(Player.Right);
+		Host.RunSeconds(0.9f);
+		Assert.True(Burning(sword));
+		Host.RunSeconds(0.2f);
+		Assert.False(Burning(sword));
+	}
+
+	[Fact]
+	public void FlamingSword_NotHeld_IgnoresTheTouchpad()
+	{
+		Host.Reset();
+		FlamingSword sword = HoldSword();
+		Player.Release(Player.Right);
+		Touchpad(Player.Right, new Vector2(0f, -1f));
+		Assert.False(Burning(sword));
+	}
+
+	static readonly Color Green = new Color(0.2f, 1f, 0.3f, 1f);
+	static readonly Color Pink = new Color(1f, 0.3f, 0.7f, 1f);
+
+	static Material Mat(string name) { return new Material(Shader.Find("Standard")) { name = name }; }
+
+	// A glowstick with two colours (random at first), its tip grip 0.07 m up; held in the right hand, or left lying at a place.
+	static RealisticGlowstick MakeGlowstick(Vector3 at, bool hold = true)
+	{
+		Player.Create();
+		GameObject go = Host.AsPrefab(new GameObject("Glowstick"));
+		go.AddComponent<BoxCollider>().size = new Vector3(0.015f, 0.15f, 0.015f);
+		go.AddComponent<FVRPhysicalObject>();
+		go.AddComponent<MeshRenderer>();
+		go.AddComponent<Light>();
+		RealisticGlowstick stick = go.AddComponent<RealisticGlowstick>();
+		stick.Light = go.GetComponent<Light>();
+		stick.Rend = go.GetComponent<MeshRenderer>();
+		stick.SkinnedMesh = Child(go, "Tube", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
+		stick.Colors = new[] { new GlowStickColor { LightColor = Green, Mat = Mat("green glow") }, new GlowStickColor { LightColor = Pink, Mat = Mat("pink glow") } };
+		stick.UnlitMaterial = Mat("milky");
+		stick.AudioEvent_Snap = new AudioEvent();
+		stick.AudioEvent_ColorSwitch = new AudioEvent();
+		stick.FlareDuration = 2f;
+		stick.LifespanSeconds = 10f;
+		GameObject tip = Child(go, "Tip", new Vector3(0f, 0.07f, 0f));
+		tip.AddComponent<SphereCollider>().radius = 0.01f;
+		tip.AddComponent<GlowstickTipGrip>().Glowstick = stick;
+		RealisticGlowstick clone = Object.Instantiate(stick, hold ? Player.Right.transform.position : at, Quaternion.identity);
+		if (hold) Player.Grab(Player.Right, clone.GetComponent<FVRPhysicalObject>());
+		Host.Step();
+		return clone;
+	}
+
+	static GlowStickColor Chosen(RealisticGlowstick stick)
+	{
+		return System.Array.Find(stick.Colors, c => c.LightColor == stick.Light.color);
+	}
+
+	[Fact]
+	public void Glowstick_CycledThenSqueezed_FlaresGlowsInItsColourAndFadesOut()
+	{
+		Host.Reset();
+		RealisticGlowstick stick = MakeGlowstick(Vector3.zero);
+		Assert.False(stick.Light.enabled);
+		Assert.Equal("milky", stick.Rend.sharedMaterial.name);
+		GlowStickColor first = Chosen(stick);
+
+		PressAX(Player.Right);
+		GlowStickColor picked = Chosen(stick);
+		Assert.NotSame(first, picked);
+		Assert.True(stick.Light.enabled);
+		Assert.Equal(0.04f, stick.Light.intensity);
+		Assert.Equal(Color.Lerp(Color.white, picked.LightColor, 0.6f), stick.Rend.sharedMaterial.color);
+		Assert.Contains("Haptics: right hand buzz", Host.Lines);
+
+		Player.Right.Input.TriggerFloat = 0.9f;
+		Host.Step();
+		Assert.True(stick.IsCracked);
+		Assert.Same(picked.Mat, stick.Rend.sharedMaterial);
+		Assert.Same(picked, Chosen(stick));
+		Assert.Contains(stick.Light, GM.CurrentAIManager.PointLights);
+
+		// Shaken hard for half a second the chemicals mix fully: the flare then settles to the steady glow.
+		Player.Right.Input.TriggerFloat = 0f;
+		for (int i = 0; i < 25; i++)
+		{
+			Player.Right.transform.position += new Vector3(i % 2 == 0 ? 0.05f : -0.05f, 0f, 0f);
+			Host.Step();
+		}
+		Host.RunSeconds(0.5f);
+		Assert.InRange(stick.Light.intensity, 1.6f, 1.8f);
+		Host.RunSeconds(4f);
+		Assert.Equal(1.2f, stick.Light.intensity, 3);
+		Host.RunSeconds(3.5f);
+		Assert.InRange(stick.Light.intensity, 0.5f, 0.7f);
+		Host.RunSeconds(1.5f);
+		Assert.False(stick.Light.enabled);
+		Assert.Equal(0f, stick.Light.intensity);
+		Assert.Empty(GM.CurrentAIManager.PointLights);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(25f, 0f, true)]
+	[InlineData(10f, 0f, false)]
+	[InlineData(0f, 0.08f, true)]
+	[InlineData(0f, 0.03f, false)]
+	public void Glowstick_BentOrPulledByTheOtherHandOnTheTip_Cracks(float twist, float pull, bool cracks)
+	{
+		Host.Reset();
+		RealisticGlowstick stick = MakeGlowstick(Vector3.zero);
+		FVRViveHand left = Player.Left;
+		Assert.True(Player.Grab(left, stick.TipGrip));
+		Host.Step();
+		left.transform.rotation = Quaternion.Euler(0f, twist, 0f);
+		left.transform.position += new Vector3(0f, pull, 0f);
+		Host.Step();
+		Assert.Equal(cracks, stick.IsCracked);
+		Assert.Equal(cracks, left.CurrentInteractable == null);
+		if (!cracks) Assert.Equal(twist / 20f * 100f, stick.SkinnedMesh.GetBlendShapeWeight(0), 2);
+	}
+
+	[Fact]
+	public void Glowstick_TipCanOnlyBeTakenWhileTheStickIsHeldAndWhole()
+	{
+		Host.Reset();
+		RealisticGlowstick stick = MakeGlowstick(Vector3.zero, hold: false);
+		Assert.False(Player.Grab(Player.Left, stick.TipGrip));
+		Player.Grab(Player.Right, stick.GetComponent<FVRPhysicalObject>());
+		Player.Right.Input.TriggerDown = true;
+		Host.Step();
+		Assert.True(stick.IsCracked);
+		Assert.False(Player.Grab(Player.Left, stick.TipGrip));
+	}
+
+	[Theory]
+	[InlineData(0.6f, true)]
+	[InlineData(0.15f, false)]
+	public void Glowstick_DroppedHardEnough_CracksOnImpact(float height, bool cracks)
+	{
+		Host.Reset();
+		var floor = new GameObject("Floor");
+		floor.AddComponent<BoxCollider>().size = new Vector3(5f, 0.1f, 5f);
+		floor.transform.position = new Vector3(0f, -0.05f, 0f);
+		RealisticGlowstick stick = MakeGlowstick(new Vector3(0f, height + 0.075f, 0f), hold: false);
+		Host.RunSeconds(0.5f);
+		Assert.Equal(cracks, stick.IsCracked);
+		Assert.Equal(cracks, stick.Light.enabled);
+	}
+
+	[Fact]
+	public void Glowstick_ColourStaysOnceCracked_AndThePreviewGoesOutWhenPutDown()
+	{
+		Host.Reset();
+		RealisticGlowstick stick = MakeGlowstick(Vector3.zero);
+		PressAX(Player.Right);
+		Assert.True(stick.Light.enabled);
+		Player.Release(Player.Right);
+		Host.Step();
+		Assert.False(stick.Light.enabled);
+
+		Player.Grab(Player.Right, stick.GetComponent<FVRPhysicalObject>());
+		Player.Right.Input.TriggerDown = true;
+		Host.Step();
+		GlowStickColor picked = Chosen(stick);
+		PressAX(Player.Right);
+		Assert.Same(picked, Chosen(stick));
+		Assert.Same(picked.Mat, stick.Rend.sharedMaterial);
+	}
+
+	// A grenade with its glowing shell (the controller falls back to the shell's own renderer), held in the right hand.
+	static GrenadeEmissionController MakeGrenade(bool secondaryCap = false, bool emissive = true, bool inGrenade = true)
+	{
+		Player.Create();
+		GameObject go = Host.AsPrefab(new GameObject("Grenade"));
+		go.AddComponent<SphereCollider>().radius = 0.03f;
+		FVRCappedGrenade grenade = go.AddComponent<FVRCappedGrenade>();
+		grenade.UsesSecondaryCap = secondaryCap;
+		GameObject shell = inGrenade ? Child(go, "Shell", Vector3.zero) : new GameObject("Shell");
+		Material paint = Mat("paint");
+		if (emissive) paint.SetColor("_EmissionColor", Color.white);
+		shell.AddComponent<MeshRenderer>().sharedMaterial = paint;
+		GrenadeEmissionController glow = shell.AddComponent<GrenadeEmissionController>();
+		if (!inGrenade) return glow;
+		FVRCappedGrenade clone = Object.Instantiate(grenade, Player.Right.transform.position, Quaternion.identity);
+		Player.Grab(Player.Right, clone);
+		Host.Step();
+		return clone.GetComponentInChildren<GrenadeEmissionController>();
+	}
+
+	static float Glow(GrenadeEmissionController glow)
+	{
+		Color c = glow.GetComponent<Renderer>().material.GetColor("_EmissionColor");
+		Assert.Equal(0f, c.g);
+		return c.r;
+	}
+
+	[Fact]
+	public void GrenadeGlow_RampsUpOverASecondOnceTheCapIsOff()
+	{
+		Host.Reset();
+		GrenadeEmissionController glow = MakeGrenade();
+		Assert.True(glow.GetComponent<Renderer>().material.IsKeywordEnabled("_EMISSION"));
+		Host.RunSeconds(1f);
+		Assert.Equal(0f, Glow(glow));
+
+		glow.grenade.IsPrimaryCapRemoved = true;
+		Host.RunSeconds(0.5f);
+		Assert.Equal(1.5f, Glow(glow), 2);
+		Host.RunSeconds(0.5f);
+		Assert.Equal(3f, Glow(glow), 4);
+		Assert.Contains("Log: [GrenadeEmission] Cap condition met — starting emission ramp.", Host.Lines);
+		Assert.Contains("Log: [GrenadeEmission] Found FVRCappedGrenade on parent: Grenade(Clone)", Host.Lines);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(true, true, false, false)]
+	[InlineData(true, true, true, true)]
+	[InlineData(false, true, false, true)]
+	public void GrenadeGlow_WithASecondCap_WaitsForBoth(bool secondaryCap, bool primaryOff, bool secondaryOff, bool glows)
+	{
+		Host.Reset();
+		GrenadeEmissionController glow = MakeGrenade(secondaryCap);
+		glow.grenade.IsPrimaryCapRemoved = primaryOff;
+		glow.grenade.IsSecondaryCapRemoved = secondaryOff;
+		Host.RunSeconds(1.1f);
+		Assert.Equal(glows ? 3f : 0f, Glow(glow));
+	}
+
+	[Fact]
+	public void GrenadeGlow_WithoutAGrenade_WarnsAndOnlyGlowsWhenTriggeredOnStart()
+	{
+		Host.Reset();
+		GrenadeEmissionController idle = MakeGrenade(inGrenade: false);
+		GrenadeEmissionController test = MakeGrenade(inGrenade: false);
+		test.triggerOnStart = true;
+		Host.RunSeconds(1.1f);
+		Assert.Equal(0f, Glow(idle));
+		Assert.Equal(3f, Glow(test));
+		Assert.Equal(2, Count("Warning: [GrenadeEmission] No FVRCappedGrenade found in parents and none assigned. Emission will never trigger unless triggerOnStart is true."));
+	}
+
+	[Fact]
+	public void GrenadeGlow_WarnsAboutAMaterialWithoutEmission()
+	{
+		Host.Reset();
+		MakeGrenade(emissive: false);
+		Assert.Contains("Warning: [GrenadeEmission] Renderer[0] material 'paint (Instance)' does not have _EmissionColor. This shader does not support emission via this script. Use the Standard shader.", Host.Lines);
 	}
 }

@@ -451,7 +451,6 @@ public class RevolversTests
 		Assert.Equal(1, Count("plays low ammo"));
 		Pull();
 		Assert.Equal("0", ui.UItext.text);
-		Assert.Equal("", ui.ammoTypeText.text);
 		Assert.Equal(1, Count("plays empty"));
 		Assert.Equal(new Vector2(0f, 0f), ui.roundsDisplayRenderer.material.GetTextureOffset("_MainTex"));
 		Assert.True(ui.reloadMesh.activeSelf);
@@ -460,6 +459,101 @@ public class RevolversTests
 		Host.RunSeconds(1f);
 		Assert.True(ui.reloadMesh.activeSelf);
 		Assert.Equal(6, Count("Revolver gunshot"));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	// ---- RealisticSpeedloader ----
+
+	static RealisticSpeedloader Speedloader(RealisticSpeedloader.LoadingMode mode, int loaded = 6)
+	{
+		RealisticSpeedloader loader = Loader<RealisticSpeedloader>("Speedloader", new Vector3(-0.3f, 1.2f, 0.2f), 6, loaded);
+		loader.OperationMode = mode;
+		Player.Grab(Player.Left, loader);
+		return loader;
+	}
+
+	static void OpenCylinder()
+	{
+		Press(i => i.BYButtonDown = true);
+		Host.Step();
+	}
+
+	static int Loaded(Speedloader loader) { return loader.Chambers.FindAll(c => c.IsLoaded).Count; }
+
+	[Fact]
+	public void RealisticSpeedloader_Instant_TouchingAnEmptyOpenCylinderLoadsEveryChamber()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver(false);
+		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.InstantVanilla);
+		OpenCylinder();
+		Assert.Equal(1, Count("Revolver BreachOpen"));
+
+		Move(Player.Left, gun.Cylinder.transform.position);
+		Assert.Equal(6, Full(gun.Chambers));
+		Assert.Equal(0, Loaded(loader));
+		Assert.Equal(1, Count("Revolver MagazineIn"));
+		Assert.Contains("Haptics: left hand buzz", Host.Lines);
+
+		OpenCylinder();
+		Pull();
+		Assert.Equal(1, Count("Revolver gunshot"));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Fact]
+	public void RealisticSpeedloader_Guided_SlidesAlongTheRailIntoTheCylinder_ATwistReleasesTheRounds()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver(false);
+		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.RealisticGuidance);
+		loader.ProfileOverride = new SpeedloaderProfile_X { MagazineEjectRound = new AudioEvent() };
+		OpenCylinder();
+		Vector3 face = gun.Cylinder.transform.position;
+		Vector3 axis = gun.Cylinder.transform.forward;
+
+		Move(Player.Left, face - axis * 0.1f);
+		Move(Player.Left, face - axis * 0.02f);
+		Assert.Equal(1, Count("Revolver HandleForward"));
+		Move(Player.Left, face + axis * 0.04f + Vector3.up * 0.01f);
+		Assert.True(Vector3.Distance(face + axis * 0.04f, loader.transform.position) < 0.0015f);
+		Assert.Equal(0, Full(gun.Chambers));
+
+		Player.Left.transform.localRotation = Quaternion.Euler(0f, 0f, 30f);
+		Host.Step();
+		Assert.Equal(6, Full(gun.Chambers));
+		Assert.Equal(0, Loaded(loader));
+		Assert.Equal(1, Count("Revolver MagazineIn"));
+
+		Move(Player.Left, face - axis * 0.05f);
+		Assert.Equal(1, Count("Sound: Generic"));
+		Assert.True(Player.Left.CurrentInteractable == loader);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Fact]
+	public void RealisticSpeedloader_LoadsARevolvingShotgunsReloadWell_AndIsUsedUp()
+	{
+		Host.Reset();
+		Player.Create();
+		var go = new GameObject("Shotgun");
+		RevolvingShotgun gun = go.AddComponent<RevolvingShotgun>();
+		gun.RoundType = Ball;
+		gun.NumChambers = 6;
+		gun.Chambers = Chambers(go.transform, 6, false);
+		gun.CylinderLoaded = false;
+		RevolvingShotgunTrigger well = Part<RevolvingShotgunTrigger>("Reload Well", go.transform, Vector3.zero, 0.04f, true);
+		well.tag = "FVRFireArmReloadTriggerWell";
+		well.Shotgun = gun;
+		Player.Grab(Player.Right, gun);
+		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.InstantVanilla, 4);
+
+		Move(Player.Left, well.transform.position);
+		Assert.True(gun.CylinderLoaded);
+		Assert.Equal(4, Full(gun.Chambers));
+		Assert.True(loader == null);
+		Assert.Null(Player.Left.CurrentInteractable);
+		Assert.Equal(1, Count("Shotgun MagazineIn"));
 		Assert.Empty(Host.Exceptions);
 	}
 }

@@ -114,6 +114,7 @@ namespace MeltaLia
 
                 if (extractedRound != null)  // Ensure the actual round is extracted
                 {
+                    extractedRound.gameObject.SetActive(true);
                     extractedRound.BeginInteraction(hand);
                     hand.ForceSetInteractable(extractedRound);
                 }
@@ -126,10 +127,11 @@ namespace MeltaLia
             // A second round that arrives while the holder is full is left untouched.
             if (round != null && !IsFull)
             {
-                // SetRound runs before Destroy, so the proxy reads the round's mesh and material
-                // while the round still exists.
+                // SetRound runs before the round is hidden, so the proxy reads the round's mesh and
+                // material while the round is still shown.
                 SetRound(round);
-                Destroy(round.gameObject);  // Destroys the round object; only the proxy display remains
+                round.ForceBreakInteraction();
+                round.gameObject.SetActive(false);  // Hides the round object, kept for extraction; only the proxy display remains
                 Debug.Log("Round stored in shellholder (proxy only).");
             }
         }

@@ -1,10 +1,5 @@
-// Stand-in for FistVR.AttachableForegrip (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.AttachableForegrip (the host game cannot be had here): an alternate grip that sits on an
+// attachment (Attachment).
 namespace FistVR
 {
 	public class AttachableForegrip : FVRAlternateGrip

@@ -1,4 +1,5 @@
-// Stand-in for FistVR.AttachableStock (the host game cannot be had here): the stock part of a stock attachment. Mounted on a gun it becomes the gun's shoulder stock (StockPoint, else its own transform); taken off, the gun has none.
+// Stand-in for FistVR.AttachableStock (the host game cannot be had here): the stock part of a stock attachment. Mounted
+// on a gun it becomes the gun's shoulder stock (StockPoint, else its own transform); taken off, the gun has none.
 using UnityEngine;
 
 namespace FistVR

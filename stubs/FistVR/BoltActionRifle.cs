@@ -1,4 +1,8 @@
-// Stand-in for FistVR.BoltActionRifle (the host game cannot be had here): a bolt-action gun worked by its BoltActionRifle_Handle. Pulling the bolt back ejects the chamber (and cocks the hammer with CockType OnBack), running it forward again feeds a round from the magazine, closing it cocks with OnClose. A trigger pull with the bolt closed and the hammer cocked drops the hammer and fires the chamber. With a known CockType the Hammer is shown at HammerCocked/HammerUncocked (local z).
+// Stand-in for FistVR.BoltActionRifle (the host game cannot be had here): a bolt-action gun worked by its
+// BoltActionRifle_Handle. Pulling the bolt back ejects the chamber (and cocks the hammer with CockType OnBack), running
+// it forward again feeds a round from the magazine, closing it cocks with OnClose. A trigger pull with the bolt closed
+// and the hammer cocked drops the hammer and fires the chamber. With a known CockType the Hammer is shown at
+// HammerCocked/HammerUncocked (local z).
 using System;
 using UnityEngine;
 

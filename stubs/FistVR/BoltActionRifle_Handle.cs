@@ -1,4 +1,6 @@
-// Stand-in for FistVR.BoltActionRifle_Handle (the host game cannot be had here): the bolt handle. Grabbing it lifts it (Mid); the hand drags the bolt between Point_Forward (lerp 0) and Point_Rear (lerp 1, Rear); let go within 0.05 of the front it turns down and the bolt is closed (Forward).
+// Stand-in for FistVR.BoltActionRifle_Handle (the host game cannot be had here): the bolt handle. Grabbing it lifts it
+// (Mid); the hand drags the bolt between Point_Forward (lerp 0) and Point_Rear (lerp 1, Rear); let go within 0.05 of
+// the front it turns down and the bolt is closed (Forward).
 using UnityEngine;
 
 namespace FistVR

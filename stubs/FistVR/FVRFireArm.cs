@@ -1,4 +1,7 @@
-// Stand-in for FistVR.FVRFireArm (the host game cannot be had here): a gun. It takes a magazine held to its mag well (GetMagMountingTransform) and ejects it, fires a chamber (a line, a buzz in the holding hand; each muzzle device hears the shot; the scene is told), recoils and plays its sounds (the report suppressed with a suppressor on). Its muzzle is the last muzzle device's, else MuzzlePos.
+// Stand-in for FistVR.FVRFireArm (the host game cannot be had here): a gun. It takes a magazine held to its mag well
+// (GetMagMountingTransform) and ejects it, fires a chamber (a line, a buzz in the holding hand; each muzzle device
+// hears the shot; the scene is told), recoils and plays its sounds (the report suppressed with a suppressor on). Its
+// muzzle is the last muzzle device's, else MuzzlePos.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -54,8 +57,19 @@ namespace FistVR
 			return AltGrip != null && AltGrip.m_hand != null;
 		}
 
-		public virtual List<FireArmRoundClass> GetChamberRoundList() { return null; }
-		public virtual void SetLoadedChambers(List<FireArmRoundClass> rounds) { }
+		// The classes of the live rounds in FChambers, and loading them back in order.
+		public virtual List<FireArmRoundClass> GetChamberRoundList()
+		{
+			List<FireArmRoundClass> list = new List<FireArmRoundClass>();
+			foreach (FVRFireArmChamber c in FChambers)
+				if (c.IsFull && !c.IsSpent) list.Add(c.GetRound().RoundClass);
+			return list;
+		}
+
+		public virtual void SetLoadedChambers(List<FireArmRoundClass> rounds)
+		{
+			for (int i = 0; i < rounds.Count && i < FChambers.Count; i++) FChambers[i].Autochamber(rounds[i]);
+		}
 
 		public virtual void LoadMag(FVRFireArmMagazine mag)
 		{

@@ -1,4 +1,6 @@
-// Stand-in for FistVR.FVRFireArmAttachment (the host game cannot be had here): let go within MountReach of a free mount it snaps onto it (parented, rigidbody stored); grabbing it takes it off again. Stocks on it hand their stock point to the gun.
+// Stand-in for FistVR.FVRFireArmAttachment (the host game cannot be had here): let go within MountReach of a free mount
+// it snaps onto it (parented, rigidbody stored); grabbing it takes it off again. Stocks on it hand their stock point to
+// the gun.
 using UnityEngine;
 
 namespace FistVR
@@ -42,15 +44,19 @@ namespace FistVR
 			RecoverRigidbody();
 		}
 
+		// One worked where it sits (an underbarrel gun) stays on its mount while held.
+		protected virtual bool StaysMountedWhenHeld { get { return false; } }
+
 		public override void BeginInteraction(FVRViveHand hand)
 		{
-			if (curMount != null) DetachFromMount();
+			if (curMount != null && !StaysMountedWhenHeld) DetachFromMount();
 			base.BeginInteraction(hand);
 		}
 
 		public override void EndInteraction(FVRViveHand hand)
 		{
 			base.EndInteraction(hand);
+			if (curMount != null) return;
 			FVRFireArmAttachmentMount best = null;
 			float bestDist = MountReach;
 			foreach (FVRFireArmAttachmentMount m in FindObjectsOfType<FVRFireArmAttachmentMount>())

@@ -1,4 +1,6 @@
-// Stand-in for FistVR.FVRFireArmAttachmentMount (the host game cannot be had here): a point that attachments snap to. MyObject is the object it sits on, Parent the object it ultimately belongs to (both default to the physical object above it); it lists what is mounted on it.
+// Stand-in for FistVR.FVRFireArmAttachmentMount (the host game cannot be had here): a point that attachments snap to.
+// MyObject is the object it sits on, Parent the object it ultimately belongs to (both default to the physical object
+// above it); it lists what is mounted on it.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -82,6 +82,13 @@ namespace FistVR
 
 		public void Unload() { Hold(false, RoundType, default(FireArmRoundClass), false); }
 
+		// A bolt riding home pushes the magazine's top round in (when empty).
+		public void FeedFrom(FVRFireArmMagazine mag)
+		{
+			if (!IsFull && mag != null && mag.HasARound())
+				SetRound(mag.RemoveRound(false).GetComponent<FVRFireArmRound>(), false);
+		}
+
 		public void UpdateProxyDisplay()
 		{
 			if (ProxyRound != null)

@@ -1,4 +1,6 @@
-// Stand-in for FistVR.FVRFireArmMagazine (the host game cannot be had here): holds up to m_capacity rounds (LoadedRounds, top last) and shows DisplayBullets[i] while i < m_numRounds. Held within 0.06 m of an empty gun's mag mount with its round type, it is offered to that gun (LoadMag).
+// Stand-in for FistVR.FVRFireArmMagazine (the host game cannot be had here): holds up to m_capacity rounds
+// (LoadedRounds, top last) and shows DisplayBullets[i] while i < m_numRounds. Held within 0.06 m of an empty gun's mag
+// mount with its round type, it is offered to that gun (LoadMag); likewise to an underbarrel gun's MagazineMountPos.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -52,11 +54,18 @@ namespace FistVR
 
 		public void Load(FVRFireArm fa)
 		{
-			if (m_hand != null) ForceBreakInteraction();
 			FireArm = fa;
+			Seat(fa.transform, fa.GetMagMountingTransform());
+		}
+
+		// Into an underbarrel gun's mag well (FireArm stays null).
+		public void Load(AttachableFirearm fa) { Seat(fa.transform, fa.MagazineMountPos); }
+
+		private void Seat(Transform gun, Transform mount)
+		{
+			if (m_hand != null) ForceBreakInteraction();
 			StoreAndDestroyRigidbody();
-			Transform mount = fa.GetMagMountingTransform();
-			transform.SetParent(fa.transform);
+			transform.SetParent(gun);
 			transform.position = mount.position;
 			transform.rotation = mount.rotation;
 		}
@@ -81,6 +90,13 @@ namespace FistVR
 					return;
 				}
 			}
+			foreach (AttachableFirearm af in FindObjectsOfType<AttachableFirearm>())
+				if (af.MagazineMountPos != null && af.Magazine == null && af.RoundType == RoundType
+					&& Vector3.Distance(transform.position, af.MagazineMountPos.position) < 0.06f)
+				{
+					af.LoadMag(this);
+					return;
+				}
 		}
 
 		private void UpdateBulletDisplay()

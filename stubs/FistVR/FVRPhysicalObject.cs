@@ -41,7 +41,6 @@ namespace FistVR
 		// The object's pose in the holding hand's space, taken at grab time.
 		private Vector3 m_grabPos;
 		private Quaternion m_grabRot = Quaternion.identity;
-		private bool m_gravityBeforeHeld = true;
 		// Rigidbody settings kept by StoreAndDestroyRigidbody, and drag kept for RecoverDrag.
 		private float m_storedDrag;
 		private float m_storedAngularDrag = 0.05f;
@@ -76,7 +75,6 @@ namespace FistVR
 		public override void BeginInteraction(FVRViveHand hand)
 		{
 			if (QuickbeltSlot != null) SetQuickBeltSlot(null);
-			bool wasHeld = m_hand != null;
 			base.BeginInteraction(hand);
 			Transform h = hand.transform;
 			if (PoseOverride != null)
@@ -90,9 +88,6 @@ namespace FistVR
 				m_grabRot = Quaternion.Inverse(h.rotation) * transform.rotation;
 				m_grabPos = Quaternion.Inverse(h.rotation) * (transform.position - h.position);
 			}
-			if (RootRigidbody == null || wasHeld) return;
-			m_gravityBeforeHeld = RootRigidbody.useGravity;
-			RootRigidbody.useGravity = false;
 		}
 
 		// Dropped: it flies on with the hand's velocity.
@@ -112,9 +107,7 @@ namespace FistVR
 
 		private void LetGo(FVRViveHand hand)
 		{
-			bool wasHeld = m_hand != null;
 			base.EndInteraction(hand);
-			if (wasHeld && RootRigidbody != null) RootRigidbody.useGravity = m_gravityBeforeHeld;
 		}
 
 		// Brings the object to where the holding hand wants it this fixed step; called by the hand.
@@ -130,11 +123,11 @@ namespace FistVR
 				transform.rotation = rot;
 				return;
 			}
-			// Turned at once; moved by a velocity that lands it on the hand in this step (drag made up for).
+			// Turned at once; moved by a velocity that lands it on the hand in this step (drag and gravity made up for).
 			float dt = Time.fixedDeltaTime;
 			transform.rotation = rot;
 			rb.angularVelocity = Vector3.zero;
-			rb.velocity = (pos - transform.position) / dt * (1f + rb.drag * dt);
+			rb.velocity = (pos - transform.position) / dt * (1f + rb.drag * dt) - (rb.useGravity ? Physics.gravity * dt : Vector3.zero);
 		}
 
 		// Into a slot: kinematic, parented to the slot at its pose (QBPoseOverride landing on it). Null takes it out.
@@ -208,6 +201,7 @@ namespace FistVR
 			m_storedDrag = RootRigidbody.drag;
 			m_storedAngularDrag = RootRigidbody.angularDrag;
 			m_storedGravity = RootRigidbody.useGravity;
+			RootRigidbody.isKinematic = true; // it goes at the end of the frame and must not move the object before then
 			Destroy(RootRigidbody);
 			RootRigidbody = null;
 		}

@@ -1,4 +1,6 @@
-// Stand-in for FistVR.FVRSceneSettings_X (the host game cannot be had here): the scene's settings. A shot fired is a sound AI can hear (loudness 150, or 40 through a suppressor, out to loudness x the travel multiplier in metres); each such sound is printed.
+// Stand-in for FistVR.FVRSceneSettings_X (the host game cannot be had here): the scene's settings. A shot fired is a
+// sound AI can hear (loudness 150, or 40 through a suppressor, out to loudness x the travel multiplier in metres); each
+// such sound is printed.
 using UnityEngine;
 
 namespace FistVR

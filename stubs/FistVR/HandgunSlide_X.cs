@@ -1,4 +1,5 @@
-// Stand-in for the handgun's slide (the host game cannot be had here; the name is a placeholder): its speeds and spring, which BoltSpeedSwitch sets.
+// Stand-in for the handgun's slide (the host game cannot be had here; the name is a placeholder): its speeds and
+// spring, which BoltSpeedSwitch sets.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,15 +1,17 @@
-// Stand-in for FistVR.HeadAttachmentInteraction (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.HeadAttachmentInteraction (the host game cannot be had here): a grab point on a worn HeadAttachment; Remove takes the attachment off into the hand (letting go of this grab point).
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class HeadAttachmentInteraction : FVRInteractiveObject
 	{
 		public HeadAttachment Attachment;
-		public void Remove(FVRViveHand a0) { }
+
+		public void Remove(FVRViveHand hand)
+		{
+			if (Attachment == null) return;
+			hand.RetrieveObject(Attachment);
+			StandIn.Host.Print("Player: " + Attachment.name + " taken off into the " + hand.Side + " hand");
+		}
 	}
 }

@@ -1,9 +1,6 @@
-// Stand-in for FistVR.M203_Fore (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.M203_Fore (the host game cannot be had here): the sliding tube grip of an underbarrel launcher:
+// its travel points and where it is (CurPos, LastPos); subclasses do the sliding.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

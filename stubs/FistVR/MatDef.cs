@@ -1,9 +1,5 @@
-// Stand-in for FistVR.MatDef (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.MatDef (the host game cannot be had here): a physical material definition, an asset known by its name.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

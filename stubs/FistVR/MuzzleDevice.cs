@@ -1,4 +1,5 @@
-// Stand-in for FistVR.MuzzleDevice (the host game cannot be had here): an attachment that registers with the gun it is mounted on, moves the gun's muzzle to its own Muzzle and hears each shot.
+// Stand-in for FistVR.MuzzleDevice (the host game cannot be had here): an attachment that registers with the gun it is
+// mounted on, moves the gun's muzzle to its own Muzzle and hears each shot.
 using UnityEngine;
 
 namespace FistVR

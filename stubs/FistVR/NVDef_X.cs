@@ -1,10 +1,4 @@
-// Stand-in for FistVR.NVDef_X (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for the host game's night-vision settings held by PIPScope.nvDef (the host game cannot be had here; callers never name the type).
 namespace FistVR
 {
 	public class NVDef_X

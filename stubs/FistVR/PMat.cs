@@ -1,9 +1,5 @@
-// Stand-in for FistVR.PMat (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.PMat (the host game cannot be had here): the physical material an object gives the rounds that hit it (MatDef).
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

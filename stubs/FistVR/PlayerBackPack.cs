@@ -1,14 +1,10 @@
-// Stand-in for FistVR.PlayerBackPack (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.PlayerBackPack (the host game cannot be had here): a wearable pack; ForceObjectIntoInventorySlot puts it straight into a slot (even from the hand that is letting it go).
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {
 	public class PlayerBackPack : FVRPhysicalObject
 	{
-		public void ForceObjectIntoInventorySlot(FVRQuickBeltSlot a0) { }
+		public void ForceObjectIntoInventorySlot(FVRQuickBeltSlot slot) { SetQuickBeltSlot(slot); }
 	}
 }

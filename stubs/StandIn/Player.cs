@@ -1,7 +1,8 @@
 // The player as a loaded scene has it, and what a run does with the hands.
 //   FVRPlayerBody body = StandIn.Player.Create();     // rig at the origin: head 1.7 m up (camera tagged MainCamera), torso,
 //                                                     // hands 0.45 m in front at 1.2 m, quickbelt slots (body.QBSlots_Internal:
-//                                                     // 0 head/mouth, 1 chest, 2 left hip, 3 right hip); fills GM.Current*
+//                                                     // 0 head/mouth, 1 chest, 2 left hip, 3 right hip, 4 backpack on the
+//                                                     // shoulders, Type BackPack, with a HoverGeo); fills GM.Current*
 //   FVRViveHand hand = StandIn.Player.Right;          // or Player.Left; move it with hand.transform.position = ...
 //   StandIn.Player.Grab(hand, obj);                   // hand moves to obj; BeginInteraction (false if !IsInteractable())
 //   StandIn.Player.Release(hand);                     // EndInteraction: a physical object flies on with the hand's velocity
@@ -14,8 +15,8 @@
 // Each Step the hand fills Input.Pos/Rot/Forward/VelLinearWorld/VelAngularLocal from its transform; an empty hand hovers
 // (OnHoverStart, then Poke; OnHoverEnd when it leaves) the interactive object whose collider is within 0.05 m; the hand
 // calls UpdateInteraction (then TestHandDistance) on what it holds. A held physical object follows the hand (turned, and
-// moved by its velocity, each fixed step) at the pose it was grabbed in, or with its PoseOverride on the hand; gravity is
-// off while held. obj.SetQuickBeltSlot(slot) puts a physical object in a slot (kinematic, parented), null takes it out.
+// moved by its velocity, each fixed step) at the pose it was grabbed in, or with its PoseOverride on the hand.
+// obj.SetQuickBeltSlot(slot) puts a physical object in a slot (kinematic, parented), null takes it out.
 // An FVRPhysicalObject adds its Rigidbody in Awake when it has none: add a Rigidbody before it, or use obj.RootRigidbody.
 using FistVR;
 using UnityEngine;
@@ -48,6 +49,10 @@ namespace StandIn
 			body.QBSlots_Internal.Add(Slot("QB Chest", body.Torso, new Vector3(0f, 0.05f, 0.15f)));
 			body.QBSlots_Internal.Add(Slot("QB Left Hip", body.Torso, new Vector3(-0.2f, -0.35f, 0.1f)));
 			body.QBSlots_Internal.Add(Slot("QB Right Hip", body.Torso, new Vector3(0.2f, -0.35f, 0.1f)));
+			FVRQuickBeltSlot back = Slot("QB Backpack", body.Torso, new Vector3(0f, 0.1f, -0.2f));
+			back.Type = FVRQuickBeltSlot.QuickbeltSlotType.BackPack;
+			back.HoverGeo = Part("HoverGeo", back.transform, Vector3.zero).gameObject;
+			body.QBSlots_Internal.Add(back);
 			FVRMovementManager_X movement = root.AddComponent<FVRMovementManager_X>();
 			movement.Hands = new[] { left, right };
 			movement.Head = body.Head;

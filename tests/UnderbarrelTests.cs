@@ -1,0 +1,239 @@
+// Issue 8's jobs: underbarrel weapons (the firearm helper, the open-bolt underbarrel, the closed-bolt parts and the handle
+// upgrader, the M203, the magazine latch and the MG handle).
+using System.Linq;
+using FistVR;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+public class UnderbarrelTests
+{
+	static readonly Vector3 RightPos = new Vector3(0.25f, 1.2f, 0.45f);
+	static readonly Vector3 LeftPos = new Vector3(-0.25f, 1.2f, 0.45f);
+
+	static Transform Part(string name, Transform parent, Vector3 local)
+	{
+		var go = new GameObject(name);
+		go.transform.SetParent(parent, false);
+		go.transform.localPosition = local;
+		return go.transform;
+	}
+
+	static T Add<T>(string name, Transform parent, Vector3 local) where T : Component
+	{
+		return Part(name, parent, local).gameObject.AddComponent<T>();
+	}
+
+	// An inactive root, so that fields are set before Awake runs (SetActive(true) wakes it).
+	static GameObject Root(string name, Vector3 pos)
+	{
+		var go = new GameObject(name);
+		go.SetActive(false);
+		go.transform.position = pos;
+		return go;
+	}
+
+	static int Count(string part) { return Host.Lines.Count(l => l.Contains(part)); }
+
+	// The hand brings what it holds to the point and lets go there.
+	static void PutAt(FVRViveHand hand, Vector3 point)
+	{
+		hand.transform.position = point;
+		Host.Step();
+		Player.Release(hand);
+		Host.Step();
+	}
+
+	static void Pull(FVRViveHand hand, float value)
+	{
+		hand.Input.TriggerFloat = value;
+		hand.Input.TriggerPressed = value > 0.5f;
+		Host.Step();
+	}
+
+	static FVRFireArmMagazine MakeMag(int rounds, Vector3 pos)
+	{
+		GameObject root = Root("Mag", pos);
+		FVRFireArmMagazine mag = root.AddComponent<FVRFireArmMagazine>();
+		root.SetActive(true);
+		for (int i = 0; i < rounds; i++) mag.AddRound(FireArmRoundClass.None);
+		return mag;
+	}
+
+	// A rifle facing +Z with a mount 5 cm under it, 20 cm ahead.
+	static T MakeRifle<T>() where T : FVRFireArm
+	{
+		GameObject root = Root("Rifle", RightPos);
+		T rifle = root.AddComponent<T>();
+		rifle.MuzzlePos = Part("Muzzle", root.transform, new Vector3(0f, 0f, 0.5f));
+		Add<FVRFireArmAttachmentMount>("UnderMount", root.transform, new Vector3(0f, -0.05f, 0.2f));
+		root.SetActive(true);
+		return rifle;
+	}
+
+	static FVRFireArmAttachmentMount MountOf(Component c, string name)
+	{
+		return c.GetComponentsInChildren<FVRFireArmAttachmentMount>(true).First(m => m.name == name);
+	}
+
+	// A closed-bolt underbarrel gun with its helper: bolt, chamber, mag well, a grip 10 cm ahead and a muzzle mount.
+	static AttachableClosedBoltWeapon MakeClosedBoltGun(bool withHelper = true)
+	{
+		GameObject root = Root("Underbarrel", LeftPos);
+		AttachableFirearmPhysicalObject body = root.AddComponent<AttachableFirearmPhysicalObject>();
+		AttachableClosedBoltWeapon gun = root.AddComponent<AttachableClosedBoltWeapon>();
+		gun.Attachment = body;
+		gun.Chamber = Add<FVRFireArmChamber>("Chamber", root.transform, Vector3.zero);
+		gun.Bolt = Add<AttachableClosedBolt>("Bolt", root.transform, new Vector3(0f, 0.02f, 0f));
+		gun.MagazineMountPos = Part("MagWell", root.transform, new Vector3(0f, -0.06f, 0f));
+		gun.MuzzlePos = Part("Muzzle", root.transform, new Vector3(0f, 0f, 0.25f));
+		gun.RecoilProfile = new FVRFireArmRecoilProfile { VerticalRotPerShot = 2f, MaxVerticalRot = 10f };
+		body.AltGrip = Add<FVRAlternateGrip>("Grip", root.transform, new Vector3(0f, -0.03f, 0.1f));
+		Add<FVRFireArmAttachmentMount>("MuzzleMount", root.transform, new Vector3(0f, 0f, 0.3f));
+		if (withHelper) root.AddComponent<AttachableFirearmHelper>();
+		root.SetActive(true);
+		return gun;
+	}
+
+	// The rifle in the right hand, the underbarrel put on its mount by the left hand.
+	static AttachableClosedBoltWeapon MountedClosedBoltGun(out FVRFireArm rifle)
+	{
+		Player.Create();
+		rifle = MakeRifle<FVRFireArm>();
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGun();
+		Player.Grab(Player.Right, rifle);
+		Player.Grab(Player.Left, gun.Attachment);
+		PutAt(Player.Left, MountOf(rifle, "UnderMount").transform.position);
+		return gun;
+	}
+
+	[Fact]
+	public void Helper_OnAMountedUnderbarrel_SteadiesTheHost_ClaimsTheSuppressor_AndEachShotBuzzesRecoilsAndAlerts()
+	{
+		Host.Reset();
+		FVRFireArm rifle;
+		AttachableClosedBoltWeapon gun = MountedClosedBoltGun(out rifle);
+		Assert.Same(MountOf(rifle, "UnderMount"), gun.Attachment.curMount);
+
+		// A suppressor screwed onto the underbarrel's muzzle: the host takes it at first, the helper claims it.
+		GameObject supRoot = Root("Suppressor", LeftPos);
+		Suppressor sup = supRoot.AddComponent<Suppressor>();
+		supRoot.SetActive(true);
+		Player.Grab(Player.Left, sup);
+		PutAt(Player.Left, MountOf(gun, "MuzzleMount").transform.position);
+		Assert.Same(sup, gun.CurrentSuppressor);
+		Assert.Null(rifle.CurrentSuppressor);
+		Assert.DoesNotContain(sup, rifle.MuzzleDevices);
+
+		// Its grip steadies the rifle.
+		Player.Grab(Player.Left, gun.Attachment.AltGrip);
+		Host.Step();
+		Assert.True(rifle.IsForegripStabilized());
+
+		// Held on the mount, a pull fires it.
+		gun.Chamber.Autochamber(FireArmRoundClass.None);
+		Player.Grab(Player.Left, gun.Attachment);
+		Host.Step();
+		Host.Lines.Clear();
+		Pull(Player.Left, 1f);
+		Host.Step();
+		Assert.Same(rifle.MuzzlePos.parent.GetComponentInChildren<FVRFireArmAttachmentMount>(), gun.Attachment.curMount);
+		Assert.Equal(1, Count("Shot: Underbarrel fires"));
+		Assert.Equal(1, Count("Sound: Underbarrel suppressed gunshot"));
+		Assert.Equal(1, Count("Haptics: left hand buzz"));
+		Assert.Equal(1, Count("Haptics: right hand buzz"));
+		Assert.Equal(1, Count("Recoil: Rifle"));
+		Assert.Equal(1, Count("AI: hears loudness"));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	// An open-bolt underbarrel gun: bolt on a 5 cm (sear) / 8 cm (rear) rail, charging handle beside it, selector Safe,
+	// Single, Burst of 3, Auto; the bolt starts forward.
+	static AttachableOpenBoltWeapon MakeOpenBoltGun()
+	{
+		GameObject root = Root("SMG", RightPos);
+		AttachableFirearmPhysicalObject body = root.AddComponent<AttachableFirearmPhysicalObject>();
+		AttachableOpenBoltWeapon gun = root.AddComponent<AttachableOpenBoltWeapon>();
+		gun.Attachment = body;
+		gun.Chamber = Add<FVRFireArmChamber>("Chamber", root.transform, Vector3.zero);
+		gun.Chamber.ProxyRound = Part("ChamberedRound", gun.Chamber.transform, Vector3.zero);
+		gun.MagazineMountPos = Part("MagWell", root.transform, new Vector3(0f, -0.06f, -0.03f));
+		gun.MuzzlePos = Part("Muzzle", root.transform, new Vector3(0f, 0f, 0.25f));
+		gun.RoundPos_Ejecting = Part("Ejecting", root.transform, new Vector3(0f, 0.01f, -0.03f));
+		gun.RoundPos_Ejection = Part("Ejection", root.transform, new Vector3(0.03f, 0.01f, -0.03f));
+		gun.RoundPos_MagazinePos = Part("MagPos", root.transform, new Vector3(0f, -0.03f, -0.03f));
+		gun.FireSelector_Modes = new[]
+		{
+			new AttachableOpenBoltWeapon.FireSelectorMode { ModeType = AttachableOpenBoltWeapon.FireSelectorModeType.Safe },
+			new AttachableOpenBoltWeapon.FireSelectorMode { ModeType = AttachableOpenBoltWeapon.FireSelectorModeType.Single },
+			new AttachableOpenBoltWeapon.FireSelectorMode { ModeType = AttachableOpenBoltWeapon.FireSelectorModeType.Burst, BurstAmount = 3 },
+			new AttachableOpenBoltWeapon.FireSelectorMode { ModeType = AttachableOpenBoltWeapon.FireSelectorModeType.FullAuto },
+		};
+		AttachableOpenBoltReceiverBolt bolt = Add<AttachableOpenBoltReceiverBolt>("Bolt", root.transform, new Vector3(0f, 0.02f, 0f));
+		bolt.Point_Bolt_Forward = Part("BoltFore", root.transform, new Vector3(0f, 0.02f, 0f));
+		bolt.Point_Bolt_LockPoint = Part("BoltSear", root.transform, new Vector3(0f, 0.02f, -0.05f));
+		bolt.Point_Bolt_Rear = Part("BoltRear", root.transform, new Vector3(0f, 0.02f, -0.08f));
+		bolt.Point_Bolt_SafetyCatch = bolt.Point_Bolt_LockPoint;
+		bolt.SpawnsCocked = false;
+		gun.Bolt = bolt;
+		AttachableOpenBoltChargingHandle handle = Add<AttachableOpenBoltChargingHandle>("Handle", root.transform, new Vector3(0.03f, 0.02f, 0f));
+		handle.Point_Fore = Part("HandleFore", root.transform, new Vector3(0.03f, 0.02f, 0f));
+		handle.Point_Rear = Part("HandleRear", root.transform, new Vector3(0.03f, 0.02f, -0.08f));
+		gun.Handle = handle;
+		gun.HasHandle = true;
+		root.SetActive(true);
+		return gun;
+	}
+
+	static void Select(FVRViveHand hand, int times)
+	{
+		hand.IsInStreamlinedMode = true;
+		for (int i = 0; i < times; i++)
+		{
+			hand.Input.BYButtonDown = true;
+			Host.Step();
+		}
+	}
+
+	[Fact]
+	public void OpenBolt_ChargingHandleCocksTheBolt_AndTheSelectorGivesOneShotBurstsAndAuto()
+	{
+		Host.Reset();
+		Player.Create();
+		AttachableOpenBoltWeapon gun = MakeOpenBoltGun();
+		Player.Grab(Player.Right, gun.Attachment);
+		Player.Grab(Player.Left, gun.Handle);
+		Host.Step();
+		Player.Left.transform.position += new Vector3(0f, 0f, -0.08f);
+		Host.Step(2);
+		Assert.Equal(AttachableOpenBoltReceiverBolt.BoltPos.Rear, gun.Bolt.CurPos);
+		Player.Release(Player.Left);
+		Host.RunSeconds(0.3f);
+		Assert.Equal(AttachableOpenBoltReceiverBolt.BoltPos.Locked, gun.Bolt.CurPos);
+		Assert.Equal(1, Count("Sound: SMG CatchOnSmack"));
+
+		FVRFireArmMagazine mag = MakeMag(10, LeftPos);
+		Player.Grab(Player.Left, mag);
+		PutAt(Player.Left, gun.MagazineMountPos.position);
+		Assert.Same(mag, gun.Magazine);
+
+		// Safe: the trigger does nothing; Single: one shot a pull; Burst: three; Auto: until the magazine is dry.
+		Pull(Player.Right, 1f);
+		Host.RunSeconds(0.5f);
+		Assert.Equal(0, Count("Shot: SMG"));
+		int[] expected = { 1, 3, 6 };
+		for (int mode = 1; mode <= 3; mode++)
+		{
+			Pull(Player.Right, 0f);
+			Select(Player.Right, 1);
+			Pull(Player.Right, 1f);
+			Host.RunSeconds(1f);
+			System.IO.File.WriteAllLines("/tmp/ub2.txt", Host.Lines);
+			Assert.Equal(mode < 3 ? 1 + (mode == 2 ? 3 : 0) : 10, Count("Shot: SMG"));
+		}
+		Assert.Equal(0, mag.m_numRounds);
+		Assert.Equal(10, Count("Haptics: right hand buzz"));
+		Assert.Empty(Host.Exceptions);
+		System.IO.File.WriteAllLines("/tmp/ub2.txt", Host.Lines);
+	}
+}
