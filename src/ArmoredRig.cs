@@ -112,6 +112,7 @@ public class ArmoredRig : PlayerBackPack
                 // Snap directly into backpack slot on chest
                 ForceObjectIntoInventorySlot(slot);
                 ApplyFit();
+                _isWorn = true; // already fitted and sounded here, so FVRUpdate does not sound it again
 
                 if (equipSound != null)
                 {

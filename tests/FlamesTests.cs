@@ -768,4 +768,144 @@ public class FlamesTests
 		MakeGrenade(emissive: false);
 		Assert.Contains("Warning: [GrenadeEmission] Renderer[0] material 'paint (Instance)' does not have _EmissionColor. This shader does not support emission via this script. Use the Standard shader.", Host.Lines);
 	}
+
+	// A pepper spray held in the right hand, its muzzle facing forward (+z); clouds are PepperCloud prefabs.
+	static PepperSpray HoldPepperSpray()
+	{
+		Player.Create();
+		GameObject go = Host.AsPrefab(new GameObject("Pepper"));
+		go.AddComponent<BoxCollider>().size = new Vector3(0.05f, 0.12f, 0.05f);
+		PepperSpray spray = go.AddComponent<PepperSpray>();
+		spray.LM_SprayCast = (LayerMask)(~0);
+		spray.Filltag = "PotatoFill";
+		spray.Tip = Child(go, "Tip", new Vector3(0f, 0.07f, 0f)).transform;
+		spray.TipRange = new Vector2(0.07f, 0.06f);
+		spray.Muzzle = Child(go, "Muzzle", new Vector3(0f, 0.06f, 0.04f)).transform;
+		spray.PSystem_Spray = Child(go, "Mist", Vector3.zero).AddComponent<ParticleSystem>();
+		spray.AudEvent_Head = new AudioEvent();
+		spray.AudEvent_Tail = new AudioEvent();
+		spray.AudEvent_Rattle = new AudioEvent();
+		spray.AudSource_Loop = Sound(go, "Hiss", "hiss");
+		spray.AudClip_Spray = spray.AudSource_Loop.clip;
+		spray.ballviz = Child(go, "Ball", Vector3.zero).transform;
+		spray.PepperCloudPrefab = Host.AsPrefab(new GameObject("PepperCloud")).AddComponent<PowerUp_Cloud>();
+		PepperSpray clone = Object.Instantiate(spray, Player.Right.transform.position, Quaternion.identity);
+		Player.Grab(Player.Right, clone);
+		Host.Step();
+		return clone;
+	}
+
+	static GameObject Wall(Vector3 at)
+	{
+		var wall = new GameObject("Wall");
+		wall.transform.position = at;
+		wall.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.1f);
+		return wall;
+	}
+
+	static List<PowerUp_Cloud> Clouds() { return new List<PowerUp_Cloud>(Object.FindObjectsOfType<PowerUp_Cloud>()); }
+
+	[Fact]
+	public void PepperSpray_TriggerSpraysMist_AndLeavesCloudsWhereItsAimLands()
+	{
+		Host.Reset();
+		PepperSpray spray = HoldPepperSpray();
+		Wall(spray.Muzzle.position + new Vector3(0f, 0f, 2.05f));
+		Player.Right.Input.TriggerFloat = 1f;
+		Host.Step();
+		Assert.Equal(0.06f, spray.Tip.localPosition.y, 4);
+		Assert.Contains("Effect: Mist plays", Host.Lines);
+		Assert.Contains("Effect: Mist emits 8", Host.Lines);
+		Assert.Contains("Sound: GenericClose at " + spray.Muzzle.position, Host.Lines);
+		Assert.Contains("Sound: Hiss plays hiss", Host.Lines);
+
+		Host.RunSeconds(0.58f);
+		List<PowerUp_Cloud> clouds = Clouds();
+		Assert.Equal(10, clouds.Count);
+		foreach (PowerUp_Cloud cloud in clouds)
+		{
+			Assert.Equal(spray.Muzzle.position.z + 2f, cloud.transform.position.z, 3);
+			Assert.Equal(3f, cloud.CloudRadius);
+			Assert.Equal(PowerupType.Regen, cloud.PowerUpType);
+			Assert.Equal(PowerUpIntensity.Medium, cloud.PowerUpIntensity);
+			Assert.Equal(PowerUpDuration.Short, cloud.PowerUpDuration);
+		}
+
+		Player.Right.Input.TriggerFloat = 0f;
+		Host.Step();
+		Assert.Equal(0.07f, spray.Tip.localPosition.y, 4);
+		Assert.Equal(2, Count("Sound: GenericClose at " + spray.Muzzle.position));
+		Assert.Contains("Sound: Hiss stops hiss", Host.Lines);
+		Host.RunSeconds(0.5f);
+		Assert.Equal(10, Clouds().Count);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(0.04f, 0.07f, false)]
+	[InlineData(0.2f, 0.068f, false)]
+	[InlineData(0.5f, 0.065f, true)]
+	public void PepperSpray_LightSqueezeOnlyMovesTheTip(float trigger, float tipY, bool sprays)
+	{
+		Host.Reset();
+		PepperSpray spray = HoldPepperSpray();
+		Player.Right.Input.TriggerFloat = trigger;
+		Host.Step();
+		Assert.Equal(tipY, spray.Tip.localPosition.y, 4);
+		Assert.Equal(sprays, Clouds().Count > 0);
+	}
+
+	[Fact]
+	public void PepperSpray_MissingEverything_PutsTheCloudPartWayDownItsRange()
+	{
+		Host.Reset();
+		PepperSpray spray = HoldPepperSpray();
+		Player.Right.Input.TriggerFloat = 1f;
+		Host.Step();
+		Assert.Equal(spray.Muzzle.position + new Vector3(0f, 0f, 2.4f), Clouds()[0].transform.position);
+	}
+
+	[Fact]
+	public void PepperSpray_IntoAPotatoGun_FillsItWithGas()
+	{
+		Host.Reset();
+		PepperSpray spray = HoldPepperSpray();
+		var go = new GameObject("PotatoGun");
+		go.transform.position = spray.Muzzle.position + new Vector3(0f, 0f, 0.5f);
+		go.AddComponent<Rigidbody>().isKinematic = true;
+		PotatoGun gun = go.AddComponent<PotatoGun>();
+		GameObject chamber = Child(go, "Chamber", Vector3.zero);
+		chamber.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.1f, 0.1f);
+		chamber.tag = "PotatoFill";
+		Player.Right.Input.TriggerFloat = 1f;
+		Host.RunSeconds(1f);
+		Assert.Equal(0.5f, gun.Gas, 3);
+		chamber.tag = "Untagged";
+		Host.RunSeconds(1f);
+		Assert.Equal(0.5f, gun.Gas, 3);
+	}
+
+	[Fact]
+	public void PepperSpray_ShakingRattlesTheBall()
+	{
+		Host.Reset();
+		PepperSpray spray = HoldPepperSpray();
+		Host.RunSeconds(1f);
+		int settled = Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count;
+		Host.RunSeconds(1f);
+		Assert.Equal(settled, Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count);
+		for (int shake = 0; shake < 3; shake++)
+		{
+			for (int i = 0; i < 5; i++)
+			{
+				Player.Right.transform.position += new Vector3(0f, 0.03f, 0f);
+				Host.Step();
+			}
+			Host.RunSeconds(0.5f);
+			Player.Right.transform.position -= new Vector3(0f, 0.15f, 0f);
+			Host.RunSeconds(0.5f);
+		}
+		System.IO.File.WriteAllLines("/tmp/dbg3/out.txt", Host.Lines);
+		Assert.True(Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count >= settled + 3);
+	}
 }

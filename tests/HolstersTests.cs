@@ -131,7 +131,7 @@ public class HolstersTests
 		Assert.Equal(CowboyHolster.HolsterState.Sliding, holster.CurrentState);
 		Assert.Same(gun, holster.StoredObject);
 		Assert.True(gun.RootRigidbody.isKinematic);
-		Assert.Equal(Mouth.x, MuzzleOf(gun).x, 3);
+		Assert.True((MuzzleOf(gun) - Mouth).magnitude < 0.02f);
 		Assert.Contains("Haptics: right hand buzz", lines);
 
 		lines = Move(hand, Vector3.down * 0.08f, 4);

@@ -158,7 +158,8 @@ public class RevolversTests
 		gun.NumChambers = 6;
 		gun.Chambers = Chambers(go.transform, 6);
 		gun.Hammer = Child("Hammer", go.transform, new Vector3(0f, 0.03f, -0.02f));
-		gun.HammerFanDir = gun.Hammer;
+		gun.HammerFanDir = Child("Fan", gun.Hammer, Vector3.zero);
+		gun.HammerFanDir.localEulerAngles = new Vector3(0f, 180f, 0f);
 		gun.ProxyCylinder = Child("Cylinder", go.transform, new Vector3(0f, 0f, 0.02f));
 		var s = new SA { Gun = gun, Latch = Latch(go.transform, 75f) };
 		gun.CylinderLatch = s.Latch.transform;
@@ -220,6 +221,133 @@ public class RevolversTests
 		Assert.Equal(2, Count("SA Revolver gunshot"));
 		Assert.Equal(5, Full(gun.Chambers));
 		Assert.Empty(Host.Exceptions);
+	}
+
+	static void Cock()
+	{
+		Press(i => i.AXButtonDown = true);
+		Host.RunSeconds(0.3f);
+	}
+
+	static void Flick()
+	{
+		Player.Right.transform.rotation *= Quaternion.Euler(0f, 0f, 40f);
+		Host.Step();
+	}
+
+	[Theory]
+	[InlineData(true, true, true, true)]
+	[InlineData(true, true, false, false)]
+	[InlineData(true, false, true, false)]
+	[InlineData(false, false, true, false)]
+	public void SARevolver_AFlickEjectsOnlyWithLatchOpenRodPulledAndHalfCock(bool latchOpen, bool rodPulled, bool halfCock, bool ejects)
+	{
+		Host.Reset();
+		SA s = MakeSA();
+		if (latchOpen)
+			Turn(s.Latch, 80f);
+		if (rodPulled)
+			Slide(s.Rod, s.Rod.ClosedPosition);
+		if (halfCock)
+			Press(i => i.BYButtonDown = true);
+		Assert.Equal(ejects, s.Gun.Status_CanReload);
+		Assert.Equal(ejects, s.Well.gameObject.activeSelf);
+		Host.RunSeconds(0.5f);
+		Flick();
+		Assert.Equal(!ejects, s.Gun.CylinderLoaded);
+		Assert.Equal(ejects, Object.FindObjectOfType<Speedloader>() != null);
+	}
+
+	[Fact]
+	public void SARevolver_LatchGatesTheRod_AndTheRodGatesTheLatch()
+	{
+		Host.Reset();
+		SA s = MakeSA();
+		Assert.False(s.Rod.GetComponent<Collider>().enabled);
+		Assert.True(s.Latch.GetComponent<Collider>().enabled);
+		Turn(s.Latch, 80f);
+		Assert.True(s.Rod.GetComponent<Collider>().enabled);
+		Slide(s.Rod, s.Rod.ClosedPosition);
+		Assert.False(s.Latch.GetComponent<Collider>().enabled);
+	}
+
+	[Fact]
+	public void SARevolver_TheHammerDoesNotFallWithTheLatchOpen()
+	{
+		Host.Reset();
+		SA s = MakeSA();
+		Turn(s.Latch, 80f);
+		Cock();
+		Pull();
+		Assert.Equal(0, Count("HammerHit"));
+		Turn(s.Latch, 0f);
+		Pull();
+		Assert.Equal(1, Count("SA Revolver gunshot"));
+	}
+
+	[Fact]
+	public void SARevolver_HoldingTheActionButtonEasesACockedHammerDown_WithoutAShot()
+	{
+		Host.Reset();
+		SA s = MakeSA();
+		Cock();
+		Player.Right.Input.BYButtonPressed = true;
+		Host.RunSeconds(0.45f);
+		Player.Right.Input.BYButtonPressed = false;
+		System.IO.File.WriteAllLines("/tmp/issue6-lines.txt", Host.Lines);
+		Assert.Equal(1, Count("TriggerReset"));
+		Host.RunSeconds(0.5f);
+		Assert.Equal(1, Count("HammerHit"));
+		Assert.Equal(0f, Mathf.DeltaAngle(0f, s.Gun.Hammer.localEulerAngles.x), 3);
+		Pull();
+		Assert.Equal(0, Count("gunshot"));
+	}
+
+	[Fact]
+	public void SARevolver_APalmSweptBackOverTheHammerFansItCocked()
+	{
+		Host.Reset();
+		SA s = MakeSA();
+		Vector3 hammer = s.Gun.Hammer.position;
+		Move(Player.Left, hammer + new Vector3(0f, 0.02f, 0.06f));
+		Player.Left.transform.position = hammer + new Vector3(0f, 0.02f, 0.02f);
+		Host.RunSeconds(0.2f);
+		Assert.Equal(1, Count("Prefire"));
+		Pull();
+		Assert.Equal(1, Count("SA Revolver gunshot"));
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void SARevolver_SixCocksFireAllSixChambers_TheCylinderComesRound(bool clockwise)
+	{
+		Host.Reset();
+		SA s = MakeSA();
+		s.Gun.IsCylinderRotClockwise = clockwise;
+		for (int i = 0; i < 7; i++)
+		{
+			Cock();
+			Pull();
+		}
+		Assert.Equal(6, Count("SA Revolver gunshot"));
+		Assert.Equal(7, Count("HammerHit"));
+		Assert.Equal(clockwise ? 1 : 5, s.Gun.CurChamber);
+	}
+
+	[Theory]
+	[InlineData(false, 1)]
+	[InlineData(true, 0)]
+	public void SARevolver_DroppedOnItsHammer_FiresWithoutATransferBar(bool transferBar, int shots)
+	{
+		Host.Reset();
+		SA s = MakeSA();
+		s.Gun.HasTransferBarSafety = transferBar;
+		s.Gun.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.04f, 0.12f, 0.25f);
+		Part<BoxCollider>("Floor", null, new Vector3(0f, 0f, 0f), 1f).transform.localScale = new Vector3(4f, 0.1f, 4f);
+		Player.Release(Player.Right);
+		Host.RunSeconds(1f);
+		Assert.Equal(shots, Count("SA Revolver gunshot"));
 	}
 
 	// ---- host Revolver with RemingtonCylinderController ----

@@ -221,19 +221,123 @@ public class UnderbarrelTests
 		Pull(Player.Right, 1f);
 		Host.RunSeconds(0.5f);
 		Assert.Equal(0, Count("Shot: SMG"));
-		int[] expected = { 1, 3, 6 };
-		for (int mode = 1; mode <= 3; mode++)
+		int[] totals = { 1, 4, 10 };
+		for (int mode = 0; mode < 3; mode++)
 		{
 			Pull(Player.Right, 0f);
 			Select(Player.Right, 1);
 			Pull(Player.Right, 1f);
-			Host.RunSeconds(1f);
-			System.IO.File.WriteAllLines("/tmp/ub2.txt", Host.Lines);
-			Assert.Equal(mode < 3 ? 1 + (mode == 2 ? 3 : 0) : 10, Count("Shot: SMG"));
+			Host.RunSeconds(2f);
+			Assert.Equal(totals[mode], Count("Shot: SMG"));
 		}
 		Assert.Equal(0, mag.m_numRounds);
 		Assert.Equal(10, Count("Haptics: right hand buzz"));
 		Assert.Empty(Host.Exceptions);
-		System.IO.File.WriteAllLines("/tmp/ub2.txt", Host.Lines);
+	}
+
+	// The closed-bolt parts: a charging handle beside the bolt (10 cm travel), a dust cover hinged on X and a bolt-release
+	// paddle (a 2 cm box) on the left side.
+	static AttachableClosedBoltWeapon MakeClosedBoltGunWithParts(out AttachableClosedBoltHandle handle, out AttachableClosedBoltDustCover cover, out AttachableClosedBoltBoltRelease paddle)
+	{
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGun(false);
+		Transform root = gun.transform;
+		root.gameObject.SetActive(false);
+		handle = Add<AttachableClosedBoltHandle>("Handle", root, new Vector3(0.03f, 0.02f, 0f));
+		handle.Point_Forward = Part("HandleFore", root, new Vector3(0.03f, 0.02f, 0f));
+		handle.Point_Rear = Part("HandleRear", root, new Vector3(0.03f, 0.02f, -0.1f));
+		cover = Add<AttachableClosedBoltDustCover>("DustCover", root, new Vector3(0.02f, 0f, -0.03f));
+		cover.AudEvent_CoverOpen = new AudioEvent();
+		paddle = Add<AttachableClosedBoltBoltRelease>("Paddle", root, new Vector3(-0.03f, 0f, -0.02f));
+		paddle.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.02f, 0.02f, 0.02f);
+		root.gameObject.SetActive(true);
+		return gun;
+	}
+
+	[Fact]
+	public void ClosedBoltParts_HandleRacksTheBolt_CoverOpensWithIt_AndThePaddleReleasesTheLockedBolt()
+	{
+		Host.Reset();
+		Player.Create();
+		AttachableClosedBoltHandle handle;
+		AttachableClosedBoltDustCover cover;
+		AttachableClosedBoltBoltRelease paddle;
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGunWithParts(out handle, out cover, out paddle);
+		Player.Grab(Player.Right, gun.Attachment);
+		FVRFireArmMagazine mag = MakeMag(1, LeftPos);
+		mag.DoesFollowerStopBolt = true;
+		Player.Grab(Player.Left, mag);
+		PutAt(Player.Left, gun.MagazineMountPos.position);
+
+		// Racked: the bolt goes back with the handle, the cover pops open; let go, the bolt rides home with a round.
+		Player.Grab(Player.Left, handle);
+		Player.Left.transform.position += new Vector3(0f, 0f, -0.1f);
+		Host.Step(2);
+		Assert.Equal(AttachableClosedBolt.BoltPos.Rear, gun.Bolt.CurPos);
+		Player.Release(Player.Left);
+		Host.RunSeconds(0.2f);
+		Assert.Equal(AttachableClosedBolt.BoltPos.Forward, gun.Bolt.CurPos);
+		Assert.True(gun.Chamber.IsFull);
+		Assert.Equal(90f, cover.transform.localEulerAngles.x, 3);
+		Player.Press(Player.Left, cover);
+		Host.RunSeconds(0.2f);
+		Assert.Equal(0f, cover.transform.localEulerAngles.x, 3);
+
+		// The last round fired, the empty magazine holds the bolt back: the paddle shows it caught.
+		Pull(Player.Right, 1f);
+		Host.RunSeconds(1f);
+		Assert.Equal(1, Count("Shot: Underbarrel"));
+		Assert.True(gun.Bolt.IsBoltLocked());
+		Assert.Equal(15f, paddle.transform.localEulerAngles.z, 3);
+		Assert.Equal(90f, cover.transform.localEulerAngles.x, 3);
+
+		// The other hand slaps the paddle: the bolt goes home and the paddle shows it released.
+		Player.Left.transform.position = paddle.transform.position;
+		Host.Step();
+		Assert.False(gun.Bolt.IsBoltLocked());
+		Assert.Equal(1, Count("Sound: Underbarrel BoltRelease"));
+		Host.RunSeconds(1f);
+		Assert.Equal(AttachableClosedBolt.BoltPos.Forward, gun.Bolt.CurPos);
+		Assert.Equal(0f, paddle.transform.localEulerAngles.z, 3);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Fact]
+	public void HandleUpgrader_SwapsTheUnderbarrelsHandle_WhichThenRacksTheBoltOfTheGunItIsMountedOn()
+	{
+		Host.Reset();
+		Player.Create();
+		ClosedBoltWeapon rifle = MakeRifle<ClosedBoltWeapon>();
+		rifle.gameObject.SetActive(false);
+		rifle.Bolt = Add<ClosedBolt_X>("RifleBolt", rifle.transform, new Vector3(0f, 0.03f, 0f));
+		rifle.FChambers.Add(Add<FVRFireArmChamber>("RifleChamber", rifle.transform, Vector3.zero));
+		rifle.gameObject.SetActive(true);
+		rifle.LoadMag(MakeMag(5, RightPos));
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGun(false);
+		gun.gameObject.SetActive(false);
+		gun.Handle = Add<ClosedBoltHandle>("Handle", gun.transform, new Vector3(0.03f, 0f, 0f));
+		gun.Handle.Point_Rear = Part("HandleRear", gun.transform, new Vector3(0.03f, 0f, -0.1f));
+		gun.gameObject.SetActive(true);
+		Player.Grab(Player.Right, rifle);
+		Player.Grab(Player.Left, gun.Attachment);
+		PutAt(Player.Left, MountOf(rifle, "UnderMount").transform.position);
+
+		new GameObject("Installer").AddComponent<MeltaLia.AttachableClosedBoltHandleInstaller>();
+		Host.Step();
+		var upgraded = Assert.IsType<MeltaLia.AttachableClosedBoltHandle>(gun.Handle);
+		Assert.Same(rifle, upgraded.Weapon);
+		Assert.NotNull(upgraded.Point_Rear);
+		Assert.Single(gun.Handle.GetComponents<ClosedBoltHandle>());
+
+		Vector3 boltHome = rifle.Bolt.transform.localPosition;
+		Player.Grab(Player.Left, upgraded);
+		Player.Left.transform.position += new Vector3(0f, 0f, -0.1f);
+		Host.Step();
+		Assert.Equal(boltHome.z - 0.1f, rifle.Bolt.transform.localPosition.z, 4);
+		Player.Release(Player.Left);
+		Host.RunSeconds(0.2f);
+		Assert.Equal(boltHome.z, rifle.Bolt.transform.localPosition.z, 4);
+		Assert.True(rifle.FChambers[0].IsFull);
+		Assert.Equal(4, rifle.Magazine.m_numRounds);
+		Assert.Empty(Host.Exceptions);
 	}
 }

@@ -100,7 +100,8 @@ public class WornGearTests
 		Assert.Same(back, rig.QuickbeltSlot);
 		Near(back.transform.position, rig.transform.position);
 		Near(Vector3.one, back.HoverGeo.transform.localScale);
-		Assert.True(Count("Sound: ImpactSoft") > 0);
+		Host.Step();
+		Assert.Equal(1, Count("Sound: ImpactSoft"));
 		Near(new Vector3(0.05f, -0.1f, 0.02f), rig.contentRoot.localPosition);
 		Assert.Equal(20f, rig.contentRoot.localEulerAngles.y, 3);
 	}

@@ -8,13 +8,17 @@ namespace FistVR
 	{
 		public float MinRot;
 		public float MaxRot = 90f;
-		public FVRFoldingStockXAxis.StockPos m_curPos;
 		public enum StockPos { Closed, Mid, Open }
 
-		public override void FVRUpdate()
+		public FVRFoldingStockXAxis.StockPos m_curPos
 		{
-			base.FVRUpdate();
-			UpdatePos();
+			get
+			{
+				float angle = Mathf.DeltaAngle(0f, transform.localEulerAngles.x);
+				if (Mathf.Abs(angle - MinRot) < 1f)
+					return StockPos.Closed;
+				return Mathf.Abs(angle - MaxRot) < 1f ? StockPos.Open : StockPos.Mid;
+			}
 		}
 
 		public override void UpdateInteraction(FVRViveHand hand)
@@ -23,18 +27,6 @@ namespace FistVR
 			Vector3 toHand = transform.parent != null ? transform.parent.InverseTransformPoint(hand.Input.Pos) - transform.localPosition : hand.Input.Pos - transform.position;
 			float angle = Mathf.Atan2(-toHand.y, toHand.z) * Mathf.Rad2Deg;
 			transform.localEulerAngles = new Vector3(Mathf.Clamp(angle, Mathf.Min(MinRot, MaxRot), Mathf.Max(MinRot, MaxRot)), 0f, 0f);
-			UpdatePos();
-		}
-
-		private void UpdatePos()
-		{
-			float angle = Mathf.DeltaAngle(0f, transform.localEulerAngles.x);
-			if (Mathf.Abs(angle - MinRot) < 1f)
-				m_curPos = StockPos.Closed;
-			else if (Mathf.Abs(angle - MaxRot) < 1f)
-				m_curPos = StockPos.Open;
-			else
-				m_curPos = StockPos.Mid;
 		}
 	}
 }

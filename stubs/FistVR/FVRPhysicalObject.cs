@@ -127,7 +127,8 @@ namespace FistVR
 			float dt = Time.fixedDeltaTime;
 			transform.rotation = rot;
 			rb.angularVelocity = Vector3.zero;
-			rb.velocity = (pos - transform.position) / dt * (1f + rb.drag * dt) - (rb.useGravity ? Physics.gravity * dt : Vector3.zero);
+			rb.velocity = (pos - transform.position) / dt * (1f + rb.drag * dt);
+			if (rb.useGravity) rb.AddForce(-Physics.gravity, ForceMode.Acceleration);
 		}
 
 		// Into a slot: kinematic, parented to the slot at its pose (QBPoseOverride landing on it). Null takes it out.

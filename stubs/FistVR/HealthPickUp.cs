@@ -1,9 +1,5 @@
-// Stand-in for FistVR.HealthPickUp (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
+// Stand-in for FistVR.HealthPickUp (the host game cannot be had here): a health pickup lying in the world; only found by type.
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

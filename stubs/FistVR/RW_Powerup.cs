@@ -1,10 +1,4 @@
-// Stand-in for FistVR.RW_Powerup (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
-
+// Stand-in for FistVR.RW_Powerup (the host game cannot be had here): a power-up item (a physical object); only found by type.
 namespace FistVR
 {
 	public class RW_Powerup : FVRPhysicalObject

@@ -9,17 +9,21 @@ namespace OpenScripts2
 	{
 		public Vector3 ClosedPosition;
 		public Vector3 OpenPosition;
-		public MovableObjectPart.State_X State;
-		public bool IsClosed;
-		public bool IsOpen;
+		public bool IsClosed { get { return State == State_X.Closed; } }
+		public bool IsOpen { get { return State == State_X.Open; } }
+
+		public MovableObjectPart.State_X State
+		{
+			get
+			{
+				if (Vector3.Distance(transform.localPosition, ClosedPosition) < 0.001f)
+					return State_X.Closed;
+				return Vector3.Distance(transform.localPosition, OpenPosition) < 0.001f ? State_X.Open : State_X.Mid;
+			}
+		}
+
 		public enum State_X { Closed, Mid, Open }
 		private Vector3 m_grabOffset;
-
-		public override void FVRUpdate()
-		{
-			base.FVRUpdate();
-			UpdateState();
-		}
 
 		public override void BeginInteraction(FVRViveHand hand)
 		{
@@ -35,16 +39,6 @@ namespace OpenScripts2
 			Vector3 axis = OpenPosition - ClosedPosition;
 			float t = axis.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(local - ClosedPosition, axis) / axis.sqrMagnitude) : 0f;
 			transform.localPosition = ClosedPosition + axis * t;
-			UpdateState();
-		}
-
-		private void UpdateState()
-		{
-			float toClosed = Vector3.Distance(transform.localPosition, ClosedPosition);
-			float toOpen = Vector3.Distance(transform.localPosition, OpenPosition);
-			State = toClosed < 0.001f ? State_X.Closed : toOpen < 0.001f ? State_X.Open : State_X.Mid;
-			IsClosed = State == State_X.Closed;
-			IsOpen = State == State_X.Open;
 		}
 	}
 }
