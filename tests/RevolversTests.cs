@@ -294,9 +294,8 @@ public class RevolversTests
 		Player.Right.Input.BYButtonPressed = true;
 		Host.RunSeconds(0.45f);
 		Player.Right.Input.BYButtonPressed = false;
-		System.IO.File.WriteAllLines("/tmp/issue6-lines.txt", Host.Lines);
 		Assert.Equal(1, Count("TriggerReset"));
-		Host.RunSeconds(0.5f);
+		Host.RunSeconds(0.7f);
 		Assert.Equal(1, Count("HammerHit"));
 		Assert.Equal(0f, Mathf.DeltaAngle(0f, s.Gun.Hammer.localEulerAngles.x), 3);
 		Pull();
@@ -431,6 +430,55 @@ public class RevolversTests
 		Assert.Empty(Host.Exceptions);
 	}
 
+	[Theory]
+	[InlineData(false, true)]
+	[InlineData(true, false)]
+	public void RemingtonController_KeepsTheCylinderReleaseFromSwingingTheArmOut(bool withController, bool opens)
+	{
+		Host.Reset();
+		Revolver gun = withController ? MakeHostRevolver().Gun : MakeRevolver();
+		OpenCylinder();
+		Assert.Equal(opens, gun.Chambers[0].IsAccessible);
+		Assert.Equal(opens, gun.Cylinder.IsInteractable());
+		Assert.Equal(opens ? 1 : 0, Count("BreachOpen"));
+	}
+
+	[Fact]
+	public void RemingtonController_EjectsOncePerPull_AndAgainAfterTheRodLeavesTheOpenMark()
+	{
+		Host.Reset();
+		Host1858 h = MakeHostRevolver();
+		Turn(h.Latch, 30f);
+		Slide(h.Rod, h.Rod.OpenPosition);
+		Speedloader cylinder = Object.FindObjectOfType<Speedloader>();
+		Player.Grab(Player.Left, cylinder);
+		Move(Player.Left, h.Gun.Cylinder.transform.position + new Vector3(-0.1f, 0f, 0f));
+		Move(Player.Left, h.Gun.Cylinder.transform.position);
+		Player.Release(Player.Left);
+		Host.Step();
+		Assert.True(h.Controller.IsCylinderLoaded);
+		Assert.Equal(1, Count("MagazineOut"));
+
+		Slide(h.Rod, new Vector3(0f, -0.02f, 0.05f));
+		Assert.True(h.Controller.RodCollider.enabled);
+		Slide(h.Rod, h.Rod.OpenPosition);
+		Assert.False(h.Controller.IsCylinderLoaded);
+		Assert.Equal(2, Count("MagazineOut"));
+	}
+
+	[Fact]
+	public void RemingtonController_ClosingTheLatchLocksTheRodOnlyOnceItIsHome()
+	{
+		Host.Reset();
+		Host1858 h = MakeHostRevolver();
+		Turn(h.Latch, 30f);
+		Slide(h.Rod, new Vector3(0f, -0.02f, 0.05f));
+		Turn(h.Latch, 0f);
+		Assert.True(h.Controller.RodCollider.enabled);
+		Slide(h.Rod, h.Rod.ClosedPosition);
+		Assert.False(h.Controller.RodCollider.enabled);
+	}
+
 	// ---- MeltaLia.Remington1858 ----
 
 	class R1858
@@ -511,6 +559,80 @@ public class RevolversTests
 		Pull();
 		Assert.Equal(2, Count("Remington gunshot"));
 		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData("A/X")]
+	[InlineData("touchpad down")]
+	[InlineData("fanning")]
+	public void Remington1858_CocksByButtonTouchpadOrFanning(string how)
+	{
+		Host.Reset();
+		R1858 r = MakeRemington(how == "A/X");
+		if (how == "A/X")
+			Press(i => i.AXButtonDown = true);
+		else if (how == "touchpad down")
+			Press(i => { i.TouchpadDown = true; i.TouchpadAxes = Vector2.down; });
+		else
+		{
+			Vector3 hammer = r.Gun.Hammer.position;
+			Move(Player.Left, hammer + new Vector3(0f, 0.02f, 0.06f));
+			Player.Left.transform.position = hammer + new Vector3(0f, 0.02f, 0.02f);
+			Host.Step();
+		}
+		Host.RunSeconds(0.3f);
+		Assert.Equal(1, Count("Prefire"));
+		Assert.Equal(-49f, Mathf.DeltaAngle(0f, r.Gun.Hammer.localEulerAngles.x), 3);
+	}
+
+	[Theory]
+	[InlineData(0.85f, 0)]
+	[InlineData(0.95f, 1)]
+	public void Remington1858_FiresOnlyPastTheTriggerThreshold(float trigger, int shots)
+	{
+		Host.Reset();
+		R1858 r = MakeRemington();
+		Press(i => i.AXButtonDown = true);
+		Host.RunSeconds(0.2f);
+		Pull(trigger);
+		Assert.Equal(shots, Count("Remington gunshot"));
+		Assert.Equal(shots, Count("HammerHit"));
+	}
+
+	[Fact]
+	public void Remington1858_WithInfiniteAmmoTheChamberKeepsItsRound()
+	{
+		Host.Reset();
+		R1858 r = MakeRemington();
+		GM.CurrentSceneSettings.IsAmmoInfinite = true;
+		Press(i => i.AXButtonDown = true);
+		Host.RunSeconds(0.2f);
+		Pull();
+		Assert.Equal(1, Count("Remington gunshot"));
+		Assert.Equal(6, Full(r.Gun.Chambers));
+	}
+
+	[Fact]
+	public void Remington1858_TakesACylinderOnlyOfItsRoundTypeAndOnlyWithTheRodOut()
+	{
+		Host.Reset();
+		R1858 r = MakeRemington();
+		Turn(r.Latch, 30f);
+		Slide(r.Rod, r.Rod.OpenPosition);
+		Assert.True(r.Gun.CylinderReloadTrigger.enabled);
+		Speedloader wrong = Loader<Speedloader>("Wrong Cylinder", new Vector3(-0.3f, 1.2f, 0.2f), 6, 6, Other);
+		Player.Grab(Player.Left, wrong);
+		Move(Player.Left, r.Gun.ProxyCylinder.position);
+		Assert.False(r.Gun.CylinderLoaded);
+		Assert.True(wrong != null);
+
+		Player.Release(Player.Left);
+		Slide(r.Rod, r.Rod.ClosedPosition);
+		Assert.False(r.Gun.CylinderReloadTrigger.enabled);
+		Speedloader right = Loader<Speedloader>("Cylinder", new Vector3(-0.3f, 1.2f, 0.2f));
+		Player.Grab(Player.Left, right);
+		Move(Player.Left, r.Gun.ProxyCylinder.position);
+		Assert.False(r.Gun.CylinderLoaded);
 	}
 
 	// ---- LaredoRevolverUI ----

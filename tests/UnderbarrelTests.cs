@@ -291,10 +291,12 @@ public class UnderbarrelTests
 		Assert.Equal(90f, cover.transform.localEulerAngles.x, 3);
 
 		// The other hand slaps the paddle: the bolt goes home and the paddle shows it released.
+		Host.Lines.Clear();
 		Player.Left.transform.position = paddle.transform.position;
 		Host.Step();
 		Assert.False(gun.Bolt.IsBoltLocked());
 		Assert.Equal(1, Count("Sound: Underbarrel BoltRelease"));
+		Assert.Equal(1, Count("Haptics: left hand buzz"));
 		Host.RunSeconds(1f);
 		Assert.Equal(AttachableClosedBolt.BoltPos.Forward, gun.Bolt.CurPos);
 		Assert.Equal(0f, paddle.transform.localEulerAngles.z, 3);
@@ -338,6 +340,126 @@ public class UnderbarrelTests
 		Assert.Equal(boltHome.z, rifle.Bolt.transform.localPosition.z, 4);
 		Assert.True(rifle.FChambers[0].IsFull);
 		Assert.Equal(4, rifle.Magazine.m_numRounds);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	// A 40 mm launcher: the tube slides 10 cm forward from 5 cm ahead of the body; one grip for standalone use, one for
+	// use on a rifle.
+	static AdvanceM203 MakeM203()
+	{
+		GameObject root = Root("M203", RightPos);
+		AttachableFirearmPhysicalObject body = root.AddComponent<AttachableFirearmPhysicalObject>();
+		AdvanceM203 m203 = root.AddComponent<AdvanceM203>();
+		m203.Attachment = body;
+		m203.Chamber = Add<FVRFireArmChamber>("Chamber", root.transform, Vector3.zero);
+		m203.MuzzlePos = Part("Muzzle", root.transform, new Vector3(0f, 0f, 0.3f));
+		m203.Point_Rearward = Part("TubeRear", root.transform, new Vector3(0f, -0.03f, 0.05f));
+		m203.Point_Forward = Part("TubeFore", root.transform, new Vector3(0f, -0.03f, 0.15f));
+		m203.VisualTube = Part("Tube", root.transform, new Vector3(0f, 0f, 0.05f));
+		m203.AltGripFore = Add<AdvanceM203_AltGrip>("AltGrip", root.transform, new Vector3(0f, -0.03f, 0.05f));
+		m203.SliderFore = Add<AdvanceM203_Fore>("Slider", root.transform, new Vector3(0f, -0.03f, 0.05f));
+		root.SetActive(true);
+		m203.Chamber.Autochamber(FireArmRoundClass.None);
+		return m203;
+	}
+
+	static void Slide(FVRViveHand hand, float dz, bool releaseLatch = false)
+	{
+		hand.Input.TriggerPressed = releaseLatch;
+		Host.Step();
+		hand.transform.position += new Vector3(0f, 0f, dz);
+		Host.Step();
+		hand.Input.TriggerPressed = false;
+		Host.Step();
+	}
+
+	[Fact]
+	public void M203_TubeOpensEjectsAndLatchesShut_AndFiresOnlyClosed()
+	{
+		Host.Reset();
+		Player.Create();
+		AdvanceM203 m203 = MakeM203();
+		Player.Grab(Player.Right, m203.Attachment);
+		Player.Grab(Player.Left, m203.AltGripFore);
+
+		// Latched: the tube rattles and stays; with the latch let go it opens, then throws the shell out.
+		Slide(Player.Left, 0.05f);
+		Assert.Equal(M203_Fore.ForePos.Rear, m203.AltGripFore.CurPos);
+		Assert.Equal(1, Count("Sound: M203 LatchRattle_X"));
+		Slide(Player.Left, 0.05f, true);
+		Assert.Equal(M203_Fore.ForePos.Mid, m203.AltGripFore.CurPos);
+		Assert.True(m203.Chamber.IsAccessible);
+		Assert.Equal(1, Count("Sound: M203 BreachOpen"));
+		Assert.Equal(0.1f, m203.VisualTube.localPosition.z, 4);
+		Slide(Player.Left, 0.05f);
+		Assert.Equal(M203_Fore.ForePos.Forward, m203.AltGripFore.CurPos);
+		Assert.False(m203.Chamber.IsFull);
+		Assert.Equal(1, Count("Sound: M203 ShellEject_X"));
+
+		// A fresh shell, the tube back: it closes and the latch holds it.
+		m203.Chamber.Autochamber(FireArmRoundClass.None);
+		Pull(Player.Right, 1f);
+		Assert.Equal(0, Count("Shot: M203"));
+		Pull(Player.Right, 0f);
+		Slide(Player.Left, -0.1f);
+		Assert.Equal(1, Count("Sound: M203 BreachClose"));
+		Assert.False(m203.Chamber.IsAccessible);
+		Slide(Player.Left, 0.05f);
+		Assert.Equal(M203_Fore.ForePos.Rear, m203.AltGripFore.CurPos);
+
+		Host.Lines.Clear();
+		Pull(Player.Right, 1f);
+		Assert.Equal(1, Count("Shot: M203 fires"));
+		Assert.Equal(1, Count("Effect: M203 muzzle smoke"));
+		Assert.Equal(1, Count("Recoil: M203"));
+		Assert.Equal(1, Count("Haptics: right hand buzz"));
+		Assert.Equal(1, Count("Haptics: left hand buzz"));
+		Assert.Equal(1, Count("Sound: M203 gunshot"));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Fact]
+	public void M203_MountingAndRemovingSwapTheGrips_CarryingTheTubeAcross_AndAMountedShotGoesThroughTheRifle()
+	{
+		Host.Reset();
+		Player.Create();
+		AdvanceM203 m203 = MakeM203();
+		FVRFireArm rifle = MakeRifle<FVRFireArm>();
+		rifle.transform.position = LeftPos;
+		Player.Grab(Player.Right, m203.Attachment);
+		Player.Grab(Player.Left, m203.AltGripFore);
+		Slide(Player.Left, 0.05f, true);
+		Player.Release(Player.Left);
+		Player.Grab(Player.Left, rifle);
+		PutAt(Player.Right, MountOf(rifle, "UnderMount").transform.position);
+		Assert.NotNull(m203.Attachment.curMount);
+		Assert.False(m203.AltGripFore.gameObject.activeSelf);
+		Assert.True(m203.SliderFore.gameObject.activeSelf);
+		Assert.Equal(M203_Fore.ForePos.Mid, m203.SliderFore.CurPos);
+		Assert.Equal(0.1f, m203.SliderFore.CurrentZ, 4);
+
+		// Closed with the mounted grip, then fired from the launcher held on the rifle.
+		Player.Grab(Player.Right, m203.SliderFore);
+		Slide(Player.Right, -0.05f);
+		Assert.Equal(M203_Fore.ForePos.Rear, m203.SliderFore.CurPos);
+		Player.Grab(Player.Right, m203.Attachment);
+		Host.Step();
+		Host.Lines.Clear();
+		Pull(Player.Right, 1f);
+		Assert.Equal(1, Count("Shot: M203 fires None"));
+		Assert.Equal(1, Count("for Rifle"));
+		Assert.Equal(1, Count("Recoil: Rifle"));
+		Assert.Equal(1, Count("AI: hears"));
+		Assert.Equal(1, Count("Haptics: left hand buzz"));
+
+		// Pulled off the rifle: the standalone grip comes back where the tube is.
+		Pull(Player.Right, 0f);
+		Player.Right.transform.position += new Vector3(0.2f, 0f, 0f);
+		Host.Step(2);
+		Assert.Null(m203.Attachment.curMount);
+		Assert.True(m203.AltGripFore.gameObject.activeSelf);
+		Assert.False(m203.SliderFore.gameObject.activeSelf);
+		Assert.Equal(M203_Fore.ForePos.Rear, m203.AltGripFore.CurPos);
 		Assert.Empty(Host.Exceptions);
 	}
 }

@@ -115,6 +115,8 @@ namespace MeltaLia
 
                 foreach (System.Reflection.FieldInfo field in fields)
                 {
+                    // Awake (run by AddComponent) already pointed Weapon at the parent gun; keep it.
+                    if (field.Name == "Weapon" && newHandle.Weapon != null) continue;
                     try
                     {
                         object val = field.GetValue(existingHandle);

@@ -3,6 +3,7 @@ using UnityEngine;
 
 namespace FistVR
 {
+	[System.Serializable]
 	public class AudioEvent
 	{
 		public Vector2 PitchRange = new Vector2(1f, 1f);
