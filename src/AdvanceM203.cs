@@ -259,10 +259,10 @@ public class AdvanceM203 : AttachableFirearm
             }
 
             AltGripFore.gameObject.SetActive(false);
-            // SyncState runs before SetActive, so the grip is already at the copied Z when it
-            // turns on.
-            SliderFore.SyncState(AltGripFore.CurrentZ, AltGripFore.CurPos);
+            // SetActive runs before SyncState: a grip first turned on here runs its Awake, which
+            // puts it at Rear, so the copied Z must come after.
             SliderFore.gameObject.SetActive(true);
+            SliderFore.SyncState(AltGripFore.CurrentZ, AltGripFore.CurPos);
         }
         // Transition: Mounted -> Standalone
         else if (!mountedNow && m_isMounted)
@@ -276,8 +276,8 @@ public class AdvanceM203 : AttachableFirearm
             }
 
             SliderFore.gameObject.SetActive(false);
-            AltGripFore.SyncState(SliderFore.CurrentZ, SliderFore.CurPos);
             AltGripFore.gameObject.SetActive(true);
+            AltGripFore.SyncState(SliderFore.CurrentZ, SliderFore.CurPos);
         }
     }
 

@@ -135,10 +135,11 @@ public class Shortbow : FVRFireArm
         m_loadedArrow = obj.GetComponent<Arrow>();
         m_isArrowLoaded = (m_loadedArrow != null);
 
-        // Keep the arrow kinematic while drawing
+        // Keep the arrow kinematic while drawing, and its palmed arrows on it when the string is let go
         if (m_isArrowLoaded && m_loadedArrow.RootRigidbody != null)
         {
             m_loadedArrow.RootRigidbody.isKinematic = true;
+            m_loadedArrow.SetProxyDump(false);
         }
 
         // Ignore collisions between this bow and the slung object's colliders

@@ -72,7 +72,7 @@ public class BowsTests
 	static void Nock(Shortbow bow, FVRPhysicalObject obj, float tail = 0.35f)
 	{
 		Player.Grab(Player.Left, bow);
-		Player.Grab(Player.Right, obj);
+		if (obj.m_hand != Player.Right) Player.Grab(Player.Right, obj);
 		Player.Right.transform.position = bow.Basket.position + new Vector3(0f, 0f, tail);
 		Host.Step(2);
 	}
@@ -389,5 +389,115 @@ public class BowsTests
 			Assert.Equal(0, a.PalmedCount);
 		}
 		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void Arrow_PalmAndDropByTouchpadOrStreamlinedButtons(bool streamlined)
+	{
+		Host.Reset();
+		Player.Create();
+		FVRViveHand right = Player.Right;
+		right.IsInStreamlinedMode = streamlined;
+		Arrow arrow = NewArrow(right.transform.position);
+		Player.Grab(right, arrow);
+		LooseArrow(right.transform.position + new Vector3(0.1f, 0f, 0f));
+		Host.Step(11);
+		if (streamlined) right.Input.AXButtonDown = true;
+		else Swipe(right, -1f);
+		Host.Step();
+		Assert.Equal(1, arrow.PalmedCount);
+		if (streamlined) right.Input.BYButtonDown = true;
+		else Swipe(right, 1f);
+		Host.Step();
+		Assert.Equal(0, arrow.PalmedCount);
+		Assert.Equal(2, Object.FindObjectsOfType<Arrow>().Length);
+	}
+
+	[Fact]
+	public void Arrow_PalmingWaitsOutTheGrabCooldown()
+	{
+		Host.Reset();
+		Player.Create();
+		FVRViveHand right = Player.Right;
+		Arrow arrow = NewArrow(right.transform.position);
+		Player.Grab(right, arrow);
+		LooseArrow(right.transform.position + new Vector3(0.1f, 0f, 0f));
+		Host.Step(5);
+		Swipe(right, -1f);
+		Assert.Equal(0, arrow.PalmedCount);
+		Swipe(right, -1f);
+		Assert.Equal(1, arrow.PalmedCount);
+	}
+
+	static Arrow HoldWithPalmed(int palmed)
+	{
+		FVRViveHand right = Player.Right;
+		Arrow arrow = NewArrow(right.transform.position);
+		Player.Grab(right, arrow);
+		Host.Step(11);
+		for (int i = 0; i < palmed; i++)
+		{
+			LooseArrow(right.transform.position + new Vector3(0.1f, 0f, 0f));
+			Swipe(right, -1f);
+		}
+		Assert.Equal(palmed, arrow.PalmedCount);
+		return arrow;
+	}
+
+	[Fact]
+	public void Shortbow_MultishotFansThePalmedArrowsOutTogether()
+	{
+		Host.Reset();
+		Player.Create();
+		Arrow arrow = HoldWithPalmed(2);
+		Shortbow bow = MakeBow();
+		Shoot(bow, arrow);
+		Arrow[] flying = System.Array.FindAll(Object.FindObjectsOfType<Arrow>(), a => a.IsFlying);
+		Assert.Equal(3, flying.Length);
+		var angles = new List<float>();
+		foreach (Arrow a in flying)
+		{
+			Vector3 v = a.RootRigidbody.velocity;
+			Assert.InRange(v.magnitude, 54f, 55f);
+			angles.Add(Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg);
+			Assert.Equal(0, a.PalmedCount);
+		}
+		angles.Sort();
+		Assert.InRange(angles[0], -3.6f, -3.4f);
+		Assert.InRange(angles[1], -0.1f, 0.1f);
+		Assert.InRange(angles[2], 3.4f, 3.6f);
+		Assert.Null(Player.Right.CurrentInteractable);
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void Shortbow_SingleShot_HandsTheNextPalmedArrowToAGrippingHand(bool gripping)
+	{
+		Host.Reset();
+		Player.Create();
+		Arrow arrow = HoldWithPalmed(2);
+		Shortbow bow = MakeBow();
+		bow.MultishotPalmedArrows = false;
+		Nock(bow, arrow);
+		Draw(bow, 0.65f);
+		Player.Right.Input.IsGrabbing = gripping;
+		Player.Release(Player.Right);
+		Host.Step();
+		Assert.True(arrow.IsFlying);
+		Arrow next = Player.Right.CurrentInteractable as Arrow;
+		if (!gripping)
+		{
+			Assert.Null(next);
+			return;
+		}
+		Assert.NotNull(next);
+		Assert.Equal(0, arrow.PalmedCount);
+		Assert.NotSame(arrow, next);
+		Assert.Same(Player.Right, next.m_hand);
+		Assert.False(next.IsFlying);
+		Assert.Equal(1, next.PalmedCount);
 	}
 }

@@ -72,11 +72,11 @@ public class RevolversTests
 		return latch;
 	}
 
-	static MovableObjectPart Rod(Transform gun, Vector3 home, Vector3 pulled)
+	static MovableObjectPart Rod(Transform gun, Vector3 closed, Vector3 open, bool startOpen = false)
 	{
-		MovableObjectPart rod = Part<MovableObjectPart>("Rod", gun, home);
-		rod.OpenPosition = pulled;
-		rod.ClosedPosition = home;
+		MovableObjectPart rod = Part<MovableObjectPart>("Rod", gun, startOpen ? open : closed);
+		rod.ClosedPosition = closed;
+		rod.OpenPosition = open;
 		return rod;
 	}
 
@@ -145,11 +145,10 @@ public class RevolversTests
 	}
 
 	// Rod home is its rearward end (the part's Open state); pulled forward it is Closed. The latch opens at 75 degrees.
-	static SA MakeSA(bool streamlined = true)
+	static SA MakeSA()
 	{
-		FVRPlayerBody player = Player.Create();
-		Player.Right.IsInStreamlinedMode = streamlined;
-		Player.Left.IsInStreamlinedMode = streamlined;
+		Player.Create();
+		Player.Right.IsInStreamlinedMode = true;
 		var go = new GameObject("SA Revolver");
 		go.SetActive(false);
 		go.transform.position = Player.Right.transform.position;
@@ -163,9 +162,7 @@ public class RevolversTests
 		gun.ProxyCylinder = Child("Cylinder", go.transform, new Vector3(0f, 0f, 0.02f));
 		var s = new SA { Gun = gun, Latch = Latch(go.transform, 75f) };
 		gun.CylinderLatch = s.Latch.transform;
-		s.Rod = Rod(go.transform, new Vector3(0f, -0.02f, 0.05f), new Vector3(0f, -0.02f, 0.05f));
-		s.Rod.OpenPosition = new Vector3(0f, -0.02f, 0.05f);
-		s.Rod.ClosedPosition = new Vector3(0f, -0.02f, 0.09f);
+		s.Rod = Rod(go.transform, new Vector3(0f, -0.02f, 0.09f), new Vector3(0f, -0.02f, 0.05f), true);
 		gun.EjectorRod = s.Rod.transform;
 		RevolvingShotgunTrigger well = Part<RevolvingShotgunTrigger>("Reload Well", go.transform, new Vector3(0.1f, 0f, 0.02f), 0.04f, true);
 		well.tag = "FVRFireArmReloadTriggerWell";
@@ -184,8 +181,7 @@ public class RevolversTests
 		SA s = MakeSA();
 		SARevolverWithCylinderChange gun = s.Gun;
 
-		Press(i => i.AXButtonDown = true);
-		Host.RunSeconds(0.3f);
+		Cock();
 		Pull();
 		Assert.Equal(1, Count("SA Revolver gunshot"));
 		Assert.False(gun.Chambers[1].IsFull);
@@ -198,8 +194,7 @@ public class RevolversTests
 		Assert.True(s.Well.gameObject.activeSelf);
 		Host.RunSeconds(0.5f);
 
-		Player.Right.transform.rotation = Quaternion.Euler(0f, 0f, 40f);
-		Host.Step();
+		Flick();
 		Assert.False(gun.CylinderLoaded);
 		Assert.Equal(0, Full(gun.Chambers));
 		Speedloader old = Object.FindObjectOfType<Speedloader>();
@@ -215,8 +210,7 @@ public class RevolversTests
 
 		Slide(s.Rod, s.Rod.OpenPosition);
 		Turn(s.Latch, 0f);
-		Press(i => i.AXButtonDown = true);
-		Host.RunSeconds(0.3f);
+		Cock();
 		Pull();
 		Assert.Equal(2, Count("SA Revolver gunshot"));
 		Assert.Equal(5, Full(gun.Chambers));
@@ -437,7 +431,7 @@ public class RevolversTests
 	{
 		Host.Reset();
 		Revolver gun = withController ? MakeHostRevolver().Gun : MakeRevolver();
-		OpenCylinder();
+		CylinderRelease();
 		Assert.Equal(opens, gun.Chambers[0].IsAccessible);
 		Assert.Equal(opens, gun.Cylinder.IsInteractable());
 		Assert.Equal(opens ? 1 : 0, Count("BreachOpen"));
@@ -712,6 +706,84 @@ public class RevolversTests
 		Assert.Empty(Host.Exceptions);
 	}
 
+	[Theory]
+	[InlineData(0, "6")]
+	[InlineData(2, "4")]
+	[InlineData(6, "0")]
+	public void LaredoUI_MaterialSwapCounterShowsTheMaterialForTheRoundsLeft(int shots, string rounds)
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver();
+		LaredoRevolverUI ui = MakeUI(gun);
+		ui.useMaterialSwapForRounds = true;
+		for (int i = 0; i <= 6; i++)
+			ui.roundsMaterials.Add(Mat(i.ToString()));
+		for (int i = 0; i < shots; i++)
+			Pull();
+		Host.Step();
+		Assert.Equal(rounds, ui.roundsDisplayRenderer.sharedMaterial.name);
+	}
+
+	[Fact]
+	public void LaredoUI_PadsTheCounter_NamesSingleAction_AndHidesMeshesWhileEmpty()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver(false);
+		LaredoRevolverUI ui = MakeUI(gun);
+		ui.AddMinCharLength = true;
+		ui.MinCharLength = 2;
+		ui.fireModeImage = Shown<Image>("Mode Icon", gun.transform);
+		ui.fireModeSprites = new[] { new Sprite { name = "safe" }, new Sprite { name = "single" } };
+		GameObject cylinderMesh = Child("Cylinder Mesh", gun.transform, Vector3.zero).gameObject;
+		ui.meshesToHideWhenEmpty.Add(cylinderMesh);
+		Host.Step();
+		Assert.Equal("00", ui.UItext.text);
+		Assert.Equal("06", ui.MaxAmmoText.text);
+		Assert.Equal("Single", ui.fireModeText.text);
+		Assert.Equal("single", ui.fireModeImage.sprite.name);
+		Assert.False(cylinderMesh.activeSelf);
+		Assert.Equal("", ui.ammoTypeText.text);
+
+		gun.Chambers[0].Autochamber(Lead);
+		Host.Step();
+		Assert.Equal("01", ui.UItext.text);
+		Assert.True(cylinderMesh.activeSelf);
+		Assert.Equal("36 2", ui.ammoTypeText.text);
+	}
+
+	[Fact]
+	public void LaredoUI_WithTheWarningOff_PlaysNothingAndDoesNotBlink()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver();
+		LaredoRevolverUI ui = MakeUI(gun);
+		ui.enableLowAmmoWarning = false;
+		ui.enableLowAmmoBlink = true;
+		for (int i = 0; i < 6; i++)
+			Pull();
+		Host.RunSeconds(0.5f);
+		Assert.Equal(0, Count("plays"));
+		Assert.True(ui.UItext.enabled);
+	}
+
+	[Fact]
+	public void LaredoUI_BlinksTheAmmoTextWhileLow()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver();
+		LaredoRevolverUI ui = MakeUI(gun);
+		ui.enableLowAmmoBlink = true;
+		for (int i = 0; i < 5; i++)
+			Pull();
+		var seen = new HashSet<bool>();
+		for (int i = 0; i < 13; i++)
+		{
+			Host.Step();
+			seen.Add(ui.UItext.enabled);
+		}
+		Assert.Equal(2, seen.Count);
+	}
+
 	// ---- RealisticSpeedloader ----
 
 	static RealisticSpeedloader Speedloader(RealisticSpeedloader.LoadingMode mode, int loaded = 6)
@@ -722,7 +794,7 @@ public class RevolversTests
 		return loader;
 	}
 
-	static void OpenCylinder()
+	static void CylinderRelease()
 	{
 		Press(i => i.BYButtonDown = true);
 		Host.Step();
@@ -736,7 +808,7 @@ public class RevolversTests
 		Host.Reset();
 		Revolver gun = MakeRevolver(false);
 		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.InstantVanilla);
-		OpenCylinder();
+		CylinderRelease();
 		Assert.Equal(1, Count("Revolver BreachOpen"));
 
 		Move(Player.Left, gun.Cylinder.transform.position);
@@ -745,7 +817,7 @@ public class RevolversTests
 		Assert.Equal(1, Count("Revolver MagazineIn"));
 		Assert.Contains("Haptics: left hand buzz", Host.Lines);
 
-		OpenCylinder();
+		CylinderRelease();
 		Pull();
 		Assert.Equal(1, Count("Revolver gunshot"));
 		Assert.Empty(Host.Exceptions);
@@ -758,7 +830,7 @@ public class RevolversTests
 		Revolver gun = MakeRevolver(false);
 		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.RealisticGuidance);
 		loader.ProfileOverride = new SpeedloaderProfile_X { MagazineEjectRound = new AudioEvent() };
-		OpenCylinder();
+		CylinderRelease();
 		Vector3 face = gun.Cylinder.transform.position;
 		Vector3 axis = gun.Cylinder.transform.forward;
 
@@ -781,10 +853,8 @@ public class RevolversTests
 		Assert.Empty(Host.Exceptions);
 	}
 
-	[Fact]
-	public void RealisticSpeedloader_LoadsARevolvingShotgunsReloadWell_AndIsUsedUp()
+	static RevolvingShotgunTrigger MakeShotgun()
 	{
-		Host.Reset();
 		Player.Create();
 		var go = new GameObject("Shotgun");
 		RevolvingShotgun gun = go.AddComponent<RevolvingShotgun>();
@@ -796,6 +866,15 @@ public class RevolversTests
 		well.tag = "FVRFireArmReloadTriggerWell";
 		well.Shotgun = gun;
 		Player.Grab(Player.Right, gun);
+		return well;
+	}
+
+	[Fact]
+	public void RealisticSpeedloader_LoadsARevolvingShotgunsReloadWell_AndIsUsedUp()
+	{
+		Host.Reset();
+		RevolvingShotgunTrigger well = MakeShotgun();
+		RevolvingShotgun gun = well.Shotgun;
 		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.InstantVanilla, 4);
 
 		Move(Player.Left, well.transform.position);
@@ -805,5 +884,145 @@ public class RevolversTests
 		Assert.Null(Player.Left.CurrentInteractable);
 		Assert.Equal(1, Count("Shotgun MagazineIn"));
 		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData("speedloader type")]
+	[InlineData("cylinder in")]
+	[InlineData("eject delay")]
+	[InlineData("not the reload well")]
+	public void RealisticSpeedloader_ARevolvingShotgunRefusesIt(string why)
+	{
+		Host.Reset();
+		RevolvingShotgunTrigger well = MakeShotgun();
+		RevolvingShotgun gun = well.Shotgun;
+		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.InstantVanilla);
+		if (why == "speedloader type")
+			loader.SLType = (Speedloader.SpeedLoaderType_X)1;
+		else if (why == "cylinder in")
+			gun.CylinderLoaded = true;
+		else if (why == "eject delay")
+			gun.EjectDelay = 5f;
+		else
+			well.tag = "Untagged";
+
+		Move(Player.Left, well.transform.position);
+		Assert.True(loader != null);
+		Assert.Equal(6, Loaded(loader));
+		Assert.Equal(0, Count("MagazineIn"));
+	}
+
+	[Theory]
+	[InlineData(RealisticSpeedloader.LoadingMode.InstantVanilla)]
+	[InlineData(RealisticSpeedloader.LoadingMode.RealisticGuidance)]
+	public void RealisticSpeedloader_ACylinderWithAnyRoundInOnlyClicks(RealisticSpeedloader.LoadingMode mode)
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver();
+		gun.Chambers[0].Fire();
+		for (int i = 1; i < 6; i++)
+			gun.Chambers[i].Unload();
+		RealisticSpeedloader loader = Speedloader(mode);
+		CylinderRelease();
+		Move(Player.Left, gun.Cylinder.transform.position);
+		Assert.Equal(1, Count("Revolver BoltRelease"));
+		Assert.Contains("Haptics: left hand buzz", Host.Lines);
+		Assert.Equal(6, Loaded(loader));
+		Assert.Equal(0, Count("HandleForward"));
+	}
+
+	[Fact]
+	public void RealisticSpeedloader_Instant_LoadsOnceTheSpentCasingsAreTippedOut()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver();
+		for (int i = 0; i < 6; i++)
+			Pull();
+		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.InstantVanilla);
+		CylinderRelease();
+		Move(Player.Left, gun.Cylinder.transform.position);
+		Assert.Equal(1, Count("Revolver BoltRelease"));
+		Move(Player.Left, gun.Cylinder.transform.position + Vector3.left * 0.1f);
+
+		Player.Right.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
+		Host.Step(2);
+		Assert.Equal(6, System.Array.FindAll(Object.FindObjectsOfType<FVRFireArmRound>(), r => r.IsSpent).Length);
+		Assert.Equal(0, gun.Chambers.Length - System.Array.FindAll(gun.Chambers, c => !c.IsFull).Length);
+		Move(Player.Left, gun.Cylinder.transform.position);
+		Assert.Equal(6, Full(gun.Chambers));
+		Assert.Equal(0, Loaded(loader));
+	}
+
+	// Guided: the loader caught on the rail of the open cylinder and pushed in until it is seated.
+	static RealisticSpeedloader Seated(Revolver gun, RealisticSpeedloader.ReleaseStyle style)
+	{
+		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.RealisticGuidance);
+		loader.MechanicalReleaseStyle = style;
+		CylinderRelease();
+		Vector3 face = gun.Cylinder.transform.position;
+		Vector3 axis = gun.Cylinder.transform.forward;
+		Move(Player.Left, face - axis * 0.1f);
+		Move(Player.Left, face - axis * 0.02f);
+		Move(Player.Left, face + axis * 0.04f);
+		return loader;
+	}
+
+	[Theory]
+	[InlineData(RealisticSpeedloader.ReleaseStyle.TwistToRelease, "twist 30", true)]
+	[InlineData(RealisticSpeedloader.ReleaseStyle.TwistToRelease, "twist 15", false)]
+	[InlineData(RealisticSpeedloader.ReleaseStyle.TwistToRelease, "touchpad", true)]
+	[InlineData(RealisticSpeedloader.ReleaseStyle.PushToRelease, "push 1 m/s", true)]
+	[InlineData(RealisticSpeedloader.ReleaseStyle.PushToRelease, "push 0.5 m/s", false)]
+	public void RealisticSpeedloader_Guided_ReleasesByItsStyle(RealisticSpeedloader.ReleaseStyle style, string action, bool releases)
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver(false);
+		RealisticSpeedloader loader = Seated(gun, style);
+		Transform hand = Player.Left.transform;
+		Vector3 axis = gun.Cylinder.transform.forward;
+		if (action == "twist 30")
+			hand.localRotation = Quaternion.Euler(0f, 0f, 30f);
+		else if (action == "twist 15")
+			hand.localRotation = Quaternion.Euler(0f, 0f, 15f);
+		else if (action == "touchpad")
+			Player.Left.Input.TouchpadDown = true;
+		else
+			hand.position += axis * (action == "push 1 m/s" ? 0.02f : 0.01f);
+		Host.Step();
+		Assert.Equal(releases ? 6 : 0, Full(gun.Chambers));
+		Assert.Equal(releases ? 0 : 6, Loaded(loader));
+	}
+
+	[Fact]
+	public void RealisticSpeedloader_Guided_PulledOffTheRailItComesAway()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver(false);
+		RealisticSpeedloader loader = Seated(gun, RealisticSpeedloader.ReleaseStyle.TwistToRelease);
+		Player.Left.transform.position += Vector3.left * 0.08f;
+		Host.Step(3);
+		Assert.True(Vector3.Distance(loader.transform.position, Player.Left.transform.position) < 0.01f);
+		Player.Left.transform.localRotation = Quaternion.Euler(0f, 0f, 30f);
+		Host.Step();
+		Assert.Equal(0, Full(gun.Chambers));
+	}
+
+	[Fact]
+	public void RealisticSpeedloader_Guided_LetGoSeatedItRestsInTheCylinder_UntilTheCylinderCloses()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver(false);
+		RealisticSpeedloader loader = Seated(gun, RealisticSpeedloader.ReleaseStyle.TwistToRelease);
+		Player.Release(Player.Left);
+		Player.Left.transform.position += Vector3.left * 0.2f;
+		Host.RunSeconds(0.5f);
+		Assert.True(loader.RootRigidbody.isKinematic);
+		Assert.True(Vector3.Distance(loader.transform.position, gun.Cylinder.transform.position) < 0.05f);
+
+		CylinderRelease();
+		Host.Step();
+		Assert.False(loader.RootRigidbody.isKinematic);
+		Host.RunSeconds(0.5f);
+		Assert.True(loader.transform.position.y < gun.transform.position.y - 0.5f);
 	}
 }

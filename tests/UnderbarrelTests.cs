@@ -147,9 +147,70 @@ public class UnderbarrelTests
 		Assert.Empty(Host.Exceptions);
 	}
 
-	// An open-bolt underbarrel gun: bolt on a 5 cm (sear) / 8 cm (rear) rail, charging handle beside it, selector Safe,
-	// Single, Burst of 3, Auto; the bolt starts forward.
-	static AttachableOpenBoltWeapon MakeOpenBoltGun()
+	[Theory]
+	[InlineData(false, 0.5f, -0.8f, true)]
+	[InlineData(false, 0.8f, -0.5f, false)]
+	[InlineData(true, 0f, 0f, true)]
+	[InlineData(true, 0f, 0.6f, false)]
+	public void Helper_DropsTheMagazineOnATouchpadPressDownward(bool streamlined, float x, float y, bool drops)
+	{
+		Host.Reset();
+		FVRFireArm rifle;
+		AttachableClosedBoltWeapon gun = MountedClosedBoltGun(out rifle);
+		gun.LoadMag(MakeMag(3, LeftPos));
+		Player.Grab(Player.Left, gun.Attachment);
+		Player.Left.IsInStreamlinedMode = streamlined;
+		Player.Left.Input.TouchpadAxes = new Vector2(x, y);
+		Player.Left.Input.TouchpadPressed = true;
+		Host.Step();
+		Assert.Equal(drops, gun.Magazine == null);
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void Helper_StickUpWhileFiringHoldsTheBoltBackInStreamlinedMode(bool stickUp)
+	{
+		Host.Reset();
+		FVRFireArm rifle;
+		AttachableClosedBoltWeapon gun = MountedClosedBoltGun(out rifle);
+		gun.HasBoltCatchButton = true;
+		gun.LoadMag(MakeMag(3, LeftPos));
+		gun.Chamber.Autochamber(FireArmRoundClass.None);
+		Player.Grab(Player.Left, gun.Attachment);
+		Player.Left.IsInStreamlinedMode = true;
+		Player.Left.Input.TouchpadAxes = new Vector2(0f, 0.6f);
+		Player.Left.Input.TouchpadPressed = stickUp;
+		Host.Step();
+		Pull(Player.Left, 1f);
+		Host.RunSeconds(0.3f);
+		Assert.Equal(stickUp, gun.Bolt.IsBoltLocked());
+		Assert.Equal(stickUp ? 3 : 2, gun.Magazine.m_numRounds);
+	}
+
+	[Theory]
+	[InlineData(1f)]
+	[InlineData(-1f)]
+	public void Helper_Unmounted_KicksTheUnderbarrelItselfUpOrDownAsSet_AndAlertsNoOne(float direction)
+	{
+		Host.Reset();
+		Player.Create();
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGun();
+		gun.GetComponent<AttachableFirearmHelper>().StandaloneRecoilDirection = direction;
+		gun.Chamber.Autochamber(FireArmRoundClass.None);
+		Player.Grab(Player.Right, gun.Attachment);
+		Host.Step();
+		Pull(Player.Right, 1f);
+		Host.Step();
+		Assert.Equal(1, Count("Shot: Underbarrel"));
+		Assert.InRange(gun.m_recoilX * direction, 1.8f, 2f);
+		Assert.Equal(0, Count("AI: hears"));
+		Assert.Same(gun.Attachment, gun.Attachment.AltGrip.PrimaryObject);
+	}
+
+	// An open-bolt underbarrel gun: bolt on a 5 cm (sear) / 8 cm (rear) rail, its safety notch at the sear, charging
+	// handle beside it, selector Safe, Single, Burst of 3, Auto.
+	static AttachableOpenBoltWeapon MakeOpenBoltGun(bool cocked = false)
 	{
 		GameObject root = Root("SMG", RightPos);
 		AttachableFirearmPhysicalObject body = root.AddComponent<AttachableFirearmPhysicalObject>();
@@ -174,7 +235,7 @@ public class UnderbarrelTests
 		bolt.Point_Bolt_LockPoint = Part("BoltSear", root.transform, new Vector3(0f, 0.02f, -0.05f));
 		bolt.Point_Bolt_Rear = Part("BoltRear", root.transform, new Vector3(0f, 0.02f, -0.08f));
 		bolt.Point_Bolt_SafetyCatch = bolt.Point_Bolt_LockPoint;
-		bolt.SpawnsCocked = false;
+		bolt.SpawnsCocked = cocked;
 		gun.Bolt = bolt;
 		AttachableOpenBoltChargingHandle handle = Add<AttachableOpenBoltChargingHandle>("Handle", root.transform, new Vector3(0.03f, 0.02f, 0f));
 		handle.Point_Fore = Part("HandleFore", root.transform, new Vector3(0.03f, 0.02f, 0f));
@@ -231,8 +292,50 @@ public class UnderbarrelTests
 			Assert.Equal(totals[mode], Count("Shot: SMG"));
 		}
 		Assert.Equal(0, mag.m_numRounds);
+		Assert.Equal(10, Object.FindObjectsOfType<FVRFireArmRound>().Count(r => r.IsSpent));
 		Assert.Equal(10, Count("Haptics: right hand buzz"));
 		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(0.02f, false)]
+	[InlineData(-0.02f, true)]
+	public void OpenBolt_TwistedIntoItsNotchTheBoltStaysPut(float twistX, bool fires)
+	{
+		Host.Reset();
+		Player.Create();
+		AttachableOpenBoltWeapon gun = MakeOpenBoltGun(true);
+		Player.Grab(Player.Right, gun.Attachment);
+		gun.LoadMag(MakeMag(5, LeftPos));
+		Select(Player.Right, 1);
+		Player.Grab(Player.Left, gun.Bolt);
+		Player.Left.transform.position += new Vector3(twistX, 0.02f, 0f);
+		Host.Step();
+		Player.Release(Player.Left);
+		Pull(Player.Right, 1f);
+		Host.RunSeconds(0.5f);
+		Assert.Equal(fires ? 1 : 0, Count("Shot: SMG"));
+	}
+
+	[Theory]
+	[InlineData(-1f, 0f, "FireSelector")]
+	[InlineData(0f, -1f, "MagazineOut")]
+	[InlineData(1f, 0f, null)]
+	public void OpenBolt_ClassicTouchpadLeftSwitchesTheSelector_DownDropsTheMagazine(float x, float y, string sound)
+	{
+		Host.Reset();
+		Player.Create();
+		AttachableOpenBoltWeapon gun = MakeOpenBoltGun();
+		Player.Grab(Player.Right, gun.Attachment);
+		gun.LoadMag(MakeMag(5, LeftPos));
+		Host.Step();
+		Host.Lines.Clear();
+		Player.Right.Input.TouchpadAxes = new Vector2(x, y);
+		Player.Right.Input.TouchpadPressed = true;
+		Host.Step();
+		Assert.Equal(sound == null ? 0 : 1, Host.Lines.Count);
+		if (sound != null) Assert.Contains("Sound: SMG " + sound, Host.Lines[0]);
+		Assert.Equal(sound == "MagazineOut", gun.Magazine == null);
 	}
 
 	// The closed-bolt parts: a charging handle beside the bolt (10 cm travel), a dust cover hinged on X and a bolt-release
@@ -343,6 +446,48 @@ public class UnderbarrelTests
 		Assert.Empty(Host.Exceptions);
 	}
 
+	[Theory]
+	[InlineData(false, false)]
+	[InlineData(true, true)]
+	public void ClosedBoltParts_OnlyTheOtherHandsSlapReleasesTheBolt_AndTheCoverStaysOpenMeanwhile(bool otherHand, bool released)
+	{
+		Host.Reset();
+		Player.Create();
+		AttachableClosedBoltHandle handle;
+		AttachableClosedBoltDustCover cover;
+		AttachableClosedBoltBoltRelease paddle;
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGunWithParts(out handle, out cover, out paddle);
+		Player.Grab(Player.Right, gun.Attachment);
+		gun.LoadMag(MakeMag(0, LeftPos));
+		gun.Magazine.DoesFollowerStopBolt = true;
+		Player.Grab(Player.Left, handle);
+		Player.Left.transform.position += new Vector3(0f, 0f, -0.1f);
+		Host.Step(2);
+		Player.Release(Player.Left);
+		Host.RunSeconds(0.2f);
+		Assert.True(gun.Bolt.IsBoltLocked());
+		Player.Press(Player.Left, cover);
+		Host.RunSeconds(0.2f);
+		Assert.Equal(90f, cover.transform.localEulerAngles.x, 3);
+		Player.Press(otherHand ? Player.Left : Player.Right, paddle);
+		Assert.Equal(released, !gun.Bolt.IsBoltLocked());
+	}
+
+	[Fact]
+	public void HandleUpgrader_OnAnUnmountedUnderbarrel_KeepsTheOldHandlesWeapon()
+	{
+		Host.Reset();
+		Player.Create();
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGun(false);
+		ClosedBoltHandle old = gun.Handle = Add<ClosedBoltHandle>("Handle", gun.transform, new Vector3(0.03f, 0f, 0f));
+		new GameObject("Installer").AddComponent<MeltaLia.AttachableClosedBoltHandleInstaller>();
+		Host.Step();
+		Assert.IsType<MeltaLia.AttachableClosedBoltHandle>(gun.Handle);
+		Assert.Null(gun.Handle.Weapon);
+		Assert.True(old == null);
+		Assert.Equal(1, Count("Log: [AttachableClosedBoltHandleInstaller] Upgraded handle for weapon 'Underbarrel'."));
+	}
+
 	// A 40 mm launcher: the tube slides 10 cm forward from 5 cm ahead of the body; one grip for standalone use, one for
 	// use on a rifle.
 	static AdvanceM203 MakeM203()
@@ -386,6 +531,7 @@ public class UnderbarrelTests
 		Slide(Player.Left, 0.05f);
 		Assert.Equal(M203_Fore.ForePos.Rear, m203.AltGripFore.CurPos);
 		Assert.Equal(1, Count("Sound: M203 LatchRattle_X"));
+		Slide(Player.Left, -0.05f);
 		Slide(Player.Left, 0.05f, true);
 		Assert.Equal(M203_Fore.ForePos.Mid, m203.AltGripFore.CurPos);
 		Assert.True(m203.Chamber.IsAccessible);
@@ -429,6 +575,7 @@ public class UnderbarrelTests
 		Player.Grab(Player.Right, m203.Attachment);
 		Player.Grab(Player.Left, m203.AltGripFore);
 		Slide(Player.Left, 0.05f, true);
+		Assert.Equal(M203_Fore.ForePos.Mid, m203.AltGripFore.CurPos);
 		Player.Release(Player.Left);
 		Player.Grab(Player.Left, rifle);
 		PutAt(Player.Right, MountOf(rifle, "UnderMount").transform.position);
@@ -461,5 +608,171 @@ public class UnderbarrelTests
 		Assert.False(m203.SliderFore.gameObject.activeSelf);
 		Assert.Equal(M203_Fore.ForePos.Rear, m203.AltGripFore.CurPos);
 		Assert.Empty(Host.Exceptions);
+	}
+
+	// A closed-bolt underbarrel in the right hand with a loaded magazine and a 3 cm latch box ahead of the mag well; a
+	// knife (a 2 cm box) in the left hand.
+	static UnderbarrelMagLatch MakeLatchedGun(out AttachableClosedBoltWeapon gun, out FVRPhysicalObject knife)
+	{
+		Player.Create();
+		gun = MakeClosedBoltGun(false);
+		UnderbarrelMagLatch latch = Add<BoxCollider>("Latch", gun.transform, new Vector3(0f, -0.05f, 0.05f)).gameObject.AddComponent<UnderbarrelMagLatch>();
+		latch.GetComponent<BoxCollider>().size = new Vector3(0.03f, 0.03f, 0.03f);
+		Player.Grab(Player.Right, gun.Attachment);
+		gun.LoadMag(MakeMag(5, RightPos));
+		GameObject k = Root("Knife", LeftPos);
+		k.AddComponent<BoxCollider>().size = new Vector3(0.02f, 0.02f, 0.02f);
+		knife = k.AddComponent<FVRPhysicalObject>();
+		k.SetActive(true);
+		Player.Grab(Player.Left, knife);
+		return latch;
+	}
+
+	// The knife is brought 3 cm short of the latch, then swung into it at the given speed.
+	static void Strike(UnderbarrelMagLatch latch, float speed)
+	{
+		Player.Left.transform.position = latch.transform.position + new Vector3(0f, 0f, -0.03f);
+		Host.Step(2);
+		for (int i = 0; i < 5; i++)
+		{
+			Player.Left.transform.position += new Vector3(0f, 0f, speed * Host.DeltaTime);
+			Host.Step();
+		}
+	}
+
+	[Fact]
+	public void MagLatch_StruckWithAHeldObject_DipsAndEjectsTheMagazine()
+	{
+		Host.Reset();
+		AttachableClosedBoltWeapon gun;
+		FVRPhysicalObject knife;
+		UnderbarrelMagLatch latch = MakeLatchedGun(out gun, out knife);
+		FVRFireArmMagazine mag = gun.Magazine;
+		Quaternion rest = latch.transform.localRotation;
+		Strike(latch, 0.5f);
+		Assert.Null(gun.Magazine);
+		Assert.Null(mag.transform.parent);
+		Assert.Equal(1, Count("Sound: Underbarrel MagazineOut"));
+		Assert.True(Quaternion.Angle(rest, latch.transform.localRotation) > 1f);
+		Host.RunSeconds(0.2f);
+		Assert.Equal(0f, Quaternion.Angle(rest, latch.transform.localRotation), 3);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(false, true, 0f, 0f, false, true)]
+	[InlineData(false, false, 0f, -1f, true, true)]
+	[InlineData(false, false, 0f, 1f, true, false)]
+	[InlineData(true, false, 0f, 1f, true, true)]
+	public void M203_LatchLetsGoOnTheTriggerOrATouchpadPressDownward(bool streamlined, bool trigger, float x, float y, bool pad, bool opens)
+	{
+		Host.Reset();
+		Player.Create();
+		AdvanceM203 m203 = MakeM203();
+		Player.Grab(Player.Right, m203.Attachment);
+		Player.Grab(Player.Left, m203.AltGripFore);
+		Player.Left.IsInStreamlinedMode = streamlined;
+		Player.Left.Input.TriggerPressed = trigger;
+		Player.Left.Input.TouchpadAxes = new Vector2(x, y);
+		Player.Left.Input.TouchpadPressed = pad;
+		Host.Step();
+		Player.Left.transform.position += new Vector3(0f, 0f, 0.05f);
+		Host.Step();
+		Assert.Equal(opens ? M203_Fore.ForePos.Mid : M203_Fore.ForePos.Rear, m203.AltGripFore.CurPos);
+	}
+
+	[Theory]
+	[InlineData(0.5f, true)]
+	[InlineData(0.1f, false)]
+	public void MagLatch_NeedsAStrikeOfAtLeastTwentyCentimetresASecond(float speed, bool ejects)
+	{
+		Host.Reset();
+		AttachableClosedBoltWeapon gun;
+		FVRPhysicalObject knife;
+		UnderbarrelMagLatch latch = MakeLatchedGun(out gun, out knife);
+		Strike(latch, speed);
+		Assert.Equal(ejects, gun.Magazine == null);
+	}
+
+	[Theory]
+	[InlineData(0f, false)]
+	[InlineData(0.3f, true)]
+	public void MagLatch_RestsAQuarterSecondAfterARelease(float wait, bool ejectsAgain)
+	{
+		Host.Reset();
+		AttachableClosedBoltWeapon gun;
+		FVRPhysicalObject knife;
+		UnderbarrelMagLatch latch = MakeLatchedGun(out gun, out knife);
+		Strike(latch, 0.5f);
+		gun.LoadMag(MakeMag(5, RightPos));
+		Host.RunSeconds(wait);
+		Strike(latch, 0.5f);
+		Assert.Equal(ejectsAgain, gun.Magazine == null);
+	}
+
+	[Fact]
+	public void MGHandle_HeldFixesTheHingeAndSwapsRenderers_LetGoTheJointSwingsAgain()
+	{
+		Host.Reset();
+		Player.Create();
+		FVRFireArm rifle = MakeRifle<FVRFireArm>();
+		GameObject root = Root("MGMount", LeftPos);
+		FVRFireArmAttachment mount = root.AddComponent<FVRFireArmAttachment>();
+		MeltaLia.AttachableMGHandle handle = Add<MeltaLia.AttachableMGHandle>("Handle", root.transform, new Vector3(0f, -0.05f, 0f));
+		handle.Attachment = mount;
+		handle.GrabEuler = new Vector3(30f, 0f, 0f);
+		handle.Waggle = Add<WaggleJoint>("Hinge", root.transform, new Vector3(0f, -0.02f, 0f));
+		handle.Waggle.ManualExecution = true;
+		handle.Waggle.hingeGraphic = Part("HingeGeo", handle.Waggle.transform, Vector3.zero);
+		Renderer held = Add<MeshRenderer>("HeldGeo", root.transform, Vector3.zero);
+		Renderer loose = Add<MeshRenderer>("LooseGeo", root.transform, Vector3.zero);
+		held.enabled = false;
+		handle.RenderersEnableWhenHeld = new[] { held };
+		handle.RenderersDisableWhenHeld = new[] { loose };
+		root.SetActive(true);
+		Player.Grab(Player.Right, rifle);
+		Player.Grab(Player.Left, mount);
+		PutAt(Player.Left, MountOf(rifle, "UnderMount").transform.position);
+		Host.RunSeconds(0.3f);
+		Transform geo = handle.Waggle.hingeGraphic;
+		Assert.True(geo.forward.y < -0.5f);
+
+		Player.Grab(Player.Left, handle);
+		Host.Step(3);
+		Assert.Equal(0f, Quaternion.Angle(Quaternion.Euler(30f, 0f, 0f), geo.localRotation), 3);
+		Assert.True(held.enabled);
+		Assert.False(loose.enabled);
+
+		Player.Release(Player.Left);
+		Host.Step();
+		Assert.False(held.enabled);
+		Assert.True(loose.enabled);
+		Assert.True(handle.Waggle.ManualExecution);
+		Assert.True(geo.forward.y > -0.2f);
+		Host.RunSeconds(0.3f);
+		Assert.True(geo.forward.y < -0.5f);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(0f, true)]
+	[InlineData(0.5f, false)]
+	public void MGHandle_AutoRevertEndsTheHeldLookAfterItsTime(float autoRevert, bool stillHeldLook)
+	{
+		Host.Reset();
+		Player.Create();
+		GameObject root = Root("MGMount", RightPos);
+		FVRFireArmAttachment mount = root.AddComponent<FVRFireArmAttachment>();
+		MeltaLia.AttachableMGHandle handle = Add<MeltaLia.AttachableMGHandle>("Handle", root.transform, new Vector3(0f, -0.05f, 0f));
+		handle.Attachment = mount;
+		handle.AutoRevertSeconds = autoRevert;
+		Renderer held = Add<MeshRenderer>("HeldGeo", root.transform, Vector3.zero);
+		handle.RenderersEnableWhenHeld = new[] { held };
+		root.SetActive(true);
+		Player.Grab(Player.Right, mount);
+		Player.Grab(Player.Left, handle);
+		Host.RunSeconds(1f);
+		Assert.True(handle.IsHeld);
+		Assert.Equal(stillHeldLook, held.enabled);
 	}
 }

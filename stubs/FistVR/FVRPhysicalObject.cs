@@ -1,4 +1,4 @@
-// Stand-in for FistVR.FVRPhysicalObject (the host game cannot be had here): a grabbable rigidbody object; held, it follows its hand (driven by velocity); in a quickbelt slot it sits kinematic at the slot; released, it flies with the hand's velocity.
+// Stand-in for FistVR.FVRPhysicalObject (the host game cannot be had here): a grabbable rigidbody object; held, it follows its hand (driven by velocity); in a quickbelt slot it sits kinematic at the slot; released, it flies with the hand's velocity; pivot-locked, it stays at its pivot-lock pose.
 using UnityEngine;
 
 namespace FistVR
@@ -68,6 +68,15 @@ namespace FistVR
 		{
 			if (QuickbeltSlot != null && QuickbeltSlot.CurObject == this) QuickbeltSlot.CurObject = null;
 			if (m_hand != null && m_hand.CurrentInteractable == this) m_hand.CurrentInteractable = null;
+		}
+
+		// A pivot-locked object is held kinematic at its PivotLockPos/PivotLockRot, held or not.
+		public override void FVRFixedUpdate()
+		{
+			if (!IsPivotLocked || RootRigidbody == null) return;
+			RootRigidbody.isKinematic = true;
+			transform.position = PivotLockPos;
+			transform.rotation = PivotLockRot;
 		}
 
 		public Vector3 GetHandPosWorld() { return m_hand != null ? m_hand.transform.position : m_handPos; }

@@ -29,7 +29,7 @@ namespace UnityEngine
 		public Transform transform { get { return (Transform)m_Components[0]; } }
 		public int layer { get; set; }
 		public string tag { get; set; } = "Untagged";
-		public Scene scene { get { return new Scene(); } }
+		public Scene scene { get { return new Scene { m_IsAsset = m_IsAsset }; } }
 		public bool activeSelf { get { return m_ActiveSelf; } }
 
 		public bool activeInHierarchy
