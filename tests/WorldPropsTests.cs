@@ -188,7 +188,7 @@ public class WorldPropsTests
 		Assert.InRange(cart.RootRigidbody.velocity.x, 0f, 0.02f);
 
 		cart.transform.rotation = Quaternion.Euler(0f, 0f, 30f);
-		Host.RunSeconds(2f);
+		for (int i = 0; i < 100; i++) { Host.Step(); System.Console.Error.WriteLine("DBG " + Vector3.Angle(Vector3.up, cart.transform.up) + " " + cart.RootRigidbody.angularVelocity + " " + cart.transform.position); }
 		Assert.InRange(Vector3.Angle(Vector3.up, cart.transform.up), 0f, 3f);
 	}
 
@@ -306,6 +306,7 @@ public class WorldPropsTests
 		for (int i = 0; i < 2; i++)
 		{
 			MoveHand(Player.Right, mount.transform.position + Vector3.back * 0.4f, 5);
+			Host.RunSeconds(0.2f);
 			MoveHand(Player.Right, mount.transform.position, 5);
 			Assert.Equal(i == 1, mount.HasMountedObject);
 		}
