@@ -145,10 +145,10 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
     /// </summary>
     private bool m_isFlying = false;
     /// <summary>
-    /// Set by each impact handler and cleared by Unlodge; PalmOtherArrow and FindNearbyArrowToPalm
-    /// refuse lodged arrows.
+    /// Set by each impact handler (PinningArrow's pin paths too) and cleared by Unlodge;
+    /// PalmOtherArrow and FindNearbyArrowToPalm refuse lodged arrows.
     /// </summary>
-    private bool m_isLodged = false;
+    protected bool m_isLodged = false;
     /// <summary>
     /// Joint created only by HandleRigidbodyImpact to pin the arrow to a moving body; Unlodge
     /// destroys it.

@@ -75,6 +75,7 @@ public class PinningArrow : Arrow
                         if (RootRigidbody != null) RootRigidbody.isKinematic = true;
 
                         isPinnedToWall = true;
+                        m_isLodged = true;
 
                         ApplyPinDamage(link, hit.point + forwardDir * m_castHitEnv.distance, forwardDir);
                         SM.PlayCoreSoundDelayed(FVRPooledAudioType.Impact, AudEvent_Skewer, transform.position, 0.01f);
@@ -117,6 +118,7 @@ public class PinningArrow : Arrow
                         SetAllCollidersToLayer(false, "NoCol");
 
                         isPinnedToAgent = true;
+                        m_isLodged = true;
 
                         ApplyPinDamage(link, hit.point, forwardDir);
                         ApplyPinDamage(behindLink, bHit.point, forwardDir);

@@ -28,9 +28,9 @@ public class BowsTests
 	}
 
 	// A 0.7 m arrow along +Z, nock at its tail, with a shaft mesh for its palmed copies.
-	static Arrow ArrowPrefab(float despawn = 60f)
+	static T ArrowPrefab<T>(float despawn = 60f) where T : Arrow
 	{
-		GameObject go = Host.AsPrefab(new GameObject("Arrow"));
+		GameObject go = Host.AsPrefab(new GameObject(typeof(T).Name));
 		var shaft = go.AddComponent<CapsuleCollider>();
 		shaft.direction = 2;
 		shaft.radius = 0.005f;
@@ -38,17 +38,19 @@ public class BowsTests
 		go.AddComponent<Rigidbody>();
 		go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "shaft" };
 		go.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("Standard")) };
-		Arrow arrow = go.AddComponent<Arrow>();
+		T arrow = go.AddComponent<T>();
 		arrow.NockOffset = -0.35f;
-		arrow.LM_Impact = 1;
+		arrow.LM_Impact = 1 | 1 << AgentLayer;
 		arrow.DespawnTime = despawn;
 		return arrow;
 	}
 
 	static Arrow NewArrow(Vector3 pos, float despawn = 60f)
 	{
-		return Object.Instantiate(ArrowPrefab(despawn), pos, Quaternion.identity);
+		return Object.Instantiate(ArrowPrefab<Arrow>(despawn), pos, Quaternion.identity);
 	}
+
+	const int AgentLayer = 11;
 
 	// A bow facing +Z: string rest 5 cm behind the arrow rest, limb tips 0.6 m up and down, a small basket collider.
 	static Shortbow MakeBow()
@@ -105,6 +107,7 @@ public class BowsTests
 		var root = new GameObject(name);
 		root.transform.position = pos;
 		SosigLink link = Make<SosigLink>("Torso", pos, root.transform);
+		link.gameObject.layer = AgentLayer;
 		link.gameObject.AddComponent<Rigidbody>().isKinematic = true;
 		var body = link.gameObject.AddComponent<CapsuleCollider>();
 		body.radius = 0.15f;
@@ -499,5 +502,99 @@ public class BowsTests
 		Assert.Same(Player.Right, next.m_hand);
 		Assert.False(next.IsFlying);
 		Assert.Equal(1, next.PalmedCount);
+	}
+
+	static PinningArrow NewPinningArrow()
+	{
+		PinningArrow prefab = ArrowPrefab<PinningArrow>();
+		prefab.LM_Env = 1;
+		prefab.LM_Agent = 1 << AgentLayer;
+		return Object.Instantiate(prefab, new Vector3(0.3f, 1.2f, 0.3f), Quaternion.identity);
+	}
+
+	[Fact]
+	public void PinningArrow_PinsAnAgentToTheWallBehind_UntilTheArrowIsPulled()
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		PinningArrow arrow = NewPinningArrow();
+		Sosig sosig = MakeSosig("Zosig", new Vector3(BowPos.x, 1.3f, 5f));
+		Transform torso = sosig.Links[0].transform;
+		Wall(5.8f);
+		Shoot(bow, arrow);
+		Host.RunSeconds(0.3f);
+		Assert.Contains("Sosig Zosig link Torso takes Projectile damage (kinetic 1500, piercing 2500, stunning 3)", Host.Lines);
+		Assert.Contains("Sosig Zosig dies", Host.Lines);
+		Assert.Contains(Host.Lines, l => l.StartsWith("Sound: Impact at") && l.EndsWith("after 0.01 s"));
+		Assert.InRange(torso.position.z, 5.56f, 5.58f);
+		Assert.NotNull(torso.GetComponent<FixedJoint>());
+		Assert.True(arrow.IsLodged);
+		Assert.InRange(arrow.transform.position.z, 5.74f, 5.76f);
+		Vector3 pinned = torso.position;
+		Host.RunSeconds(1f);
+		Assert.Equal(pinned, torso.position);
+
+		Player.Grab(Player.Right, arrow);
+		Host.Step();
+		Assert.False(arrow.IsLodged);
+		Assert.Null(torso.GetComponent<FixedJoint>());
+		Host.RunSeconds(0.5f);
+		Assert.True(torso.position.y < pinned.y - 0.5f);
+	}
+
+	[Fact]
+	public void PinningArrow_SkewersTwoAgentsTogether_AndPullingItFreesThem()
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		PinningArrow arrow = NewPinningArrow();
+		Sosig front = MakeSosig("Front", new Vector3(BowPos.x, 1.3f, 5f));
+		Sosig back = MakeSosig("Back", new Vector3(BowPos.x, 1.3f, 5.6f));
+		Shoot(bow, arrow);
+		Host.RunSeconds(0.2f);
+		Assert.Contains("Sosig Front dies", Host.Lines);
+		Assert.Contains("Sosig Back dies", Host.Lines);
+		Assert.Contains("Sosig Back link Torso takes Projectile damage (kinetic 1500, piercing 2500, stunning 3)", Host.Lines);
+		FixedJoint skewer = front.Links[0].GetComponent<FixedJoint>();
+		Assert.NotNull(skewer);
+		Assert.Same(back.Links[0].R, skewer.connectedBody);
+		Assert.InRange(front.Links[0].transform.position.z, 5.31f, 5.33f);
+		Assert.Same(front.Links[0].transform, arrow.transform.parent);
+		Assert.True(arrow.IsLodged);
+
+		back.Links[0].R.velocity = new Vector3(0f, 0f, 2f);
+		Host.RunSeconds(0.5f);
+		float gap = back.Links[0].transform.position.z - front.Links[0].transform.position.z;
+		Assert.InRange(gap, 0.27f, 0.29f);
+
+		Player.Grab(Player.Right, arrow);
+		Host.Step();
+		Assert.Null(front.Links[0].GetComponent<FixedJoint>());
+		Assert.Null(arrow.transform.parent);
+		back.Links[0].R.velocity = new Vector3(0f, 0f, 2f);
+		Host.RunSeconds(0.5f);
+		System.Console.WriteLine("DBG " + back.Links[0].transform.position + " " + front.Links[0].transform.position + " " + front.Links[0].R.velocity + " " + back.Links[0].R.velocity);
+		Assert.True(back.Links[0].transform.position.z - front.Links[0].transform.position.z > gap + 0.5f);
+	}
+
+	[Theory]
+	[InlineData(0.35f, 5.8f)]
+	[InlineData(0.65f, 7.5f)]
+	public void PinningArrow_TooSlowOrNoWallNear_ImpalesLikeAPlainArrow(float draw, float wallZ)
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		PinningArrow arrow = NewPinningArrow();
+		Sosig sosig = MakeSosig("Zosig", new Vector3(BowPos.x, 1.3f, 5f));
+		Wall(wallZ);
+		Shoot(bow, arrow, draw);
+		Host.RunSeconds(0.6f);
+		Assert.Contains("Sosig Zosig link Torso takes Projectile damage (kinetic 1500, piercing 2500)", Host.Lines);
+		Assert.Null(sosig.Links[0].GetComponent<FixedJoint>());
+		Assert.Same(sosig.Links[0].transform, arrow.transform.parent);
+		Assert.DoesNotContain(Host.Lines, l => l.StartsWith("Sound: Impact"));
 	}
 }

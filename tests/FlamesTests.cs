@@ -896,16 +896,120 @@ public class FlamesTests
 		Assert.Equal(settled, Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count);
 		for (int shake = 0; shake < 3; shake++)
 		{
-			for (int i = 0; i < 5; i++)
+			foreach (float dy in new[] { 0.03f, -0.03f })
 			{
-				Player.Right.transform.position += new Vector3(0f, 0.03f, 0f);
-				Host.Step();
+				for (int i = 0; i < 5; i++)
+				{
+					Player.Right.transform.position += new Vector3(0f, dy, 0f);
+					Host.Step();
+				}
+				Host.RunSeconds(0.5f);
 			}
-			Host.RunSeconds(0.5f);
-			Player.Right.transform.position -= new Vector3(0f, 0.15f, 0f);
-			Host.RunSeconds(0.5f);
 		}
-		System.IO.File.WriteAllLines("/tmp/dbg3/out.txt", Host.Lines);
-		Assert.True(Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count >= settled + 3);
+		Assert.Equal(settled + 3, Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count);
+	}
+
+	// A kebab grill 0.3 m to the right of the right hand, stocked with capacity kebabs (IM.OD["Kebab"]), and its button.
+	static KebabGrill MakeGrill(int capacity = 2, bool infinite = false)
+	{
+		Player.Create();
+		GameObject kebab = new GameObject("Kebab");
+		kebab.AddComponent<BoxCollider>().size = new Vector3(0.02f, 0.02f, 0.2f);
+		kebab.AddComponent<FVRPhysicalObject>();
+		Items.Register("Kebab", kebab);
+		GameObject go = Host.AsPrefab(new GameObject("Grill"));
+		go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.5f, 0.3f);
+		KebabGrill grill = go.AddComponent<KebabGrill>();
+		grill.itemID = "Kebab";
+		grill.objectCapacity = capacity;
+		grill.isInfinite = infinite;
+		grill.enableRegeneration = true;
+		grill.regenTime = 2f;
+		grill.audioSource = go.AddComponent<AudioSource>();
+		grill.audioSource.playOnAwake = false;
+		grill.emptyClip = Clip("empty");
+		grill.grillOnClip = Clip("click on");
+		grill.grillOffClip = Clip("click off");
+		grill.grillLoopSource = Sound(go, "Sizzle", "sizzle");
+		grill.grillLoopClip = grill.grillLoopSource.clip;
+		grill.visualToScale = Child(go, "Meat", Vector3.zero).transform;
+		grill.grillRenderer = go.AddComponent<MeshRenderer>();
+		grill.grillOnMaterial = Mat("hot");
+		grill.grillOffMaterial = Mat("cold");
+		grill.spinnyThing = Child(go, "Spit", Vector3.zero);
+		grill.grillToggleObject = Child(go, "Flames", Vector3.zero);
+		grill.buttonTransform = Child(go, "Knob", Vector3.zero).transform;
+		grill.buttonOnPosition = new Vector3(0f, 0f, 0.01f);
+		grill.buttonOnRotation = new Vector3(0f, 0f, 90f);
+		GameObject button = Child(go, "Button", new Vector3(0.2f, 0f, 0f));
+		button.AddComponent<SphereCollider>().radius = 0.02f;
+		button.AddComponent<GrillButton>().grill = grill;
+		return Object.Instantiate(grill, Player.Right.transform.position + new Vector3(0.3f, 0f, 0f), Quaternion.identity);
+	}
+
+	static int Kebabs() { return System.Array.FindAll(Object.FindObjectsOfType<FVRPhysicalObject>(), o => o.name == "Kebab(Clone)").Length; }
+
+	[Fact]
+	public void KebabGrill_GrabHandsOutKebabsUntilEmpty_StockRegrows_AndPressesSwitchIt()
+	{
+		Host.Reset();
+		KebabGrill grill = MakeGrill();
+		FVRViveHand hand = Player.Right;
+		Assert.Equal("cold", grill.grillRenderer.sharedMaterial.name);
+		Player.Grab(hand, grill);
+		FVRPhysicalObject kebab = hand.CurrentInteractable as FVRPhysicalObject;
+		Assert.Equal("Kebab(Clone)", kebab.name);
+		Assert.Same(hand, kebab.m_hand);
+		Assert.Null(grill.m_hand);
+		Assert.Equal(0.6f, grill.visualToScale.localScale.x, 4);
+		Player.Grab(hand, grill);
+		Assert.Equal(0.2f, grill.visualToScale.localScale.x, 4);
+		Assert.Contains("Sound: Grill(Clone) plays empty", Host.Lines);
+		Player.Grab(hand, grill);
+		Assert.Equal(2, Kebabs());
+		Player.Release(hand);
+
+		Host.RunSeconds(1f);
+		Assert.Equal(0.6f, grill.visualToScale.localScale.x, 4);
+		Host.RunSeconds(1f);
+		Assert.Equal(1f, grill.visualToScale.localScale.x, 4);
+		Player.Grab(hand, grill);
+		Assert.Equal(3, Kebabs());
+
+		Player.Press(Player.Left, grill);
+		Host.RunSeconds(1f);
+		Assert.Equal("hot", grill.grillRenderer.sharedMaterial.name);
+		Assert.True(grill.grillToggleObject.activeSelf);
+		Assert.Contains("Sound: Grill(Clone) plays click on", Host.Lines);
+		Assert.True(grill.grillLoopSource.isPlaying);
+		Assert.True(Quaternion.Angle(grill.spinnyThing.transform.localRotation, Quaternion.Euler(0f, 180f, 0f)) < 0.1f);
+		Assert.Equal(grill.buttonOnPosition, grill.buttonTransform.localPosition);
+		Assert.True(Quaternion.Angle(grill.buttonTransform.localRotation, Quaternion.Euler(grill.buttonOnRotation)) < 0.1f);
+
+		Player.Press(Player.Left, grill.GetComponentInChildren<GrillButton>());
+		Host.RunSeconds(1f);
+		Assert.Equal("cold", grill.grillRenderer.sharedMaterial.name);
+		Assert.False(grill.grillToggleObject.activeSelf);
+		Assert.Contains("Sound: Grill(Clone) plays click off", Host.Lines);
+		Assert.Contains("Sound: Sizzle stops sizzle", Host.Lines);
+		Assert.Equal(Vector3.zero, grill.buttonTransform.localPosition);
+		Assert.True(Quaternion.Angle(grill.spinnyThing.transform.localRotation, Quaternion.Euler(0f, 180f, 0f)) < 0.1f);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Fact]
+	public void KebabGrill_Infinite_KeepsHandingOut_AndRegrowsFromBelowZero()
+	{
+		Host.Reset();
+		KebabGrill grill = MakeGrill(capacity: 1, infinite: true);
+		for (int i = 0; i < 3; i++)
+			Player.Grab(Player.Right, grill);
+		Player.Release(Player.Right);
+		Assert.Equal(3, Kebabs());
+		Assert.Equal(3, Count("Sound: Grill(Clone) plays empty"));
+		Host.RunSeconds(5.9f);
+		Assert.Equal(0.2f, grill.visualToScale.localScale.x, 4);
+		Host.RunSeconds(0.1f);
+		Assert.Equal(1f, grill.visualToScale.localScale.x, 4);
 	}
 }

@@ -947,7 +947,7 @@ public class RevolversTests
 		Player.Right.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
 		Host.Step(2);
 		Assert.Equal(6, System.Array.FindAll(Object.FindObjectsOfType<FVRFireArmRound>(), r => r.IsSpent).Length);
-		Assert.Equal(0, gun.Chambers.Length - System.Array.FindAll(gun.Chambers, c => !c.IsFull).Length);
+		Assert.All(gun.Chambers, c => Assert.False(c.IsFull));
 		Move(Player.Left, gun.Cylinder.transform.position);
 		Assert.Equal(6, Full(gun.Chambers));
 		Assert.Equal(0, Loaded(loader));

@@ -53,9 +53,8 @@ public class UnderbarrelTests
 
 	static FVRFireArmMagazine MakeMag(int rounds, Vector3 pos)
 	{
-		GameObject root = Root("Mag", pos);
-		FVRFireArmMagazine mag = root.AddComponent<FVRFireArmMagazine>();
-		root.SetActive(true);
+		FVRFireArmMagazine mag = new GameObject("Mag").AddComponent<FVRFireArmMagazine>();
+		mag.transform.position = pos;
 		for (int i = 0; i < rounds; i++) mag.AddRound(FireArmRoundClass.None);
 		return mag;
 	}
@@ -96,15 +95,25 @@ public class UnderbarrelTests
 	}
 
 	// The rifle in the right hand, the underbarrel put on its mount by the left hand.
-	static AttachableClosedBoltWeapon MountedClosedBoltGun(out FVRFireArm rifle)
+	static AttachableClosedBoltWeapon MountedClosedBoltGun(out FVRFireArm rifle, bool withHelper = true)
 	{
 		Player.Create();
 		rifle = MakeRifle<FVRFireArm>();
-		AttachableClosedBoltWeapon gun = MakeClosedBoltGun();
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGun(withHelper);
 		Player.Grab(Player.Right, rifle);
 		Player.Grab(Player.Left, gun.Attachment);
 		PutAt(Player.Left, MountOf(rifle, "UnderMount").transform.position);
 		return gun;
+	}
+
+	static Suppressor PutSuppressorOn(AttachableFirearm gun)
+	{
+		GameObject root = Root("Suppressor", LeftPos);
+		Suppressor sup = root.AddComponent<Suppressor>();
+		root.SetActive(true);
+		Player.Grab(Player.Left, sup);
+		PutAt(Player.Left, MountOf(gun, "MuzzleMount").transform.position);
+		return sup;
 	}
 
 	[Fact]
@@ -115,12 +124,8 @@ public class UnderbarrelTests
 		AttachableClosedBoltWeapon gun = MountedClosedBoltGun(out rifle);
 		Assert.Same(MountOf(rifle, "UnderMount"), gun.Attachment.curMount);
 
-		// A suppressor screwed onto the underbarrel's muzzle: the host takes it at first, the helper claims it.
-		GameObject supRoot = Root("Suppressor", LeftPos);
-		Suppressor sup = supRoot.AddComponent<Suppressor>();
-		supRoot.SetActive(true);
-		Player.Grab(Player.Left, sup);
-		PutAt(Player.Left, MountOf(gun, "MuzzleMount").transform.position);
+		// A suppressor screwed onto the underbarrel's muzzle is the underbarrel's.
+		Suppressor sup = PutSuppressorOn(gun);
 		Assert.Same(sup, gun.CurrentSuppressor);
 		Assert.Null(rifle.CurrentSuppressor);
 		Assert.DoesNotContain(sup, rifle.MuzzleDevices);
@@ -137,7 +142,7 @@ public class UnderbarrelTests
 		Host.Lines.Clear();
 		Pull(Player.Left, 1f);
 		Host.Step();
-		Assert.Same(rifle.MuzzlePos.parent.GetComponentInChildren<FVRFireArmAttachmentMount>(), gun.Attachment.curMount);
+		Assert.Same(MountOf(rifle, "UnderMount"), gun.Attachment.curMount);
 		Assert.Equal(1, Count("Shot: Underbarrel fires"));
 		Assert.Equal(1, Count("Sound: Underbarrel suppressed gunshot"));
 		Assert.Equal(1, Count("Haptics: left hand buzz"));
@@ -145,6 +150,19 @@ public class UnderbarrelTests
 		Assert.Equal(1, Count("Recoil: Rifle"));
 		Assert.Equal(1, Count("AI: hears loudness"));
 		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void Helper_TakesBackTheSuppressorTheHostTookFromTheUnderbarrelsMuzzle(bool withHelper)
+	{
+		Host.Reset();
+		FVRFireArm rifle;
+		AttachableClosedBoltWeapon gun = MountedClosedBoltGun(out rifle, withHelper);
+		Suppressor sup = PutSuppressorOn(gun);
+		Assert.Equal(withHelper, gun.CurrentSuppressor == sup);
+		Assert.Equal(!withHelper, rifle.CurrentSuppressor == sup);
 	}
 
 	[Theory]

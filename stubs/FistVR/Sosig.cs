@@ -1,5 +1,6 @@
 // Stand-in for FistVR.Sosig (the host game cannot be had here): an agent made of links (the SosigLinks below it, wired on Awake);
-// stun, confusion, shudder and death are printed as the host would show them, and a dead agent stays dead.
+// stun, confusion, shudder and death are printed as the host would show them; a dead agent stays dead and goes limp (its link
+// bodies are let go to fall).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -33,6 +34,8 @@ namespace FistVR
 		{
 			if (BodyState == SosigBodyState.Dead) return;
 			BodyState = SosigBodyState.Dead;
+			foreach (SosigLink link in Links)
+				if (link != null && link.R != null) { link.R.isKinematic = false; link.R.useGravity = true; }
 			StandIn.Host.Print("Sosig " + name + " dies" + how + (m_lastIFFDamageSource >= 0 ? " by IFF " + m_lastIFFDamageSource : ""));
 		}
 
