@@ -573,9 +573,8 @@ public class BowsTests
 		Host.Step();
 		Assert.Null(front.Links[0].GetComponent<FixedJoint>());
 		Assert.Null(arrow.transform.parent);
-		back.Links[0].R.velocity = new Vector3(0f, 0f, 2f);
+		back.Links[0].R.velocity = front.Links[0].R.velocity + new Vector3(0f, 0f, 2f);
 		Host.RunSeconds(0.5f);
-		System.Console.WriteLine("DBG " + back.Links[0].transform.position + " " + front.Links[0].transform.position + " " + front.Links[0].R.velocity + " " + back.Links[0].R.velocity);
 		Assert.True(back.Links[0].transform.position.z - front.Links[0].transform.position.z > gap + 0.5f);
 	}
 
@@ -596,5 +595,105 @@ public class BowsTests
 		Assert.Null(sosig.Links[0].GetComponent<FixedJoint>());
 		Assert.Same(sosig.Links[0].transform, arrow.transform.parent);
 		Assert.DoesNotContain(Host.Lines, l => l.StartsWith("Sound: Impact"));
+	}
+
+	static Boomerang MakeBoomerang()
+	{
+		FVRPhysicalObject body = Make<FVRPhysicalObject>("Boomerang", Player.Right.transform.position);
+		body.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.02f, 0.05f);
+		Boomerang boomerang = body.gameObject.AddComponent<Boomerang>();
+		boomerang.CatchSound = new AudioEvent();
+		return boomerang;
+	}
+
+	// Swings the hand holding obj at the given velocity for a few frames and lets go.
+	static void Throw(FVRViveHand hand, Vector3 velocity)
+	{
+		for (int i = 0; i < 5; i++)
+		{
+			hand.transform.position += velocity * Host.DeltaTime;
+			Host.Step();
+		}
+		Player.Release(hand);
+	}
+
+	// Throws the boomerang forward at speed with one hand; returns the farthest distance and sideways drift (+x is right)
+	// seen until it is held again or the time is up.
+	static bool FlyBoomerang(FVRViveHand hand, Boomerang boomerang, float speed, float seconds, out float farthest, out float drift)
+	{
+		FVRPhysicalObject body = boomerang.GetComponent<FVRPhysicalObject>();
+		Player.Grab(hand, body);
+		Host.Step();
+		Throw(hand, new Vector3(0f, 0f, speed));
+		Vector3 start = hand.transform.position;
+		farthest = 0f;
+		drift = 0f;
+		for (int i = 0; i < seconds / Host.DeltaTime && !body.IsHeld; i++)
+		{
+			Host.Step();
+			farthest = Mathf.Max(farthest, Vector3.Distance(start, body.transform.position));
+			float side = body.transform.position.x - start.x;
+			if (Mathf.Abs(side) > Mathf.Abs(drift)) drift = side;
+		}
+		return body.IsHeld;
+	}
+
+	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void Boomerang_ThrownFast_CurvesOutAndBackIntoTheThrowingHand(bool rightHand)
+	{
+		Host.Reset();
+		Player.Create();
+		FVRViveHand hand = rightHand ? Player.Right : Player.Left;
+		Boomerang boomerang = MakeBoomerang();
+		hand.Input.GripPressed = true;
+		float farthest, drift;
+		Assert.True(FlyBoomerang(hand, boomerang, 8f, 10f, out farthest, out drift));
+		Assert.Same(boomerang.GetComponent<FVRPhysicalObject>(), hand.CurrentInteractable);
+		Assert.True(farthest > 5f);
+		Assert.True(rightHand ? drift < -3f : drift > 3f);
+		Assert.Contains("Haptics: " + (rightHand ? "right" : "left") + " hand buzz", Host.Lines);
+		Assert.Contains(Host.Lines, l => l.StartsWith("Sound: Generic at"));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(true, false)]
+	[InlineData(false, true)]
+	public void Boomerang_WithoutAGrip_IsCaughtOnlyWhenNoHoldIsRequired(bool requireHold, bool caught)
+	{
+		Host.Reset();
+		Player.Create();
+		Boomerang boomerang = MakeBoomerang();
+		boomerang.requireHoldToCatch = requireHold;
+		float farthest, drift;
+		Assert.Equal(caught, FlyBoomerang(Player.Right, boomerang, 8f, 12f, out farthest, out drift));
+	}
+
+	[Fact]
+	public void Boomerang_ThrownSlowly_IsNotArmedAndFalls()
+	{
+		Host.Reset();
+		Player.Create();
+		Boomerang boomerang = MakeBoomerang();
+		Player.Right.Input.GripPressed = true;
+		float farthest, drift;
+		Assert.False(FlyBoomerang(Player.Right, boomerang, 1f, 1f, out farthest, out drift));
+		Assert.Contains("Warning: [Boomerang] Throw release speed (1.00 m/s) was below minThrowSpeed (1.80 m/s). Flight not armed.", Host.Lines);
+		Assert.True(boomerang.transform.position.y < 0f);
+	}
+
+	[Fact]
+	public void Boomerang_HittingAnObstacle_DisarmsAndDrops()
+	{
+		Host.Reset();
+		Player.Create();
+		Boomerang boomerang = MakeBoomerang();
+		Make<BoxCollider>("Tree", new Vector3(0.25f, 1.2f, 4f)).size = new Vector3(4f, 4f, 0.2f);
+		Player.Right.Input.GripPressed = true;
+		float farthest, drift;
+		Assert.False(FlyBoomerang(Player.Right, boomerang, 8f, 3f, out farthest, out drift));
+		Assert.True(boomerang.transform.position.y < -10f);
 	}
 }

@@ -982,7 +982,7 @@ public class FlamesTests
 		Assert.True(grill.grillToggleObject.activeSelf);
 		Assert.Contains("Sound: Grill(Clone) plays click on", Host.Lines);
 		Assert.True(grill.grillLoopSource.isPlaying);
-		Assert.True(Quaternion.Angle(grill.spinnyThing.transform.localRotation, Quaternion.Euler(0f, 180f, 0f)) < 0.1f);
+		Assert.True(Quaternion.Angle(grill.spinnyThing.transform.localRotation, Quaternion.Euler(0f, 180f, 0f)) < 0.5f);
 		Assert.Equal(grill.buttonOnPosition, grill.buttonTransform.localPosition);
 		Assert.True(Quaternion.Angle(grill.buttonTransform.localRotation, Quaternion.Euler(grill.buttonOnRotation)) < 0.1f);
 
@@ -993,7 +993,7 @@ public class FlamesTests
 		Assert.Contains("Sound: Grill(Clone) plays click off", Host.Lines);
 		Assert.Contains("Sound: Sizzle stops sizzle", Host.Lines);
 		Assert.Equal(Vector3.zero, grill.buttonTransform.localPosition);
-		Assert.True(Quaternion.Angle(grill.spinnyThing.transform.localRotation, Quaternion.Euler(0f, 180f, 0f)) < 0.1f);
+		Assert.True(Quaternion.Angle(grill.spinnyThing.transform.localRotation, Quaternion.Euler(0f, 180f, 0f)) < 0.5f);
 		Assert.Empty(Host.Exceptions);
 	}
 

@@ -35,6 +35,11 @@ public class UnderbarrelTests
 
 	static int Count(string part) { return Host.Lines.Count(l => l.Contains(part)); }
 
+	static void AssertOnce(params string[] parts)
+	{
+		foreach (string part in parts) Assert.True(Count(part) == 1, part + " printed " + Count(part) + " times");
+	}
+
 	// The hand brings what it holds to the point and lets go there.
 	static void PutAt(FVRViveHand hand, Vector3 point)
 	{
@@ -143,12 +148,8 @@ public class UnderbarrelTests
 		Pull(Player.Left, 1f);
 		Host.Step();
 		Assert.Same(MountOf(rifle, "UnderMount"), gun.Attachment.curMount);
-		Assert.Equal(1, Count("Shot: Underbarrel fires"));
-		Assert.Equal(1, Count("Sound: Underbarrel suppressed gunshot"));
-		Assert.Equal(1, Count("Haptics: left hand buzz"));
-		Assert.Equal(1, Count("Haptics: right hand buzz"));
-		Assert.Equal(1, Count("Recoil: Rifle"));
-		Assert.Equal(1, Count("AI: hears loudness"));
+		AssertOnce("Shot: Underbarrel fires", "Sound: Underbarrel suppressed gunshot", "Haptics: left hand buzz",
+			"Haptics: right hand buzz", "Recoil: Rifle", "AI: hears loudness");
 		Assert.Empty(Host.Exceptions);
 	}
 
@@ -573,12 +574,8 @@ public class UnderbarrelTests
 
 		Host.Lines.Clear();
 		Pull(Player.Right, 1f);
-		Assert.Equal(1, Count("Shot: M203 fires"));
-		Assert.Equal(1, Count("Effect: M203 muzzle smoke"));
-		Assert.Equal(1, Count("Recoil: M203"));
-		Assert.Equal(1, Count("Haptics: right hand buzz"));
-		Assert.Equal(1, Count("Haptics: left hand buzz"));
-		Assert.Equal(1, Count("Sound: M203 gunshot"));
+		AssertOnce("Shot: M203 fires", "Effect: M203 muzzle smoke", "Recoil: M203", "Haptics: right hand buzz",
+			"Haptics: left hand buzz", "Sound: M203 gunshot");
 		Assert.Empty(Host.Exceptions);
 	}
 
@@ -611,11 +608,7 @@ public class UnderbarrelTests
 		Host.Step();
 		Host.Lines.Clear();
 		Pull(Player.Right, 1f);
-		Assert.Equal(1, Count("Shot: M203 fires None"));
-		Assert.Equal(1, Count("for Rifle"));
-		Assert.Equal(1, Count("Recoil: Rifle"));
-		Assert.Equal(1, Count("AI: hears"));
-		Assert.Equal(1, Count("Haptics: left hand buzz"));
+		AssertOnce("Shot: M203 fires None", "for Rifle", "Recoil: Rifle", "AI: hears", "Haptics: left hand buzz");
 
 		// Pulled off the rifle: the standalone grip comes back where the tube is.
 		Pull(Player.Right, 0f);

@@ -1,5 +1,5 @@
-// Stand-in for FistVR.AttachableClosedBolt (the host game cannot be had here): the bolt of an attachable closed-bolt gun,
-// sliding on its local Z from Point_Bolt_Forward back to Point_Bolt_Rear (else 0.1 m behind its start). Its handle
+// Stand-in for FistVR.AttachableClosedBolt (the host game cannot be had here): the bolt of an attachable closed-bolt
+// gun, sliding on its local Z from Point_Bolt_Forward back to Point_Bolt_Rear (else 0.1 m behind its start). Its handle
 // holds it at a fraction of that travel (UpdateHandleHeldState); a shot sends it back; otherwise it rides home at
 // Speed_Forward m/s. At the rear it throws out the chambered round and locks back at Point_Bolt_LockPoint (else a fifth
 // of the way home) when the magazine's follower stops it or the bolt-catch button is held, until ReleaseBolt. Home

@@ -1,5 +1,5 @@
-// Stand-in for FistVR.ClosedBoltHandle (the host game cannot be had here): a closed-bolt gun's charging handle. Held, it
-// slides after the hand from Point_Forward to Point_Rear (else 0.1 m behind its start, on its parent's Z) and takes
+// Stand-in for FistVR.ClosedBoltHandle (the host game cannot be had here): a closed-bolt gun's charging handle. Held,
+// it slides after the hand from Point_Forward to Point_Rear (else 0.1 m behind its start, on its parent's Z) and takes
 // its Weapon's bolt back as far; let go, it rides home at Speed_Forward m/s. At the rear the gun throws out its
 // chambered round; home again, it chambers its magazine's top round.
 using UnityEngine;

@@ -1,6 +1,6 @@
 // Stand-in for FistVR.FVRFireArmAttachment (the host game cannot be had here): let go within MountReach of a free mount
-// it snaps onto it (parented, rigidbody stored); grabbing it takes it off again. Stocks on it hand their stock point to
-// the gun.
+// it snaps onto it (parented, rigidbody stored); grabbing it takes it off again, unless StaysMountedWhenHeld. Stocks on
+// it hand their stock point to the gun.
 using UnityEngine;
 
 namespace FistVR
