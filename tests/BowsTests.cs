@@ -696,4 +696,94 @@ public class BowsTests
 		Assert.False(FlyBoomerang(Player.Right, boomerang, 8f, 3f, out farthest, out drift));
 		Assert.True(boomerang.transform.position.y < -10f);
 	}
+
+	// A 0.4 m stake pointing along +Z, a melee weapon that can stab, in front of the right hand.
+	static Stake MakeStake()
+	{
+		Stake stake = Make<Stake>("Stake", Player.Right.transform.position);
+		var shaft = stake.gameObject.AddComponent<CapsuleCollider>();
+		shaft.direction = 2;
+		shaft.radius = 0.02f;
+		shaft.height = 0.4f;
+		stake.MP.IsMeleeWeapon = true;
+		stake.MP.CanNewStab = true;
+		return stake;
+	}
+
+	// Thrusts the hand holding the stake forward at speed until it stabs or has gone 1 m, then lets go.
+	static void Thrust(Stake stake, float speed)
+	{
+		FVRViveHand hand = Player.Right;
+		Player.Grab(hand, stake);
+		Host.Step();
+		for (float gone = 0f; gone < 1f && !stake.MP.IsJointedToObject; gone += speed * Host.DeltaTime)
+		{
+			hand.transform.position += new Vector3(0f, 0f, speed * Host.DeltaTime);
+			Host.Step();
+		}
+		Player.Release(hand);
+	}
+
+	[Fact]
+	public void Stake_StabbedIntoAnAgent_StunsAndLodges_KillsItTwoSecondsLater_ThenGoes()
+	{
+		Host.Reset();
+		Player.Create();
+		Stake stake = MakeStake();
+		Sosig sosig = MakeSosig("Zosig", Player.Right.transform.position + new Vector3(0f, 0f, 0.6f));
+		SosigLink torso = sosig.Links[0];
+		Thrust(stake, 3f);
+		Assert.Contains("Melee: Stake stabs into Torso", Host.Lines);
+		Assert.Contains("Sosig Zosig stunned for 2 s", Host.Lines);
+		Assert.Contains("Sosig Zosig confused for 2 s", Host.Lines);
+		Assert.Contains("Sosig Zosig shudders (1.5)", Host.Lines);
+		Assert.Same(torso.transform, stake.transform.parent);
+		Assert.True(stake.RootRigidbody.isKinematic);
+		Assert.Same(stake.RootRigidbody, torso.GetComponent<FixedJoint>().connectedBody);
+		Assert.InRange(torso.transform.position.z - stake.transform.position.z, 0.1f, 0.16f);
+
+		Host.RunSeconds(1.9f);
+		Assert.Equal(Sosig.SosigBodyState.InControl, sosig.BodyState);
+		Host.RunSeconds(0.2f);
+		Assert.Contains("Sosig Zosig dies (Melee, JointSever) by IFF 0", Host.Lines);
+		Assert.True(stake != null);
+		Host.RunSeconds(0.5f);
+		Assert.True(stake == null);
+		Assert.Null(torso.GetComponent<FixedJoint>());
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData("Guard", true, 3f)]
+	[InlineData("Zosig", false, 3f)]
+	[InlineData("Zosig", true, 0.5f)]
+	public void Stake_DoesNothingToOtherAgents_WithoutAStab_OrTooSlow(string name, bool canStab, float speed)
+	{
+		Host.Reset();
+		Player.Create();
+		Stake stake = MakeStake();
+		stake.MP.CanNewStab = canStab;
+		Sosig sosig = MakeSosig(name, Player.Right.transform.position + new Vector3(0f, 0f, 0.6f));
+		Thrust(stake, speed);
+		Host.RunSeconds(3f);
+		Assert.DoesNotContain(Host.Lines, l => l.StartsWith("Sosig "));
+		Assert.Equal(Sosig.SosigBodyState.InControl, sosig.BodyState);
+		Assert.True(stake != null);
+		Assert.Null(stake.transform.parent);
+	}
+
+	[Fact]
+	public void Stake_KeptAfterTheKill_StaysLodged()
+	{
+		Host.Reset();
+		Player.Create();
+		Stake stake = MakeStake();
+		stake.DestroyWeaponAfter = false;
+		Sosig sosig = MakeSosig("Zosig", Player.Right.transform.position + new Vector3(0f, 0f, 0.6f));
+		Thrust(stake, 3f);
+		Host.RunSeconds(3f);
+		Assert.Equal(Sosig.SosigBodyState.Dead, sosig.BodyState);
+		Assert.True(stake != null);
+		Assert.Same(sosig.Links[0].transform, stake.transform.parent);
+	}
 }

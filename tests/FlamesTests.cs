@@ -115,7 +115,8 @@ public class FlamesTests
 
 	[Theory]
 	[InlineData(true, false)]
-	[InlineData(false, true)]
+	[InlineData(true, true)]
+	[InlineData(false, false)]
 	public void LitFlame_BurnsOnlyWhatIsInItsRay_FoundOnColliderOrBody(bool inRay, bool onBody)
 	{
 		Host.Reset();
@@ -885,15 +886,14 @@ public class FlamesTests
 		Assert.Equal(0.5f, gun.Gas, 3);
 	}
 
+	// The ball drops onto the bottom once; each jerk up throws it to the top, and it falls back when the can stops.
 	[Fact]
 	public void PepperSpray_ShakingRattlesTheBall()
 	{
 		Host.Reset();
-		PepperSpray spray = HoldPepperSpray();
-		Host.RunSeconds(1f);
-		int settled = Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count;
-		Host.RunSeconds(1f);
-		Assert.Equal(settled, Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count);
+		HoldPepperSpray();
+		Host.RunSeconds(2f);
+		Assert.Equal(1, Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count);
 		for (int shake = 0; shake < 3; shake++)
 		{
 			foreach (float dy in new[] { 0.03f, -0.03f })
@@ -906,7 +906,7 @@ public class FlamesTests
 				Host.RunSeconds(0.5f);
 			}
 		}
-		Assert.Equal(settled + 3, Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count);
+		Assert.Equal(4, Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count);
 	}
 
 	// A kebab grill 0.3 m to the right of the right hand, stocked with capacity kebabs (IM.OD["Kebab"]), and its button.
