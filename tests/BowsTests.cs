@@ -186,13 +186,16 @@ public class BowsTests
 		Assert.DoesNotContain(Host.Lines, l => l.StartsWith("Sound: Generic") && l.Contains("volume"));
 	}
 
-	[Fact]
-	public void Shortbow_SlingsAHeldGrenade_ArmingItFirst()
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void Shortbow_SlingsAHeldGrenade_ArmingItFirst(bool capped)
 	{
 		Host.Reset();
 		Player.Create();
 		Shortbow bow = MakeBow();
-		PinnedGrenade grenade = Make<PinnedGrenade>("Grenade", new Vector3(0.3f, 1.2f, 0.3f));
+		var pos = new Vector3(0.3f, 1.2f, 0.3f);
+		FVRPhysicalObject grenade = capped ? (FVRPhysicalObject)Make<FVRCappedGrenade>("Grenade", pos) : Make<PinnedGrenade>("Grenade", pos);
 		grenade.gameObject.AddComponent<SphereCollider>().radius = 0.03f;
 		Nock(bow, grenade, 0f);
 		Draw(bow, 0.4f);
@@ -201,7 +204,7 @@ public class BowsTests
 		float expected = 55f * Mathf.Pow(0.4f / 0.65f, 2f);
 		Assert.InRange(grenade.RootRigidbody.velocity.z, expected - 0.1f, expected + 0.1f);
 		Assert.Contains("Grenade: Grenade set to go off on impact", Host.Lines);
-		Assert.Contains("Grenade: Grenade lever released, fuse burning", Host.Lines);
+		Assert.Equal(!capped, Host.Lines.Contains("Grenade: Grenade lever released, fuse burning"));
 	}
 
 	[Fact]
@@ -785,5 +788,256 @@ public class BowsTests
 		Assert.Equal(Sosig.SosigBodyState.Dead, sosig.BodyState);
 		Assert.True(stake != null);
 		Assert.Same(sosig.Links[0].transform, stake.transform.parent);
+	}
+
+	// A giant slingshot whose fork runs along its forward axis from the base (its pivot, with the ground-knock collider),
+	// gripped 0.4 m up the fork; the centroid between the prongs 0.8 m up; a rotator among its controls.
+	static GiantSlingshot MakeSlingshot(out GiantSlingshotRotator rotator)
+	{
+		var go = new GameObject("GiantSlingshot");
+		go.SetActive(false);
+		go.transform.position = new Vector3(0.25f, 0.8f, 0.8f);
+		GiantSlingshot sling = go.AddComponent<GiantSlingshot>();
+		sling.Col = go.AddComponent<SphereCollider>();
+		((SphereCollider)sling.Col).radius = 0.05f;
+		sling.LM_CTest = 1;
+		sling.PoseOverride = Part("Grip", go.transform, new Vector3(0f, 0f, 0.4f));
+		sling.PoseOverride.localRotation = Quaternion.Euler(90f, 0f, 0f);
+		sling.Centroid = Part("Centroid", go.transform, new Vector3(0f, 0f, 0.8f));
+		sling.Basket = Part("Basket", go.transform, new Vector3(0f, 0f, 0.8f));
+		sling.String_LeftTarget = Part("LeftProng", go.transform, new Vector3(-0.3f, 0f, 0.8f));
+		sling.String_RightTarget = Part("RightProng", go.transform, new Vector3(0.3f, 0f, 0.8f));
+		sling.String_Left = Part("LeftString", go.transform, new Vector3(-0.3f, 0f, 0.8f));
+		sling.String_Right = Part("RightString", go.transform, new Vector3(0.3f, 0f, 0.8f));
+		Transform basketCol = Part("BasketCol", go.transform, new Vector3(0f, 0f, 0.8f));
+		sling.Col_Basket = basketCol.gameObject.AddComponent<SphereCollider>();
+		((SphereCollider)sling.Col_Basket).radius = 0.05f;
+		Transform knob = Part("Rotator", go.transform, new Vector3(0.2f, 0f, 0.3f));
+		knob.gameObject.AddComponent<SphereCollider>().radius = 0.03f;
+		rotator = knob.gameObject.AddComponent<GiantSlingshotRotator>();
+		rotator.Slingshot = sling;
+		knob.gameObject.SetActive(false);
+		sling.Controls = new List<GameObject> { knob.gameObject };
+		go.SetActive(true);
+		Make<BoxCollider>("Ground", new Vector3(0f, -0.1f, 0f)).size = new Vector3(20f, 0.2f, 20f);
+		return sling;
+	}
+
+	// Holds the slingshot by its grip, leaning back towards the player, and knocks its base down on the ground.
+	static void Plant(GiantSlingshot sling, float speed = 2f)
+	{
+		FVRViveHand hand = Player.Right;
+		hand.transform.rotation = Quaternion.Euler(-30f, 0f, 0f);
+		Player.Grab(hand, sling);
+		Host.Step();
+		for (int i = 0; i < 100 && !sling.IsMounted && sling.transform.position.y > -0.05f; i++)
+		{
+			hand.transform.position += new Vector3(0f, -speed * Host.DeltaTime, 0f);
+			Host.Step();
+		}
+		Player.Release(hand);
+		hand.transform.rotation = Quaternion.identity;
+		Host.Step();
+	}
+
+	static FVRPhysicalObject Rock(Vector3 pos)
+	{
+		FVRPhysicalObject rock = Make<FVRPhysicalObject>("Rock", pos);
+		rock.gameObject.AddComponent<SphereCollider>().radius = 0.04f;
+		return rock;
+	}
+
+	// Brings a held rock to the basket, pulls it back along -direction and lets go.
+	static FVRPhysicalObject Sling(GiantSlingshot sling, Vector3 back)
+	{
+		FVRViveHand hand = Player.Left;
+		FVRPhysicalObject rock = Rock(hand.transform.position);
+		Player.Grab(hand, rock);
+		hand.transform.position = sling.Basket.position;
+		Host.Step(2);
+		hand.transform.position += back;
+		Host.Step(3);
+		Player.Release(hand);
+		Host.Step();
+		return rock;
+	}
+
+	[Fact]
+	public void GiantSlingshot_PlantedByAKnock_LoadsPullsAndLaunches_TurnsByItsRotator_AndTriggerUnplantsIt()
+	{
+		Host.Reset();
+		Player.Create();
+		GiantSlingshotRotator rotator;
+		GiantSlingshot sling = MakeSlingshot(out rotator);
+		Plant(sling);
+		Assert.True(sling.IsMounted);
+		Assert.True(sling.RootRigidbody.isKinematic);
+		Assert.True(sling.IsPivotLocked);
+		Assert.InRange(sling.transform.position.y, 0.021f, 0.023f);
+		Assert.True(Vector3.Angle(Vector3.up, sling.transform.forward) < 45f);
+		Assert.True(rotator.gameObject.activeSelf);
+		Assert.Contains(Host.Lines, l => l.StartsWith("Sound: GenericFarAway impact FlyingDebris on Metal (Hard)"));
+		Vector3 planted = sling.transform.position;
+
+		FVRPhysicalObject rock = Sling(sling, new Vector3(0f, 0f, -0.5f));
+		Assert.Contains(Host.Lines, l => l.StartsWith("Sound: GenericClose at") && !l.Contains("volume"));
+		Assert.InRange(rock.RootRigidbody.velocity.magnitude, 19.9f, 20.1f);
+		Assert.True(Vector3.Angle(Vector3.forward, rock.RootRigidbody.velocity) < 3f);
+		Host.RunSeconds(0.2f);
+		Assert.True(Vector3.Distance(sling.Centroid.position, sling.Basket.position) < 1e-3f);
+		Assert.Equal(planted, sling.transform.position);
+
+		Vector3 flat = Vector3.ProjectOnPlane(sling.transform.forward, Vector3.up);
+		Player.Grab(Player.Left, rotator);
+		Vector3 arm = Player.Left.transform.position - sling.transform.position;
+		Player.Left.transform.position = sling.transform.position + Quaternion.AngleAxis(90f, Vector3.up) * arm;
+		Host.Step(2);
+		Player.Release(Player.Left);
+		Assert.InRange(Vector3.Angle(Quaternion.AngleAxis(90f, Vector3.up) * flat, Vector3.ProjectOnPlane(sling.transform.forward, Vector3.up)), 0f, 0.5f);
+		Assert.Equal(planted, sling.transform.position);
+
+		Host.RunSeconds(1f);
+		Player.Grab(Player.Right, sling);
+		Player.Right.Input.TriggerPressed = true;
+		Host.Step();
+		Assert.False(sling.IsMounted);
+		Assert.False(sling.RootRigidbody.isKinematic);
+		Assert.False(sling.IsPivotLocked);
+		Assert.False(rotator.gameObject.activeSelf);
+		Assert.Contains(Host.Lines, l => l.StartsWith("Sound: GenericFarAway impact FlyingDebris on Metal (Medium)"));
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(0.3f, true, 0f, true)]
+	[InlineData(1.2f, true, 0f, false)]
+	[InlineData(1.2f, false, 1f, false)]
+	[InlineData(1.2f, false, 0.3f, true)]
+	public void GiantSlingshot_TriggerOrFastLiftUnplants_AfterItsCooldown(float wait, bool trigger, float lift, bool staysPlanted)
+	{
+		Host.Reset();
+		Player.Create();
+		GiantSlingshotRotator rotator;
+		GiantSlingshot sling = MakeSlingshot(out rotator);
+		Plant(sling);
+		Host.RunSeconds(wait);
+		FVRViveHand hand = Player.Right;
+		Player.Grab(hand, sling);
+		hand.Input.TriggerPressed = trigger;
+		for (int i = 0; i < 3; i++)
+		{
+			hand.transform.position += new Vector3(0f, lift * Host.DeltaTime, 0f);
+			Host.Step();
+		}
+		Assert.Equal(staysPlanted, sling.IsMounted);
+		Assert.Equal(staysPlanted, sling.RootRigidbody.isKinematic);
+	}
+
+	[Theory]
+	[InlineData(0.25f, 10.05f)]
+	[InlineData(0.8f, 20f)]
+	public void GiantSlingshot_LaunchSpeedGrowsWithThePull(float pull, float speed)
+	{
+		Host.Reset();
+		Player.Create();
+		GiantSlingshotRotator rotator;
+		GiantSlingshot sling = MakeSlingshot(out rotator);
+		Plant(sling);
+		FVRPhysicalObject rock = Sling(sling, new Vector3(0f, 0f, -pull));
+		Assert.InRange(rock.RootRigidbody.velocity.magnitude, speed - 0.1f, speed + 0.1f);
+	}
+
+	[Theory]
+	[InlineData(0.5f, true)]
+	[InlineData(2f, false)]
+	public void GiantSlingshot_OnlyAHardKnockWhileHeldPlantsIt(float speed, bool held)
+	{
+		Host.Reset();
+		Player.Create();
+		GiantSlingshotRotator rotator;
+		GiantSlingshot sling = MakeSlingshot(out rotator);
+		if (held)
+			Plant(sling, speed);
+		else
+			Host.RunSeconds(1f);
+		Assert.False(sling.IsMounted);
+		Assert.False(rotator.gameObject.activeSelf);
+	}
+
+	// A dartboard hung (kinematic) at pos, facing the player.
+	static SimpleDartboard MakeDartboard(Vector3 pos)
+	{
+		FVRPhysicalObject board = Make<FVRPhysicalObject>("Dartboard", pos);
+		board.RootRigidbody.isKinematic = true;
+		board.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.05f);
+		SimpleDartboard dartboard = board.gameObject.AddComponent<SimpleDartboard>();
+		dartboard.HitEvent = new AudioEvent();
+		return dartboard;
+	}
+
+	[Fact]
+	public void Dartboard_HoldsTheArrowThatHitIt_WithADelayedThud_UntilItIsPulledOut()
+	{
+		Host.Reset();
+		FVRPlayerBody player = Player.Create();
+		Shortbow bow = MakeBow();
+		Arrow arrow = NewArrow(new Vector3(0.3f, 1.2f, 0.3f));
+		SimpleDartboard board = MakeDartboard(new Vector3(BowPos.x, 1.25f, 10f));
+		Shoot(bow, arrow);
+		Host.RunSeconds(0.4f);
+		float delay = Vector3.Distance(board.transform.position, player.Head.position) / 343f + 0.04f;
+		Assert.Contains("Sound: Generic at " + board.transform.position + " (volume (1.00, 1.00), pitch (1.00, 1.00)) after " + delay + " s", Host.Lines);
+		Assert.Same(board.transform, arrow.transform.parent);
+		Assert.True(arrow.GetComponent<Collider>().isTrigger);
+		Vector3 stuck = arrow.transform.position;
+		Assert.InRange(stuck.z, 10.2f, 10.25f);
+		Host.RunSeconds(1f);
+		Assert.Equal(stuck, arrow.transform.position);
+
+		Player.Grab(Player.Right, arrow);
+		Host.Step();
+		Assert.Null(arrow.transform.parent);
+		Assert.False(arrow.GetComponent<Collider>().isTrigger);
+		Assert.False(arrow.RootRigidbody.isKinematic);
+		Player.Right.transform.position = new Vector3(0.3f, 1.5f, 0.5f);
+		Host.Step(3);
+		Assert.True(Vector3.Distance(Player.Right.transform.position, arrow.transform.position) < 0.01f);
+		Assert.Empty(Host.Exceptions);
+	}
+
+	[Theory]
+	[InlineData(12f, Damage.DamageClass.Melee, true, false, true)]
+	[InlineData(8f, Damage.DamageClass.Melee, true, false, false)]
+	[InlineData(12f, Damage.DamageClass.Melee, false, false, false)]
+	[InlineData(12f, Damage.DamageClass.Projectile, true, true, false)]
+	public void Dartboard_SticksTheLooseDartAtTheHit_WhenTheDamageIsSharpEnoughAndAccepted(float piercing, Damage.DamageClass cls, bool acceptMelee, bool dartHeld, bool sticks)
+	{
+		Host.Reset();
+		Player.Create();
+		SimpleDartboard board = MakeDartboard(new Vector3(0f, 1.5f, 3f));
+		board.AcceptMelee = acceptMelee;
+		FVRPhysicalObject dart = Make<FVRPhysicalObject>("Dart", new Vector3(0.1f, 1.5f, 2.95f));
+		dart.gameObject.AddComponent<SphereCollider>().radius = 0.01f;
+		if (dartHeld) Player.Grab(Player.Right, dart);
+		((IFVRDamageable)board).Damage(new Damage { Class = cls, Dam_Piercing = piercing, Dam_TotalKinetic = 10f, point = new Vector3(0.1f, 1.5f, 2.97f) });
+		Assert.Equal(sticks, dart.transform.parent == board.transform);
+		Assert.Equal(sticks, dart.RootRigidbody.isKinematic);
+		Assert.Equal(sticks, dart.GetComponent<Collider>().isTrigger);
+		Assert.Equal(sticks || dartHeld, Host.Lines.Exists(l => l.StartsWith("Sound: Generic at") && l.Contains("(volume (0.50, 0.50)")));
+	}
+
+	[Fact]
+	public void Dartboard_HitSoundWaitsOutItsRefire()
+	{
+		Host.Reset();
+		Player.Create();
+		SimpleDartboard board = MakeDartboard(new Vector3(0f, 1.5f, 3f));
+		var hit = new Damage { Class = Damage.DamageClass.Projectile, Dam_Piercing = 20f, Dam_TotalKinetic = 40f, point = board.transform.position };
+		((IFVRDamageable)board).Damage(hit);
+		Host.Step(2);
+		((IFVRDamageable)board).Damage(hit);
+		Host.Step(4);
+		((IFVRDamageable)board).Damage(hit);
+		Assert.Equal(2, Host.Lines.FindAll(l => l.StartsWith("Sound: Generic at")).Count);
 	}
 }

@@ -600,6 +600,7 @@ public class FlamesTests
 		Assert.Same(picked.Mat, stick.Rend.sharedMaterial);
 		Assert.Same(picked, Chosen(stick));
 		Assert.Contains(stick.Light, GM.CurrentAIManager.PointLights);
+		Assert.Equal(2, Host.Lines.FindAll(l => l.StartsWith("Sound: Generic at ")).Count);
 
 		// Shaken hard for half a second the chemicals mix fully: the flare then settles to the steady glow.
 		Player.Right.Input.TriggerFloat = 0f;
@@ -893,7 +894,7 @@ public class FlamesTests
 		Host.Reset();
 		HoldPepperSpray();
 		Host.RunSeconds(2f);
-		Assert.Equal(1, Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")).Count);
+		Assert.Single(Host.Lines.FindAll(l => l.StartsWith("Sound: ImpactMedium at ")));
 		for (int shake = 0; shake < 3; shake++)
 		{
 			foreach (float dy in new[] { 0.03f, -0.03f })

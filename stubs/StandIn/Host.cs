@@ -81,6 +81,9 @@ namespace StandIn
 		{
 			for (int i = 0; i < frames; i++)
 			{
+				// As in the engine, the frame's time is set first: Start, the fixed step and Update all see it.
+				Time.frameCount++;
+				Time.time = (float)(Time.frameCount * 0.02);
 				for (int k = 0; k < MonoBehaviour.s_All.Count; k++)
 				{
 					MonoBehaviour b = MonoBehaviour.s_All[k];
@@ -98,8 +101,6 @@ namespace StandIn
 					catch (Exception e) { LogException(e); }
 				}
 				Resume(true);
-				Time.frameCount++;
-				Time.time = (float)(Time.frameCount * 0.02);
 				Broadcast("Update");
 				Broadcast("FVRUpdate");
 				Resume(false);
