@@ -330,7 +330,8 @@ public class BowsTests
 		return arrow;
 	}
 
-	static void Swipe(FVRViveHand hand, float y)
+	// A touchpad press at (0, y), down to palm or up to drop, then time for the palming cooldown to pass.
+	static void PressPad(FVRViveHand hand, float y)
 	{
 		hand.Input.TouchpadAxes = new Vector2(0f, y);
 		hand.Input.TouchpadDown = true;
@@ -351,13 +352,13 @@ public class BowsTests
 		Host.Step(11);
 
 		Arrow near = LooseArrow(right.transform.position + new Vector3(0.2f, 0f, 0f));
-		Swipe(right, -1f);
+		PressPad(right, -1f);
 		Assert.Equal(1, arrow.PalmedCount);
 		Assert.True(near == null);
 
 		Arrow other = NewArrow(right.transform.position + new Vector3(-0.2f, 0f, 0f));
 		Player.Grab(left, other);
-		Swipe(right, -1f);
+		PressPad(right, -1f);
 		Assert.Equal(2, arrow.PalmedCount);
 		Assert.True(other == null);
 		Assert.Null(left.CurrentInteractable);
@@ -367,20 +368,20 @@ public class BowsTests
 		slotted.SetQuickBeltSlot(hip);
 		right.transform.position = hip.transform.position + new Vector3(0.05f, 0f, 0f);
 		Host.Step();
-		Swipe(right, -1f);
+		PressPad(right, -1f);
 		Assert.Equal(3, arrow.PalmedCount);
 		Assert.True(slotted == null);
 		Assert.Null(hip.CurObject);
 
 		Arrow extra = LooseArrow(right.transform.position + new Vector3(0.1f, 0f, 0f));
-		Swipe(right, -1f);
+		PressPad(right, -1f);
 		Assert.Equal(3, arrow.PalmedCount);
 		Assert.True(extra != null);
 		for (int i = 0; i < 3; i++)
 			Assert.True(Vector3.Distance(arrow.transform.position + arrow.transform.right * 0.015f * (i + 1), arrow.PalmedProxyGOs[i].transform.position) < 1e-4f);
 
 		var before = new List<Arrow>(Object.FindObjectsOfType<Arrow>());
-		Swipe(right, 1f);
+		PressPad(right, 1f);
 		Assert.Equal(2, arrow.PalmedCount);
 		Arrow dropped = Assert.Single(new List<Arrow>(Object.FindObjectsOfType<Arrow>()).FindAll(a => !before.Contains(a)));
 		Assert.False(dropped.IsHeld);
@@ -411,11 +412,11 @@ public class BowsTests
 		LooseArrow(right.transform.position + new Vector3(0.1f, 0f, 0f));
 		Host.Step(11);
 		if (streamlined) right.Input.AXButtonDown = true;
-		else Swipe(right, -1f);
+		else PressPad(right, -1f);
 		Host.Step();
 		Assert.Equal(1, arrow.PalmedCount);
 		if (streamlined) right.Input.BYButtonDown = true;
-		else Swipe(right, 1f);
+		else PressPad(right, 1f);
 		Host.Step();
 		Assert.Equal(0, arrow.PalmedCount);
 		Assert.Equal(2, Object.FindObjectsOfType<Arrow>().Length);
@@ -431,9 +432,9 @@ public class BowsTests
 		Player.Grab(right, arrow);
 		LooseArrow(right.transform.position + new Vector3(0.1f, 0f, 0f));
 		Host.Step(5);
-		Swipe(right, -1f);
+		PressPad(right, -1f);
 		Assert.Equal(0, arrow.PalmedCount);
-		Swipe(right, -1f);
+		PressPad(right, -1f);
 		Assert.Equal(1, arrow.PalmedCount);
 	}
 
@@ -446,7 +447,7 @@ public class BowsTests
 		for (int i = 0; i < palmed; i++)
 		{
 			LooseArrow(right.transform.position + new Vector3(0.1f, 0f, 0f));
-			Swipe(right, -1f);
+			PressPad(right, -1f);
 		}
 		Assert.Equal(palmed, arrow.PalmedCount);
 		return arrow;

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace FistVR
 {
+	[System.Serializable]
 	public class MeleeParams_X
 	{
 		public Transform EndPoint;
