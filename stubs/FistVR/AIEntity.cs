@@ -1,9 +1,5 @@
 // Stand-in for FistVR.AIEntity (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

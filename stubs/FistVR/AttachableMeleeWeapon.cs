@@ -1,9 +1,4 @@
 // Stand-in for FistVR.AttachableMeleeWeapon (skeleton: the real one cannot be had here).
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

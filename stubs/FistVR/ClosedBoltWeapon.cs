@@ -1,6 +1,5 @@
 // Stand-in for FistVR.ClosedBoltWeapon (the host game cannot be had here): a gun with a closed bolt (its speeds);
 // magazines as any FVRFireArm.
-using UnityEngine;
 
 namespace FistVR
 {

@@ -1,9 +1,6 @@
 // Stand-in for FistVR.FVRFireArmRound (the host game cannot be had here): a cartridge of a type and class, spent or not; a loose one is visible and palmable, and the rounds palmed with it are kept as ProxyRounds.
-using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

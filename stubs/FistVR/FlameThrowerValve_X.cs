@@ -1,9 +1,4 @@
 // Stand-in for FistVR.FlameThrowerValve_X (the host game cannot be had here): a flamethrower valve part holding its opening (ValvePos, or Lerp on the MF2 valve) from 0 to 1.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

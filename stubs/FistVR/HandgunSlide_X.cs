@@ -1,10 +1,5 @@
 // Stand-in for the handgun's slide (the host game cannot be had here; the name is a placeholder): its speeds and
 // spring, which BoltSpeedSwitch sets.
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace FistVR
 {

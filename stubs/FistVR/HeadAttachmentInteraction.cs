@@ -1,5 +1,4 @@
 // Stand-in for FistVR.HeadAttachmentInteraction (the host game cannot be had here): a grab point on a worn HeadAttachment; Remove takes the attachment off into the hand (letting go of this grab point).
-using UnityEngine;
 
 namespace FistVR
 {

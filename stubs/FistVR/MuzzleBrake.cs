@@ -1,6 +1,5 @@
 // Stand-in for FistVR.MuzzleBrake (the host game cannot be had here): a muzzle device the gun counts as its muzzle
 // brake.
-using UnityEngine;
 
 namespace FistVR
 {

@@ -1,5 +1,4 @@
 // Stand-in for FistVR.PlayerBackPack (the host game cannot be had here): a wearable pack; ForceObjectIntoInventorySlot puts it straight into a slot (even from the hand that is letting it go).
-using UnityEngine;
 
 namespace FistVR
 {

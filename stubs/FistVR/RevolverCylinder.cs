@@ -1,6 +1,5 @@
 // Stand-in for FistVR.RevolverCylinder (the host game cannot be had here): the revolver's cylinder; it can be reached
 // (is interactable) while the revolver's arm is swung out, and a speedloader put to it fills the empty chambers.
-using UnityEngine;
 
 namespace FistVR
 {
