@@ -42,13 +42,13 @@ public class WorldPropsTests
 		}
 	}
 
-	// The hand's own trigger sphere, on the kinematic body that lets it touch triggers.
-	static void GiveHandACollider(Component hand)
+	// A trigger sphere on a kinematic body, as the hands have, so that the part touches triggers.
+	static void GiveTouchCollider(Component part)
 	{
-		SphereCollider c = hand.gameObject.AddComponent<SphereCollider>();
+		SphereCollider c = part.gameObject.AddComponent<SphereCollider>();
 		c.radius = 0.05f;
 		c.isTrigger = true;
-		hand.gameObject.AddComponent<Rigidbody>().isKinematic = true;
+		part.gameObject.AddComponent<Rigidbody>().isKinematic = true;
 	}
 
 	// A cart 1.5 m in front of the player, facing away; it stands on its wheels (no fall); handles 0 (left) and 1 (right).
@@ -396,7 +396,7 @@ public class WorldPropsTests
 		if (what == "player" || what == "hand")
 		{
 			thing = what == "player" ? player.Torso : Player.Right.transform;
-			GiveHandACollider(thing);
+			if (what == "player") GiveTouchCollider(thing);
 		}
 		else
 		{
@@ -581,7 +581,6 @@ public class WorldPropsTests
 		Assert.True(Quaternion.Angle(restRot, arm.localRotation) > 20f);
 
 		Host.RunSeconds(0.3f);
-		GiveHandACollider(Player.Left);
 		Player.Left.transform.position = dancer.transform.position;
 		Host.Step();
 		Assert.False(dancer.IsDancing);
@@ -600,7 +599,6 @@ public class WorldPropsTests
 		Player.Create();
 		Transform arm;
 		ProceduralDancer dancer = MakeDancer(60f, out arm);
-		GiveHandACollider(Player.Right);
 		Player.Right.transform.position = dancer.transform.position;
 		Player.Press(Player.Right, dancer);
 		Host.Step();

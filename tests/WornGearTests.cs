@@ -61,9 +61,6 @@ public class WornGearTests
 		handle.axisMode = axis;
 		handle.unlockSound = new AudioEvent();
 		handle.lockSound = new AudioEvent();
-		var palm = Player.Right.gameObject.AddComponent<SphereCollider>();
-		palm.isTrigger = true;
-		palm.radius = 0.03f;
 		return handle;
 	}
 

@@ -1,6 +1,6 @@
 // The player as a loaded scene has it, and what a run does with the hands.
 //   FVRPlayerBody body = StandIn.Player.Create();     // rig at the origin: head 1.7 m up (camera tagged MainCamera), torso,
-//                                                     // hands 0.45 m in front at 1.2 m, quickbelt slots (body.QBSlots_Internal:
+//                                                     // hands 0.45 m in front at 1.2 m (each a 0.05 m trigger sphere on a kinematic body), quickbelt slots (body.QBSlots_Internal:
 //                                                     // 0 head/mouth, 1 chest, 2 left hip, 3 right hip, 4 backpack on the
 //                                                     // shoulders, Type BackPack, with a HoverGeo); fills GM.Current*
 //   FVRViveHand hand = StandIn.Player.Right;          // or Player.Left; move it with hand.transform.position = ...
@@ -41,6 +41,14 @@ namespace StandIn
 			body.RightHand = Part("RightHand", root.transform, new Vector3(0.25f, 1.2f, 0.45f));
 			FVRViveHand left = body.LeftHand.gameObject.AddComponent<FVRViveHand>();
 			FVRViveHand right = body.RightHand.gameObject.AddComponent<FVRViveHand>();
+			foreach (FVRViveHand h in new[] { left, right })
+			{
+				// The hand's touch: a small trigger sphere on a kinematic body, so the hand enters triggers.
+				SphereCollider touch = h.gameObject.AddComponent<SphereCollider>();
+				touch.radius = 0.05f;
+				touch.isTrigger = true;
+				h.gameObject.AddComponent<Rigidbody>().isKinematic = true;
+			}
 			right.IsThisTheRightHand = true;
 			right.Vibration.Side = "right";
 			left.OtherHand = right;
