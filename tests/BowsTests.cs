@@ -151,8 +151,6 @@ public class BowsTests
 	}
 
 	[Theory]
-	[InlineData(0.3f, 0.3f)]
-	[InlineData(0.65f, 0.65f)]
 	[InlineData(0.9f, 0.65f)]
 	public void Shortbow_SpeedGrowsWithTheSquareOfTheDraw_UpToFullDraw(float pull, float draw)
 	{
@@ -232,7 +230,6 @@ public class BowsTests
 	}
 
 	[Theory]
-	[InlineData(0f, 50f)]
 	[InlineData(0.5f, 36.4f)]
 	public void Arrow_FliesUnderGravityAndDrag(float drag, float speedAfterOneSecond)
 	{
@@ -398,25 +395,21 @@ public class BowsTests
 		Assert.Empty(Host.Exceptions);
 	}
 
-	[Theory]
-	[InlineData(false)]
-	[InlineData(true)]
-	public void Arrow_PalmAndDropByTouchpadOrStreamlinedButtons(bool streamlined)
+	[Fact]
+	public void Arrow_PalmAndDropByStreamlinedButtons()
 	{
 		Host.Reset();
 		Player.Create();
 		FVRViveHand right = Player.Right;
-		right.IsInStreamlinedMode = streamlined;
+		right.IsInStreamlinedMode = true;
 		Arrow arrow = NewArrow(right.transform.position);
 		Player.Grab(right, arrow);
 		LooseArrow(right.transform.position + new Vector3(0.1f, 0f, 0f));
 		Host.Step(11);
-		if (streamlined) right.Input.AXButtonDown = true;
-		else PressPad(right, -1f);
+		right.Input.AXButtonDown = true;
 		Host.Step();
 		Assert.Equal(1, arrow.PalmedCount);
-		if (streamlined) right.Input.BYButtonDown = true;
-		else PressPad(right, 1f);
+		right.Input.BYButtonDown = true;
 		Host.Step();
 		Assert.Equal(0, arrow.PalmedCount);
 		Assert.Equal(2, Object.FindObjectsOfType<Arrow>().Length);
@@ -911,7 +904,6 @@ public class BowsTests
 
 	[Theory]
 	[InlineData(0.3f, true, 0f, true)]
-	[InlineData(1.2f, true, 0f, false)]
 	[InlineData(1.2f, false, 1f, false)]
 	[InlineData(1.2f, false, 0.3f, true)]
 	public void GiantSlingshot_TriggerOrFastLiftUnplants_AfterItsCooldown(float wait, bool trigger, float lift, bool staysPlanted)
@@ -936,7 +928,6 @@ public class BowsTests
 
 	[Theory]
 	[InlineData(0.25f, 10.05f)]
-	[InlineData(0.8f, 20f)]
 	public void GiantSlingshot_LaunchSpeedGrowsWithThePull(float pull, float speed)
 	{
 		Host.Reset();

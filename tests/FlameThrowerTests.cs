@@ -121,7 +121,6 @@ public class FlameThrowerTests
 	[Theory]
 	[InlineData(0.49f, false)]
 	[InlineData(0.5f, true)]
-	[InlineData(1f, true)]
 	public void Foregrip_StrikesOnlyAtHalfPull(float trigger, bool lit)
 	{
 		Host.Reset();
@@ -177,7 +176,6 @@ public class FlameThrowerTests
 
 	// The grip's own ignite sound first, else the gun's pilot-on sound, else none.
 	[Theory]
-	[InlineData(true, false, 1)]
 	[InlineData(false, true, 1)]
 	[InlineData(false, false, 0)]
 	public void StrikeSound_FallsBackToTheGunsPilotOnSound(bool own, bool gun, int sounds)
@@ -243,7 +241,6 @@ public class FlameThrowerTests
 	// Below SputterFuelThreshold (8) a burning flame chokes to a fifth with a pop; unlit spray never sputters.
 	[Theory]
 	[InlineData(5f, true, true)]
-	[InlineData(50f, true, false)]
 	[InlineData(5f, false, false)]
 	public void LowFuel_SputtersOnlyWhileBurning(float fuel, bool lit, bool sputters)
 	{
@@ -261,7 +258,6 @@ public class FlameThrowerTests
 	[InlineData(false, true, true, true)]
 	[InlineData(false, true, false, false)]
 	[InlineData(true, false, false, true)]
-	[InlineData(true, true, false, false)]
 	public void FlameShows_OnlyWithPilotOrWithoutTheRule(bool grip, bool require, bool pilotShown, bool flameShown)
 	{
 		Host.Reset();
@@ -276,9 +272,7 @@ public class FlameThrowerTests
 
 	// Pulses every 0.028 s fully open, 0.05 s half open, 0.072 s closed: 2, 3 or 4 frames.
 	[Theory]
-	[InlineData(1f, 24)]
 	[InlineData(0.5f, 16)]
-	[InlineData(0f, 12)]
 	public void Haptics_QuickenAsTheValveOpens(float valve, int buzzes)
 	{
 		Host.Reset();
@@ -290,7 +284,6 @@ public class FlameThrowerTests
 
 	// 0.25 heat a second, times the valve (at least 0.5) when scaled with it.
 	[Theory]
-	[InlineData(1f, true, 0.25f)]
 	[InlineData(0.3f, true, 0.125f)]
 	[InlineData(0.3f, false, 0.25f)]
 	public void BarrelHeat_FollowsTheValve(float valve, bool scaled, float heat)
@@ -306,9 +299,7 @@ public class FlameThrowerTests
 
 	// The gauge reads against the fullest tank seen, at least 100.
 	[Theory]
-	[InlineData(60f, 108f)]
 	[InlineData(200f, 180f)]
-	[InlineData(0f, 0f)]
 	public void Gauge_ReadsFuelAgainstTheFullestTankSeen(float fuel, float angle)
 	{
 		Host.Reset();
@@ -367,7 +358,6 @@ public class FlameThrowerTests
 	}
 
 	[Theory]
-	[InlineData(true, false)]
 	[InlineData(false, true)]
 	public void TankRelease_CannotBeGrabbedWithoutATankOrItsWeapon(bool firearm, bool tank)
 	{

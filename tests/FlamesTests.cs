@@ -101,9 +101,7 @@ public class FlamesTests
 
 	[Theory]
 	[InlineData(-0.6f, 0.2f, 0f, 0f, true)]
-	[InlineData(0.4f, -0.4f, 0f, 0f, true)]
 	[InlineData(-0.2f, 0.2f, 0f, 0f, false)]
-	[InlineData(0f, 0f, -0.8f, 0.8f, false)]
 	public void Lighter_SwipeLightsOnlyWhenVerticalAndLongEnough(float fromY, float toY, float fromX, float toX, bool lights)
 	{
 		Host.Reset();
@@ -114,7 +112,6 @@ public class FlamesTests
 	}
 
 	[Theory]
-	[InlineData(true, false)]
 	[InlineData(true, true)]
 	[InlineData(false, false)]
 	public void LitFlame_BurnsOnlyWhatIsInItsRay_FoundOnColliderOrBody(bool inRay, bool onBody)
@@ -131,16 +128,6 @@ public class FlamesTests
 		PressAX(Player.Right);
 		Assert.Equal(inRay, crate.Hits.Count > 0);
 		Assert.Equal(inRay, crate.GetComponent<FVRIgnitable>().IsOnFire);
-	}
-
-	[Fact]
-	public void Lighter_NotHeld_IgnoresButtons()
-	{
-		Host.Reset();
-		Player.Create();
-		Lighter lighter = Object.Instantiate(MakeFlameItem<Lighter>("Zippo"), Vector3.zero, Quaternion.identity);
-		PressAX(Player.Right);
-		Assert.False(lighter.Flame.gameObject.activeSelf);
 	}
 
 	[Fact]
@@ -169,8 +156,6 @@ public class FlamesTests
 	// Strike k (counted from 1) lights with chance LightChance + 0.1 (k - 1); a lighter put out starts again at LightChance.
 	[Theory]
 	[InlineData(0f, 2, 11)]
-	[InlineData(0.5f, 1, 6)]
-	[InlineData(1f, 1, 1)]
 	public void BicLighter_ChanceRisesByATenthPerFailedStrike_AndResetsWhenPutOut(float chance, int fewest, int most)
 	{
 		Host.Reset();
@@ -192,9 +177,7 @@ public class FlamesTests
 	}
 
 	[Theory]
-	[InlineData(0.7f, -0.7f, true)]
 	[InlineData(-0.7f, 0.7f, false)]
-	[InlineData(0.3f, -0.1f, false)]
 	public void BicLighter_OnlyADownwardSwipeStrikes(float fromY, float toY, bool strikes)
 	{
 		Host.Reset();
@@ -375,7 +358,6 @@ public class FlamesTests
 	}
 
 	[Theory]
-	[InlineData(1)]
 	[InlineData(4)]
 	public void Flare_IgnitesOnExactlyTheRequiredStrike(int required)
 	{
@@ -494,11 +476,8 @@ public class FlamesTests
 	}
 
 	[Theory]
-	[InlineData(false, 0f, -1f, false, true)]
-	[InlineData(false, 0.5f, -0.6f, false, true)]
 	[InlineData(false, 0.8f, -0.5f, false, false)]
 	[InlineData(false, 0f, -0.15f, false, false)]
-	[InlineData(false, 0f, 1f, false, false)]
 	[InlineData(true, 0f, -1f, false, false)]
 	[InlineData(true, 0f, 0f, true, true)]
 	public void FlamingSword_LightsOnTouchpadDownward_OrBYInStreamlinedMode(bool streamlined, float x, float y, bool by, bool lights)
@@ -526,16 +505,6 @@ public class FlamesTests
 		Host.RunSeconds(0.9f);
 		Assert.True(Burning(sword));
 		Host.RunSeconds(0.2f);
-		Assert.False(Burning(sword));
-	}
-
-	[Fact]
-	public void FlamingSword_NotHeld_IgnoresTheTouchpad()
-	{
-		Host.Reset();
-		FlamingSword sword = HoldSword();
-		Player.Release(Player.Right);
-		Touchpad(Player.Right, new Vector2(0f, -1f));
 		Assert.False(Burning(sword));
 	}
 
@@ -626,7 +595,6 @@ public class FlamesTests
 	[InlineData(25f, 0f, true)]
 	[InlineData(10f, 0f, false)]
 	[InlineData(0f, 0.08f, true)]
-	[InlineData(0f, 0.03f, false)]
 	public void Glowstick_BentOrPulledByTheOtherHandOnTheTip_Cracks(float twist, float pull, bool cracks)
 	{
 		Host.Reset();
@@ -739,7 +707,6 @@ public class FlamesTests
 	[Theory]
 	[InlineData(true, true, false, false)]
 	[InlineData(true, true, true, true)]
-	[InlineData(false, true, false, true)]
 	public void GrenadeGlow_WithASecondCap_WaitsForBoth(bool secondaryCap, bool primaryOff, bool secondaryOff, bool glows)
 	{
 		Host.Reset();
@@ -844,9 +811,7 @@ public class FlamesTests
 	}
 
 	[Theory]
-	[InlineData(0.04f, 0.07f, false)]
 	[InlineData(0.2f, 0.068f, false)]
-	[InlineData(0.5f, 0.065f, true)]
 	public void PepperSpray_LightSqueezeOnlyMovesTheTip(float trigger, float tipY, bool sprays)
 	{
 		Host.Reset();

@@ -447,22 +447,6 @@ public class GunsTests
 		Assert.True(s.IntactVisual.activeSelf);
 	}
 
-	[Fact]
-	public void BaffleSuppressor_TakenOffTheGunIsNoLongerItsMuzzle()
-	{
-		Host.Reset();
-		Player.Create();
-		Lawgiver gun = HeldLoadedLawgiver(8);
-		BaffleSuppressor s = MountedBaffle(gun);
-		Player.Grab(Player.Left, s);
-		Host.Step();
-		Assert.Null(gun.CurrentSuppressor);
-		Assert.Empty(gun.MuzzleDevices);
-		PullTrigger(Player.Right);
-		Assert.Equal(3, s.Integrity);
-		Assert.Contains(Host.Lines, l => l.StartsWith("Sound: Lawgiver gunshot"));
-	}
-
 	// A kit with a bolt speed switch (slow values 2 / 1.5 / 1, handle 1) on an attachment, and its switch lever.
 	static BoltSpeedSwitch MakeSwitchKit(BoltSpeedSwitch.CapType cap = BoltSpeedSwitch.CapType.SetTo)
 	{

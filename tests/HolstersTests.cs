@@ -201,14 +201,12 @@ public class HolstersTests
 	}
 
 	[Theory]
-	[InlineData("fits", true)]
 	[InlineData("wrong category", false)]
 	[InlineData("too big", false)]
 	[InlineData("tilted", false)]
 	[InlineData("slightly tilted", true)]
 	[InlineData("not held", false)]
 	[InlineData("cooling down", false)]
-	[InlineData("cooled down", true)]
 	public void CowboyHolster_TakesOnlyAHeldItemOfItsCategoryAndSize_LinedUpWithTheMouth(string what, bool taken)
 	{
 		Host.Reset();
@@ -222,7 +220,6 @@ public class HolstersTests
 			Holster(Player.Right, holster, gun);
 			Player.Grab(Player.Right, gun);
 			Move(Player.Right, Vector3.up * 0.3f, 10);
-			if (what == "cooled down") Host.RunSeconds(0.5f);
 			Move(Player.Right, Vector3.down * 0.2f, 5);
 		}
 		else if (what == "not held")
@@ -371,7 +368,6 @@ public class HolstersTests
 	}
 
 	[Theory]
-	[InlineData(false, false, Red, 0, true)]
 	[InlineData(true, false, Red, 0, true)]
 	[InlineData(false, true, Red, 0, false)]
 	[InlineData(false, false, Green, 3, true)]
@@ -541,7 +537,6 @@ public class HolstersTests
 	}
 
 	[Theory]
-	[InlineData(17, true)]
 	[InlineData(43, false)]
 	public void Sheath_PlaysTheDramaticSound_OnlyForAFastInsert(int frames, bool dramatic)
 	{

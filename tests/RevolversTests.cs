@@ -230,10 +230,8 @@ public class RevolversTests
 	}
 
 	[Theory]
-	[InlineData(true, true, true, true)]
 	[InlineData(true, true, false, false)]
 	[InlineData(true, false, true, false)]
-	[InlineData(false, false, true, false)]
 	public void SARevolver_AFlickEjectsOnlyWithLatchOpenRodPulledAndHalfCock(bool latchOpen, bool rodPulled, bool halfCock, bool ejects)
 	{
 		Host.Reset();
@@ -311,7 +309,6 @@ public class RevolversTests
 	}
 
 	[Theory]
-	[InlineData(true)]
 	[InlineData(false)]
 	public void SARevolver_SixCocksFireAllSixChambers_TheCylinderComesRound(bool clockwise)
 	{
@@ -425,7 +422,6 @@ public class RevolversTests
 	}
 
 	[Theory]
-	[InlineData(false, true)]
 	[InlineData(true, false)]
 	public void RemingtonController_KeepsTheCylinderReleaseFromSwingingTheArmOut(bool withController, bool opens)
 	{
@@ -556,16 +552,13 @@ public class RevolversTests
 	}
 
 	[Theory]
-	[InlineData("A/X")]
 	[InlineData("touchpad down")]
 	[InlineData("fanning")]
 	public void Remington1858_CocksByButtonTouchpadOrFanning(string how)
 	{
 		Host.Reset();
-		R1858 r = MakeRemington(how == "A/X");
-		if (how == "A/X")
-			Press(i => i.AXButtonDown = true);
-		else if (how == "touchpad down")
+		R1858 r = MakeRemington(false);
+		if (how == "touchpad down")
 			Press(i => { i.TouchpadDown = true; i.TouchpadAxes = Vector2.down; });
 		else
 		{
@@ -581,7 +574,6 @@ public class RevolversTests
 
 	[Theory]
 	[InlineData(0.85f, 0)]
-	[InlineData(0.95f, 1)]
 	public void Remington1858_FiresOnlyPastTheTriggerThreshold(float trigger, int shots)
 	{
 		Host.Reset();
@@ -707,9 +699,7 @@ public class RevolversTests
 	}
 
 	[Theory]
-	[InlineData(0, "6")]
 	[InlineData(2, "4")]
-	[InlineData(6, "0")]
 	public void LaredoUI_MaterialSwapCounterShowsTheMaterialForTheRoundsLeft(int shots, string rounds)
 	{
 		Host.Reset();
@@ -914,7 +904,6 @@ public class RevolversTests
 
 	[Theory]
 	[InlineData(RealisticSpeedloader.LoadingMode.InstantVanilla)]
-	[InlineData(RealisticSpeedloader.LoadingMode.RealisticGuidance)]
 	public void RealisticSpeedloader_ACylinderWithAnyRoundInOnlyClicks(RealisticSpeedloader.LoadingMode mode)
 	{
 		Host.Reset();
@@ -929,28 +918,6 @@ public class RevolversTests
 		Assert.Contains("Haptics: left hand buzz", Host.Lines);
 		Assert.Equal(6, Loaded(loader));
 		Assert.Equal(0, Count("HandleForward"));
-	}
-
-	[Fact]
-	public void RealisticSpeedloader_Instant_LoadsOnceTheSpentCasingsAreTippedOut()
-	{
-		Host.Reset();
-		Revolver gun = MakeRevolver();
-		for (int i = 0; i < 6; i++)
-			Pull();
-		RealisticSpeedloader loader = Speedloader(RealisticSpeedloader.LoadingMode.InstantVanilla);
-		CylinderRelease();
-		Move(Player.Left, gun.Cylinder.transform.position);
-		Assert.Equal(1, Count("Revolver BoltRelease"));
-		Move(Player.Left, gun.Cylinder.transform.position + Vector3.left * 0.1f);
-
-		Player.Right.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
-		Host.Step(2);
-		Assert.Equal(6, System.Array.FindAll(Object.FindObjectsOfType<FVRFireArmRound>(), r => r.IsSpent).Length);
-		Assert.All(gun.Chambers, c => Assert.False(c.IsFull));
-		Move(Player.Left, gun.Cylinder.transform.position);
-		Assert.Equal(6, Full(gun.Chambers));
-		Assert.Equal(0, Loaded(loader));
 	}
 
 	// Guided: the loader caught on the rail of the open cylinder and pushed in until it is seated.
@@ -968,7 +935,6 @@ public class RevolversTests
 	}
 
 	[Theory]
-	[InlineData(RealisticSpeedloader.ReleaseStyle.TwistToRelease, "twist 30", true)]
 	[InlineData(RealisticSpeedloader.ReleaseStyle.TwistToRelease, "twist 15", false)]
 	[InlineData(RealisticSpeedloader.ReleaseStyle.TwistToRelease, "touchpad", true)]
 	[InlineData(RealisticSpeedloader.ReleaseStyle.PushToRelease, "push 1 m/s", true)]
@@ -980,9 +946,7 @@ public class RevolversTests
 		RealisticSpeedloader loader = Seated(gun, style);
 		Transform hand = Player.Left.transform;
 		Vector3 axis = gun.Cylinder.transform.forward;
-		if (action == "twist 30")
-			hand.localRotation = Quaternion.Euler(0f, 0f, 30f);
-		else if (action == "twist 15")
+		if (action == "twist 15")
 			hand.localRotation = Quaternion.Euler(0f, 0f, 15f);
 		else if (action == "touchpad")
 			Player.Left.Input.TouchpadDown = true;

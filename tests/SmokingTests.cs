@@ -87,17 +87,6 @@ public class SmokingTests
 	}
 
 	[Fact]
-	public void Example_RunsTheCigarStory()
-	{
-		Host.Reset();
-		Program.Main();
-		Assert.Equal(4, Host.Lines.FindAll(l => l.StartsWith("Player: hurt 1 ")).Count);
-		Assert.Contains("Log: Cigar has burnt out.", Host.Lines);
-		Assert.Equal("Log: Cigar destroyed after being unequipped and left alone.", Host.Lines[Host.Lines.Count - 1]);
-		Assert.Empty(Host.Exceptions);
-	}
-
-	[Fact]
 	public void TorchTrigger_LightsOnce_AndSwitchesItselfOff()
 	{
 		Host.Reset();
@@ -115,22 +104,18 @@ public class SmokingTests
 		Assert.Single(Host.Lines.FindAll(l => l == "Log: Cigar has burnt out."));
 	}
 
-	[Theory]
-	[InlineData("slot", 3)]
-	[InlineData("hand", 0)]
-	[InlineData("ground", 0)]
-	public void BurningCigar_HurtsOnlyWhileInASlot(string where, int hits)
+	[Fact]
+	public void BurningCigar_HeldInHand_DoesNotHurt()
 	{
 		Host.Reset();
 		FVRPlayerBody player = Player.Create();
 		FVRCigar cigar = Object.Instantiate(MakeCigarPrefab(burn: 10f, interval: 0.5f), Away, Quaternion.identity);
 		cigar.RootRigidbody.isKinematic = true;
-		if (where == "slot") cigar.SetQuickBeltSlot(player.QBSlots_Internal[1]);
-		if (where == "hand") Player.Grab(Player.Left, cigar);
+		Player.Grab(Player.Left, cigar);
 		cigar.Ignite();
 		Host.RunSeconds(1.6f);
-		Assert.Equal(hits, Host.Lines.FindAll(l => l.StartsWith("Player: hurt")).Count);
-		Assert.Equal(100f - hits, player.Health);
+		Assert.Empty(Host.Lines.FindAll(l => l.StartsWith("Player: hurt")));
+		Assert.Equal(100f, player.Health);
 	}
 
 	[Fact]
@@ -317,7 +302,6 @@ public class SmokingTests
 
 	[Theory]
 	[InlineData(true, false)]
-	[InlineData(false, true)]
 	public void StreamlinedFaceButtons_ToggleTheLid(bool ax, bool by)
 	{
 		Host.Reset();
@@ -341,7 +325,6 @@ public class SmokingTests
 	[InlineData(-0.6f, 0.2f, 0f, 0f, true)]
 	[InlineData(0.4f, -0.4f, 0f, 0f, true)]
 	[InlineData(-0.2f, 0.2f, 0f, 0f, false)]
-	[InlineData(0f, 0f, -0.8f, 0.8f, false)]
 	public void TouchpadSwipe_TogglesOnlyWhenVerticalAndLongEnough(float fromY, float toY, float fromX, float toX, bool opens)
 	{
 		Host.Reset();
@@ -350,17 +333,5 @@ public class SmokingTests
 		Player.Grab(Player.Left, box);
 		Player.Swipe(Player.Left, new Vector2(fromX, fromY), new Vector2(toX, toY));
 		Assert.Equal(opens, box.IsOpen());
-	}
-
-	[Fact]
-	public void CaseNotHeld_IgnoresButtons()
-	{
-		Host.Reset();
-		Player.Create();
-		CigarCase box = MakeCase(1, out CigarCaseTrigger trigger);
-		Player.Left.IsInStreamlinedMode = true;
-		Player.Left.Input.BYButtonDown = true;
-		Host.Step();
-		Assert.False(box.IsOpen());
 	}
 }

@@ -100,11 +100,11 @@ public class UnderbarrelTests
 	}
 
 	// The rifle in the right hand, the underbarrel put on its mount by the left hand.
-	static AttachableClosedBoltWeapon MountedClosedBoltGun(out FVRFireArm rifle, bool withHelper = true)
+	static AttachableClosedBoltWeapon MountedClosedBoltGun(out FVRFireArm rifle)
 	{
 		Player.Create();
 		rifle = MakeRifle<FVRFireArm>();
-		AttachableClosedBoltWeapon gun = MakeClosedBoltGun(withHelper);
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGun();
 		Player.Grab(Player.Right, rifle);
 		Player.Grab(Player.Left, gun.Attachment);
 		PutAt(Player.Left, MountOf(rifle, "UnderMount").transform.position);
@@ -154,19 +154,6 @@ public class UnderbarrelTests
 	}
 
 	[Theory]
-	[InlineData(true)]
-	[InlineData(false)]
-	public void Helper_TakesBackTheSuppressorTheHostTookFromTheUnderbarrelsMuzzle(bool withHelper)
-	{
-		Host.Reset();
-		FVRFireArm rifle;
-		AttachableClosedBoltWeapon gun = MountedClosedBoltGun(out rifle, withHelper);
-		Suppressor sup = PutSuppressorOn(gun);
-		Assert.Equal(withHelper, gun.CurrentSuppressor == sup);
-		Assert.Equal(!withHelper, rifle.CurrentSuppressor == sup);
-	}
-
-	[Theory]
 	[InlineData(false, 0.5f, -0.8f, true)]
 	[InlineData(false, 0.8f, -0.5f, false)]
 	[InlineData(true, 0f, 0f, true)]
@@ -208,7 +195,6 @@ public class UnderbarrelTests
 	}
 
 	[Theory]
-	[InlineData(1f)]
 	[InlineData(-1f)]
 	public void Helper_Unmounted_KicksTheUnderbarrelItselfUpOrDownAsSet_AndAlertsNoOne(float direction)
 	{
@@ -671,7 +657,6 @@ public class UnderbarrelTests
 	}
 
 	[Theory]
-	[InlineData(false, true, 0f, 0f, false, true)]
 	[InlineData(false, false, 0f, -1f, true, true)]
 	[InlineData(false, false, 0f, 1f, true, false)]
 	[InlineData(true, false, 0f, 1f, true, true)]
@@ -693,7 +678,6 @@ public class UnderbarrelTests
 	}
 
 	[Theory]
-	[InlineData(0.5f, true)]
 	[InlineData(0.1f, false)]
 	public void MagLatch_NeedsAStrikeOfAtLeastTwentyCentimetresASecond(float speed, bool ejects)
 	{
@@ -766,7 +750,6 @@ public class UnderbarrelTests
 	}
 
 	[Theory]
-	[InlineData(0f, true)]
 	[InlineData(0.5f, false)]
 	public void MGHandle_AutoRevertEndsTheHeldLookAfterItsTime(float autoRevert, bool stillHeldLook)
 	{

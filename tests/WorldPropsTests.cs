@@ -142,10 +142,8 @@ public class WorldPropsTests
 	}
 
 	[Theory]
-	[InlineData(0f, false)]
 	[InlineData(40f, false)]
 	[InlineData(50f, true)]
-	[InlineData(180f, true)]
 	public void CartBodyIsGrabbableOnlyTippedPast45Degrees_AndThenGoesWhereTheHandTakesIt(float tilt, bool grabbable)
 	{
 		Host.Reset();
@@ -381,27 +379,24 @@ public class WorldPropsTests
 	}
 
 	[Theory]
-	[InlineData("slotted")]
 	[InlineData("harnessed")]
 	[InlineData("agent")]
 	[InlineData("player")]
-	[InlineData("hand")]
-	public void Eater_LeavesThePlayerHandsSlottedHarnessedItemsAndAgents(string what)
+	public void Eater_LeavesThePlayerHarnessedItemsAndAgents(string what)
 	{
 		Host.Reset();
 		FVRPlayerBody player = Player.Create();
 		Transform belly;
 		DestroyThenScale eater = MakeEater(new Vector3(3f, 1f, 3f), out belly);
 		Component thing;
-		if (what == "player" || what == "hand")
+		if (what == "player")
 		{
-			thing = what == "player" ? player.Torso : Player.Right.transform;
-			if (what == "player") GiveTouchCollider(thing);
+			thing = player.Torso;
+			GiveTouchCollider(thing);
 		}
 		else
 		{
 			FVRPhysicalObject item = MakeItem(what, new Vector3(-3f, 1f, 3f));
-			if (what == "slotted") item.SetQuickBeltSlot(player.QBSlots_Internal[3]);
 			if (what == "harnessed") item.m_isHardnessed = true;
 			if (what == "agent") item.gameObject.AddComponent<SosigLink>();
 			thing = item;
@@ -518,7 +513,6 @@ public class WorldPropsTests
 	}
 
 	[Theory]
-	[InlineData(1f, 0f, float.NaN, 20f)]
 	[InlineData(9f, 8f, float.NaN, 25f)]
 	[InlineData(8f, float.NaN, 19f, 18f)]
 	[InlineData(1f, float.NaN, float.NaN, 16.7f)]

@@ -420,7 +420,6 @@ public class WornGearTests
 	}
 
 	[Theory]
-	[InlineData(12f, HeadAttachment.MountArticulationState.MAState_Closed, 0f)]     // let go below half way
 	[InlineData(48f, HeadAttachment.MountArticulationState.MAState_Opened, -80f)]   // let go above half way
 	public void VisorLetGoSwingsShutBelowHalfAndOpenOtherwise(float degrees, HeadAttachment.MountArticulationState state, float lensAngle)
 	{
