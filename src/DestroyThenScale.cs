@@ -256,7 +256,6 @@ public class DestroyThenScale : MonoBehaviour
 
         if (destroyClip != null && m_audioSource != null)
         {
-            m_audioSource.transform.position = position; // place presented sound at destroy position
             float pitch = 1f + Random.Range(-randomPitchVariance, randomPitchVariance);
             m_audioSource.pitch = pitch;
             m_audioSource.PlayOneShot(destroyClip, destroyClipVolume);

@@ -618,6 +618,7 @@ public class HolstersTests
 		Assert.Equal(1, holder.NumRounds);
 		Assert.Same(first, holder.GetAt(0));
 		AssertInSlot(holder, first, 0);
+		Assert.Equal(Vector3.zero, first.RootRigidbody.velocity);
 
 		FVRFireArmRound second = MakeRound(Buck, Green, new Vector3(0.3f, 1.3f, 0.4f), Down);
 		Player.Grab(hand, second);
@@ -809,9 +810,14 @@ public class HolstersTests
 		Assert.Same(Player.Right, shell.m_hand);
 		Assert.False(holder.IsFull);
 		Assert.False(holder.ProxyRenderer.enabled);
+		Host.Step();
+		Assert.Same(shell, Player.Right.CurrentInteractable);
+		Assert.False(holder.IsFull);
 		Player.Right.transform.position += Vector3.up * 0.3f;
 		Host.Step(3);
 		Assert.True((shell.transform.position - Player.Right.transform.position).magnitude < 0.05f);
+		Bring(Player.Right, holder.transform.position);
+		Assert.Same(shell, holder.GetRound());
 		Assert.Empty(Host.Exceptions);
 	}
 

@@ -247,6 +247,10 @@ public class SmokingTests
 			box.Dings.Add(ding.transform);
 		}
 		box.m_numDings = cigars;
+		box.objectToToggle = new GameObject("Light");
+		box.objectToToggle.SetActive(false);
+		box.audioSource = go.AddComponent<AudioSource>();
+		box.openSound = new AudioClip { name = "lid open" };
 		var slot = new GameObject("Trigger");
 		slot.transform.SetParent(go.transform, false);
 		slot.transform.localPosition = new Vector3(0f, 0.02f, 0f);
@@ -270,6 +274,7 @@ public class SmokingTests
 		Host.RunSeconds(2f);
 		Assert.True(box.IsOpen());
 		Assert.True(Quaternion.Angle(box.CaseLid.localRotation, Quaternion.Euler(90f, 0f, 0f)) < 1f);
+		Assert.Single(Host.Lines.FindAll(l => l == "Sound: CigarCase plays lid open"));
 
 		Assert.True(Player.Grab(right, trigger));
 		FVRCigar cigar = right.CurrentInteractable as FVRCigar;
@@ -298,6 +303,9 @@ public class SmokingTests
 		Assert.True(box.IsOpen());
 		Assert.Equal(2, box.m_numDings);
 		Assert.Empty(Object.FindObjectsOfType<FVRCigar>());
+		Host.RunSeconds(2f);
+		Assert.True(Quaternion.Angle(box.CaseLid.localRotation, Quaternion.Euler(90f, 0f, 0f)) < 1f);
+		Assert.True(box.objectToToggle.activeSelf);
 	}
 
 	[Theory]

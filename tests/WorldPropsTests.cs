@@ -368,12 +368,16 @@ public class WorldPropsTests
 		eater.useUniformScale = true;
 		eater.uniformScaleAmount = 0.25f;
 		eater.shrinkBack = false;
+		eater.destroyAudioEvent = null;
+		eater.destroyClip = new AudioClip { name = "gulp" };
 		var rock = new GameObject("Rock");
 		rock.transform.position = new Vector3(0f, 1.5f, 3f);
 		rock.AddComponent<SphereCollider>().radius = 0.05f;
 		rock.AddComponent<Rigidbody>();
 		Host.RunSeconds(1f);
 		Assert.True(rock == null);
+		Assert.Equal(1, Count("Sound: Eater plays gulp"));
+		Assert.Equal(new Vector3(0f, 0.5f, 3f), eater.transform.position);
 		Host.RunSeconds(3f);
 		Near(Vector3.one * 1.25f, belly.localScale, 1e-5f);
 	}

@@ -1,8 +1,8 @@
 /*
  * Holds loose rounds in fixed slot transforms. A round entering a trigger on the holder, or one
  * passed in by a separate reload trigger, goes to TryPlace, which picks the lowest free slot and
- * hands off to PlaceAtIndex. PlaceAtIndex moves and aligns the round through PlaceAtSlot, records
- * it in _storedRounds and releases it from the hand. _storedRounds is indexed the same way as
+ * hands off to PlaceAtIndex. PlaceAtIndex releases the round from the hand, moves and aligns it
+ * through PlaceAtSlot and records it in _storedRounds. _storedRounds is indexed the same way as
  * BulletSlots and NumRounds counts its non-null entries. Awake must run before any placement
  * because it sizes that array.
  */
@@ -89,14 +89,14 @@ namespace MeltaLia
                 return false;
             }
 
+            // Break hand interaction first, so the hand's velocity is not handed on to a placed round
+            if (round != null) round.ForceBreakInteraction();
+
             // The round is positioned before it is recorded and counted.
             PlaceAtSlot(round, BulletSlots[index]);
             _storedRounds[index] = round;
             NumRounds += 1;
             UpdateBulletDisplay();
-
-            // Break hand interaction
-            if (round != null) round.ForceBreakInteraction();
             Debug.Log($"PlaceAtIndex: round placed at slot {index}");
             return true;
         }

@@ -2,10 +2,10 @@
  * A hand-held case with a lid that eases toward an open or closed rotation, and cigar models that
  * show how many cigars are left. In streamlined mode either face button flips isOpen and sets a
  * new lid target; otherwise a vertical swipe on the touchpad does the same, and Update then eases
- * the lid toward that target each frame. Open and Close are also called by the trigger: they set
- * the flag, play a sound and refresh the display, while RemoveDing lowers the count. The count
- * m_numDings and the Dings list are shared state: the first m_numDings entries are shown and the
- * rest are hidden.
+ * the lid toward that target each frame. Open and Close, also called by the trigger, set the flag,
+ * the lid target and the light, play a sound and refresh the display, while RemoveDing lowers the
+ * count. The count m_numDings and the Dings list are shared state: the first m_numDings entries
+ * are shown and the rest are hidden.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -29,7 +29,7 @@ namespace MeltaLia
         public CigarCaseTrigger cigarCaseTrigger;  // Linked CigarCaseTrigger script
         private bool isOpen = false;
         /// <summary>
-        /// Rotation that Update eases the lid toward; only Start and ToggleLid change it.
+        /// Rotation that Update eases the lid toward; Start, Open and Close change it.
         /// </summary>
         private Quaternion targetRotation;
         private bool isTouching = false;
@@ -118,39 +118,13 @@ namespace MeltaLia
 
         private void ToggleLid()
         {
-            // The flag is flipped before the rotation is chosen, so targetRotation always matches
-            // the new state.
-            isOpen = !isOpen;
-            targetRotation = isOpen ? Quaternion.Euler(openRotationX, openRotationY, openRotationZ)
-                                    : Quaternion.Euler(closeRotationX, closeRotationY, closeRotationZ);
-
             if (isOpen)
             {
-                if (audioSource != null && openSound != null)
-                {
-                    audioSource.PlayOneShot(openSound);
-                }
-
-                if (objectToToggle != null)
-                {
-                    objectToToggle.SetActive(true);
-                }
-
-                Open();
+                Close();
             }
             else
             {
-                if (audioSource != null && closeSound != null)
-                {
-                    audioSource.PlayOneShot(closeSound);
-                }
-
-                if (objectToToggle != null)
-                {
-                    objectToToggle.SetActive(false);
-                }
-
-                Close();
+                Open();
             }
         }
 
@@ -172,6 +146,12 @@ namespace MeltaLia
         public void Open()
         {
             isOpen = true;
+            targetRotation = Quaternion.Euler(openRotationX, openRotationY, openRotationZ);
+
+            if (objectToToggle != null)
+            {
+                objectToToggle.SetActive(true);
+            }
 
             if (audioSource != null && openSound != null)
             {
@@ -184,6 +164,12 @@ namespace MeltaLia
         public void Close()
         {
             isOpen = false;
+            targetRotation = Quaternion.Euler(closeRotationX, closeRotationY, closeRotationZ);
+
+            if (objectToToggle != null)
+            {
+                objectToToggle.SetActive(false);
+            }
 
             if (audioSource != null && closeSound != null)
             {

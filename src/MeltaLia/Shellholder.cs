@@ -21,6 +21,10 @@ namespace MeltaLia
         public bool IsFull;
 
         private FVRFireArmRound m_round;
+        /// <summary>
+        /// The round last handed out, not taken in again until it has left the trigger.
+        /// </summary>
+        private FVRFireArmRound m_handedOut;
 
         [Header("Proxy Display")]
         public Transform ProxyRound;
@@ -114,6 +118,7 @@ namespace MeltaLia
 
                 if (extractedRound != null)  // Ensure the actual round is extracted
                 {
+                    m_handedOut = extractedRound;
                     extractedRound.gameObject.SetActive(true);
                     extractedRound.BeginInteraction(hand);
                     hand.ForceSetInteractable(extractedRound);
@@ -125,7 +130,7 @@ namespace MeltaLia
         {
             FVRFireArmRound round = other.GetComponent<FVRFireArmRound>();
             // A second round that arrives while the holder is full is left untouched.
-            if (round != null && !IsFull)
+            if (round != null && !IsFull && round != m_handedOut)
             {
                 // SetRound runs before the round is hidden, so the proxy reads the round's mesh and
                 // material while the round is still shown.
@@ -133,6 +138,14 @@ namespace MeltaLia
                 round.ForceBreakInteraction();
                 round.gameObject.SetActive(false);  // Hides the round object, kept for extraction; only the proxy display remains
                 Debug.Log("Round stored in shellholder (proxy only).");
+            }
+        }
+
+        private void OnTriggerExit(Collider other)
+        {
+            if (m_handedOut != null && other.GetComponent<FVRFireArmRound>() == m_handedOut)
+            {
+                m_handedOut = null;
             }
         }
     }
