@@ -610,23 +610,25 @@ public class HolstersTests
 		zone.AddComponent<BulletholderReloadTrigger>().Holder = holder;
 		FVRViveHand hand = Player.Right;
 
-		FVRFireArmRound first = MakeRound(Buck, Red, new Vector3(0.3f, 1.3f, 0.4f), Down);
+		// The funnel places its round inside the holder's own intake, which must not take it a second time.
+		FVRFireArmRound first = MakeRound(Buck, Green, new Vector3(0.3f, 1.3f, 0.4f), Down);
 		Player.Grab(hand, first);
-		Bring(hand, holder.transform.position);
-		Assert.Null(hand.CurrentInteractable);
-		Assert.False(first.IsHeld);
-		Assert.Equal(1, holder.NumRounds);
-		Assert.Same(first, holder.GetAt(0));
-		AssertInSlot(holder, first, 0);
-		Assert.Equal(Vector3.zero, first.RootRigidbody.velocity);
-
-		FVRFireArmRound second = MakeRound(Buck, Green, new Vector3(0.3f, 1.3f, 0.4f), Down);
-		Player.Grab(hand, second);
 		Move(hand, zone.transform.position - hand.transform.position, 3);
 		Assert.Null(hand.CurrentInteractable);
+		Assert.Same(first, holder.GetAt(0));
+		AssertInSlot(holder, first, 0);
+		Host.Step(2);
+		Assert.Equal(1, holder.NumRounds);
+
+		FVRFireArmRound second = MakeRound(Buck, Red, new Vector3(0.3f, 1.3f, 0.4f), Down);
+		Player.Grab(hand, second);
+		Bring(hand, holder.transform.position);
+		Assert.Null(hand.CurrentInteractable);
+		Assert.False(second.IsHeld);
 		Assert.Equal(2, holder.NumRounds);
 		Assert.Same(second, holder.GetAt(1));
 		AssertInSlot(holder, second, 1);
+		Assert.Equal(Vector3.zero, second.RootRigidbody.velocity);
 
 		FVRFireArmRound third = MakeRound(Buck, Red, new Vector3(0.3f, 1.3f, 0.4f), Down);
 		Player.Grab(hand, third);

@@ -69,8 +69,9 @@ namespace MeltaLia
 
         public bool PlaceAtIndex(FVRFireArmRound round, int index)
         {
-            // The index must be below both capacity and the slot count, and the slot must exist
-            // and be empty; any failure returns false and leaves the round untouched.
+            // The index must be below both capacity and the slot count, the slot must exist and
+            // be empty, and the round must not be held already; any failure returns false and
+            // leaves the round untouched.
             if (round == null || index < 0 || index >= capacity || index >= BulletSlots.Count)
             {
                 Debug.Log("PlaceAtIndex failed: invalid round or index " + index);
@@ -86,6 +87,12 @@ namespace MeltaLia
             if (_storedRounds[index] != null)
             {
                 Debug.Log($"PlaceAtIndex failed: slot {index} already occupied");
+                return false;
+            }
+
+            if (System.Array.IndexOf(_storedRounds, round) >= 0)
+            {
+                Debug.Log("PlaceAtIndex failed: round is already held");
                 return false;
             }
 
