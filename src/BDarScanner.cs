@@ -457,8 +457,9 @@ public class BDarScanner : FVRPhysicalObject
         }
 
         UpdateZoomDisplay();
-        // Redraws at once at the new scale, whether or not a ping is active.
-        UpdateScreen();
+        // Redraws at once at the new scale while dots are shown; with no ping active the screen
+        // stays clear.
+        if (ContinuousScanning || _isPingActive) UpdateScreen();
 
         if (ZoomSound != null)
         {

@@ -62,7 +62,12 @@ public class CartTripodMount : MonoBehaviour
         }
 
         if (m_mountedObject == null)
+        {
+            // A mounted object destroyed in place frees the mount, as a demount would.
+            if (!ReferenceEquals(m_mountedObject, null) && MountCollider != null) MountCollider.enabled = true;
+            m_mountedObject = null;
             return;
+        }
 
         // Mounted Firearm: Filtered Hand Aiming & Native Pivot Locking
         if (m_mountedObject.IsHeld && m_mountedObject.m_hand != null)

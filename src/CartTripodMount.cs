@@ -46,7 +46,8 @@ public class CartTripodMount : MonoBehaviour
     public float AimSensitivity = 120f;
 
     /// <summary>
-    /// The firearm currently locked here; while null, Update only counts down the cooldown.
+    /// The firearm currently locked here; while null, Update only counts down the cooldown (and
+    /// frees the mount if the firearm was destroyed in it).
     /// </summary>
     private FVRPhysicalObject m_mountedObject;
     /// <summary>
@@ -90,7 +91,14 @@ public class CartTripodMount : MonoBehaviour
     private void Update()
     {
         if (m_demountCooldown > 0f) m_demountCooldown -= Time.deltaTime;
-        if (m_mountedObject == null) return;
+        if (m_mountedObject == null)
+        {
+            // A mounted object destroyed in place frees the mount, as a demount would.
+            if (!ReferenceEquals(m_mountedObject, null) && MountCollider != null) MountCollider.enabled = true;
+            m_mountedObject = null;
+            m_isMountedObjectHeld = false;
+            return;
+        }
 
         if (m_mountedObject.IsHeld && m_mountedObject.m_hand != null)
         {

@@ -22,10 +22,11 @@ public class FlamingSword : FVRMeleeWeapon
 
     private bool isOn = false;
     private Coroutine extinguishCoroutine;
+    private Coroutine loopCoroutine;
 
     protected new void Start()
     {
-        SetFireState(false);
+        SetFireState(false, false);
     }
 
     void Update()
@@ -65,7 +66,7 @@ public class FlamingSword : FVRMeleeWeapon
         }
     }
 
-    void SetFireState(bool on)
+    void SetFireState(bool on, bool playEndSound = true)
     {
         if (fireVisuals != null) fireVisuals.SetActive(on);
 
@@ -92,15 +93,16 @@ public class FlamingSword : FVRMeleeWeapon
         if (audioSource != null)
         {
             audioSource.Stop();
+            if (loopCoroutine != null) StopCoroutine(loopCoroutine);
 
             if (on && startClip != null)
             {
                 audioSource.clip = startClip;
                 audioSource.loop = false;
                 audioSource.Play();
-                StartCoroutine(PlayLoopAfterDelay(startClip.length));
+                loopCoroutine = StartCoroutine(PlayLoopAfterDelay(startClip.length));
             }
-            else if (!on && endClip != null)
+            else if (!on && playEndSound && endClip != null)
             {
                 audioSource.clip = endClip;
                 audioSource.loop = false;

@@ -213,7 +213,7 @@ public class FlyingHotdog : MonoBehaviour
         while (Mathf.Abs(transform.position.y - targetFlyHeight) > 0.1f)
         {
             float dt = Time.fixedDeltaTime;
-            Vector3 currentPos = transform.position;
+            Vector3 currentPos = rb.position;
             // Always the midpoint of the speed range: the defaults give 5 units/s, which is 0.1
             // per physics step of 0.02 s.
             float flySpeed = Mathf.Lerp(minFlySpeed, maxFlySpeed, 0.5f);
@@ -266,13 +266,13 @@ public class FlyingHotdog : MonoBehaviour
                 Vector3 move = flyDirection * currentFlySpeed * dt;
                 // Y is clamped after the move, so a heading that points past the height limits
                 // slides along them instead.
-                Vector3 newPos = transform.position + move;
+                Vector3 newPos = rb.position + move;
                 // Keep within height limits
                 newPos.y = Mathf.Clamp(newPos.y, minFlyHeight, maxFlyHeight);
                 // Collision check: if originating path intersects geometry, reflect direction
                 RaycastHit hit;
                 // The ray looks one step plus 0.5 ahead from the current position.
-                if (Physics.Raycast(transform.position, flyDirection, out hit, move.magnitude + 0.5f))
+                if (Physics.Raycast(rb.position, flyDirection, out hit, move.magnitude + 0.5f, GeometryMask.value, QueryTriggerInteraction.Ignore))
                 {
                     // reflect the direction off surface
                     Vector3 reflected = Vector3.Reflect(flyDirection, hit.normal).normalized;

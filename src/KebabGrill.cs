@@ -127,6 +127,7 @@ public class KebabGrill : FVRInteractiveObject
             physObj.BeginInteraction(hand);
         }
 
+        if (isInfinite) return;
         objectsRemaining--;
         UpdateVisualScale();
 

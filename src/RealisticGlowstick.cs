@@ -138,8 +138,7 @@ public class RealisticGlowstick : MonoBehaviour
             m_selectedColorIndex = UnityEngine.Random.Range(0, Colors.Length);
             ApplySelectedColor(false);
         }
-
-        if (Rend != null && UnlitMaterial != null)
+        else if (Rend != null && UnlitMaterial != null)
         {
             Rend.material = UnlitMaterial;
         }
@@ -164,7 +163,7 @@ public class RealisticGlowstick : MonoBehaviour
             Light.intensity = 0f;
         }
 
-        if (Rend != null && !m_isCracked && UnlitMaterial != null)
+        if (Rend != null && !m_isCracked && UnlitMaterial != null && (Colors == null || Colors.Length == 0))
         {
             Rend.material = UnlitMaterial;
         }

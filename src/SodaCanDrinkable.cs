@@ -150,6 +150,7 @@ public class SodaCanDrinkable : FVRPhysicalObject
         else
         {
             // Still pour out if you're not drinking yet
+            StopDrinking();
             m_healRemaining -= liquidThisFrame;
         }
 

@@ -447,6 +447,7 @@ public class FlamesTests
 		Host.Reset();
 		FlamingSword sword = HoldSword();
 		Assert.False(Burning(sword));
+		Assert.DoesNotContain("Sound: Sword(Clone) plays douse", Host.Lines);
 		Assert.Equal(Color.black, sword.glowRenderer.material.GetColor("_EmissionColor"));
 
 		Touchpad(Player.Right, new Vector2(0f, -1f));
@@ -964,7 +965,7 @@ public class FlamesTests
 	}
 
 	[Fact]
-	public void KebabGrill_Infinite_KeepsHandingOut_AndRegrowsFromBelowZero()
+	public void KebabGrill_Infinite_KeepsHandingOut_StaysFullAndNeverSoundsEmpty()
 	{
 		Host.Reset();
 		KebabGrill grill = MakeGrill(capacity: 1, infinite: true);
@@ -972,10 +973,7 @@ public class FlamesTests
 			Player.Grab(Player.Right, grill);
 		Player.Release(Player.Right);
 		Assert.Equal(3, Kebabs());
-		Assert.Equal(3, Count("Sound: Grill(Clone) plays empty"));
-		Host.RunSeconds(5.9f);
-		Assert.Equal(0.2f, grill.visualToScale.localScale.x, 4);
-		Host.RunSeconds(0.1f);
+		Assert.Equal(0, Count("Sound: Grill(Clone) plays empty"));
 		Assert.Equal(1f, grill.visualToScale.localScale.x, 4);
 	}
 }

@@ -467,6 +467,7 @@ public class GadgetsTests
 			hand.Input.TouchpadDown = true;
 			Host.Step();
 		}
+		Assert.Empty(Dots(s.CurrentScreen, "SosigDot", false));   // no ping, no dots
 		Pull(hand);
 		Assert.Equal(text, s.ZoomText.text);
 		Assert.Equal(presses, Count("Sound: Generic at " + s.transform.position) - 1);

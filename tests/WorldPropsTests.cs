@@ -288,7 +288,7 @@ public class WorldPropsTests
 	}
 
 	[Fact]
-	public void EmptyMountHasNoLever_LooseGunDoesNotMount_NorDoesOneWithinASecondOfRelease()
+	public void EmptyMountHasNoLever_LooseGunDoesNotMount_NorDoesOneWithinASecondOfRelease_ADestroyedOneFreesIt()
 	{
 		Host.Reset();
 		Player.Create();
@@ -312,6 +312,12 @@ public class WorldPropsTests
 			MoveHand(Player.Right, mount.transform.position, 5);
 			Assert.Equal(i == 1, mount.HasMountedObject);
 		}
+		// A gun destroyed where it sits frees the mount for the next one.
+		Object.Destroy(gun.gameObject);
+		MoveHand(Player.Right, mount.transform.position + Vector3.back * 0.4f, 5);
+		Player.Grab(Player.Right, MakeGun(Player.Right.transform.position));
+		MoveHand(Player.Right, mount.transform.position, 5);
+		Assert.True(mount.HasMountedObject);
 	}
 
 	static DestroyThenScale MakeEater(Vector3 at, out Transform belly)
