@@ -168,6 +168,8 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
     {
         m_isFlying = true;
         m_isLodged = false;
+        m_isKillCounting = false;
+        m_killTimer = DespawnTime;
         m_velocity = velocity;
         m_sourceIFF = iffCode;
         m_launcherRB = launcherRB;
@@ -213,7 +215,7 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         // Launch palmed arrows in outward spread positions
         for (int i = 0; i < PalmedProxyGOs.Count; i++)
         {
-            float angleOffset = centerOffsetIndex + ((i + 1) * spreadAngle);
+            float angleOffset = centerOffsetIndex + ((i < (totalArrows - 1) / 2 ? i : i + 1) * spreadAngle);
             Quaternion spreadRot = Quaternion.AngleAxis(angleOffset, bowUp);
             Vector3 spreadVel = spreadRot * mainVelocity.normalized * mainVelocity.magnitude;
 
@@ -221,6 +223,10 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
             Quaternion spawnRot = spreadRot * transform.rotation;
 
             GameObject pGO = UnityEngine.Object.Instantiate(prefabToSpawn, spawnPos, spawnRot);
+            foreach (Transform child in pGO.GetComponentsInChildren<Transform>(true))
+            {
+                if (child.name == "ArrowProxy") UnityEngine.Object.Destroy(child.gameObject);
+            }
             Arrow pArrow = pGO.GetComponent<Arrow>();
             if (pArrow != null)
             {
@@ -234,7 +240,7 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         DestroyAllProxies();
 
         // Launch main arrow at the center spread angle
-        Quaternion mainSpreadRot = Quaternion.AngleAxis(centerOffsetIndex, bowUp);
+        Quaternion mainSpreadRot = Quaternion.AngleAxis(centerOffsetIndex + ((totalArrows - 1) / 2) * spreadAngle, bowUp);
         Vector3 finalVelocity = mainSpreadRot * mainVelocity.normalized * mainVelocity.magnitude;
         Launch(finalVelocity, iffCode, launcherRB);
     }
@@ -310,8 +316,14 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
                     AddPalmedProxy();
                     SM.PlayCoreSound(FVRPooledAudioType.Generic, AudEvent_Grab, hand.Input.Pos);
 
-                    // Remove the slot's arrow unless it is spawn-locked or harnessed
-                    if (!slotArrow.m_isSpawnLock && !slotArrow.m_isHardnessed)
+                    // Take one of the slot arrow's palmed arrows first; else remove the slot's arrow
+                    // unless it is spawn-locked or harnessed
+                    if (slotArrow.PalmedCount > 0)
+                    {
+                        UnityEngine.Object.Destroy(slotArrow.PalmedProxyGOs[slotArrow.PalmedCount - 1]);
+                        slotArrow.PalmedProxyGOs.RemoveAt(slotArrow.PalmedCount - 1);
+                    }
+                    else if (!slotArrow.m_isSpawnLock && !slotArrow.m_isHardnessed)
                     {
                         hand.CurrentHoveredQuickbeltSlotDirty.HeldObject = null;
                         hand.CurrentHoveredQuickbeltSlotDirty.CurObject = null;
@@ -452,6 +464,7 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         if (dist > 0.001f)
         {
             RaycastHit[] hits = Physics.RaycastAll(new Ray(m_lastPosition, delta.normalized), dist, LM_Impact, QueryTriggerInteraction.Ignore);
+            Array.Sort(hits, (x, y) => x.distance.CompareTo(y.distance)); // nearest first
             for (int i = 0; i < hits.Length; i++)
             {
                 if (hits[i].collider.attachedRigidbody == RootRigidbody)
@@ -699,6 +712,10 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         }
 
         GameObject newArrowGO = UnityEngine.Object.Instantiate(prefabToSpawn, hand.transform.position, hand.transform.rotation);
+        foreach (Transform child in newArrowGO.GetComponentsInChildren<Transform>(true))
+        {
+            if (child.name == "ArrowProxy") UnityEngine.Object.Destroy(child.gameObject);
+        }
         Arrow newArrow = newArrowGO.GetComponent<Arrow>();
 
         if (newArrow != null)
@@ -738,6 +755,10 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         }
 
         GameObject dropGO = UnityEngine.Object.Instantiate(prefabToSpawn, spawnPos, spawnRot);
+        foreach (Transform child in dropGO.GetComponentsInChildren<Transform>(true))
+        {
+            if (child.name == "ArrowProxy") UnityEngine.Object.Destroy(child.gameObject);
+        }
         Rigidbody dropRB = dropGO.GetComponent<Rigidbody>();
         if (dropRB != null && RootRigidbody != null)
         {
@@ -766,6 +787,10 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
                 Quaternion spawnRot = PalmedProxyGOs[i].transform.rotation;
 
                 GameObject dropGO = UnityEngine.Object.Instantiate(prefabToSpawn, spawnPos, spawnRot);
+                foreach (Transform child in dropGO.GetComponentsInChildren<Transform>(true))
+                {
+                    if (child.name == "ArrowProxy") UnityEngine.Object.Destroy(child.gameObject);
+                }
                 Rigidbody dropRB = dropGO.GetComponent<Rigidbody>();
                 if (dropRB != null && RootRigidbody != null)
                 {

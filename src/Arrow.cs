@@ -181,8 +181,8 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
     public List<GameObject> PalmedProxyGOs = new List<GameObject>();
 
     /// <summary>
-    /// Position at the end of the previous physics tick; the sweep ray runs from here to the
-    /// current position.
+    /// Position at the end of the previous swept tick (the launch point until the sweep starts);
+    /// the sweep ray runs from here to the current position.
     /// </summary>
     private Vector3 m_lastPosition = Vector3.zero;
     /// <summary>
@@ -195,8 +195,8 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
     /// </summary>
     private List<Rigidbody> m_ignoredRBs = new List<Rigidbody>();
     /// <summary>
-    /// Turned on by OnSweepHit and never turned off, so the countdown pauses while held or slotted
-    /// but doesn't restart.
+    /// Turned on by OnSweepHit and off by Launch, so the countdown pauses while held or slotted and
+    /// starts afresh after the next impact.
     /// </summary>
     private bool m_isKillCounting = false;
     /// <summary>
@@ -340,10 +340,12 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
     /// </summary>
     public void Launch(Vector3 velocity, int iffCode, Rigidbody launcherRB)
     {
-        // Clears lodged state and flight time so a reused arrow starts a fresh flight, with the
-        // sweep off for the first 0.05 s.
+        // Clears lodged state, flight time and the despawn countdown so a reused arrow starts a
+        // fresh flight, with the sweep off for the first 0.05 s.
         m_isFlying = true;
         m_isLodged = false;
+        m_isKillCounting = false;
+        m_killTimer = DespawnTime;
         m_flightTime = 0f;
         m_velocity = velocity;
         m_sourceIFF = iffCode;
@@ -386,7 +388,7 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
     public void LaunchMultishot(Vector3 mainVelocity, int iffCode, Rigidbody launcherRB, float spreadAngle, Vector3 bowUp)
     {
         // The fan is centred on the aim: with 3 arrows and spreadAngle 5, startAngle is -5, the
-        // proxies fly at 0 and +5 and this arrow at -5.
+        // proxies fly at -5 and +5 and this arrow takes the middle slot, at 0.
         int totalArrows = 1 + PalmedProxyGOs.Count;
         
         // Use ArrowPrefab if assigned, otherwise clone this object
@@ -419,8 +421,9 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         // first step: Instantiate proxy arrows and apply velocities
         for (int i = 0; i < PalmedProxyGOs.Count; i++)
         {
-            // Proxy i takes slot i+1 of the fan; slot 0 is left for this arrow.
-            float deviationAngle = startAngle + (i + 1) * spreadAngle;
+            // Proxies fill the fan's slots in order, skipping the middle one (the lower middle for
+            // an even count), which is left for this arrow.
+            float deviationAngle = startAngle + (i < (totalArrows - 1) / 2 ? i : i + 1) * spreadAngle;
             Quaternion rot = Quaternion.AngleAxis(deviationAngle, bowUp);
             Vector3 vel = rot * cleanDir * speed;
 
@@ -505,8 +508,8 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
             allArrows[n].SetIgnoredRBs(allRBs);
         }
  
-        // Launch the main arrow last at the first spread angle
-        Quaternion mainRot = Quaternion.AngleAxis(startAngle, bowUp);
+        // Launch the main arrow last at the middle spread angle
+        Quaternion mainRot = Quaternion.AngleAxis(startAngle + ((totalArrows - 1) / 2) * spreadAngle, bowUp);
         Vector3 mainVel = mainRot * cleanDir * speed;
         Launch(mainVel, iffCode, launcherRB);
     }
@@ -519,6 +522,19 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         {
             Unlodge();
             SM.PlayCoreSound(FVRPooledAudioType.Generic, AudEvent_Retrieve, transform.position);
+        }
+        if (m_launcherRB != null)
+        {
+            // A volley's clone had its collisions with the launcher switched off at spawn; picked
+            // up, it may meet the launcher again (a bow must be able to nock it).
+            Collider[] launcherColliders = m_launcherRB.GetComponentsInChildren<Collider>(true);
+            foreach (Collider own in GetComponentsInChildren<Collider>())
+            {
+                for (int i = 0; i < launcherColliders.Length; i++)
+                {
+                    Physics.IgnoreCollision(own, launcherColliders[i], false);
+                }
+            }
         }
         base.BeginInteraction(hand);
         // Blocks palming for 0.2 s so the press that made the grab doesn't also palm an arrow.
@@ -594,9 +610,15 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
                     AddPalmedProxy();
                     SM.PlayCoreSound(FVRPooledAudioType.Generic, AudEvent_Grab, hand.Input.Pos);
 
-                    // A spawn-locked or harnessed slot arrow still yields a proxy but stays in its
-                    // slot; any other slot arrow is detached and destroyed.
-                    if (!slotArrow.m_isSpawnLock && !slotArrow.m_isHardnessed)
+                    // A slot arrow carrying palmed arrows gives up its last one and stays in its
+                    // slot, as does a spawn-locked or harnessed one; any other is detached and
+                    // destroyed.
+                    if (slotArrow.PalmedCount > 0)
+                    {
+                        Destroy(slotArrow.PalmedProxyGOs[slotArrow.PalmedCount - 1]);
+                        slotArrow.PalmedProxyGOs.RemoveAt(slotArrow.PalmedCount - 1);
+                    }
+                    else if (!slotArrow.m_isSpawnLock && !slotArrow.m_isHardnessed)
                     {
                         // Detach from slot
                         hand.CurrentHoveredQuickbeltSlotDirty.HeldObject = null;
@@ -753,13 +775,15 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         float dist = posDelta.magnitude;
 
         // Flight time is added before this check, so with a 0.02 s tick the first two ticks aren't
-        // swept; m_lastPosition still moves on, so their travel is never tested.
+        // swept; m_lastPosition stays at the launch point until then, so the first sweep covers
+        // their travel too.
         if (m_flightTime >= 0.05f && dist > 0.001f)
         {
             Ray ray = new Ray(m_lastPosition, posDelta.normalized);
-            // Only LM_Impact layers are tested and triggers are skipped; the first hit left after
-            // filtering ends the flight.
+            // Only LM_Impact layers are tested and triggers are skipped; the hits are sorted
+            // nearest first, and the first one left after filtering ends the flight.
             RaycastHit[] hits = Physics.RaycastAll(ray, dist, LM_Impact, QueryTriggerInteraction.Ignore);
+            System.Array.Sort(hits, (x, y) => x.distance.CompareTo(y.distance));
             for (int h = 0; h < hits.Length; h++)
             {
                 // Filter out collisions with our own Rigidbody, the launcher Rigidbody, or ignored Rigidbodies
@@ -783,7 +807,10 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         }
 
         // Stored after the sweep so the next ray starts where this tick ended.
-        m_lastPosition = transform.position;
+        if (m_flightTime >= 0.05f)
+        {
+            m_lastPosition = transform.position;
+        }
     }
 
     /// <summary>

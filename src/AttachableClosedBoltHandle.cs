@@ -171,13 +171,15 @@ public class AttachableClosedBoltHandle : FVRInteractiveObject
 
         if (IsHeld && m_hand != null)
         {
-            Vector3 a = (Point_Forward != null) ? Point_Forward.position : transform.position;
-            Vector3 b = (Point_Rear != null) ? Point_Rear.position : transform.position;
+            // A missing marker stands at its end of the travel fixed in Awake, on the handle's line.
+            Transform parent = transform.parent != null ? transform.parent : transform;
+            Vector3 local = transform.localPosition;
+            Vector3 a = (Point_Forward != null) ? Point_Forward.position : parent.TransformPoint(new Vector3(local.x, local.y, m_posZ_forward));
+            Vector3 b = (Point_Rear != null) ? Point_Rear.position : parent.TransformPoint(new Vector3(local.x, local.y, m_posZ_rear));
 
             // The hand is projected in world space, then brought into the parent's space so its Z
             // matches the local position written below.
             Vector3 closest = GetClosestPointOnSegment(a, b, m_hand.Input.Pos);
-            Transform parent = transform.parent != null ? transform.parent : transform;
             m_posZ_heldTarget = parent.InverseTransformPoint(closest).z;
 
             m_posZ_current = Mathf.MoveTowards(m_posZ_current, m_posZ_heldTarget, Speed_Held * Time.deltaTime);

@@ -169,7 +169,8 @@ public class BaffleSuppressor : Suppressor
             bool tracked = _audioPlayStart.ContainsKey(a);
             if (playing && !tracked)
             {
-                _audioPlayStart[a] = now;
+                // A source already playing when first seen started a.time seconds ago; a loop counts as old
+                _audioPlayStart[a] = a.loop ? float.NegativeInfinity : now - a.time;
             }
             else if (!playing)
             {

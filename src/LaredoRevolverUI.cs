@@ -162,6 +162,12 @@ public class LaredoRevolverUI : MonoBehaviour
         }
     }
 
+    void OnDestroy()
+    {
+        if (_instantiatedRoundsMaterial != null)
+            Destroy(_instantiatedRoundsMaterial);
+    }
+
     void Update()
     {
         GetRevolverReference();
@@ -519,9 +525,10 @@ public class LaredoRevolverUI : MonoBehaviour
     
     public static int LerpInt(int a, int b, float lerp)
     {
-        bool wasZero = a == 0;
-        a = Mathf.CeilToInt(Mathf.Lerp(a, b, lerp));
-        if (a == 1 && wasZero)
+        bool toZero = b == 0;
+        // Rounds away from a, so each step moves at least one toward b
+        a = b < a ? Mathf.FloorToInt(Mathf.Lerp(a, b, lerp)) : Mathf.CeilToInt(Mathf.Lerp(a, b, lerp));
+        if (a == 1 && toZero)
             a = 0;
         return a;
     }

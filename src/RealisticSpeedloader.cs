@@ -191,6 +191,7 @@ public class RealisticSpeedloader : Speedloader
         {
             _isRestingInCylinder = false;
             RootRigidbody.isKinematic = false;
+            transform.SetParent(null);
         }
 
         if (_activeCylinder != null && _activeCylinder.IsInteractable())
@@ -218,11 +219,13 @@ public class RealisticSpeedloader : Speedloader
             if (_activeCylinder != null && !_hasTrippedRelease)
             {
                 float requiredDepth = _activeCylinder.CartridgeLength;
-                // If decent enough depth, lock physically to cylinder face instead of floor drop
+                // If decent enough depth, lock physically to cylinder face instead of floor drop,
+                // riding on the cylinder as the gun moves
                 if (_insertionDepth >= requiredDepth * 0.25f)
                 {
                     _isRestingInCylinder = true;
                     RootRigidbody.isKinematic = true;
+                    transform.SetParent(_activeCylinder.transform, true);
 
                     base.EndInteraction(hand);
                     return;
@@ -231,6 +234,11 @@ public class RealisticSpeedloader : Speedloader
                 {
                     DetachFromCylinder();
                 }
+            }
+            else if (_hasTrippedRelease)
+            {
+                // An emptied loader let go leaves the rail, so a later grab holds it freely
+                DetachFromCylinder();
             }
         }
         base.EndInteraction(hand);
@@ -249,6 +257,7 @@ public class RealisticSpeedloader : Speedloader
             {
                 _isRestingInCylinder = false;
                 RootRigidbody.isKinematic = false;
+                transform.SetParent(null);
                 DetachFromCylinder();
                 return;
             }

@@ -796,6 +796,7 @@ public class SARevolverWithCylinderChange : RevolvingShotgun
                     if (m_spinAudioSource != null && SpinAudioClip != null)
                     {
                         m_spinAudioSource.pitch = Mathf.Lerp(0.9f, 1.25f, Mathf.Abs(m_xSpinVel) / 500f);
+                        m_spinAudioSource.volume = 1f; // undo the fade of an earlier stop
                         m_spinAudioSource.PlayOneShot(SpinAudioClip, SpinAudioMaxVolume);
                     }
                     if (m_hand != null)
@@ -918,7 +919,7 @@ public class SARevolverWithCylinderChange : RevolvingShotgun
                 {
                     if (!m_isHammerCocked && !m_isHammerCocking && !m_isHalfCocked && !m_isEasingDown)
                     {
-                        if (col.relativeVelocity.magnitude > 2f && m_timeSinceColFire > 2.9f)
+                        if (col.relativeVelocity.magnitude > 2f && m_timeSinceColFire > 2.9f && CheckFiringConditions())
                         {
                             m_timeSinceColFire = 0f;
                             m_isHammerCocked = true;

@@ -63,6 +63,7 @@ public class Shortbow : FVRFireArm
     private FVRViveHand m_drawingHand;
     private float m_mountCooldown = 0f;
     private Vector3[] m_linePositions = new Vector3[3];
+    private FVRPhysicalObject m_releasedObject;
 
     public override void Start()
     {
@@ -233,6 +234,20 @@ public class Shortbow : FVRFireArm
     public override void FVRFixedUpdate()
     {
         if (m_mountCooldown > 0f) m_mountCooldown -= Time.fixedDeltaTime;
+        else if (m_releasedObject != null)
+        {
+            // Once the cooldown has let the released object clear the bow, collisions with it come back
+            Collider[] objCols = m_releasedObject.GetComponentsInChildren<Collider>();
+            Collider[] bowCols = this.GetComponentsInChildren<Collider>();
+            for (int i = 0; i < objCols.Length; i++)
+            {
+                for (int j = 0; j < bowCols.Length; j++)
+                {
+                    Physics.IgnoreCollision(objCols[i], bowCols[j], false);
+                }
+            }
+            m_releasedObject = null;
+        }
 
         if (m_slungObject != null)
         {
@@ -273,6 +288,7 @@ public class Shortbow : FVRFireArm
                         m_loadedArrow.RootRigidbody.isKinematic = false;
                     }
                     ReleaseSlungState();
+                    base.FVRFixedUpdate();
                     return;
                 }
 
@@ -353,6 +369,7 @@ public class Shortbow : FVRFireArm
 
     private void ReleaseSlungState()
     {
+        m_releasedObject = m_slungObject;
         m_slungObject = null;
         m_loadedArrow = null;
         m_isArrowLoaded = false;

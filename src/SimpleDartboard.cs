@@ -110,6 +110,8 @@ public class SimpleDartboard : MonoBehaviour, IFVRDamageable
         // Holds the surface distance of the chosen candidate; starting at float.MaxValue lets the
         // first valid candidate always win.
         float bestScore = float.MaxValue;
+        // Without a physical object above it, the board itself is what candidates are checked against.
+        Transform board = _myFvrObject != null ? _myFvrObject.transform : transform;
 
         // iterate through the objects looking for a reasonable candidate
         for (int i = 0; i < nearby.Length; i++)
@@ -123,7 +125,7 @@ public class SimpleDartboard : MonoBehaviour, IFVRDamageable
             if (obj == null) continue;
 
             // ignore ourselves and anything that is already a child of this dartboard
-            if (obj == _myFvrObject || obj.transform.IsChildOf(_myFvrObject.transform) || _myFvrObject.transform.IsChildOf(obj.transform))
+            if (obj == _myFvrObject || obj.transform.IsChildOf(board) || board.IsChildOf(obj.transform))
                 continue;
 
             // optionally skip objects currently held

@@ -182,6 +182,9 @@ public class BowsTests
 		Assert.False(arrow.RootRigidbody.isKinematic);
 		Assert.True(bow.ColGO_Basket.activeSelf);
 		Assert.DoesNotContain(Host.Lines, l => l.StartsWith("Sound: Generic") && l.Contains("volume"));
+		Host.RunSeconds(0.5f);
+		Nock(bow, arrow);
+		Assert.True(arrow.RootRigidbody.isKinematic);
 	}
 
 	[Theory]
@@ -227,6 +230,36 @@ public class BowsTests
 		Assert.Equal(stuck, arrow.transform.position);
 		Host.RunSeconds(1f);
 		Assert.True(arrow == null);
+	}
+
+	[Fact]
+	public void Arrow_PulledFromAWallAndShotAgain_GetsAFreshDespawnTime()
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		Arrow arrow = NewArrow(new Vector3(0.3f, 1.2f, 0.3f), 2f);
+		Wall(8f);
+		Shoot(bow, arrow);
+		Host.RunSeconds(1.8f);
+		Player.Grab(Player.Right, arrow);
+		Shoot(bow, arrow);
+		Host.RunSeconds(1f);
+		Assert.True(arrow != null && arrow.IsLodged);
+	}
+
+	[Fact]
+	public void Arrow_StrikesATargetWithinItsFirstTicksOfFlight()
+	{
+		Host.Reset();
+		Player.Create();
+		Shortbow bow = MakeBow();
+		Arrow arrow = NewArrow(new Vector3(0.3f, 1.2f, 0.3f));
+		Crate crate = Wall(0.9f).gameObject.AddComponent<Crate>();
+		Shoot(bow, arrow);
+		Host.RunSeconds(0.2f);
+		Assert.True(arrow.IsLodged);
+		Assert.Single(crate.Hits);
 	}
 
 	[Theory]
@@ -431,6 +464,23 @@ public class BowsTests
 		Assert.Equal(1, arrow.PalmedCount);
 	}
 
+	[Fact]
+	public void Arrow_PalmsEachArrowOfAStackKeptInASlot()
+	{
+		Host.Reset();
+		FVRPlayerBody player = Player.Create();
+		FVRQuickBeltSlot hip = player.QBSlots_Internal[3];
+		HoldWithPalmed(2);
+		Player.PutInSlot(Player.Right, hip);
+		Arrow arrow = HoldWithPalmed(0);
+		Player.Right.transform.position = hip.transform.position + new Vector3(0.05f, 0f, 0f);
+		Host.Step();
+		for (int i = 0; i < 3; i++)
+			PressPad(Player.Right, -1f);
+		Assert.Equal(3, arrow.PalmedCount);
+		Assert.Null(hip.CurObject);
+	}
+
 	static Arrow HoldWithPalmed(int palmed)
 	{
 		FVRViveHand right = Player.Right;
@@ -453,9 +503,11 @@ public class BowsTests
 		Player.Create();
 		Arrow arrow = HoldWithPalmed(2);
 		Shortbow bow = MakeBow();
+		Wall(8f);
 		Shoot(bow, arrow);
 		Arrow[] flying = System.Array.FindAll(Object.FindObjectsOfType<Arrow>(), a => a.IsFlying);
 		Assert.Equal(3, flying.Length);
+		Assert.InRange(arrow.RootRigidbody.velocity.x, -0.05f, 0.05f);
 		var angles = new List<float>();
 		foreach (Arrow a in flying)
 		{
@@ -469,6 +521,10 @@ public class BowsTests
 		Assert.InRange(angles[1], -0.1f, 0.1f);
 		Assert.InRange(angles[2], 3.4f, 3.6f);
 		Assert.Null(Player.Right.CurrentInteractable);
+		Host.RunSeconds(0.5f);
+		Arrow other = System.Array.Find(flying, a => a != arrow);
+		Nock(bow, other);
+		Assert.True(other.RootRigidbody.isKinematic);
 	}
 
 	[Theory]
@@ -786,7 +842,7 @@ public class BowsTests
 
 	// A giant slingshot whose fork runs along its forward axis from the base (its pivot, with the ground-knock collider),
 	// gripped 0.4 m up the fork; the centroid between the prongs 0.8 m up; a rotator among its controls.
-	static GiantSlingshot MakeSlingshot(out GiantSlingshotRotator rotator)
+	static GiantSlingshot MakeSlingshot(out GiantSlingshotRotator rotator, bool midpointStrings = false)
 	{
 		var go = new GameObject("GiantSlingshot");
 		go.SetActive(false);
@@ -812,6 +868,8 @@ public class BowsTests
 		rotator.Slingshot = sling;
 		knob.gameObject.SetActive(false);
 		sling.Controls = new List<GameObject> { knob.gameObject };
+		sling.ColGO_Basket = basketCol.gameObject;
+		sling.UseMidpointForStrings = midpointStrings;
 		go.SetActive(true);
 		Make<BoxCollider>("Ground", new Vector3(0f, -0.1f, 0f)).size = new Vector3(20f, 0.2f, 20f);
 		return sling;
@@ -927,6 +985,46 @@ public class BowsTests
 	}
 
 	[Theory]
+	[InlineData(true)]
+	[InlineData(false)]
+	public void GiantSlingshot_ARockSlottedFromTheBasketOrCaughtAfterAWeakPull_LeavesItReadyForTheNext(bool slot)
+	{
+		Host.Reset();
+		FVRPlayerBody player = Player.Create();
+		GiantSlingshotRotator rotator;
+		GiantSlingshot sling = MakeSlingshot(out rotator);
+		Plant(sling);
+		if (slot)
+		{
+			Player.Grab(Player.Left, Rock(Player.Left.transform.position));
+			Player.Left.transform.position = sling.Basket.position;
+			Host.Step(2);
+			Assert.False(sling.ColGO_Basket.activeSelf);
+			Player.PutInSlot(Player.Left, player.QBSlots_Internal[3]);
+		}
+		else
+		{
+			Player.Grab(Player.Left, Sling(sling, new Vector3(0f, 0f, -0.01f)));
+			Player.Left.transform.position += new Vector3(0f, 0.15f, 0f);
+		}
+		Host.Step(5);
+		Assert.True(sling.ColGO_Basket.activeSelf);
+		Assert.True(Vector3.Distance(sling.Centroid.position, sling.Basket.position) < 1e-3f);
+		Player.Release(Player.Left);
+		Assert.InRange(Sling(sling, new Vector3(0f, 0f, -0.5f)).RootRigidbody.velocity.magnitude, 19.9f, 20.1f);
+	}
+
+	[Fact]
+	public void GiantSlingshot_MidpointStringsRestAtScaleOne()
+	{
+		Host.Reset();
+		GiantSlingshotRotator rotator;
+		GiantSlingshot sling = MakeSlingshot(out rotator, true);
+		Host.Step();
+		Assert.Equal(1f, sling.String_Left.localScale.z, 3);
+	}
+
+	[Theory]
 	[InlineData(0.25f, 10.05f)]
 	public void GiantSlingshot_LaunchSpeedGrowsWithThePull(float pull, float speed)
 	{
@@ -1016,6 +1114,18 @@ public class BowsTests
 		Assert.Equal(sticks, dart.RootRigidbody.isKinematic);
 		Assert.Equal(sticks, dart.GetComponent<Collider>().isTrigger);
 		Assert.Equal(sticks || dartHeld, Host.Lines.Exists(l => l.StartsWith("Sound: Generic at") && l.Contains("(volume (0.50, 0.50)")));
+	}
+
+	[Fact]
+	public void Dartboard_WithoutAPhysicalObjectAboveIt_StillSticksTheDart()
+	{
+		Host.Reset();
+		Player.Create();
+		SimpleDartboard board = Make<BoxCollider>("Board", new Vector3(0f, 1.5f, 3f)).gameObject.AddComponent<SimpleDartboard>();
+		FVRPhysicalObject dart = Make<FVRPhysicalObject>("Dart", new Vector3(0.1f, 1.5f, 2.95f));
+		dart.gameObject.AddComponent<SphereCollider>().radius = 0.01f;
+		((IFVRDamageable)board).Damage(new Damage { Class = Damage.DamageClass.Projectile, Dam_Piercing = 12f, point = dart.transform.position });
+		Assert.Same(board.transform, dart.transform.parent);
 	}
 
 	[Fact]

@@ -326,18 +326,28 @@ public class RevolversTests
 	}
 
 	[Theory]
-	[InlineData(false, 1)]
-	[InlineData(true, 0)]
-	public void SARevolver_DroppedOnItsHammer_FiresWithoutATransferBar(bool transferBar, int shots)
+	[InlineData(false, 1, false)]
+	[InlineData(true, 0, false)]
+	[InlineData(false, 0, true)]
+	public void SARevolver_DroppedOnItsHammer_FiresWithoutATransferBar(bool transferBar, int shots, bool latchOpen)
 	{
 		Host.Reset();
 		SA s = MakeSA();
 		s.Gun.HasTransferBarSafety = transferBar;
+		if (latchOpen)
+			Turn(s.Latch, 80f);
 		s.Gun.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.04f, 0.12f, 0.25f);
 		Part<BoxCollider>("Floor", null, new Vector3(0f, 0f, 0f), 1f).transform.localScale = new Vector3(4f, 0.1f, 4f);
 		Player.Release(Player.Right);
 		Host.RunSeconds(1f);
 		Assert.Equal(shots, Count("SA Revolver gunshot"));
+		if (!latchOpen)
+			return;
+		Player.Grab(Player.Right, s.Gun);
+		Host.Step(5);
+		Turn(s.Latch, 0f);
+		Pull();
+		Assert.Equal(0, Count("SA Revolver gunshot"));
 	}
 
 	// ---- host Revolver with RemingtonCylinderController ----
@@ -742,6 +752,26 @@ public class RevolversTests
 	}
 
 	[Fact]
+	public void LaredoUI_LerpedCounterClimbsFromEmpty_AndComesDownAfterAShot()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver(false);
+		LaredoRevolverUI ui = MakeUI(gun);
+		ui.enableDispLerp = true;
+		ui.DispLerpAmt = 0.2f;
+		Host.Step();
+		gun.Chambers[0].Autochamber(Lead);
+		Host.Step(3);
+		Assert.Equal("1", ui.UItext.text);
+		for (int i = 1; i < 6; i++)
+			gun.Chambers[i].Autochamber(Lead);
+		Host.Step(10);
+		Pull();
+		Host.Step(3);
+		Assert.Equal("5", ui.UItext.text);
+	}
+
+	[Fact]
 	public void LaredoUI_WithTheWarningOff_PlaysNothingAndDoesNotBlink()
 	{
 		Host.Reset();
@@ -972,6 +1002,22 @@ public class RevolversTests
 	}
 
 	[Fact]
+	public void RealisticSpeedloader_Guided_EmptiedAndLetGo_IsHeldFreelyWhenTakenUpAgain()
+	{
+		Host.Reset();
+		Revolver gun = MakeRevolver(false);
+		RealisticSpeedloader loader = Seated(gun, RealisticSpeedloader.ReleaseStyle.TwistToRelease);
+		Player.Left.Input.TouchpadDown = true;
+		Host.Step();
+		Assert.Equal(6, Full(gun.Chambers));
+		Player.Release(Player.Left);
+		Host.RunSeconds(0.5f);
+		Player.Grab(Player.Left, loader);
+		Host.Step(3);
+		Assert.True(Vector3.Distance(loader.transform.position, Player.Left.transform.position) < 0.01f);
+	}
+
+	[Fact]
 	public void RealisticSpeedloader_Guided_LetGoSeatedItRestsInTheCylinder_UntilTheCylinderCloses()
 	{
 		Host.Reset();
@@ -981,6 +1027,9 @@ public class RevolversTests
 		Player.Left.transform.position += Vector3.left * 0.2f;
 		Host.RunSeconds(0.5f);
 		Assert.True(loader.RootRigidbody.isKinematic);
+		Assert.True(Vector3.Distance(loader.transform.position, gun.Cylinder.transform.position) < 0.05f);
+		Player.Right.transform.position += new Vector3(0.3f, 0.2f, 0f);
+		Host.Step(3);
 		Assert.True(Vector3.Distance(loader.transform.position, gun.Cylinder.transform.position) < 0.05f);
 
 		CylinderRelease();

@@ -412,6 +412,23 @@ public class UnderbarrelTests
 	}
 
 	[Fact]
+	public void ClosedBoltParts_AHandleWithoutARearMarkerRacksOverItsDefaultTravel()
+	{
+		Host.Reset();
+		Player.Create();
+		AttachableClosedBoltHandle handle;
+		AttachableClosedBoltDustCover cover;
+		AttachableClosedBoltBoltRelease paddle;
+		AttachableClosedBoltWeapon gun = MakeClosedBoltGunWithParts(out handle, out cover, out paddle);
+		handle.Point_Rear = null;
+		Player.Grab(Player.Right, gun.Attachment);
+		Player.Grab(Player.Left, handle);
+		Player.Left.transform.position += new Vector3(0f, 0f, -0.1f);
+		Host.Step(2);
+		Assert.Equal(AttachableClosedBolt.BoltPos.Rear, gun.Bolt.CurPos);
+	}
+
+	[Fact]
 	public void HandleUpgrader_SwapsTheUnderbarrelsHandle_WhichThenRacksTheBoltOfTheGunItIsMountedOn()
 	{
 		Host.Reset();

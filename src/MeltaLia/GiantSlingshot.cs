@@ -277,12 +277,25 @@ namespace MeltaLia
 
         public override void FVRFixedUpdate()
         {
-            if (m_slungObject != null)
+            // The reference itself is tested, since a destroyed object compares equal to null
+            if ((object)m_slungObject != null)
             {
-                if (m_slungObject.RootRigidbody == null || !m_slungObject.gameObject.activeSelf
+                if (m_slungObject == null || m_slungObject.RootRigidbody == null || !m_slungObject.gameObject.activeSelf
                     || m_slungObject.QuickbeltSlot != null)
                 {
                     m_slungObject = null;
+
+                    if (ColGO_Upper != null)
+                    {
+                        ColGO_Upper.SetActive(true);
+                    }
+
+                    if (ColGO_Basket != null)
+                    {
+                        ColGO_Basket.SetActive(true);
+                    }
+
+                    ResetBasketToCentroid();
                 }
             }
 
@@ -325,7 +338,8 @@ namespace MeltaLia
                 else
                 {
                     Centroid.rotation = Quaternion.LookRotation(m_slungObject.RootRigidbody.velocity);
-                    if (Centroid.InverseTransformPoint(m_slungObject.transform.position).z >= 0.3f)
+                    if (Centroid.InverseTransformPoint(m_slungObject.transform.position).z >= 0.3f
+                        || m_slungObject.RootRigidbody.velocity.sqrMagnitude < 0.01f)
                     {
                         isSlungObjectBeingSlinged = false;
                         m_slungObject = null;
@@ -474,8 +488,8 @@ namespace MeltaLia
                 return;
             }
 
-            Vector3 toLeft = Basket.position - String_Left.position;
-            Vector3 toRight = Basket.position - String_Right.position;
+            Vector3 toLeft = Basket.position - String_LeftTarget.position;
+            Vector3 toRight = Basket.position - String_RightTarget.position;
             m_leftRestLength = Mathf.Max(0.0001f, toLeft.magnitude);
             m_rightRestLength = Mathf.Max(0.0001f, toRight.magnitude);
         }
