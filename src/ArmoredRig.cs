@@ -196,10 +196,11 @@ public class ArmoredRig : PlayerBackPack
             contentRoot.localRotation = _initialContentRot * Quaternion.Euler(0f, _currentRotYaw, 0f);
         }
 
+        // The slot pose keeps its own place: the fit moves contentRoot alone, so it applies once while worn
         if (QBPoseOverride != null)
         {
-            QBPoseOverride.localPosition = _initialPosePos + _currentOffset;
-            QBPoseOverride.localRotation = _initialPoseRot * Quaternion.Euler(0f, -_currentRotYaw, 0f);
+            QBPoseOverride.localPosition = _initialPosePos;
+            QBPoseOverride.localRotation = _initialPoseRot;
         }
     }
 

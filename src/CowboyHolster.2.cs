@@ -638,10 +638,13 @@ public class CowboyHolster : FVRInteractiveObject
             _cachedRoundClass = round.RoundClass;
             _cachedObjectWrapper = round.ObjectWrapper;
             _hasCachedRound = true;
+            _cachedObjectPrefab = null;
         }
         else if (obj.ObjectWrapper != null)
         {
             _cachedObjectPrefab = obj.ObjectWrapper.GetGameObject();
+            _cachedObjectWrapper = null;
+            _hasCachedRound = false;
         }
 
         Vector3 leadingPoint, basePivot;

@@ -246,8 +246,8 @@ public class CowboyHolster : FVRInteractiveObject
     private GameObject _cachedObjectPrefab;
     /// <summary>
     /// Type, class and wrapper of the last round that was mounted or adopted, made valid by
-    /// _hasCachedRound. They let the palm gesture match the hand's round type and let spawn-lock
-    /// rebuild the round.
+    /// _hasCachedRound and cleared when a later item with a wrapper is no round. They let the palm
+    /// gesture match the hand's round type and let spawn-lock rebuild the round.
     /// </summary>
     private FireArmRoundType _cachedRoundType;
     private FireArmRoundClass _cachedRoundClass;
@@ -938,7 +938,8 @@ public class CowboyHolster : FVRInteractiveObject
         SetFlapOpen(true);
 
         // Rounds cache their type, class and wrapper. Other items cache only their wrapper's
-        // prefab. Earlier cached values are not cleared.
+        // prefab. Each clears what an earlier item of the other kind cached, so spawn-lock copies
+        // the item just stored.
         if (obj is FVRFireArmRound)
         {
             FVRFireArmRound round = obj as FVRFireArmRound;
@@ -946,10 +947,13 @@ public class CowboyHolster : FVRInteractiveObject
             _cachedRoundClass = round.RoundClass;
             _cachedObjectWrapper = round.ObjectWrapper;
             _hasCachedRound = true;
+            _cachedObjectPrefab = null;
         }
         else if (obj.ObjectWrapper != null)
         {
             _cachedObjectPrefab = obj.ObjectWrapper.GetGameObject();
+            _cachedObjectWrapper = null;
+            _hasCachedRound = false;
         }
 
         // Orientation is applied before the geometry lookup because the leading point moves with
@@ -1174,6 +1178,7 @@ public class CowboyHolster : FVRInteractiveObject
             _cachedRoundClass = round.RoundClass;
             _cachedObjectWrapper = round.ObjectWrapper;
             _hasCachedRound = true;
+            _cachedObjectPrefab = null;
             round.isPalmable = false;
 
             // Strip tags
@@ -1187,6 +1192,8 @@ public class CowboyHolster : FVRInteractiveObject
         else if (obj.ObjectWrapper != null)
         {
             _cachedObjectPrefab = obj.ObjectWrapper.GetGameObject();
+            _cachedObjectWrapper = null;
+            _hasCachedRound = false;
         }
 
         _entryLateralOffset = Vector2.zero;

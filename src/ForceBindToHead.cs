@@ -27,10 +27,12 @@ public class ForceBindToHead : MonoBehaviour
         if (phys == null || (!alwaysFollow && headTransform == null))
             return;
 
-        if (headTransform == null && GM.CurrentMovementManager != null)
+        if (headTransform == null && GM.CurrentMovementManager != null && GM.CurrentMovementManager.Head != null)
         {
             headTransform = GM.CurrentMovementManager.Head.transform;
         }
+        if (headTransform == null)
+            return;
 
         if (phys.transform.parent != headTransform)
             phys.transform.SetParent(headTransform);

@@ -80,7 +80,7 @@ public class Sheath_Weapon : FVRPhysicalObject
             // While not fully sheathed:
             // - Track depth along the axis from mouth → end.
             // - Play end-stop sound when crossing EndStopDistance.
-            // - Snap to end when reaching FullySheathedDistance.
+            // - Snap to end when crossing FullySheathedDistance.
 
             Vector3 tipPos = GetSwordTipWorldPos(_currentSword);
             float depth = GetDepthAlongSheath(tipPos);
@@ -101,8 +101,8 @@ public class Sheath_Weapon : FVRPhysicalObject
                 _hasPlayedEndStop = true;
             }
 
-            // Snap into fully sheathed when we reach the threshold
-            if (depth >= fullDist)
+            // Snap into fully sheathed when we cross the threshold (a sword caught that deep is being drawn)
+            if (prevDepth < fullDist && depth >= fullDist)
             {
                 SheatheCompletely();
             }
@@ -132,13 +132,14 @@ public class Sheath_Weapon : FVRPhysicalObject
         // Make all sword colliders triggers so they stop interacting with the world
         CacheAndSetSwordCollidersToTrigger(_currentSword);
 
-        // Snap sword transform to the end transform
+        // Snap sword transform to the end transform, its tip resting at the end
         _currentSword.transform.SetParent(SheathEnd, true);
         _currentSword.transform.localPosition = Vector3.zero;
         _currentSword.transform.localRotation = Quaternion.identity;
+        _currentSword.transform.position += SheathEnd.position - GetSwordTipWorldPos(_currentSword);
 
-        // Hide sword visually once we’re sheathed
-        SetSwordRenderersEnabled(_currentSword, false);
+        // Hide sword visually once we’re sheathed, unless the sheath is held
+        SetSwordRenderersEnabled(_currentSword, IsHeld);
     }
 
     private void DrawSword()

@@ -341,14 +341,25 @@ public class HolstersTests
 		Assert.Equal(spawnLocked, holster.StoredObject != null);
 	}
 
-	[Fact]
-	public void CowboyHolster_SpawnLocked_ReplacesADrawnGunWithAFreshCopy()
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]   // a round was stored and drawn before the gun
+	public void CowboyHolster_SpawnLocked_ReplacesADrawnGunWithAFreshCopy(bool roundBefore)
 	{
 		Host.Reset();
 		Player.Create();
-		CowboyHolster holster = MakeHolster(CowboyHolster.ContainerType.Firearm);
-		FVRFireArm gun = MakeGun(0.25f, Down);
+		CowboyHolster holster = MakeHolster(roundBefore ? CowboyHolster.ContainerType.Any : CowboyHolster.ContainerType.Firearm);
 		FVRViveHand hand = Player.Right;
+		if (roundBefore)
+		{
+			FVRFireArmRound round = MakeRound(Buck, Red, Mouth + Vector3.up * 0.1f, Down);
+			Holster(hand, holster, round);
+			Player.Grab(hand, round);
+			Move(hand, Vector3.up * 0.3f, 10);
+			Player.Release(hand);
+			Host.RunSeconds(0.5f);   // the draw's cooldown
+		}
+		FVRFireArm gun = MakeGun(0.25f, Down);
 		Holster(hand, holster, gun);
 		hand.transform.position = Mouth + Vector3.up * 0.03f;
 		hand.Input.TouchpadAxes = Vector2.up;
@@ -453,7 +464,8 @@ public class HolstersTests
 		Assert.Same(gun, Player.Right.CurrentInteractable);
 	}
 
-	// A sheath worn at the left hip: its mouth faces forward (+Z) and its 0.8 m channel runs back; a trigger sits at the mouth.
+	// A sheath worn at the left hip: its mouth faces forward (+Z) and its 0.8 m channel runs back to
+	// its end, which faces in; a trigger at the mouth reaches into the throat.
 	static Sheath_Weapon MakeSheath(FVRPlayerBody body)
 	{
 		var go = new GameObject("Sheath");
@@ -463,13 +475,14 @@ public class HolstersTests
 		Sheath_Weapon sheath = go.AddComponent<Sheath_Weapon>();
 		sheath.SheathMouth = Part(go.transform, "Mouth", new Vector3(0f, 0f, 0.4f));
 		sheath.SheathEnd = Part(go.transform, "End", new Vector3(0f, 0f, -0.4f));
+		sheath.SheathEnd.localRotation = Quaternion.LookRotation(Vector3.back);
 		sheath.HitEndClip = new AudioClip { name = "end-stop" };
 		sheath.FullSheathClip = new AudioClip { name = "sheathe" };
 		sheath.DrawClip = new AudioClip { name = "draw" };
 		Transform mouth = Part(go.transform, "MouthTrigger", new Vector3(0f, 0f, 0.4f));
 		SphereCollider zone = mouth.gameObject.AddComponent<SphereCollider>();
 		zone.isTrigger = true;
-		zone.radius = 0.05f;
+		zone.radius = 0.12f;
 		mouth.gameObject.AddComponent<Sheath_Trigger>().Sheath = sheath;
 		go.SetActive(true);
 		sheath.SetQuickBeltSlot(body.QBSlots_Internal[2]);
@@ -514,7 +527,8 @@ public class HolstersTests
 		Assert.Null(Player.Right.CurrentInteractable);
 		Assert.True(sword.RootRigidbody.isKinematic);
 		Assert.Same(sheath.SheathEnd, sword.transform.parent);
-		Assert.Equal(Vector3.zero, sword.transform.localPosition);
+		Assert.True((sword.MP.EndPoint.position - sheath.SheathEnd.position).magnitude < 1e-4f);
+		Assert.Equal(0.3f, sword.transform.position.z - sheath.transform.position.z, 4);
 		Assert.True(sword.GetComponent<Collider>().isTrigger);
 		Assert.False(Shown(sword));
 		Host.Step(10);
@@ -617,8 +631,9 @@ public class HolstersTests
 		Assert.Null(hand.CurrentInteractable);
 		Assert.Same(first, holder.GetAt(0));
 		AssertInSlot(holder, first, 0);
-		Host.Step(2);
+		Host.RunSeconds(0.5f);
 		Assert.Equal(1, holder.NumRounds);
+		AssertInSlot(holder, first, 0);
 
 		FVRFireArmRound second = MakeRound(Buck, Red, new Vector3(0.3f, 1.3f, 0.4f), Down);
 		Player.Grab(hand, second);
@@ -664,6 +679,28 @@ public class HolstersTests
 		Assert.Same(next, holder.GetAt(1));
 		AssertInSlot(holder, next, 1);
 		Assert.Equal(3, holder.NumRounds);
+
+		Player.Grab(Player.Right, rounds[0]);
+		Move(Player.Right, Vector3.up * 0.3f, 5);
+		Assert.Same(rounds[0], Player.Right.CurrentInteractable);
+		Assert.True(rounds[0].transform.position.y > holder.transform.position.y + 0.25f);
+		Assert.Null(holder.GetAt(0));
+		Assert.Equal(2, holder.NumRounds);
+	}
+
+	[Fact]
+	public void Bulletholder_TurnedOver_StandsARoundOnItsSlotAlongItsUp()
+	{
+		Host.Reset();
+		FVRPlayerBody body = Player.Create();
+		Bulletholder holder = MakeBulletholder(body, 2);
+		holder.transform.rotation = Quaternion.Euler(0f, 0f, 180f);
+		FVRFireArmRound round = MakeRound(Buck, Red, new Vector3(0.3f, 1.3f, 0.4f), Down);
+		Player.Grab(Player.Right, round);
+		Bring(Player.Right, holder.transform.position);
+		Assert.Same(round, holder.GetAt(0));
+		Vector3 c = holder.transform.InverseTransformPoint(round.GetComponent<Collider>().bounds.center);
+		Assert.True((c - new Vector3(0f, 0.006f, 0f)).magnitude < 1e-4f, "centre at " + c);
 	}
 
 	[Fact]
@@ -731,7 +768,10 @@ public class HolstersTests
 
 		Assert.True(Feed(caddy, MakeRound(Buck, Red, new Vector3(0.3f, 1.3f, 0.4f), Down)));
 		Assert.Null(Player.Right.CurrentInteractable);
-		Assert.True(Feed(caddy, MakeRound(Buck, Green, new Vector3(0.3f, 1.3f, 0.4f), Down)));
+		// A shell with a second collider on it touches the intake twice in one step; it is stored once.
+		FVRFireArmRound green = MakeRound(Buck, Green, new Vector3(0.3f, 1.3f, 0.4f), Down);
+		green.gameObject.AddComponent<SphereCollider>().radius = 0.006f;
+		Assert.True(Feed(caddy, green));
 		List<FVRFireArmRound> shown = Shown(caddy);
 		Assert.Equal(2, shown.Count);
 		Assert.Equal(Red, shown[0].RoundClass);

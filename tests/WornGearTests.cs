@@ -37,6 +37,7 @@ public class WornGearTests
 		go.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.5f, 0.2f);
 		ArmoredRig rig = go.AddComponent<ArmoredRig>();
 		rig.contentRoot = Part("Content", go.transform, Vector3.zero);
+		rig.QBPoseOverride = Part("WornPose", go.transform, Vector3.zero);
 		rig.equipSound = new AudioEvent();
 		rig.resetSound = new AudioEvent();
 		go.SetActive(true);
@@ -101,6 +102,9 @@ public class WornGearTests
 		Assert.Equal(1, Count("Sound: ImpactSoft"));
 		Near(new Vector3(0.05f, -0.1f, 0.02f), rig.contentRoot.localPosition);
 		Assert.Equal(20f, rig.contentRoot.localEulerAngles.y, 3);
+		// Worn, the vest sits moved and turned by its fit once, relative to the slot.
+		Near(back.transform.TransformPoint(new Vector3(0.05f, -0.1f, 0.02f)), rig.contentRoot.position);
+		Assert.Equal(20f, (Quaternion.Inverse(back.transform.rotation) * rig.contentRoot.rotation).eulerAngles.y, 3);
 	}
 
 	[Theory]

@@ -72,6 +72,12 @@ namespace MeltaLia
                 return false;
             }
 
+            if (System.Array.IndexOf(_storedRounds, round) >= 0)
+            {
+                Debug.Log("PlaceAtIndex failed: round is already held");
+                return false;
+            }
+
             PlaceAtSlot(round, BulletSlots[index]);
             _storedRounds[index] = round;
             NumRounds++;
@@ -83,6 +89,10 @@ namespace MeltaLia
             {
                 iobj.ForceBreakInteraction();
             }
+
+            // Hold the round in its slot, kinematic under it, so it rides with the holder
+            if (round.RootRigidbody != null) round.RootRigidbody.isKinematic = true;
+            round.transform.SetParent(BulletSlots[index], true);
             
             Debug.Log("PlaceAtIndex: round placed at slot " + index);
             return true;
@@ -95,6 +105,8 @@ namespace MeltaLia
             if (removed != null)
             {
                 _storedRounds[index] = null;
+                removed.transform.SetParent(null, true);
+                if (removed.RootRigidbody != null) removed.RootRigidbody.isKinematic = false;
                 NumRounds--;
                 UpdateBulletDisplay();
             }
@@ -109,7 +121,7 @@ namespace MeltaLia
 
         public void ClearAll()
         {
-            for (int i = 0; i < capacity; i++) _storedRounds[i] = null;
+            for (int i = 0; i < capacity; i++) RemoveAt(i);
             NumRounds = 0;
             UpdateBulletDisplay();
         }
@@ -184,11 +196,11 @@ namespace MeltaLia
             if (col == null) return false;
 
             Bounds b = col.bounds;
-            Vector3 min = b.min;
-            Vector3 max = b.max;
+            // Lowest and highest projections of the bounds corners onto up, whichever corners they are
+            float reach = Vector3.Dot(b.extents, new Vector3(Mathf.Abs(up.x), Mathf.Abs(up.y), Mathf.Abs(up.z)));
 
-            float d0 = Vector3.Dot(min, up);
-            float d1 = Vector3.Dot(max, up);
+            float d0 = Vector3.Dot(b.center, up) - reach;
+            float d1 = Vector3.Dot(b.center, up) + reach;
 
             baseAlongUp = d0;
             tipAlongUp = d1;
@@ -219,6 +231,14 @@ namespace MeltaLia
                 {
                 }
             }
+        }
+
+        public override void FVRUpdate()
+        {
+            base.FVRUpdate();
+            // A round the player takes out by hand leaves its slot
+            for (int i = 0; i < capacity; i++)
+                if (_storedRounds[i] != null && _storedRounds[i].IsHeld) RemoveAt(i);
         }
 
         private void OnTriggerEnter(Collider other)

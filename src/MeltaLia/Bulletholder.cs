@@ -2,9 +2,10 @@
  * Holds loose rounds in fixed slot transforms. A round entering a trigger on the holder, or one
  * passed in by a separate reload trigger, goes to TryPlace, which picks the lowest free slot and
  * hands off to PlaceAtIndex. PlaceAtIndex releases the round from the hand, moves and aligns it
- * through PlaceAtSlot and records it in _storedRounds. _storedRounds is indexed the same way as
- * BulletSlots and NumRounds counts its non-null entries. Awake must run before any placement
- * because it sizes that array.
+ * through PlaceAtSlot, holds it kinematic under its slot and records it in _storedRounds, until
+ * RemoveAt lets it go (as it does for a round the player takes out by hand). _storedRounds is
+ * indexed the same way as BulletSlots and NumRounds counts its non-null entries. Awake must run
+ * before any placement because it sizes that array.
  */
 using System.Collections.Generic;
 using FistVR;
@@ -99,8 +100,11 @@ namespace MeltaLia
             // Break hand interaction first, so the hand's velocity is not handed on to a placed round
             if (round != null) round.ForceBreakInteraction();
 
-            // The round is positioned before it is recorded and counted.
+            // The round is positioned before it is recorded and counted, and held there, kinematic
+            // under its slot, so it rides with the holder instead of falling out.
             PlaceAtSlot(round, BulletSlots[index]);
+            if (round.RootRigidbody != null) round.RootRigidbody.isKinematic = true;
+            round.transform.SetParent(BulletSlots[index], true);
             _storedRounds[index] = round;
             NumRounds += 1;
             UpdateBulletDisplay();
@@ -110,13 +114,15 @@ namespace MeltaLia
 
         public FVRFireArmRound RemoveAt(int index)
         {
-            // Returns the stored round without moving it; an empty slot or an out-of-range index
-            // returns null and leaves NumRounds unchanged.
+            // Returns the stored round without moving it, let go of by its slot; an empty slot or an
+            // out-of-range index returns null and leaves NumRounds unchanged.
             if (index < 0 || index >= capacity) return null;
             var r = _storedRounds[index];
             if (r != null)
             {
                 _storedRounds[index] = null;
+                r.transform.SetParent(null, true);
+                if (r.RootRigidbody != null) r.RootRigidbody.isKinematic = false;
                 NumRounds -= 1;
                 UpdateBulletDisplay();
             }
@@ -131,8 +137,8 @@ namespace MeltaLia
 
         public void ClearAll()
         {
-            // Only forgets the references; the rounds themselves stay where they are.
-            for (int i = 0; i < capacity; i++) _storedRounds[i] = null;
+            // Lets go of every round; the rounds themselves stay where they are.
+            for (int i = 0; i < capacity; i++) RemoveAt(i);
             NumRounds = 0;
             UpdateBulletDisplay();
         }
@@ -200,10 +206,12 @@ namespace MeltaLia
             if (col == null) return false;
 
             Bounds b = col.bounds;
-            // Projects the world-space bounds corners onto up; returns false, with both values
-            // zero, when the round has no collider in its hierarchy.
-            baseAlongUp = Vector3.Dot(b.min, up);
-            tipAlongUp = Vector3.Dot(b.max, up);
+            // The lowest and highest projections of the world-space bounds corners onto up, whichever
+            // corners they are; returns false, with both values zero, when the round has no collider
+            // in its hierarchy.
+            float reach = Vector3.Dot(b.extents, new Vector3(Mathf.Abs(up.x), Mathf.Abs(up.y), Mathf.Abs(up.z)));
+            baseAlongUp = Vector3.Dot(b.center, up) - reach;
+            tipAlongUp = Vector3.Dot(b.center, up) + reach;
             return true;
         }
 
@@ -226,6 +234,14 @@ namespace MeltaLia
 
         public void UpdateBulletDisplay()
         {
+        }
+
+        public override void FVRUpdate()
+        {
+            base.FVRUpdate();
+            // A round the player takes out by hand leaves its slot.
+            for (int i = 0; i < capacity; i++)
+                if (_storedRounds[i] != null && _storedRounds[i].IsHeld) RemoveAt(i);
         }
 
         private void OnTriggerEnter(Collider other)

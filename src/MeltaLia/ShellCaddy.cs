@@ -64,7 +64,8 @@ namespace MeltaLia
             roundClassData.Add(shell.RoundClass);
             currentCapacity++;
             // The shell object is destroyed once its class is recorded; RemoveShell spawns a new
-            // one.
+            // one. It leaves the world at once, so it is not counted again before the frame's end.
+            shell.gameObject.SetActive(false);
             Destroy(shell.gameObject);
             UpdateDisplayMag();
         }

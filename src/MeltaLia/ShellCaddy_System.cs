@@ -53,6 +53,7 @@ namespace MeltaLia
 
             roundClassData.Add(shell.RoundClass);
             currentCapacity++;
+            shell.gameObject.SetActive(false);
             Destroy(shell.gameObject);
             UpdateDisplayMag();
         }
