@@ -223,10 +223,7 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
             Quaternion spawnRot = spreadRot * transform.rotation;
 
             GameObject pGO = UnityEngine.Object.Instantiate(prefabToSpawn, spawnPos, spawnRot);
-            foreach (Transform child in pGO.GetComponentsInChildren<Transform>(true))
-            {
-                if (child.name == "ArrowProxy") UnityEngine.Object.Destroy(child.gameObject);
-            }
+            DestroyCopiedProxies(pGO);
             Arrow pArrow = pGO.GetComponent<Arrow>();
             if (pArrow != null)
             {
@@ -639,6 +636,17 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
     // --- PALMING & AMMO LOGIC ---
 
     /// <summary>
+    /// Destroys the palmed-proxy children that a clone of this arrow copied along.
+    /// </summary>
+    private static void DestroyCopiedProxies(GameObject clone)
+    {
+        foreach (Transform child in clone.GetComponentsInChildren<Transform>(true))
+        {
+            if (child.name == "ArrowProxy") UnityEngine.Object.Destroy(child.gameObject);
+        }
+    }
+
+    /// <summary>
     /// Instantiates a visual proxy copy of the arrow inside the user's hand.
     /// </summary>
     public void AddPalmedProxy()
@@ -712,10 +720,7 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         }
 
         GameObject newArrowGO = UnityEngine.Object.Instantiate(prefabToSpawn, hand.transform.position, hand.transform.rotation);
-        foreach (Transform child in newArrowGO.GetComponentsInChildren<Transform>(true))
-        {
-            if (child.name == "ArrowProxy") UnityEngine.Object.Destroy(child.gameObject);
-        }
+        DestroyCopiedProxies(newArrowGO);
         Arrow newArrow = newArrowGO.GetComponent<Arrow>();
 
         if (newArrow != null)
@@ -755,10 +760,7 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
         }
 
         GameObject dropGO = UnityEngine.Object.Instantiate(prefabToSpawn, spawnPos, spawnRot);
-        foreach (Transform child in dropGO.GetComponentsInChildren<Transform>(true))
-        {
-            if (child.name == "ArrowProxy") UnityEngine.Object.Destroy(child.gameObject);
-        }
+        DestroyCopiedProxies(dropGO);
         Rigidbody dropRB = dropGO.GetComponent<Rigidbody>();
         if (dropRB != null && RootRigidbody != null)
         {
@@ -787,10 +789,7 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
                 Quaternion spawnRot = PalmedProxyGOs[i].transform.rotation;
 
                 GameObject dropGO = UnityEngine.Object.Instantiate(prefabToSpawn, spawnPos, spawnRot);
-                foreach (Transform child in dropGO.GetComponentsInChildren<Transform>(true))
-                {
-                    if (child.name == "ArrowProxy") UnityEngine.Object.Destroy(child.gameObject);
-                }
+                DestroyCopiedProxies(dropGO);
                 Rigidbody dropRB = dropGO.GetComponent<Rigidbody>();
                 if (dropRB != null && RootRigidbody != null)
                 {
