@@ -80,14 +80,14 @@ namespace MeltaLia {
             Flame.localScale = new Vector3(m_flame_cur, m_flame_cur, m_flame_cur);
 
             // Flicker animation for flame joints
-            Quaternion quaternion = Quaternion.Inverse(transform.rotation);
-            quaternion = Quaternion.Slerp(quaternion, UnityEngine.Random.rotation, Mathf.PerlinNoise(Time.time * 5f, 0f) * 0.3f);
+            Quaternion target_rot = Quaternion.Inverse(transform.rotation);
+            target_rot = Quaternion.Slerp(target_rot, UnityEngine.Random.rotation, Mathf.PerlinNoise(Time.time * 5f, 0f) * 0.3f);
 
             for (int i = 0; i < FlameJoints.Length; i++)
             {
-                Quaternion quaternion2 = Quaternion.Slerp(Quaternion.identity, quaternion, FlameWeights[i] + UnityEngine.Random.Range(-0.05f, 0.05f));
+                Quaternion specific_rot = Quaternion.Slerp(Quaternion.identity, target_rot, FlameWeights[i] + UnityEngine.Random.Range(-0.05f, 0.05f));
                 FlameJoints[i].localScale = new Vector3(UnityEngine.Random.Range(0.95f, 1.05f), UnityEngine.Random.Range(0.98f, 1.02f), UnityEngine.Random.Range(0.95f, 1.05f));
-                FlameJoints[i].localRotation = Quaternion.Slerp(FlameJoints[i].localRotation, quaternion2, Time.deltaTime * 6f);
+                FlameJoints[i].localRotation = Quaternion.Slerp(FlameJoints[i].localRotation, specific_rot, Time.deltaTime * 6f);
             }
 
             // Burn raycast logic
