@@ -97,7 +97,7 @@ namespace MeltaLia {
                 Vector3 end = FlameJoints[FlameJoints.Length - 1].position;
                 Vector3 direction = end - start;
 
-                if (Physics.Raycast(start, direction.normalized, out m_hit, direction.magnitude, (int)LM_FireDamage, QueryTriggerInteraction.Collide))
+                if (Physics.Raycast(start, direction.normalized, out m_hit, direction.magnitude, LM_FireDamage, QueryTriggerInteraction.Collide))
                 {
                     IFVRDamageable ifvrdamageable = m_hit.collider.gameObject.GetComponent<IFVRDamageable>();
                     if (ifvrdamageable == null && m_hit.collider.attachedRigidbody != null)
