@@ -136,20 +136,19 @@ namespace MeltaLia
 				Vector3 normalized = (FlameJoints[FlameJoints.Length - 1].position - point);
 				if (Physics.Raycast(point, normalized.normalized, out m_hit, normalized.magnitude, LM_FireDamage, QueryTriggerInteraction.Collide))
 				{
-					IFVRDamageable component = m_hit.collider.gameObject.GetComponent<IFVRDamageable>();
+					IFVRDamageable damageable = m_hit.collider.gameObject.GetComponent<IFVRDamageable>();
 					// Components are looked up on the hit collider first, then on its attached
 					// rigidbody's object, so objects whose component sits on the rigidbody root
 					// are still found.
-					if (component == null && m_hit.collider.attachedRigidbody != null)
+					if (damageable == null && m_hit.collider.attachedRigidbody != null)
 					{
-						component = m_hit.collider.attachedRigidbody.gameObject.GetComponent<IFVRDamageable>();
+						damageable = m_hit.collider.attachedRigidbody.gameObject.GetComponent<IFVRDamageable>();
 					}
 
 					// This runs on every lit frame in which the ray hits, so damage repeats each
 					// frame rather than landing once.
-					if (component != null)
+					if (damageable != null)
 					{
-						IFVRDamageable ifvrdamageable = component;
 						Damage damage = new Damage();
 						damage.Class = Damage.DamageClass.Melee;
 						damage.Dam_Thermal = 50f;
@@ -157,7 +156,7 @@ namespace MeltaLia
 						damage.point = m_hit.point;
 						damage.hitNormal = m_hit.normal;
 						damage.strikeDir = transform.forward;
-						ifvrdamageable.Damage(damage);
+						damageable.Damage(damage);
 					}
 
 					FVRIgnitable fvrignitable = m_hit.collider.transform.gameObject.GetComponent<FVRIgnitable>();
