@@ -133,8 +133,8 @@ namespace MeltaLia
 				// The ray runs from the first flame joint to the last, so its length equals the
 				// current flame span and it sweeps with the sway. Trigger colliders are included.
 				Vector3 point = FlameJoints[0].position;
-				Vector3 normalized = (FlameJoints[FlameJoints.Length - 1].position - point);
-				if (Physics.Raycast(point, normalized.normalized, out m_hit, normalized.magnitude, LM_FireDamage, QueryTriggerInteraction.Collide))
+				Vector3 direction = (FlameJoints[FlameJoints.Length - 1].position - point);
+				if (Physics.Raycast(point, direction.normalized, out m_hit, direction.magnitude, LM_FireDamage, QueryTriggerInteraction.Collide))
 				{
 					IFVRDamageable damageable = m_hit.collider.gameObject.GetComponent<IFVRDamageable>();
 					// Components are looked up on the hit collider first, then on its attached
