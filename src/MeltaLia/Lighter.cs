@@ -99,13 +99,13 @@ namespace MeltaLia {
 
                 if (Physics.Raycast(start, direction.normalized, out m_hit, direction.magnitude, LM_FireDamage, QueryTriggerInteraction.Collide))
                 {
-                    IFVRDamageable ifvrdamageable = m_hit.collider.gameObject.GetComponent<IFVRDamageable>();
-                    if (ifvrdamageable == null && m_hit.collider.attachedRigidbody != null)
+                    IFVRDamageable damageable = m_hit.collider.gameObject.GetComponent<IFVRDamageable>();
+                    if (damageable == null && m_hit.collider.attachedRigidbody != null)
                     {
-                        ifvrdamageable = m_hit.collider.attachedRigidbody.gameObject.GetComponent<IFVRDamageable>();
+                        damageable = m_hit.collider.attachedRigidbody.gameObject.GetComponent<IFVRDamageable>();
                     }
                     
-                    if (ifvrdamageable != null)
+                    if (damageable != null)
                     {
                         Damage d = new Damage();
                         d.Class = Damage.DamageClass.Melee;
@@ -114,7 +114,7 @@ namespace MeltaLia {
                         d.point = m_hit.point;
                         d.hitNormal = m_hit.normal;
                         d.strikeDir = transform.forward;
-                        ifvrdamageable.Damage(d);
+                        damageable.Damage(d);
                     }
 
                     FVRIgnitable fvrignitable = m_hit.collider.transform.gameObject.GetComponent<FVRIgnitable>();
