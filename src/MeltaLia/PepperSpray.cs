@@ -257,16 +257,16 @@ namespace MeltaLia
             Vector2 xz = new Vector2(m_rattlePos.x, m_rattlePos.z);
             m_israttleSide = false;
 
-            float num = xz.magnitude;
+            float radialDistance = xz.magnitude;
 
             // With RattleRadius 0.02 and the ball at 0.025 out, the 0.005 overshoot is clamped off
             // and also taken from Y: a Y of 0.004 becomes -0.001. The radial part of the velocity
             // is removed, so the ball slides along the wall.
-            if (num > RattleRadius)
+            if (radialDistance > RattleRadius)
             {
-                float num2 = RattleRadius - num;
+                float wallGap = RattleRadius - radialDistance;
                 xz = Vector3.ClampMagnitude(xz, RattleRadius);
-                newY += num2 * Mathf.Sign(newY);
+                newY += wallGap * Mathf.Sign(newY);
                 localVel = Vector3.ProjectOnPlane(localVel, new Vector3(xz.x, 0f, xz.y));
                 m_israttleSide = true;
             }
@@ -288,7 +288,7 @@ namespace MeltaLia
             {
                 // The sound strength depends on how far the ball moved this step: a 0.0025 move
                 // with a 0.02 radius gives 0.5, which plays at volume 0.2.
-                float num2 = Mathf.Clamp(4f * (Vector3.Distance(m_rattlePos, m_rattleLastPos) / RattleRadius), 0f, 1f);
+                float strength = Mathf.Clamp(4f * (Vector3.Distance(m_rattlePos, m_rattleLastPos) / RattleRadius), 0f, 1f);
 
                 if (AudEvent_Rattle != null)
                 {
@@ -296,7 +296,7 @@ namespace MeltaLia
                         FVRPooledAudioType.ImpactMedium,
                         AudEvent_Rattle,
                         !ballviz ? transform.position : ballviz.position,
-                        new Vector2(num2 * 0.4f, num2 * 0.4f),
+                        new Vector2(strength * 0.4f, strength * 0.4f),
                         new Vector2(1f, 1f)
                     );
                 }
