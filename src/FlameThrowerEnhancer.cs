@@ -348,14 +348,14 @@ public class FlameThrowerEnhancer : MonoBehaviour
             {
                 if (TargetFlameThrower.FireParticles != null)
                 {
-                    var mainMod = TargetFlameThrower.FireParticles.emission;
-                    ParticleSystem.MinMaxCurve curve = mainMod.rateOverTime;
+                    var emission = TargetFlameThrower.FireParticles.emission;
+                    ParticleSystem.MinMaxCurve curve = emission.rateOverTime;
                     curve.mode = ParticleSystemCurveMode.Constant;
                     // The emission rate is fixed at ParticleVolume times SputterEmissionDrop; with
                     // 0.2 the flame drops to a fifth of its volume.
                     curve.constantMax = TargetFlameThrower.ParticleVolume * SputterEmissionDrop;
                     curve.constantMin = curve.constantMax;
-                    mainMod.rateOverTime = curve;
+                    emission.rateOverTime = curve;
                 }
                 if (TargetFlameThrower.AudSource_FireLoop != null)
                 {
@@ -488,9 +488,9 @@ public class FlameThrowerEnhancer : MonoBehaviour
         {
             // Glow rises along a curve: with exponent 2, heat 0.5 gives weight 0.25 and the smoke
             // threshold 0.25 gives 0.0625.
-            float t = Mathf.Pow(Heat, HeatExponent);
+            float emissionWeight = Mathf.Pow(Heat, HeatExponent);
             BarrelRenderer.GetPropertyBlock(m_propBlock);
-            m_propBlock.SetFloat(c_EmissionWeightProperty, t);
+            m_propBlock.SetFloat(c_EmissionWeightProperty, emissionWeight);
             BarrelRenderer.SetPropertyBlock(m_propBlock);
         }
 
