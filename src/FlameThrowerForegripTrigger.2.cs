@@ -147,11 +147,11 @@ public class FlameThrowerForegripTrigger : FVRAlternateGrip
         }
     }
 
-    private void UpdateTriggerVisual(float val)
+    private void UpdateTriggerVisual(float triggerFloat)
     {
         if (TriggerMesh == null) return;
 
-        float clampVal = Mathf.Clamp01(val);
+        float clampVal = Mathf.Clamp01(triggerFloat);
         float currentVal = Mathf.Lerp(TriggerForwardValue, TriggerRearwardValue, clampVal);
 
         if (InterpStyle == FVRPhysicalObject.InterpStyle.Rotation)

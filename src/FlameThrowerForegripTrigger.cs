@@ -164,11 +164,11 @@ public class FlameThrowerForegripTrigger : FVRAlternateGrip
         }
     }
 
-    private void UpdateTriggerVisual(float val)
+    private void UpdateTriggerVisual(float triggerFloat)
     {
         if (TriggerMesh == null) return;
 
-        float clamped = Mathf.Clamp01(val);
+        float clamped = Mathf.Clamp01(triggerFloat);
         // With the default 0 to 25 range, a half pull of 0.5 rotates the trigger mesh 12.5 degrees
         // from its authored pose.
         float targetVal = Mathf.Lerp(TriggerForwardValue, TriggerRearwardValue, clamped);
