@@ -58,8 +58,8 @@ public class PinningArrow : Arrow
                         this.transform.position = backHit.point + forwardDir * 0.05f;
 
                         // Align arrow forward with tip
-                        Vector3 ModelForwardAxis_ = ModelForwardAxis.sqrMagnitude > 0.001f ? ModelForwardAxis.normalized : Vector3.forward;
-                        Quaternion localRot = Quaternion.FromToRotation(ModelForwardAxis_, Vector3.forward);
+                        Vector3 modelForward = ModelForwardAxis.sqrMagnitude > 0.001f ? ModelForwardAxis.normalized : Vector3.forward;
+                        Quaternion localRot = Quaternion.FromToRotation(modelForward, Vector3.forward);
                         this.transform.rotation = Quaternion.LookRotation(forwardDir, this.transform.up) * Quaternion.Inverse(localRot);
 
                         // Anchor the Sosig bone in place with a FixedJoint
@@ -98,8 +98,8 @@ public class PinningArrow : Arrow
                         transform.position = hit.point + forwardDir * PenetrationDepth;
 
                         // Align arrow forward with tip
-                        Vector3 ModelForwardAxis_ = ModelForwardAxis.sqrMagnitude > 0.001f ? ModelForwardAxis.normalized : Vector3.forward;
-                        Quaternion localRot = Quaternion.FromToRotation(ModelForwardAxis_, Vector3.forward);
+                        Vector3 modelForward = ModelForwardAxis.sqrMagnitude > 0.001f ? ModelForwardAxis.normalized : Vector3.forward;
+                        Quaternion localRot = Quaternion.FromToRotation(modelForward, Vector3.forward);
                         transform.rotation = Quaternion.LookRotation(forwardDir, transform.up) * Quaternion.Inverse(localRot);
 
                         // Pin the Sosig bodies together

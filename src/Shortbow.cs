@@ -216,8 +216,8 @@ public class Shortbow : FVRFireArm
                 arrowForward = toRest.normalized;
             }
 
-            Vector3 ModelForwardAxis_ = m_loadedArrow.ModelForwardAxis.sqrMagnitude > 0.001f ? m_loadedArrow.ModelForwardAxis.normalized : Vector3.forward;
-            Quaternion localRotOffset = Quaternion.FromToRotation(ModelForwardAxis_, Vector3.forward);
+            Vector3 modelForward = m_loadedArrow.ModelForwardAxis.sqrMagnitude > 0.001f ? m_loadedArrow.ModelForwardAxis.normalized : Vector3.forward;
+            Quaternion localRotOffset = Quaternion.FromToRotation(modelForward, Vector3.forward);
             Quaternion targetArrowRot = Quaternion.LookRotation(arrowForward, transform.up) * Quaternion.Inverse(localRotOffset);
             
             Vector3 nockLocalOffset = m_loadedArrow.GetNockLocalOffset();
