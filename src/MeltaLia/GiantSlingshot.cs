@@ -209,26 +209,26 @@ namespace MeltaLia
                 return;
             }
 
-            Vector3 vector = isHorizontal ? m_initHandPointAdjust_Horizontal : m_initHandPointAdjust_Vertical;
+            Vector3 startPoint = isHorizontal ? m_initHandPointAdjust_Horizontal : m_initHandPointAdjust_Vertical;
             if (isHorizontal)
             {
-                Vector3 a = Vector3.ProjectOnPlane(vector - this.transform.position, Vector3.up);
+                Vector3 a = Vector3.ProjectOnPlane(startPoint - this.transform.position, Vector3.up);
                 Vector3 b = Vector3.ProjectOnPlane(v - this.transform.position, Vector3.up);
-                float num = Mathf.Atan2(Vector3.Dot(Vector3.up, Vector3.Cross(a, b)), Vector3.Dot(a, b)) * 57.29578f;
-                Vector3 arg = this.transform.forward;
-                arg = Quaternion.AngleAxis(num, Vector3.up) * arg;
-                base.PivotLockRot = Quaternion.LookRotation(arg, Vector3.up);
+                float angle = Mathf.Atan2(Vector3.Dot(Vector3.up, Vector3.Cross(a, b)), Vector3.Dot(a, b)) * 57.29578f;
+                Vector3 forward = this.transform.forward;
+                forward = Quaternion.AngleAxis(angle, Vector3.up) * forward;
+                base.PivotLockRot = Quaternion.LookRotation(forward, Vector3.up);
                 this.transform.rotation = base.PivotLockRot;
                 m_initHandPointAdjust_Horizontal = v;
             }
             else
             {
-                Vector3 a2 = Vector3.ProjectOnPlane(vector - this.transform.position, base.transform.right);
-                Vector3 b2 = Vector3.ProjectOnPlane(v - this.transform.position, base.transform.right);
-                float num2 = Mathf.Atan2(Vector3.Dot(base.transform.right, Vector3.Cross(a2, b2)), Vector3.Dot(a2, b2)) * 57.29578f;
-                Vector3 arg2 = this.transform.forward;
-                arg2 = Quaternion.AngleAxis(num2, base.transform.right) * arg2;
-                base.PivotLockRot = Quaternion.LookRotation(arg2, Vector3.up);
+                Vector3 a = Vector3.ProjectOnPlane(startPoint - this.transform.position, base.transform.right);
+                Vector3 b = Vector3.ProjectOnPlane(v - this.transform.position, base.transform.right);
+                float angle = Mathf.Atan2(Vector3.Dot(base.transform.right, Vector3.Cross(a, b)), Vector3.Dot(a, b)) * 57.29578f;
+                Vector3 forward = this.transform.forward;
+                forward = Quaternion.AngleAxis(angle, base.transform.right) * forward;
+                base.PivotLockRot = Quaternion.LookRotation(forward, Vector3.up);
                 this.transform.rotation = base.PivotLockRot;
                 m_initHandPointAdjust_Vertical = v;
             }
