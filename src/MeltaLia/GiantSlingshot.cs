@@ -247,12 +247,12 @@ namespace MeltaLia
                 && collision.contacts[0].otherCollider.attachedRigidbody != null
                 && collision.contacts[0].otherCollider.attachedRigidbody.gameObject.GetComponent<FVRPhysicalObject>() != null){
                 
-                FVRPhysicalObject component = collision.contacts[0].otherCollider.attachedRigidbody.gameObject.GetComponent<FVRPhysicalObject>();
-                if (component.IsHeld && !component.RootRigidbody.isKinematic)
+                FVRPhysicalObject physObj = collision.contacts[0].otherCollider.attachedRigidbody.gameObject.GetComponent<FVRPhysicalObject>();
+                if (physObj.IsHeld && !physObj.RootRigidbody.isKinematic)
                 {
-                    m_slungObject = component;
+                    m_slungObject = physObj;
 
-                    m_basketLocalOffset = component.transform.InverseTransformPoint(Basket.position);
+                    m_basketLocalOffset = physObj.transform.InverseTransformPoint(Basket.position);
 
                     if (ColGO_Upper != null)
                     {
@@ -324,14 +324,14 @@ namespace MeltaLia
                     {
                         isSlungObjectBeingSlinged = true;
                         Vector3 fromBasketToHandle = Centroid.position - Basket.position;
-                        float sqrMagnitude = (Centroid.position - Basket.position).magnitude;
-                        float num = Mathf.Clamp(sqrMagnitude / maxSlingDistance, 0f, 1f);
-                        float num2 = Mathf.Lerp(0.1f, maxSlingVel, num);
-                        m_slungObject.RootRigidbody.velocity = fromBasketToHandle.normalized * num2;
+                        float drawDistance = (Centroid.position - Basket.position).magnitude;
+                        float drawRatio = Mathf.Clamp(drawDistance / maxSlingDistance, 0f, 1f);
+                        float launchSpeed = Mathf.Lerp(0.1f, maxSlingVel, drawRatio);
+                        m_slungObject.RootRigidbody.velocity = fromBasketToHandle.normalized * launchSpeed;
                         m_slungObject.RootRigidbody.angularVelocity = Vector3.zero;
-                        float num3 = 0.1f + 0.3f * num;
-                        float num4 = UnityEngine.Random.Range(0.7f, 0.75f) + num * 0.4f;
-                        SM.PlayCoreSoundOverrides(FVRPooledAudioType.GenericClose, AudEvent_Fire, Basket.position, new Vector2(num3, num3), new Vector2(num4, num4));
+                        float volume = 0.1f + 0.3f * drawRatio;
+                        float pitch = UnityEngine.Random.Range(0.7f, 0.75f) + drawRatio * 0.4f;
+                        SM.PlayCoreSoundOverrides(FVRPooledAudioType.GenericClose, AudEvent_Fire, Basket.position, new Vector2(volume, volume), new Vector2(pitch, pitch));
                         m_basketWorldVel = Vector3.zero;
                     }
                 }
