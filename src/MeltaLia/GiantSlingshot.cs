@@ -537,7 +537,7 @@ namespace MeltaLia
                 return;
             }
 
-            if (Physics.Raycast(base.transform.position, Vector3.down, out m_hit, this.MountRaycastDistance, (int)this.LM_CTest, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(base.transform.position, Vector3.down, out m_hit, this.MountRaycastDistance, this.LM_CTest, QueryTriggerInteraction.Ignore))
             {
                 vPos = m_hit.point + Vector3.up * 0.022f;
                 qRot = Quaternion.LookRotation(m_hand.Input.Pos - vPos, Vector3.up);
