@@ -128,12 +128,12 @@ namespace MeltaLia
             if (sos == null) return false;
 
             // Check name match: compare lowercase against the sosig root GameObject name
-            string go = (sos.gameObject.name ?? string.Empty ).ToLowerInvariant();
+            string sosigName = (sos.gameObject.name ?? string.Empty ).ToLowerInvariant();
             bool nameMatches = false;
             foreach (string s in NameSubstrings)
             {
                 if (string.IsNullOrEmpty(s)) continue;
-                if (go.IndexOf(s.ToLowerInvariant(), System.StringComparison.Ordinal) >= 0) { nameMatches = true; break; }
+                if (sosigName.IndexOf(s.ToLowerInvariant(), System.StringComparison.Ordinal) >= 0) { nameMatches = true; break; }
             }
             if (!nameMatches) return false;
 
