@@ -418,7 +418,7 @@ public class Arrow : FVRPhysicalObject, IFVRDamageable
             allRBs.Add(RootRigidbody);
         }
 
-        // first step: Instantiate proxy arrows and apply velocities
+        // Instantiate proxy arrows and apply velocities
         for (int i = 0; i < PalmedProxyGOs.Count; i++)
         {
             // Proxies fill the fan's slots in order, skipping the middle one (the lower middle for

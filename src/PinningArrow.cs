@@ -36,7 +36,7 @@ public class PinningArrow : Arrow
         Vector3 end = link.transform.position - link.transform.up * 0.15f;
         float maxDist = PinDistanceLimit + PenetrationDepth;
 
-        // Scan Configuration A: Solid Wall / Environment Geometry
+        // Scan for Solid Wall / Environment Geometry
         bool isPinnedToWall = false;
         bool isPinnedToAgent = false;
 
