@@ -130,8 +130,8 @@ public class SARevolverWithCylinderChange : RevolvingShotgun
         m_shouldRecock = false;
         DoesFiringRecock = false;
 
-        int numC = (NumChambers <= 0) ? 6 : NumChambers;
-        m_firedChambers = new bool[numC];
+        int chamberCount = (NumChambers <= 0) ? 6 : NumChambers;
+        m_firedChambers = new bool[chamberCount];
 
         FireSelector_Modes = new FireSelectorMode[]
         {
@@ -261,8 +261,8 @@ public class SARevolverWithCylinderChange : RevolvingShotgun
         bool evalRodRearward = IsRodRearward();
         bool evalCanReload = CheckReloadConditions();
 
-        bool shouldRodBeLocked = evalLatchClosed ? evalRodForward : true;
-        bool shouldRodColliderBeEnabled = shouldRodBeLocked;
+        bool shouldRodBeUnlocked = evalLatchClosed ? evalRodForward : true;
+        bool shouldRodColliderBeEnabled = shouldRodBeUnlocked;
         bool shouldLatchColliderBeEnabled = evalRodRearward;
 
         Status_IsLatchOpen = evalLatchOpen;
@@ -330,7 +330,7 @@ public class SARevolverWithCylinderChange : RevolvingShotgun
                 bool rodColEnabled = (EjectorRodCollider != null && EjectorRodCollider.enabled);
                 bool latchColEnabled = (CylinderLatchCollider != null && CylinderLatchCollider.enabled);
 
-                UnityEngine.Debug.Log($"[SARevolver] LatchClosed:{evalLatchClosed} | LatchOpen:{evalLatchOpen} | StockPos:{latchPos} | LatchX:{xRotDebug:F1} | LatchCol:{latchColEnabled} | RodUnlocked:{shouldRodBeLocked} | RodCol:{rodColEnabled} | RodForward:{evalRodForward} | RodState:{rodState} | HalfCock:{m_isHalfCocked} | CanReload:{evalCanReload}");
+                UnityEngine.Debug.Log($"[SARevolver] LatchClosed:{evalLatchClosed} | LatchOpen:{evalLatchOpen} | StockPos:{latchPos} | LatchX:{xRotDebug:F1} | LatchCol:{latchColEnabled} | RodUnlocked:{shouldRodBeUnlocked} | RodCol:{rodColEnabled} | RodForward:{evalRodForward} | RodState:{rodState} | HalfCock:{m_isHalfCocked} | CanReload:{evalCanReload}");
             }
         }
     }
