@@ -530,14 +530,14 @@ namespace MeltaLia
 			if (t == null)
 				return 0f;
 
-			Vector3 val = usesRotation ? t.localEulerAngles : t.localPosition;
+			Vector3 localValues = usesRotation ? t.localEulerAngles : t.localPosition;
 			float raw = 0f;
 
 			switch (axis)
 			{
-				case FVRPhysicalObject.Axis.X: raw = val.x; break;
-				case FVRPhysicalObject.Axis.Y: raw = val.y; break;
-				case FVRPhysicalObject.Axis.Z: raw = val.z; break;
+				case FVRPhysicalObject.Axis.X: raw = localValues.x; break;
+				case FVRPhysicalObject.Axis.Y: raw = localValues.y; break;
+				case FVRPhysicalObject.Axis.Z: raw = localValues.z; break;
 			}
 
 			if (usesRotation && raw > 180.0f)
