@@ -286,10 +286,10 @@ namespace MeltaLia
 
 				// Recoil
 				bool isTwoHanded = IsTwoHandStabilized();
-				bool hasShoulderStock = AltGrip != null;
+				bool hasAltGrip = AltGrip != null;
 				bool isShouldered = IsShoulderStabilized();
 
-				Recoil(isTwoHanded, hasShoulderStock, isShouldered, null, 1f);
+				Recoil(isTwoHanded, hasAltGrip, isShouldered, null, 1f);
 				PlayAudioGunShot(chamber.GetRound(), GM.CurrentPlayerBody.GetCurrentSoundEnvironment(), 1f);
 
 				// Ammo Infinite check
