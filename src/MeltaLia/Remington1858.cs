@@ -190,7 +190,7 @@ namespace MeltaLia
 				}
 			}
 
-			// 3. Ejection Logic
+			// Ejection Logic
 			if (rodOpen)
 			{
 				if (CylinderLoaded && !m_hasEjectedThisPull)
