@@ -273,11 +273,11 @@ namespace MeltaLia {
             if (Mathf.Abs(m_curDustCoverLerp - m_lastDustCoverLerp) > 0.001f)
             {
                 // Use H3VR API SetAnimatedComponent which actually applies the local rotation/position to Unity
-                float cvr_dustCover = Mathf.Lerp(DustCover_PointA, DustCover_PointB, m_curDustCoverLerp);
-                float cvr_lifter = Mathf.Lerp(MagLifter_PointA, MagLifter_PointB, m_curDustCoverLerp);
+                float dustCoverValue = Mathf.Lerp(DustCover_PointA, DustCover_PointB, m_curDustCoverLerp);
+                float lifterValue = Mathf.Lerp(MagLifter_PointA, MagLifter_PointB, m_curDustCoverLerp);
 
-                if (DustCover != null) SetAnimatedComponent(DustCover, cvr_dustCover, DustCoverInterpStyle, DustCoverAxis);
-                if (MagLifter != null) SetAnimatedComponent(MagLifter, cvr_lifter, MagLifterInterpStyle, MagLifterAxis);
+                if (DustCover != null) SetAnimatedComponent(DustCover, dustCoverValue, DustCoverInterpStyle, DustCoverAxis);
+                if (MagLifter != null) SetAnimatedComponent(MagLifter, lifterValue, MagLifterInterpStyle, MagLifterAxis);
             }
 
             m_lastDustCoverLerp = m_curDustCoverLerp;
@@ -288,14 +288,14 @@ namespace MeltaLia {
             if (DustCoverOpenObjects == null) return;
             for (int i = 0; i < DustCoverOpenObjects.Length; i++)
             {
-                GameObject obj = DustCoverOpenObjects[i];
-                if (obj == null) continue;
+                GameObject openObject = DustCoverOpenObjects[i];
+                if (openObject == null) continue;
 
-                obj.SetActive(active);
+                openObject.SetActive(active);
                 if (active)
                 {
                     // Force recursive Interactable layer on all children
-                    SetLayerRecursive(obj, LayerMask.NameToLayer("Interactable"));
+                    SetLayerRecursive(openObject, LayerMask.NameToLayer("Interactable"));
                 }
             }
         }
