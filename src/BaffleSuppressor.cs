@@ -259,10 +259,10 @@ public class BaffleSuppressor : Suppressor
         // Play suppressed tail clip (if any)
         if (SuppressedTailClip != null)
         {
-            Vector3 pos2 = transform.position;
-            try { if (firearm != null) { Transform m2 = firearm.GetMuzzle(); if (m2 != null) pos2 = m2.position; } } catch { }
-            float vol2 = Mathf.Clamp01(SuppressedTailBaseVolume * multiplier * fullPower);
-            AudioSource.PlayClipAtPoint(SuppressedTailClip, pos2, vol2);
+            Vector3 tailPos = transform.position;
+            try { if (firearm != null) { Transform tailMuzzle = firearm.GetMuzzle(); if (tailMuzzle != null) tailPos = tailMuzzle.position; } } catch { }
+            float tailVol = Mathf.Clamp01(SuppressedTailBaseVolume * multiplier * fullPower);
+            AudioSource.PlayClipAtPoint(SuppressedTailClip, tailPos, tailVol);
         }
     }
 
