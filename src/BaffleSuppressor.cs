@@ -116,8 +116,7 @@ public class BaffleSuppressor : Suppressor
         if (MaxIntegrity <= 0) return LoudMultiplierAtBroken;
         if (IsBroken) return LoudMultiplierAtBroken;
         float wornFrac = 1.0f - ((float)Integrity / (float)MaxIntegrity);
-        float m = Mathf.Lerp(QuietMultiplierAtFull, LoudMultiplierAtBroken, wornFrac);
-        return m;
+        return Mathf.Lerp(QuietMultiplierAtFull, LoudMultiplierAtBroken, wornFrac);
     }
 
     public void RepairToFull()
