@@ -173,7 +173,7 @@ public class AdvanceM203 : AttachableFirearm
             base.Fire(Chamber, GetMuzzle(), true, null, 1f);
         }
 
-        // FIX 1: Both-Hand Haptics
+        // Both-hand haptics
         if (FixHaptics)
         {
             // The host is passed in so the hand on the rifle also feels a shot fired from the
@@ -181,7 +181,7 @@ public class AdvanceM203 : AttachableFirearm
             TriggerHaptics(hostFA);
         }
 
-        // FIX 2: Off-Hand Recoil Compensation
+        // Off-hand recoil compensation
         if (FixOffHandRecoil && hostFA != null)
         {
             // Force host rifle's Recoil pipeline to execute using its own internal stabilization stances
@@ -193,7 +193,7 @@ public class AdvanceM203 : AttachableFirearm
             base.Recoil(firedFromInterface, hostFA);
         }
 
-        // FIX 3: AI & Sosig Perception
+        // AI & Sosig perception
         if (FixAIPerception && hostFA != null)
         {
             // Report the shot through the host rifle so nearby AI can hear it

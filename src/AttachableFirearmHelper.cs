@@ -441,7 +441,7 @@ public class AttachableFirearmHelper : MonoBehaviour
             }
         }
 
-        // Fix 7: AI Perceiver Event
+        // AI perceiver event
         if (FixAIPerception && hostFA != null)
         {
             // Notify the scene settings so AI listeners perceive the shot from the host firearm

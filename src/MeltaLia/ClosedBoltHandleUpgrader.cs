@@ -77,7 +77,7 @@ namespace MeltaLia
         /// </summary>
         private void Start()
         {
-            // 1. Find all attachable closed bolt weapons (like repeating barrels)
+            // Find all attachable closed bolt weapons (like repeating barrels)
             AttachableClosedBoltWeapon[] attachableWeapons = UnityEngine.Object.FindObjectsOfType<AttachableClosedBoltWeapon>();
 
             foreach (AttachableClosedBoltWeapon weapon in attachableWeapons)
@@ -94,18 +94,18 @@ namespace MeltaLia
         {
             if (weapon == null) return;
 
-            // 2. Get the existing handle game object
+            // Get the existing handle game object
             ClosedBoltHandle existingHandle = weapon.Handle;
             if (existingHandle == null) return;
 
             // Skip if already upgraded
             if (existingHandle is AttachableClosedBoltHandle) return;
 
-            // 3. Attach our redirecting component script onto that handle's game object
+            // Attach our redirecting component script onto that handle's game object
             GameObject handleGo = existingHandle.gameObject;
             AttachableClosedBoltHandle newHandle = handleGo.AddComponent<AttachableClosedBoltHandle>();
 
-            // 4. Copy the variables from the existing handle to our new handle using reflection
+            // Copy the variables from the existing handle to our new handle using reflection
             try
             {
                 System.Type type = typeof(ClosedBoltHandle);
@@ -125,10 +125,10 @@ namespace MeltaLia
                     catch { }
                 }
 
-                // 5. Update the barrel's reference to point to our new component
+                // Update the barrel's reference to point to our new component
                 weapon.Handle = newHandle;
 
-                // 6. Destroy the original, outdated ClosedBoltHandle
+                // Destroy the original, outdated ClosedBoltHandle
                 UnityEngine.Object.Destroy(existingHandle);
 
                 Debug.Log($"[AttachableClosedBoltHandleInstaller] Upgraded handle for weapon '{weapon.name}'.");
