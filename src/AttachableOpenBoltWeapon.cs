@@ -508,7 +508,7 @@ public class AttachableOpenBoltWeapon : AttachableFirearm
             return;
         }
 
-        MuzzleDevice desiredSuppressor = null;
+        MuzzleDevice foundMuzzleDevice = null;
 
         // The true flag includes inactive mounts, so every mount anywhere under the attachment is
         // searched.
@@ -538,12 +538,12 @@ public class AttachableOpenBoltWeapon : AttachableFirearm
                 MuzzleDevice md = mount.AttachmentsList[i] as MuzzleDevice;
                 if (md != null)
                 {
-                    desiredSuppressor = md;
+                    foundMuzzleDevice = md;
                     break;
                 }
             }
 
-            if (desiredSuppressor != null)
+            if (foundMuzzleDevice != null)
             {
                 break;
             }
@@ -551,7 +551,7 @@ public class AttachableOpenBoltWeapon : AttachableFirearm
 
         // Nothing is re-registered while the chosen device stays the same, so the work below runs
         // only on a change.
-        if (desiredSuppressor != m_activeMuzzleDevice)
+        if (foundMuzzleDevice != m_activeMuzzleDevice)
         {
             if (m_activeMuzzleDevice != null)
             {
@@ -572,7 +572,7 @@ public class AttachableOpenBoltWeapon : AttachableFirearm
                 if (EnableDebugLogging) Debug.Log($"[AttachableOpenBoltWeapon] Deregistered muzzle device: {m_activeMuzzleDevice.gameObject.name}");
             }
 
-            m_activeMuzzleDevice = desiredSuppressor;
+            m_activeMuzzleDevice = foundMuzzleDevice;
 
             if (m_activeMuzzleDevice != null)
             {
