@@ -404,11 +404,11 @@ public class AttachableOpenBoltWeapon : AttachableFirearm
                 // Example: VerticalRotPerShot 2 with StandaloneRecoilDirection 1 adds between 1.8
                 // and 2.0 to m_recoilX, capped at ±MaxVerticalRot; a direction of -1 flips the
                 // sign.
-                float recoilY = profile.VerticalRotPerShot * Random.Range(0.9f, 1.0f) * StandaloneRecoilDirection;
-                m_recoilX = Mathf.Clamp(m_recoilX + recoilY, -profile.MaxVerticalRot, profile.MaxVerticalRot);
+                float recoilVertical = profile.VerticalRotPerShot * Random.Range(0.9f, 1.0f) * StandaloneRecoilDirection;
+                m_recoilX = Mathf.Clamp(m_recoilX + recoilVertical, -profile.MaxVerticalRot, profile.MaxVerticalRot);
 
-                float recoilX = Random.Range(-profile.HorizontalRotPerShot, profile.HorizontalRotPerShot);
-                m_recoilY = Mathf.Clamp(m_recoilY + recoilX, -profile.MaxHorizontalRot, profile.MaxHorizontalRot);
+                float recoilHorizontal = Random.Range(-profile.HorizontalRotPerShot, profile.HorizontalRotPerShot);
+                m_recoilY = Mathf.Clamp(m_recoilY + recoilHorizontal, -profile.MaxHorizontalRot, profile.MaxHorizontalRot);
 
                 float zKick = profile.ZLinearPerShot * Random.Range(0.9f, 1.0f);
                 // The backward kick is kept between the recoil holder's starting z and that start
