@@ -341,10 +341,10 @@ public class AttachableOpenBoltWeapon : AttachableFirearm
         {
             // EjectionSpeed is given on the weapon's own axes and is turned into a world vector
             // here; the default (3, 2, -1) throws the case 3 to the right, 2 up and 1 backward.
-            Vector3 localEjectionVel = (base.transform.right * EjectionSpeed.x) + (base.transform.up * EjectionSpeed.y) + (base.transform.forward * EjectionSpeed.z);
-            Vector3 localEjectionSpin = (base.transform.right * EjectionSpin.x) + (base.transform.up * EjectionSpin.y) + (base.transform.forward * EjectionSpin.z);
+            Vector3 worldEjectionVel = (base.transform.right * EjectionSpeed.x) + (base.transform.up * EjectionSpeed.y) + (base.transform.forward * EjectionSpeed.z);
+            Vector3 worldEjectionSpin = (base.transform.right * EjectionSpin.x) + (base.transform.up * EjectionSpin.y) + (base.transform.forward * EjectionSpin.z);
 
-            Chamber.EjectRound(RoundPos_Ejection.position, localEjectionVel, localEjectionSpin, RoundPos_Ejection.position, RoundPos_Ejection.rotation, false);
+            Chamber.EjectRound(RoundPos_Ejection.position, worldEjectionVel, worldEjectionSpin, RoundPos_Ejection.position, RoundPos_Ejection.rotation, false);
         }
     }
 
