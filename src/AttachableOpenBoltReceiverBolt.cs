@@ -456,8 +456,8 @@ public class AttachableOpenBoltReceiverBolt : FVRInteractiveObject
 
     private Vector3 GetClosestPointOnSegment(Vector3 a, Vector3 b, Vector3 point)
     {
-        Vector3 ap = b - a;
-        float sqMag = ap.sqrMagnitude;
+        Vector3 ab = b - a;
+        float sqMag = ab.sqrMagnitude;
         // If both ends are the same point, for example when both markers fall back to the bolt
         // position, a is returned to avoid dividing by zero.
         if (sqMag < 0.000001f)
@@ -465,8 +465,8 @@ public class AttachableOpenBoltReceiverBolt : FVRInteractiveObject
 
         // With a=(0,0,0), b=(0,0,-0.1) and a point at (0.02,0,-0.03), t=0.003/0.01=0.3, which
         // returns (0,0,-0.03).
-        float t = Vector3.Dot(point - a, ap) / sqMag;
+        float t = Vector3.Dot(point - a, ab) / sqMag;
         t = Mathf.Clamp01(t);
-        return a + ap * t;
+        return a + ab * t;
     }
 }
