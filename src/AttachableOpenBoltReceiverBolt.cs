@@ -215,21 +215,21 @@ public class AttachableOpenBoltReceiverBolt : FVRInteractiveObject
             // limit.
             if (m_boltZ_current < m_boltZ_safetyrotLimit)
             {
-                Vector3 forward = hand.Input.Pos - transform.position;
+                Vector3 handDir = hand.Input.Pos - transform.position;
                 // The hand offset is flattened onto the plane across the bolt axis, which gives a
                 // direction around the bolt measured against the receiver's up.
-                forward = Vector3.ProjectOnPlane(forward, transform.forward).normalized;
+                handDir = Vector3.ProjectOnPlane(handDir, transform.forward).normalized;
 
                 Vector3 localUp = Receiver.transform.up;
-                float signedAngle = Vector3.Dot(transform.forward, Vector3.Cross(localUp, forward));
+                float crossTerm = Vector3.Dot(transform.forward, Vector3.Cross(localUp, handDir));
                 if (InvertSafetyRotation)
                 {
-                    signedAngle = -signedAngle;
+                    crossTerm = -crossTerm;
                 }
 
                 // Atan2 of the cross term and the dot term gives a signed angle from -180 to 180.
                 // With defaults of 0 and -45, a hand at -60 clamps to -45.
-                float angle = Mathf.Atan2(signedAngle, Vector3.Dot(localUp, forward)) * Mathf.Rad2Deg;
+                float angle = Mathf.Atan2(crossTerm, Vector3.Dot(localUp, handDir)) * Mathf.Rad2Deg;
                 angle += BaseRotOffset;
                 angle = Mathf.Clamp(angle, Mathf.Min(BoltRot_Standard, BoltRot_Safe), Mathf.Max(BoltRot_Standard, BoltRot_Safe));
 
