@@ -128,8 +128,8 @@ public class AttachableClosedBoltHandle : FVRInteractiveObject
         {
             // Vector from palm to handle; a positive dot with the handle's right axis means the
             // palm sits on the side opposite that axis, which picks the left latch pose.
-            Vector3 directionToHand = (transform.position - hand.PalmTransform.position).normalized;
-            if (Vector3.Dot(directionToHand, transform.right) > 0f)
+            Vector3 toHandle = (transform.position - hand.PalmTransform.position).normalized;
+            if (Vector3.Dot(toHandle, transform.right) > 0f)
             {
                 RotatingPart.localEulerAngles = RotatingPartLeftEulers;
             }
