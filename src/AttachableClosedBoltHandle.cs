@@ -253,15 +253,15 @@ public class AttachableClosedBoltHandle : FVRInteractiveObject
     private Vector3 GetClosestPointOnSegment(Vector3 a, Vector3 b, Vector3 point)
     {
         Vector3 lineSegment = b - a;
-        float length = lineSegment.sqrMagnitude;
+        float sqrLength = lineSegment.sqrMagnitude;
         // If both markers coincide, for instance both missing so both are the handle's own
         // position, a is returned instead of dividing by near zero.
-        if (length < 1e-6f) return a;
+        if (sqrLength < 1e-6f) return a;
 
         // Projection fraction along a to b, divided by the squared length: with a at Z 0, b at Z
         // -0.1 and the hand at Z -0.03 it is 0.003 / 0.01 = 0.3, a point 0.03 back; clamping keeps
         // it on the segment.
-        float clampedT = Vector3.Dot(point - a, lineSegment) / length;
+        float clampedT = Vector3.Dot(point - a, lineSegment) / sqrLength;
         clampedT = Mathf.Clamp01(clampedT);
 
         return a + lineSegment * clampedT;
