@@ -56,8 +56,8 @@ public class AttachableOpenBoltChargingHandle : FVRInteractiveObject
     /// Point_Fore.localPosition.z is compared with the handle's own localPosition.z, so the markers
     /// need to share the handle's parent for the values to line up.
     /// </summary>
-    private float m_boltZ_forward;
-    private float m_boltZ_rear;
+    private float m_handleZ_forward;
+    private float m_handleZ_rear;
     /// <summary>
     /// Written by the held path from the projected position and by the spring path while returning.
     /// </summary>
@@ -91,26 +91,26 @@ public class AttachableOpenBoltChargingHandle : FVRInteractiveObject
 
         if (Point_Fore != null)
         {
-            m_boltZ_forward = Point_Fore.localPosition.z;
+            m_handleZ_forward = Point_Fore.localPosition.z;
         }
         else
         {
             // Without a fore marker, the handle's starting position is taken as forward.
-            m_boltZ_forward = transform.localPosition.z;
+            m_handleZ_forward = transform.localPosition.z;
         }
 
         if (Point_Rear != null)
         {
-            m_boltZ_rear = Point_Rear.localPosition.z;
+            m_handleZ_rear = Point_Rear.localPosition.z;
         }
         else
         {
             // Backup fallback if Point_Rear is not assigned, shift back 80mm along local Z
-            m_boltZ_rear = m_boltZ_forward - 0.08f;
+            m_handleZ_rear = m_handleZ_forward - 0.08f;
         }
 
         // Both positions start at Forward, so no sound plays on the first frame.
-        m_currentHandleZ = m_boltZ_forward;
+        m_currentHandleZ = m_handleZ_forward;
         CurPos = HandlePos.Forward;
         LastPos = HandlePos.Forward;
     }
@@ -135,7 +135,7 @@ public class AttachableOpenBoltChargingHandle : FVRInteractiveObject
             m_currentHandleZ = transform.localPosition.z;
             // InverseLerp clamps to 0 to 1; with forward 0 and rear -0.08, a handle at -0.02 gives
             // 0.25.
-            float normalized = Mathf.InverseLerp(m_boltZ_forward, m_boltZ_rear, m_currentHandleZ);
+            float normalized = Mathf.InverseLerp(m_handleZ_forward, m_handleZ_rear, m_currentHandleZ);
 
             // Pass normalized position to Bolt
             Bolt.ChargingHandleHeld(normalized);
@@ -175,9 +175,9 @@ public class AttachableOpenBoltChargingHandle : FVRInteractiveObject
     public void UpdateHandle()
     {
         // Spring the handle back forward when released
-        if (!IsHeld && Mathf.Abs(m_currentHandleZ - m_boltZ_forward) > 0.0005f)
+        if (!IsHeld && Mathf.Abs(m_currentHandleZ - m_handleZ_forward) > 0.0005f)
         {
-            m_currentHandleZ = Mathf.MoveTowards(m_currentHandleZ, m_boltZ_forward, Time.deltaTime * ForwardSpeed);
+            m_currentHandleZ = Mathf.MoveTowards(m_currentHandleZ, m_handleZ_forward, Time.deltaTime * ForwardSpeed);
             Vector3 localPos = transform.localPosition;
             localPos.z = m_currentHandleZ;
             transform.localPosition = localPos;
@@ -185,11 +185,11 @@ public class AttachableOpenBoltChargingHandle : FVRInteractiveObject
 
         // A 3 mm band marks each end; with forward 0 and rear -0.08, Z of -0.078 is Rear and -0.04
         // is Middle.
-        if (Mathf.Abs(m_currentHandleZ - m_boltZ_forward) < 0.003f)
+        if (Mathf.Abs(m_currentHandleZ - m_handleZ_forward) < 0.003f)
         {
             CurPos = HandlePos.Forward;
         }
-        else if (Mathf.Abs(m_currentHandleZ - m_boltZ_rear) < 0.003f)
+        else if (Mathf.Abs(m_currentHandleZ - m_handleZ_rear) < 0.003f)
         {
             CurPos = HandlePos.Rear;
         }
