@@ -102,14 +102,12 @@ namespace MeltaLia
             if (existingHandle is AttachableClosedBoltHandle) return;
 
             // Attach our redirecting component script onto that handle's game object
-            GameObject handleGo = existingHandle.gameObject;
-            AttachableClosedBoltHandle newHandle = handleGo.AddComponent<AttachableClosedBoltHandle>();
+            AttachableClosedBoltHandle newHandle = existingHandle.gameObject.AddComponent<AttachableClosedBoltHandle>();
 
             // Copy the variables from the existing handle to our new handle using reflection
             try
             {
-                System.Type type = typeof(ClosedBoltHandle);
-                System.Reflection.FieldInfo[] fields = type.GetFields(
+                System.Reflection.FieldInfo[] fields = typeof(ClosedBoltHandle).GetFields(
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance
                 );
 
@@ -119,8 +117,7 @@ namespace MeltaLia
                     if (field.Name == "Weapon" && newHandle.Weapon != null) continue;
                     try
                     {
-                        object val = field.GetValue(existingHandle);
-                        field.SetValue(newHandle, val);
+                        field.SetValue(newHandle, field.GetValue(existingHandle));
                     }
                     catch { }
                 }
