@@ -192,8 +192,7 @@ public class AttachableOpenBoltWeapon : AttachableFirearm
 
         // The proxy lives on its own GameObject and is initialised against this weapon's
         // transform.
-        GameObject go = new GameObject("m_proxyRound");
-        m_proxy = go.AddComponent<FVRFirearmMovingProxyRound>();
+        m_proxy = new GameObject("m_proxyRound").AddComponent<FVRFirearmMovingProxyRound>();
         m_proxy.Init(transform);
 
         if (GasOutEffects != null)
