@@ -270,7 +270,7 @@ public class CowboyHolster : FVRInteractiveObject
         // Cache parent host root
         _cachedHost = GetComponentInParent<FVRPhysicalObject>();
 
-        // 1. Inherited Object Cleanup (Prevent QuickbeltSlot false positives on child colliders)
+        // Inherited Object Cleanup (Prevent QuickbeltSlot false positives on child colliders)
         Collider[] childColliders = (_cachedHost != null) ? _cachedHost.GetComponentsInChildren<Collider>(true) : GetComponentsInChildren<Collider>(true);
         // Covers inactive colliders too, across the whole host, or across this object alone when
         // there is no FVRPhysicalObject parent.
@@ -291,7 +291,7 @@ public class CowboyHolster : FVRInteractiveObject
             }
         }
 
-        // 2. Initialize Vault Slot
+        // Initialize Vault Slot
         if (VaultSlot != null)
         {
             // The slot is set to non-player, selectable and rectangular with no bounds, and its
@@ -321,7 +321,7 @@ public class CowboyHolster : FVRInteractiveObject
             }
         }
 
-        // 3. Setup Hinge and geos
+        // Setup Hinge and geos
         if (AnimatedHinge != null)
         {
             // The hinge is set closed directly, not animated, to match the initial _isFlapOpen
@@ -333,7 +333,7 @@ public class CowboyHolster : FVRInteractiveObject
         UpdateFlapGeo(false);
         UpdateSpawnLockIndicator();
 
-        // 4. Setup Trigger Collider and add relay component
+        // Setup Trigger Collider and add relay component
         if (EntranceTrigger != null)
         {
             // The entrance trigger is forced onto the Default layer, marked as a trigger and
@@ -376,7 +376,7 @@ public class CowboyHolster : FVRInteractiveObject
             AdoptSpawnedVaultObject(VaultSlot.CurObject);
         }
 
-        // 5. Hand Gesture Detection for Spawn-Lock and Infinite Ammo
+        // Hand Gesture Detection for Spawn-Lock and Infinite Ammo
         if (CurrentState == HolsterState.Locked && GM.CurrentMovementManager != null)
         {
             // Each tracked hand is checked. Both gestures need a locked holster and a hand within
@@ -389,7 +389,7 @@ public class CowboyHolster : FVRInteractiveObject
                     float distToMouth = Vector3.Distance(hand.Input.Pos, HolsterMouth.position);
                     if (distToMouth < 0.08f)
                     {
-                        // A. Toggling Spawnlock: Press Touchpad (away from down, which palms a round)/BY button with the hand near the holster mouth
+                        // Toggling Spawnlock: Press Touchpad (away from down, which palms a round)/BY button with the hand near the holster mouth
                         bool buttonDown = hand.IsInStreamlinedMode ? hand.Input.BYButtonDown : (hand.Input.TouchpadDown && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.down) >= 45f);
                         if (buttonDown)
                         {
@@ -405,7 +405,7 @@ public class CowboyHolster : FVRInteractiveObject
                             }
                         }
 
-                        // B. Add the stored round to the palmed round stack in hand via AX button
+                        // Add the stored round to the palmed round stack in hand via AX button
                         if (StoredObject is FVRFireArmRound && hand.CurrentInteractable is FVRFireArmRound)
                         {
                             FVRFireArmRound sourceRound = hand.CurrentInteractable as FVRFireArmRound;
@@ -602,7 +602,7 @@ public class CowboyHolster : FVRInteractiveObject
 
     private void LateUpdate()
     {
-        // 1. Sync AnimatedHinge smoothly
+        // Sync AnimatedHinge smoothly
         if (AnimatedHinge != null)
         {
             // Example: a HingeSpeed of 360 at 90 frames per second turns at most 4 degrees per
@@ -610,7 +610,7 @@ public class CowboyHolster : FVRInteractiveObject
             AnimatedHinge.localRotation = Quaternion.RotateTowards(AnimatedHinge.localRotation, _targetFlapRotation, Time.deltaTime * HingeSpeed);
         }
 
-        // 2. Adopt spawned vault object if QuickbeltSlot populated it in background
+        // Adopt spawned vault object if QuickbeltSlot populated it in background
         if (StoredObject == null && VaultSlot != null && VaultSlot.CurObject != null)
         {
             // Unlike the check in FVRUpdate, this one adopts the slot's object in any state when
@@ -618,7 +618,7 @@ public class CowboyHolster : FVRInteractiveObject
             AdoptSpawnedVaultObject(VaultSlot.CurObject);
         }
 
-        // 3. Cleanup if object was destroyed or removed
+        // Cleanup if object was destroyed or removed
         if (StoredObject == null)
         {
             // A destroyed or removed item always returns the holster to Free.

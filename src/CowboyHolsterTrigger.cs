@@ -18,21 +18,21 @@ public class CowboyHolsterTrigger : MonoBehaviour
         FVRPhysicalObject obj = other.GetComponentInParent<FVRPhysicalObject>();
         if (obj == null || !obj.IsHeld || obj == Holster.StoredObject) return;
 
-        // 1. Check Object Size constraints
+        // Check Object Size constraints
         if (obj.Size > Holster.MaxAllowedSize)
         {
             if (Holster.EnableDebugLogging) Debug.LogWarning("[CowboyHolsterTrigger] Object size exceeds container limit.");
             return;
         }
 
-        // 2. Proximity distance safety net filter (ignores lingering controller colliders)
+        // Proximity distance safety net filter (ignores lingering controller colliders)
         float maxDist = (obj is FVRFireArmRound) ? 0.05f : 0.15f;
         if (Vector3.Distance(obj.transform.position, Holster.HolsterMouth.position) > maxDist)
         {
             return;
         }
 
-        // 3. Check Category & Alignment Cones
+        // Check Category & Alignment Cones
         bool isPhysicallyHoldable = false;
         bool isReversed = false;
 
@@ -150,7 +150,7 @@ public class CowboyHolsterTrigger : MonoBehaviour
             }
         }
 
-        // 4. Mount if target matches!
+        // Mount if target matches!
         if (isPhysicallyHoldable)
         {
             Holster.SetObjectReversed(isReversed);
