@@ -417,8 +417,8 @@ public class CowboyHolster : FVRInteractiveObject
                                 {
                                     // In streamlined mode the button is AX. Otherwise it is a
                                     // touchpad press within 45 degrees of straight down.
-                                    bool inserted = hand.IsInStreamlinedMode ? hand.Input.AXButtonDown : (hand.Input.TouchpadDown && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.down) < 45f);
-                                    if (inserted)
+                                    bool palmButtonDown = hand.IsInStreamlinedMode ? hand.Input.AXButtonDown : (hand.Input.TouchpadDown && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.down) < 45f);
+                                    if (palmButtonDown)
                                     {
                                         // The proxy uses the cached round wrapper, or else the AM
                                         // prefab for the cached type and class.
