@@ -964,9 +964,9 @@ public class CowboyHolster : FVRInteractiveObject
         ResolveObjectGeometry(obj, out Vector3 leadingPoint, out Vector3 basePivot, out float length);
         Vector3 snapLeadingPos = base.GetClosestValidPoint(HolsterMouth.position, SheathedPoint.position, leadingPoint);
 
-        Vector3 offsetFromPivot = leadingPoint - snapLeadingPos;
-        float latRight = Vector3.Dot(offsetFromPivot, HolsterMouth.right);
-        float latUp = Vector3.Dot(offsetFromPivot, HolsterMouth.up);
+        Vector3 offsetFromChannel = leadingPoint - snapLeadingPos;
+        float latRight = Vector3.Dot(offsetFromChannel, HolsterMouth.right);
+        float latUp = Vector3.Dot(offsetFromChannel, HolsterMouth.up);
         float entryRadius = obj is FVRFireArmRound ? 0f : MouthToleranceRadius;
         // Example: an item entering 0.05 m to the right of the axis is clamped to 0.035 m, while a
         // round is always centred because its radius is 0.
