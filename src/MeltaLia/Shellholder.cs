@@ -47,15 +47,15 @@ namespace MeltaLia
             base.Awake();
 
             // Set up the proxy round game object
-            var temp = new GameObject("Proxy");
-            ProxyRound = temp.transform;
+            var proxyObject = new GameObject("Proxy");
+            ProxyRound = proxyObject.transform;
             ProxyRound.SetParent(this.transform);
             ProxyRound.localPosition = Vector3.zero;
             ProxyRound.localEulerAngles = Vector3.zero;
             ProxyRound.localScale = Vector3.one;
 
-            ProxyMesh = temp.AddComponent<MeshFilter>();
-            ProxyRenderer = temp.AddComponent<MeshRenderer>();
+            ProxyMesh = proxyObject.AddComponent<MeshFilter>();
+            ProxyRenderer = proxyObject.AddComponent<MeshRenderer>();
 
             geoTemp = ProxyRound.gameObject.AddComponent<ObjectTemperature>();
             geoTemp.renderers.Add(ProxyRenderer);
