@@ -2,7 +2,7 @@
  * A magazine that keeps shells as data rather than as objects. AddShell accepts a visible shell
  * while below MaxCapacity, locks the caddy to the first shell's round type, records the shell's
  * round class and destroys the shell. RemoveShell pops the last class and spawns a fresh round
- * from the prefab lookup at DisplayContainer. currentCapacity always equals the list length, and
+ * from the prefab lookup at DisplayContainer. shellCount always equals the list length, and
  * UpdateDisplayMag rebuilds a stacked, physics-free copy of the contents after every change.
  */
 using System.Collections.Generic;
@@ -17,7 +17,7 @@ namespace MeltaLia
         public int MaxCapacity = 8;
         public Transform DisplayContainer;
 
-        private int currentCapacity;
+        private int shellCount;
         private bool hasRoundType;
         private FireArmRoundType storedRoundType;
         private readonly List<FireArmRoundClass> roundClassData = new List<FireArmRoundClass>();
@@ -28,7 +28,7 @@ namespace MeltaLia
         {
             base.Awake();
             roundClassData.Clear();
-            currentCapacity = 0;
+            shellCount = 0;
             hasRoundType = false;
             storedRoundType = default;
         }
@@ -41,7 +41,7 @@ namespace MeltaLia
 
         public void AddShell(FVRFireArmRound shell)
         {
-            if (shell == null || !shell.m_isVisible || currentCapacity >= MaxCapacity)
+            if (shell == null || !shell.m_isVisible || shellCount >= MaxCapacity)
             {
                 Debug.LogWarning("Invalid shell or caddy is full.");
                 return;
@@ -62,7 +62,7 @@ namespace MeltaLia
             }
 
             roundClassData.Add(shell.RoundClass);
-            currentCapacity++;
+            shellCount++;
             // The shell object is destroyed once its class is recorded; RemoveShell spawns a new
             // one. It leaves the world at once, so it is not counted again before the frame's end.
             shell.gameObject.SetActive(false);
@@ -72,15 +72,15 @@ namespace MeltaLia
 
         public FVRFireArmRound RemoveShell()
         {
-            if (currentCapacity == 0)
+            if (shellCount == 0)
             {
                 Debug.LogWarning("No shells to remove.");
                 return null;
             }
             // Last in, first out: the most recently added class is taken.
-            FireArmRoundClass roundClass = roundClassData[currentCapacity - 1];
-            roundClassData.RemoveAt(currentCapacity - 1);
-            currentCapacity--;
+            FireArmRoundClass roundClass = roundClassData[shellCount - 1];
+            roundClassData.RemoveAt(shellCount - 1);
+            shellCount--;
 
     
             // Without a DisplayContainer the count still drops, the display refreshes and null is
@@ -111,14 +111,14 @@ namespace MeltaLia
                 displayRoot = null;
             }
 
-            if (currentCapacity <= 0 || DisplayContainer == null || !hasRoundType)
+            if (shellCount <= 0 || DisplayContainer == null || !hasRoundType)
                 return;
 
     
             displayRoot = new GameObject("ShellCaddyDisplay");
             displayRoot.transform.SetParent(DisplayContainer, false);
 
-            for (int i = 0; i < currentCapacity; i++)
+            for (int i = 0; i < shellCount; i++)
             {
                 GameObject shellObj = Instantiate(
                     AM.GetRoundSelfPrefab(storedRoundType, roundClassData[i]).GetGameObject(),
@@ -151,7 +151,7 @@ namespace MeltaLia
         public void ResetCaddy()
         {
             roundClassData.Clear();
-            currentCapacity = 0;
+            shellCount = 0;
             hasRoundType = false;
             storedRoundType = default;
             if (displayRoot != null)

@@ -11,7 +11,7 @@ namespace MeltaLia
         public int MaxCapacity = 8;
         public Transform DisplayContainer;
 
-        private int currentCapacity;
+        private int shellCount;
         private bool hasRoundType;
         private FireArmRoundType storedRoundType;
         private readonly List<FireArmRoundClass> roundClassData = new List<FireArmRoundClass>();
@@ -21,7 +21,7 @@ namespace MeltaLia
         {
             base.Awake();
             roundClassData.Clear();
-            currentCapacity = 0;
+            shellCount = 0;
             hasRoundType = false;
             storedRoundType = default(FireArmRoundType);
         }
@@ -33,7 +33,7 @@ namespace MeltaLia
         }
         public void AddShell(FVRFireArmRound shell)
         {
-            if (shell == null || !shell.m_isVisible || currentCapacity >= MaxCapacity)
+            if (shell == null || !shell.m_isVisible || shellCount >= MaxCapacity)
             {
                 Debug.LogWarning("Invalid shell or caddy is full.");
                 return;
@@ -52,7 +52,7 @@ namespace MeltaLia
             }
 
             roundClassData.Add(shell.RoundClass);
-            currentCapacity++;
+            shellCount++;
             shell.gameObject.SetActive(false);
             Destroy(shell.gameObject);
             UpdateDisplayMag();
@@ -60,15 +60,15 @@ namespace MeltaLia
 
         public FVRFireArmRound RemoveShell()
         {
-            if (currentCapacity == 0)
+            if (shellCount == 0)
             {
                 Debug.LogWarning("No shells to remove.");
                 return null;
             }
 
-            FireArmRoundClass roundclass = roundClassData[currentCapacity - 1];
-            roundClassData.RemoveAt(currentCapacity - 1);
-            currentCapacity--;
+            FireArmRoundClass roundclass = roundClassData[shellCount - 1];
+            roundClassData.RemoveAt(shellCount - 1);
+            shellCount--;
 
             if (!hasRoundType || DisplayContainer == null)
             {
@@ -90,12 +90,12 @@ namespace MeltaLia
                 displayRoot = null;
             }
 
-            if (currentCapacity <= 0 || DisplayContainer == null || !hasRoundType) return;
+            if (shellCount <= 0 || DisplayContainer == null || !hasRoundType) return;
 
             displayRoot = new GameObject("ShellCaddyDisplay");
             displayRoot.transform.SetParent(DisplayContainer, false);
 
-            for (int i = 0; i < currentCapacity; i++)
+            for (int i = 0; i < shellCount; i++)
             {
                 GameObject visual = Instantiate(AM.GetRoundSelfPrefab(storedRoundType, roundClassData[i]).GetGameObject(), displayRoot.transform);
                 
@@ -120,7 +120,7 @@ namespace MeltaLia
         public void ResetCaddy()
         {
             roundClassData.Clear();
-            currentCapacity = 0;
+            shellCount = 0;
             hasRoundType = false;
             storedRoundType = default(FireArmRoundType);
 
