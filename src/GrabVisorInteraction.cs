@@ -57,19 +57,19 @@ public class GrabVisorInteraction : HeadAttachmentInteraction
 
         if (Attachment != null)
         {
-            // 1. Hand position relative to the pivot
+            // Hand position relative to the pivot
             Vector3 localPos = transform.InverseTransformPoint(hand.Input.Pos);
 
-            // 2. Map hand position to rotational angle
+            // Map hand position to rotational angle
             float rawAngle = Mathf.Atan2(localPos.y, localPos.z) * Mathf.Rad2Deg;
 
-            // 3. Clamp and normalize to 0.0 - 1.0 interval
+            // Clamp and normalize to 0.0 - 1.0 interval
             float clampedAngle = Mathf.Clamp(rawAngle, MinDragAngle, MaxDragAngle);
             // The angle runs from local +z toward +y: a hand at local y 1, z 1 gives 45 degrees,
             // and with the default range of -15 to 75 that maps to (45+15)/90 ≈ 0.67.
             float lerpValue = Mathf.InverseLerp(MinDragAngle, MaxDragAngle, clampedAngle);
 
-            // 4. Store state locally and blend the 3D transform
+            // Store state locally and blend the 3D transform
             Attachment.m_mountArticulationLerp = lerpValue;
             // The stored lerp drives the same down/up values the attachment uses, so the dragged
             // pose matches its own articulation range.
@@ -79,7 +79,7 @@ public class GrabVisorInteraction : HeadAttachmentInteraction
                 Attachment.MountArticulationInterp,
                 Attachment.MountArticulationAxis);
 
-            // 5. Lock processing state so VR scene doesn't snap-close it
+            // Lock processing state so VR scene doesn't snap-close it
             Attachment.MAState = HeadAttachment.MountArticulationState.MAState_Opening;
         }
     }
@@ -89,7 +89,7 @@ public class GrabVisorInteraction : HeadAttachmentInteraction
         base.EndInteraction(hand);
         if (Attachment != null)
         {
-            // Decision Engine: Evaluate where the visor settled
+            // Evaluate where the visor settled
             if (Attachment.m_mountArticulationLerp < 0.5f)
             {
                 // Uses the lerp left by the last drag frame: 0.4 closes, and exactly 0.5 opens.

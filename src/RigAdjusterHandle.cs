@@ -158,7 +158,7 @@ public class RigAdjusterHandle : FVRInteractiveObject
         base.UpdateInteraction(hand);
         if (!_isHeld || rig == null) return;
 
-        // 1. Check quick flat reset hold (B / Y Buttons OR Touchpad Center)
+        // Check quick flat reset hold (B / Y Buttons OR Touchpad Center)
         if (hand.Input.BYButtonPressed || (hand.Input.TouchpadPressed && hand.Input.TouchpadAxes.magnitude < 0.25f))
         {
             _resetHoldTimer += Time.deltaTime;
@@ -178,7 +178,7 @@ public class RigAdjusterHandle : FVRInteractiveObject
             _resetHoldTimer = 0f;
         }
 
-        // 2. Calculate yaw rotation (physical twist + thumb-press continuous spin)
+        // Calculate yaw rotation (physical twist + thumb-press continuous spin)
         float currentYaw = hand.Input.Rot.eulerAngles.y;
         float deltaPhysicalYaw = Mathf.DeltaAngle(_lastHandYaw, currentYaw);
         _lastHandYaw = currentYaw;
@@ -195,7 +195,7 @@ public class RigAdjusterHandle : FVRInteractiveObject
             rig.ApplyRotationDelta(totalYawDelta);
         }
 
-        // 3. Calculate spatial translation delta
+        // Calculate spatial translation delta
         Vector3 worldDelta = hand.Input.Pos - _lastHandPos;
         Vector3 localDelta = rig.transform.InverseTransformDirection(worldDelta) * sensitivity;
 

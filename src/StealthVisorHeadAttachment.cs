@@ -53,7 +53,7 @@ public class StealthVisorHeadAttachment : HeadAttachment
         // Fully folded down = index 0, Closed - Lerp value 0
         bool isStealthCondition = MAState == MountArticulationState.MAState_Closed || m_mountArticulationLerp <= 0.01f;
 
-        // 1. Hide the visor renderers while stealthed
+        // Hide the visor renderers while stealthed
         if (RenderersToHide != null)
         {
             for (int i = 0; i < RenderersToHide.Count; i++)
@@ -73,7 +73,7 @@ public class StealthVisorHeadAttachment : HeadAttachment
 
         if ((isStealthCondition) && GM.CurrentPlayerBody != null)
         {
-            // 2. Trigger H3VR native stealth / camouflage effects on player body
+            // Trigger H3VR native stealth / camouflage effects on player body
             GM.CurrentPlayerBody.ActivatePower(
                 StealthPowerupType, StealthIntensity, StealthDuration,
                 false, false, PowerupDurationSeconds);
