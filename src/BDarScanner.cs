@@ -313,13 +313,13 @@ public class BDarScanner : FVRPhysicalObject
         if (hand == null)
             return;
 
-        // 1. Large Trigger -> Ping
+        // Large Trigger -> Ping
         if (hand.Input.TriggerDown && _pingCooldownTimer <= 0f && !ContinuousScanning)
         {
             ExecutePing();
         }
 
-        // 2. Grip or Face buttons -> Zoom cycle
+        // Grip or Face buttons -> Zoom cycle
         bool zoomPressed = false;
 
         // Streamlined controls use either face button for zoom; other modes use a touchpad press.
@@ -727,7 +727,7 @@ public class BDarScanner : FVRPhysicalObject
             // Colliders belonging to the scanner itself are skipped.
             if (col == null || col.transform.IsChildOf(transform)) continue;
 
-            // 1. HealthPickUp
+            // HealthPickUp
             HealthPickUp health = col.GetComponent<HealthPickUp>();
             if (health == null)
             {
@@ -745,7 +745,7 @@ public class BDarScanner : FVRPhysicalObject
             }
             else
             {
-                // 2. FVRPhysicalObject
+                // FVRPhysicalObject
                 FVRPhysicalObject obj = col.GetComponent<FVRPhysicalObject>();
                 if (obj == null)
                 {
