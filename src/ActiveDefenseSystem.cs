@@ -54,14 +54,14 @@ public class ActiveDefenseSystem : FVRPhysicalObject, IFVRDamageable
 
     // Visual deployment sequence variables
     private bool m_isPriming = false;
-    private float m_primeLerp = 0f;
+    private float m_primeTimer = 0f;
     private bool m_isPrimed = false;
     private float m_attachTimer = 0f;
     private float m_zapCooldownTimer = 0f;
 
     // Reflection caching to support Sosig ticking delay and shattering
     private FieldInfo m_isFuseTickingDownField;
-    private MethodInfo m_shatterMethodField;
+    private MethodInfo m_shatterMethod;
 
     [Header("Debugging")]
     public bool DebugLogging = false;
@@ -144,7 +144,7 @@ public class ActiveDefenseSystem : FVRPhysicalObject, IFVRDamageable
         try
         {
             m_isFuseTickingDownField = typeof(SosigWeapon).GetField("m_isFuseTickingDown", BindingFlags.NonPublic | BindingFlags.Instance);
-            m_shatterMethodField = typeof(SosigWeapon).GetMethod("Shatter", BindingFlags.NonPublic | BindingFlags.Instance);
+            m_shatterMethod = typeof(SosigWeapon).GetMethod("Shatter", BindingFlags.NonPublic | BindingFlags.Instance);
         }
         catch (Exception e)
         {
@@ -205,7 +205,7 @@ public class ActiveDefenseSystem : FVRPhysicalObject, IFVRDamageable
     private void PrimeDevice()
     {
         m_isPriming = true;
-        m_primeLerp = 0f;
+        m_primeTimer = 0f;
     }
 
     public override void BeginInteraction(FVRViveHand hand)
@@ -235,8 +235,8 @@ public class ActiveDefenseSystem : FVRPhysicalObject, IFVRDamageable
         // Priming transition step
         if (m_isPriming)
         {
-            m_primeLerp += Time.deltaTime;
-            if (m_primeLerp > PrimingTime)
+            m_primeTimer += Time.deltaTime;
+            if (m_primeTimer > PrimingTime)
             {
                 m_isPriming = false;
                 m_isPrimed = true;
@@ -527,9 +527,9 @@ public class ActiveDefenseSystem : FVRPhysicalObject, IFVRDamageable
             else
             {
                 // Forcefully invoke private Shatter method on SosigWeapon via reflection
-                if (m_shatterMethodField != null)
+                if (m_shatterMethod != null)
                 {
-                    m_shatterMethodField.Invoke(sw, null);
+                    m_shatterMethod.Invoke(sw, null);
                 }
                 else
                 {
