@@ -789,24 +789,24 @@ public class BDarScanner : FVRPhysicalObject
         // Display detected HealthPickUps
         for (int i = 0; i < _detectedHealthBuffer.Count; i++)
         {
-            HealthPickUp obj = _detectedHealthBuffer[i];
+            HealthPickUp health = _detectedHealthBuffer[i];
             GameObject ping;
             // Health pickups use their own template, or ItemDotPrefab when it is unset.
             GameObject template = HealthPickupDotPrefab != null ? HealthPickupDotPrefab : ItemDotPrefab;
 
-            if (!_pingsHealth.TryGetValue(obj, out ping))
+            if (!_pingsHealth.TryGetValue(health, out ping))
             {
                 if (template != null)
                 {
                     ping = Instantiate(template);
                     ping.transform.SetParent(CurrentScreen, false);
-                    _pingsHealth.Add(obj, ping);
+                    _pingsHealth.Add(health, ping);
                 }
             }
 
             if (ping != null && template != null)
             {
-                Vector3 relativePosition = _directionReference.transform.InverseTransformPoint(obj.transform.position);
+                Vector3 relativePosition = _directionReference.transform.InverseTransformPoint(health.transform.position);
                 Vector3 pingPos = new Vector3(0, 0, -0.0001f);
                 pingPos.x = (relativePosition.x / scanningRange) * max;
                 pingPos.y = (relativePosition.z / scanningRange) * max;

@@ -39,13 +39,13 @@ public class Compass : FVRPhysicalObject
 
     private void Update()
     {
-        Quaternion currentRotation = isOpen
+        Quaternion targetRotation = isOpen
             ? Quaternion.Euler(openRotationX, openRotationY, openRotationZ)
             : Quaternion.Euler(closeRotationX, closeRotationY, closeRotationZ);
 
         if (Lid != null)
         {
-            Lid.localRotation = Quaternion.Lerp(Lid.localRotation, currentRotation, Time.deltaTime * lidRotationSpeed);
+            Lid.localRotation = Quaternion.Lerp(Lid.localRotation, targetRotation, Time.deltaTime * lidRotationSpeed);
         }
 
         if (Needle != null)

@@ -179,8 +179,8 @@ namespace MeltaLia
             _enemyOnSameFloor = false;
 
             // orient the direction reference using the flattened forward
-            Vector3 cam_forward = InvertForward ? -transform.forward : transform.forward;
-            Vector3 flatForward = Vector3.ProjectOnPlane(cam_forward, Vector3.up);
+            Vector3 forward = InvertForward ? -transform.forward : transform.forward;
+            Vector3 flatForward = Vector3.ProjectOnPlane(forward, Vector3.up);
             
             if (flatForward.sqrMagnitude < 0.0001f) flatForward = Vector3.forward;
             _direction_reference.rotation = Quaternion.LookRotation(flatForward, Vector3.up);
