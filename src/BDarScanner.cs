@@ -638,7 +638,7 @@ public class BDarScanner : FVRPhysicalObject
 
         // Only colliders with an attached rigidbody count, and each rigidbody is checked once even
         // when it owns several colliders.
-        Collider[] colliders = Physics.OverlapSphere(transform.position, range, (int)LatchingMask);
+        Collider[] colliders = Physics.OverlapSphere(transform.position, range, LatchingMask);
         for (int i = 0; i < colliders.Length; i++)
         {
             if (colliders[i] != null && colliders[i].attachedRigidbody != null && !_listOfRBsBuffer.Contains(colliders[i].attachedRigidbody))
@@ -720,7 +720,7 @@ public class BDarScanner : FVRPhysicalObject
         _detectedItemsBuffer.Clear();
         _detectedHealthBuffer.Clear();
 
-        Collider[] colliders = Physics.OverlapSphere(transform.position, scanningRange, (int)ItemScanningMask);
+        Collider[] colliders = Physics.OverlapSphere(transform.position, scanningRange, ItemScanningMask);
         for (int i = 0; i < colliders.Length; i++)
         {
             Collider col = colliders[i];
@@ -925,7 +925,7 @@ public class BDarScanner : FVRPhysicalObject
             dir = dir.normalized;
 
             RaycastHit hit;
-            if (Physics.Raycast(origin, dir, out hit, scanningRange, (int)WallScanningMask))
+            if (Physics.Raycast(origin, dir, out hit, scanningRange, WallScanningMask))
             {
                 // Hits on the scanner's own colliders are ignored and use no dot. Rays that hit
                 // nothing within range also produce no dot.
