@@ -38,7 +38,7 @@ public class ActiveDefenseSystem : FVRPhysicalObject, IFVRDamageable
     public AudioEvent AudEvent_Armed;
     public AudioEvent AudEvent_Zap;
     public AudioEvent AudEvent_HitConfirmation;
-    public AudioEvent AudEvent_Discharged; // Added audio event for complete discharge
+    public AudioEvent AudEvent_Discharged; // Audio event for complete discharge
 
     [Header("Line of Sight & Placement Layers")]
     public LayerMask LM_Attach;
