@@ -189,14 +189,14 @@ public class FlyingHotdog : MonoBehaviour
             GameObject hotdog = Instantiate(hotdogPrefab, spawnPos, Quaternion.identity);
             hotdog.SetActive(true);
             // Make sure new instance isn't spawner
-            var components = hotdog.GetComponent<FlyingHotdog>();
-            if (components != null)
+            var clone = hotdog.GetComponent<FlyingHotdog>();
+            if (clone != null)
             {
                 // Cleared before the clone's Start runs on a later frame; otherwise the clone
                 // would spawn a flock of its own.
-                components.isSpawner = false;
+                clone.isSpawner = false;
                 // Place the target at a height estimated from geometry
-                components.targetFlyHeight = components.ComputeTargetHeight(spawnPos);
+                clone.targetFlyHeight = clone.ComputeTargetHeight(spawnPos);
             }
         }
         // The spawner removes itself once every clone exists, so it never reaches FlyRoutine.
@@ -359,17 +359,17 @@ public class FlyingHotdog : MonoBehaviour
         };
         foreach (var rayO in origins)
         {
-            RaycastHit h2;
-            if (Physics.Raycast(rayO, Vector3.down, out h2, origOffset + 4f, mask, QueryTriggerInteraction.Ignore))
+            RaycastHit groundHit;
+            if (Physics.Raycast(rayO, Vector3.down, out groundHit, origOffset + 4f, mask, QueryTriggerInteraction.Ignore))
             {
                 // ignore possible sky hits which are often very low y or far
-                if (h2.point.y < (pos.y - 200f))
+                if (groundHit.point.y < (pos.y - 200f))
                     continue;
                 // The highest surviving hit wins, so a ledge or roof beside the centre point
                 // raises the result.
-                if (h2.point.y > bestGroundY)
+                if (groundHit.point.y > bestGroundY)
                 {
-                    bestGroundY = h2.point.y;
+                    bestGroundY = groundHit.point.y;
                     found = true;
                 }
             }
