@@ -342,13 +342,13 @@ public class ProceduralDancer : FVRInteractiveObject
 				float jigTime = m_danceTimer * part.JiggleSpeed;
 
 				// Multi-axis Perlin noise for high-frequency vibration
-				float jigX1 = (Mathf.PerlinNoise(part.NoiseSeed, jigTime) - 0.5f) * 2f;
-				float jigY1 = (Mathf.PerlinNoise(part.NoiseSeed + 13.37f, jigTime) - 0.5f) * 2f;
-				float jigZ1 = (Mathf.PerlinNoise(part.NoiseSeed + 27.71f, jigTime) - 0.5f) * 2f;
+				float jigPosX = (Mathf.PerlinNoise(part.NoiseSeed, jigTime) - 0.5f) * 2f;
+				float jigPosY = (Mathf.PerlinNoise(part.NoiseSeed + 13.37f, jigTime) - 0.5f) * 2f;
+				float jigPosZ = (Mathf.PerlinNoise(part.NoiseSeed + 27.71f, jigTime) - 0.5f) * 2f;
 
-				smoothPosOffset.x += jigX1 * part.JigglePositionAmplitude.x;
-				smoothPosOffset.y += jigY1 * part.JigglePositionAmplitude.y;
-				smoothPosOffset.z += jigZ1 * part.JigglePositionAmplitude.z;
+				smoothPosOffset.x += jigPosX * part.JigglePositionAmplitude.x;
+				smoothPosOffset.y += jigPosY * part.JigglePositionAmplitude.y;
+				smoothPosOffset.z += jigPosZ * part.JigglePositionAmplitude.z;
 
 				// Secondary rapid rotation jitter
 				float jigRotX = (Mathf.PerlinNoise(part.NoiseSeed + 41.13f, jigTime) - 0.5f) * 2f;
