@@ -308,8 +308,8 @@ public class ProceduralDancer : FVRInteractiveObject
 			DancePart part = Parts[i];
 			if (part == null || part.TargetTransform == null) continue;
 
-			Vector3 smoothPosOffset = Vector3.zero;
-			Vector3 smoothRotOffset = Vector3.zero;
+			Vector3 posOffset = Vector3.zero;
+			Vector3 rotOffset = Vector3.zero;
 
 			// 1. Calculate Smooth Rhythmic Oscillations
 			if (part.Mode == MotionMode.SmoothRhythmic || part.Mode == MotionMode.Both)
@@ -319,17 +319,17 @@ public class ProceduralDancer : FVRInteractiveObject
 				// One sine drives all three position axes, so a part moves back and forth along
 				// the line given by PositionAmplitude. Example: speed 5, phase 0 and timer 0.1 s
 				// give sin(0.5) ≈ 0.479, so a Y amplitude of 0.02 yields a 0.0096 bounce.
-				smoothPosOffset.x += Mathf.Sin(posWave) * part.PositionAmplitude.x;
-				smoothPosOffset.y += Mathf.Sin(posWave) * part.PositionAmplitude.y;
-				smoothPosOffset.z += Mathf.Sin(posWave) * part.PositionAmplitude.z;
+				posOffset.x += Mathf.Sin(posWave) * part.PositionAmplitude.x;
+				posOffset.y += Mathf.Sin(posWave) * part.PositionAmplitude.y;
+				posOffset.z += Mathf.Sin(posWave) * part.PositionAmplitude.z;
 
 				// Rotation oscillation (e.g. pitch, yaw, roll)
 				float rotWave = m_danceTimer * part.RotationSpeed + part.RotationPhase;
 				// Rotation has its own speed and phase, so bobbing and tilting can run out of
 				// step; its three Euler components again share one sine.
-				smoothRotOffset.x += Mathf.Sin(rotWave) * part.RotationAmplitude.x;
-				smoothRotOffset.y += Mathf.Sin(rotWave) * part.RotationAmplitude.y;
-				smoothRotOffset.z += Mathf.Sin(rotWave) * part.RotationAmplitude.z;
+				rotOffset.x += Mathf.Sin(rotWave) * part.RotationAmplitude.x;
+				rotOffset.y += Mathf.Sin(rotWave) * part.RotationAmplitude.y;
+				rotOffset.z += Mathf.Sin(rotWave) * part.RotationAmplitude.z;
 			}
 
 			// 2. Add High-Frequency Cartoon Jiggle
@@ -346,26 +346,26 @@ public class ProceduralDancer : FVRInteractiveObject
 				float jigPosY = (Mathf.PerlinNoise(part.NoiseSeed + 13.37f, jigTime) - 0.5f) * 2f;
 				float jigPosZ = (Mathf.PerlinNoise(part.NoiseSeed + 27.71f, jigTime) - 0.5f) * 2f;
 
-				smoothPosOffset.x += jigPosX * part.JigglePositionAmplitude.x;
-				smoothPosOffset.y += jigPosY * part.JigglePositionAmplitude.y;
-				smoothPosOffset.z += jigPosZ * part.JigglePositionAmplitude.z;
+				posOffset.x += jigPosX * part.JigglePositionAmplitude.x;
+				posOffset.y += jigPosY * part.JigglePositionAmplitude.y;
+				posOffset.z += jigPosZ * part.JigglePositionAmplitude.z;
 
 				// Secondary rapid rotation jitter
 				float jigRotX = (Mathf.PerlinNoise(part.NoiseSeed + 41.13f, jigTime) - 0.5f) * 2f;
 				float jigRotY = (Mathf.PerlinNoise(part.NoiseSeed + 59.91f, jigTime) - 0.5f) * 2f;
 				float jigRotZ = (Mathf.PerlinNoise(part.NoiseSeed + 73.47f, jigTime) - 0.5f) * 2f;
 
-				smoothRotOffset.x += jigRotX * part.JiggleRotationAmplitude.x;
-				smoothRotOffset.y += jigRotY * part.JiggleRotationAmplitude.y;
-				smoothRotOffset.z += jigRotZ * part.JiggleRotationAmplitude.z;
+				rotOffset.x += jigRotX * part.JiggleRotationAmplitude.x;
+				rotOffset.y += jigRotY * part.JiggleRotationAmplitude.y;
+				rotOffset.z += jigRotZ * part.JiggleRotationAmplitude.z;
 			}
 
 			// 3. Apply transforms
-			part.TargetTransform.localPosition = part.InitialLocalPosition + smoothPosOffset;
+			part.TargetTransform.localPosition = part.InitialLocalPosition + posOffset;
 			// The Euler offset is multiplied on the right, so the wobble turns about the part's
 			// own rest axes. Both lines assign values built fresh from the rest pose, so results
 			// never drift from frame to frame.
-			part.TargetTransform.localRotation = part.InitialLocalRotation * Quaternion.Euler(smoothRotOffset);
+			part.TargetTransform.localRotation = part.InitialLocalRotation * Quaternion.Euler(rotOffset);
 		}
 	}
 
