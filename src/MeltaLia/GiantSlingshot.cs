@@ -214,7 +214,7 @@ namespace MeltaLia
             {
                 Vector3 a = Vector3.ProjectOnPlane(startPoint - this.transform.position, Vector3.up);
                 Vector3 b = Vector3.ProjectOnPlane(v - this.transform.position, Vector3.up);
-                float angle = Mathf.Atan2(Vector3.Dot(Vector3.up, Vector3.Cross(a, b)), Vector3.Dot(a, b)) * 57.29578f;
+                float angle = Mathf.Atan2(Vector3.Dot(Vector3.up, Vector3.Cross(a, b)), Vector3.Dot(a, b)) * Mathf.Rad2Deg;
                 Vector3 forward = this.transform.forward;
                 forward = Quaternion.AngleAxis(angle, Vector3.up) * forward;
                 base.PivotLockRot = Quaternion.LookRotation(forward, Vector3.up);
@@ -225,7 +225,7 @@ namespace MeltaLia
             {
                 Vector3 a = Vector3.ProjectOnPlane(startPoint - this.transform.position, base.transform.right);
                 Vector3 b = Vector3.ProjectOnPlane(v - this.transform.position, base.transform.right);
-                float angle = Mathf.Atan2(Vector3.Dot(base.transform.right, Vector3.Cross(a, b)), Vector3.Dot(a, b)) * 57.29578f;
+                float angle = Mathf.Atan2(Vector3.Dot(base.transform.right, Vector3.Cross(a, b)), Vector3.Dot(a, b)) * Mathf.Rad2Deg;
                 Vector3 forward = this.transform.forward;
                 forward = Quaternion.AngleAxis(angle, base.transform.right) * forward;
                 base.PivotLockRot = Quaternion.LookRotation(forward, Vector3.up);

@@ -5,7 +5,7 @@ namespace UnityEngine
 	{
 		public const float PI = (float)System.Math.PI;
 		public const float Deg2Rad = PI / 180f;
-		public const float Rad2Deg = 180f / PI;
+		public const float Rad2Deg = 1f / Deg2Rad;
 		public const float Infinity = float.PositiveInfinity;
 		public const float Epsilon = float.Epsilon;
 
